@@ -1,0 +1,24 @@
+using System;
+
+namespace DalbeNia.BooruClient.Interfaces.BooruAPIHandlers
+{
+    /// <summary>
+    /// Enum to determine which content rating, if any,
+    /// should be included in the search result.
+    /// </summary>
+    [Flags]
+    public enum DerpibooruContentFilter
+    {
+        /// <summary>
+        /// None is zero, so an unset filter includes no rating.
+        /// </summary>
+        None = 0,
+        Safe = 1,
+        Questionable = 2,
+        Suggestive = 3,
+        Explicit = 4,
+        Semi_grimdark = 5,
+        Grimdark = 6,
+        Grotesque = 7
+    }
+}
