@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 
-namespace DalbeNia.Emvvm
+namespace DalbeNia.Emvvm.Base
 {
     public class ObservableObject : INotifyPropertyChanged
     {
