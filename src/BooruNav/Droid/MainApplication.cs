@@ -9,7 +9,7 @@ using DalbeNia.Emvvm.Models;
 using DalbeNia.Emvvm.Services;
 using BooruNav.Models;
 using BooruNav.ViewModels;
-using BooruNav.Services.DownloadManager;
+using static BooruNav.Services.DownloadManager;
 
 namespace BooruNav.Droid
 {

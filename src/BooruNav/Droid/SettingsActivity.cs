@@ -11,12 +11,10 @@ using BooruNav.Droid.Binders;
 using BooruNav.Droid.PlatformEvents;
 using BooruNav.Droid.PlatformUtils;
 using BooruNav.Services;
-using BooruNav.Extensions;
 using AndroidX.AppCompat.App;
 using AndroidX.AppCompat.Widget;
 using BooruNav.Models.Settings;
 using BooruNav.ViewModels;
-using DalbeNia.Emvvm.Utils;
 
 namespace BooruNav.Droid
 {

@@ -18,7 +18,6 @@ using BooruNav.ViewModels;
 using DalbeNia.Emvvm;
 using DalbeNia.Emvvm.Base;
 using DalbeNia.Helpers;
-using DalbeNia.ResponseModels;
 using System.Threading;
 using Bundle = Android.OS.Bundle;
 using Debug = System.Diagnostics.Debug;

@@ -21,14 +21,11 @@ using BooruNav.ViewModels;
 using DalbeNia.Emvvm;
 using DalbeNia.Emvvm.Base;
 using DalbeNia.Helpers;
-using DalbeNia.ResponseModels.Responses;
 using System;
 using System.Linq;
-using BooruNav.Droid.Renderers;
 using Debug = System.Diagnostics.Debug;
 using Android.Transitions;
 using Android.Util;
-using BooruNav.ViewModels.Providers;
 using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
 
 namespace BooruNav.Droid

@@ -1,7 +1,6 @@
 using Android.Runtime;
 using AndroidX.RecyclerView.Widget;
 using BooruNav.Interfaces;
-using BooruNav.Models.Site;
 using BooruNav.Services;
 using DalbeNia.Emvvm.Enums;
 using DalbeNia.Helpers;
@@ -20,7 +19,7 @@ namespace BooruNav.Helpers
         /// Only Thumbnail gives more than one column; every other content type is shown one per
         /// row. The dimensions argument is not read here.
         /// </summary>
-        public int GetAdjustedDisplayColumns((double w, double h) dimensions, VisualContentType to)
+        public int GetAdjustedDisplayColumns((double Width, double Height) dimensions, VisualContentType to)
         {
             switch (to)
             {
@@ -93,7 +92,7 @@ namespace BooruNav.Helpers
         }
 
         [Obsolete]
-        public int GetAdjustedDisplayRows((double w, double h) dimensions, VisualContentType to)
+        public int GetAdjustedDisplayRows((double Width, double Height) dimensions, VisualContentType to)
         {
             switch (to)
             {
@@ -128,17 +127,17 @@ namespace BooruNav.Helpers
         /// Returns the on-screen size for content of the given type. Image types other than
         /// FitToScreen, FillScreen, Viewbox and Thumbnail are passed through unchanged.
         /// </summary>
-        public void GetAdjustedDisplay((double w, double h) dimensions, VisualContentType to, AdditionalOperation additionalOperations, out double adjustedWidth, out double adjustedHeight)
+        public void GetAdjustedDisplay((double Width, double Height) dimensions, VisualContentType to, AdditionalOperation additionalOperations, out double adjustedWidth, out double adjustedHeight)
         {
             switch (to)
             {
                 case VisualContentType.Raw:
-                    adjustedWidth = dimensions.w;
-                    adjustedHeight = dimensions.h;
+                    adjustedWidth = dimensions.Width;
+                    adjustedHeight = dimensions.Height;
                     return;
                 case VisualContentType.FullImage:
-                    adjustedWidth = dimensions.w;
-                    adjustedHeight = dimensions.h;
+                    adjustedWidth = dimensions.Width;
+                    adjustedHeight = dimensions.Height;
                     return;
                 case VisualContentType.FitToScreen:
                     {
@@ -146,21 +145,21 @@ namespace BooruNav.Helpers
                         double maxHeight = State.Screen.VirtualHeight;
 
                         // A zero side would divide by zero, so such input passes through unscaled.
-                        if (dimensions.w != 0 && dimensions.h != 0)
+                        if (dimensions.Width != 0 && dimensions.Height != 0)
                         {
-                            double ratioWidth = maxWidth / dimensions.w;
-                            double ratioHeight = maxHeight / dimensions.h;
+                            double ratioWidth = maxWidth / dimensions.Width;
+                            double ratioHeight = maxHeight / dimensions.Height;
                             // Min makes the image fit inside the virtual screen, keeping the
                             // aspect ratio. For example, 2000x1000 in a 1000x1000 area scales by
                             // 0.5 to 1000x500.
                             double adaptedCoef = Math.Min(ratioWidth, ratioHeight);
 
-                            dimensions.w *= adaptedCoef;
-                            dimensions.h *= adaptedCoef;
+                            dimensions.Width *= adaptedCoef;
+                            dimensions.Height *= adaptedCoef;
                         }
 
-                        adjustedWidth = dimensions.w;
-                        adjustedHeight = dimensions.h;
+                        adjustedWidth = dimensions.Width;
+                        adjustedHeight = dimensions.Height;
                         return;
                     }
                 case VisualContentType.FillScreen:
@@ -168,21 +167,21 @@ namespace BooruNav.Helpers
                         double maxWidth = State.Screen.Width;
                         double maxHeight = State.Screen.Height;
 
-                        if (dimensions.w != 0 && dimensions.h != 0)
+                        if (dimensions.Width != 0 && dimensions.Height != 0)
                         {
-                            double ratioWidth = maxWidth / dimensions.w;
-                            double ratioHeight = maxHeight / dimensions.h;
+                            double ratioWidth = maxWidth / dimensions.Width;
+                            double ratioHeight = maxHeight / dimensions.Height;
                             // Max makes the image cover the whole physical screen, so one side may
                             // overflow. For example, 2000x1000 on 1000x1000 scales by 1 and stays
                             // 2000x1000.
                             double adaptedCoef = Math.Max(ratioWidth, ratioHeight);
 
-                            dimensions.w *= adaptedCoef;
-                            dimensions.h *= adaptedCoef;
+                            dimensions.Width *= adaptedCoef;
+                            dimensions.Height *= adaptedCoef;
                         }
 
-                        adjustedWidth = dimensions.w;
-                        adjustedHeight = dimensions.h;
+                        adjustedWidth = dimensions.Width;
+                        adjustedHeight = dimensions.Height;
                         return;
                     }
                 case VisualContentType.Viewbox:
@@ -231,7 +230,7 @@ namespace BooruNav.Helpers
                         }
 
                         adjustedWidth = wd;
-                        adjustedHeight = dimensions.h;
+                        adjustedHeight = dimensions.Height;
                         return;
                     }
                 case VisualContentType.Thumbnail:
@@ -248,51 +247,51 @@ namespace BooruNav.Helpers
 
                         if ((additionalOperations & AdditionalOperation.ScaleProportionally) != 0)
                         {
-                            if (dimensions.w != 0 && dimensions.h != 0)
+                            if (dimensions.Width != 0 && dimensions.Height != 0)
                             {
-                                double ratioWidth = mustFitWidth / dimensions.w;
-                                double ratioHeight = mustFitHeight / dimensions.h;
+                                double ratioWidth = mustFitWidth / dimensions.Width;
+                                double ratioHeight = mustFitHeight / dimensions.Height;
                                 // Max makes the image cover the tile, so it may be larger than the
                                 // tile on one side. Without the flag, the image takes exactly the
                                 // tile size.
                                 double adaptedCoef = Math.Max(ratioWidth, ratioHeight);
 
-                                dimensions.w *= adaptedCoef;
-                                dimensions.h *= adaptedCoef;
+                                dimensions.Width *= adaptedCoef;
+                                dimensions.Height *= adaptedCoef;
                             }
                         }
                         else
                         {
-                            dimensions.w = mustFitWidth;
-                            dimensions.h = mustFitHeight;
+                            dimensions.Width = mustFitWidth;
+                            dimensions.Height = mustFitHeight;
                         }
 
                         // Flooring gives whole pixel sizes, so a row of columns never adds up to
                         // more than the screen width.
-                        adjustedWidth = Math.Floor(dimensions.w);
-                        adjustedHeight = Math.Floor(dimensions.h);
+                        adjustedWidth = Math.Floor(dimensions.Width);
+                        adjustedHeight = Math.Floor(dimensions.Height);
                         return;
                     }
                 case VisualContentType.MediumImage:
-                    adjustedWidth = dimensions.w;
-                    adjustedHeight = dimensions.h;
+                    adjustedWidth = dimensions.Width;
+                    adjustedHeight = dimensions.Height;
                     return;
                 case VisualContentType.LargeImage:
-                    adjustedWidth = dimensions.w;
-                    adjustedHeight = dimensions.h;
+                    adjustedWidth = dimensions.Width;
+                    adjustedHeight = dimensions.Height;
                     return;
                 case VisualContentType.ZoomImage:
-                    adjustedWidth = dimensions.w;
-                    adjustedHeight = dimensions.h;
+                    adjustedWidth = dimensions.Width;
+                    adjustedHeight = dimensions.Height;
                     return;
                 default:
-                    adjustedWidth = dimensions.w;
-                    adjustedHeight = dimensions.h;
+                    adjustedWidth = dimensions.Width;
+                    adjustedHeight = dimensions.Height;
                     return;
             }
         }
 
-        public (double adjustedWidth, double adjustedHeight) GetAdjustedDisplay((double w, double h) dimensions, VisualContentType to, AdditionalOperation additionalOperations = AdditionalOperation.None)
+        public (double Width, double Height) GetAdjustedDisplay((double Width, double Height) dimensions, VisualContentType to, AdditionalOperation additionalOperations = AdditionalOperation.None)
         {
             GetAdjustedDisplay(dimensions, to, additionalOperations, out double adjustedWidth, out double adjustedHeight);
             return (adjustedWidth, adjustedHeight);
@@ -304,7 +303,7 @@ namespace BooruNav.Helpers
         /// the quality factor and quality mode, then clamps the result against the standard content
         /// size and the source size.
         /// </summary>
-        public void GetAdjustedDecode((double w, double h) dimensions, VisualContentType to, AdditionalOperation additionalOperations, out double adjustedWidth, out double adjustedHeight)
+        public void GetAdjustedDecode((double Width, double Height) dimensions, VisualContentType to, AdditionalOperation additionalOperations, out double adjustedWidth, out double adjustedHeight)
         {
             (double w, double h) sizeOpt = DalbeNia.Helpers.ScaleHelper.ScaleToFitDimensions(dimensions, DeviceResourcesManager.GetStandardContentSizeFor(to));
 
@@ -352,10 +351,10 @@ namespace BooruNav.Helpers
                 adjustedHeight = sizeOpt.h / 2;
             }
 
-            if (adjustedWidth > dimensions.w || adjustedHeight > dimensions.h)
+            if (adjustedWidth > dimensions.Width || adjustedHeight > dimensions.Height)
             {
-                adjustedWidth = dimensions.w;
-                adjustedHeight = dimensions.h;
+                adjustedWidth = dimensions.Width;
+                adjustedHeight = dimensions.Height;
             }
 
 
@@ -380,7 +379,7 @@ namespace BooruNav.Helpers
                 }
         }
 
-        public (double adjustedWidth, double adjustedHeight) GetAdjustedDecode((double w, double h) dimensions, VisualContentType to, AdditionalOperation additionalOperations = AdditionalOperation.None)
+        public (double Width, double Height) GetAdjustedDecode((double Width, double Height) dimensions, VisualContentType to, AdditionalOperation additionalOperations = AdditionalOperation.None)
         {
             GetAdjustedDecode(dimensions, to, additionalOperations, out double adjustedWidth, out double adjustedHeight);
             return (adjustedWidth, adjustedHeight);

@@ -12,18 +12,11 @@ using BooruNav.Enums;
 using BooruNav.Services;
 
 using DalbeNia.Booru.Models;
-using DalbeNia.Booru.Search;
-using DalbeNia.Booru.Services;
 using DalbeNia.BooruClient.Helpers;
-using DalbeNia.BooruClient.Models.Profiles;
-using DalbeNia.Booru.Search.Settings.Interfaces;
-using DalbeNia.Booru.Search.Settings.SearchModifiers;
-using DalbeNia.Booru.Search.Settings.StaticSettings;
 using DalbeNia.Emvvm.Base;
 using DalbeNia.Enums;
 using DalbeNia.Helpers;
 using DalbeNia.Services;
-using DalbeNia.Services.Converters;
 
 using Newtonsoft.Json;
 using Xamarin.Essentials;

@@ -20,7 +20,6 @@ using DalbeNia.Services;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using DeviceInformation = BooruNav.Models.ApiService.DeviceInformation;
-using DeviceInformationKey = BooruNav.Models.ApiService.DeviceInformationKey;
 
 namespace BooruNav.Services
 {

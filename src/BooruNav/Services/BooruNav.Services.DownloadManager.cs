@@ -10,7 +10,6 @@ using DalbeNia.BooruClient.Helpers;
 using DalbeNia.BooruClient.Models.Settings;
 using DalbeNia.BooruClient.Services;
 using DalbeNia.Enums;
-using DalbeNia.Extensions;
 using DalbeNia.Models;
 using DalbeNia.Models.Settings;
 using DalbeNia.Services;

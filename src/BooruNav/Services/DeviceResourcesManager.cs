@@ -5,11 +5,8 @@ using BooruNav.Services;
 using BooruNav.Interfaces;
 using Android.OS;
 using static Android.Renderscripts.ScriptGroup;
-using DalbeNia.Extensions;
-using BooruNav.Models.Identification;
 using Android.Graphics.Drawables;
 using Android.Media;
-using DalbeNia.Services.Identifiers;
 using DalbeNia.BooruClient.Interfaces.BooruAPIHandlers;
 
 namespace BooruNav.Services

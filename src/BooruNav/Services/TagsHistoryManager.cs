@@ -3,7 +3,6 @@ using BooruNav.Models.TagsHistory;
 using DalbeNia.Booru.Enums;
 using DalbeNia.Booru.Models;
 using DalbeNia.Enums;
-using DalbeNia.Extensions;
 using DalbeNia.Models.Settings;
 using DalbeNia.Services;
 using System;

@@ -2,31 +2,19 @@ using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using BooruNav.Models;
-using BooruNav.Models.Booru;
-using BooruNav.Models.DeviceAuth;
-using BooruNav.Models.DeviceOrientationState;
 using BooruNav.Models.Settings;
 using BooruNav.Services;
 using DalbeNia.Booru;
 using DalbeNia.Booru.Models;
 using DalbeNia.Booru.Models.ApiServices;
-using DalbeNia.Linox;
-using DalbeNia.Linox.Base;
 using DalbeNia.Emvvm;
 using DalbeNia.Emvvm.Base;
-using DalbeNia.HtmlMonkey.Helpers;
-using DalbeNia.HtmlMonkey.Net;
 using DalbeNia.Services;
-using DalbeNia.Services.Billing;
 using DalbeNia.Helpers;
 using static DalbeNia.Services.Web;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
-using BooruNav.Models.Helpers;
-using BooruNav.Models.ScrollState;
 using DalbeNia.Enums;
-using DalbeNia.CollectionOperations.Models;
-using BooruNav.Layouts.Adapters;
 
 namespace BooruNav.ViewModels {
 	/// <summary>

@@ -1,7 +1,6 @@
 using Android.OS;
 using BooruNav.Models;
 using BooruNav.Services;
-using BooruNav.Services.Settings.App;
 using DalbeNia.Booru.Enums;
 using DalbeNia.Booru.Models;
 using DalbeNia.BooruClient.Interfaces.BooruAPIHandlers;

@@ -8,7 +8,7 @@ namespace DalbeNia.Helpers
     internal static class ChecksumHelper
     {
         // Converts hex string into base64 string
-        internal static string HexToB64(string inputHex)
+        internal static string HexToB64(this string inputHex)
         {
             // Two hex digits make one byte, and an odd trailing digit is dropped. For example,
             // "0aff" gives bytes 0x0A 0xFF, which is "Cv8=". Characters that are not hex throw
@@ -22,7 +22,7 @@ namespace DalbeNia.Helpers
         }
 
         // Converts input string into its hex checksum using the given algorithm
-        internal static string GetChecksumFor(string input, ChecksumAlgorithm checksumAlgorithm)
+        internal static string GetChecksumFor(this string input, ChecksumAlgorithm checksumAlgorithm)
         {
             // Null is hashed as the empty string.
             input ??= string.Empty;

@@ -13,7 +13,6 @@ using BooruNav.Models;
 using BooruNav.Services;
 using BooruNav.ViewModels;
 using Bumptech.Glide;
-using DalbeNia.Booru.APIHelper;
 using DalbeNia.Booru.Enums;
 using DalbeNia.Booru.Models;
 using DalbeNia.Emvvm;
@@ -24,7 +23,6 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 using DalbeNia.Helpers;
-using static BooruNav.Native.ZipHelper;
 using Android.App;
 using System.Collections.ObjectModel;
 

@@ -19,7 +19,6 @@ using System;
 using DalbeNia.Models;
 using Android.Content.Res;
 using AndroidX.CardView.Widget;
-using BooruNav.Views;
 using BooruNav.Droid.Views;
 using Bumptech.Glide;
 

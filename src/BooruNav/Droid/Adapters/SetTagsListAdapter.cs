@@ -32,10 +32,6 @@ using DalbeNia.Emvvm.Helpers;
 using DalbeNia.Emvvm.Interfaces;
 using DalbeNia.Helpers;
 using DalbeNia.Services;
-using DalbeNia.Tasks;
-using DalbeNia.WebClients.WebLinkHandlers;
-using DalbeNia.WebClients.WebLinkHandlers.BooruSites;
-using DalbeNia.WebClients.WebLinkHandlers.Misc;
 
 namespace BooruNav.Droid.Adapters
 {

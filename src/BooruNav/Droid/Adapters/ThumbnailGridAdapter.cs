@@ -585,7 +585,7 @@ namespace BooruNav.Droid.Adapters
                     // In the default mode a tap opens the post in a new activity. The navigation
                     // context is cloned with this item, and the view model is passed through the
                     // intent extra.
-                    if (State.ApplicationEngine.ApplicationMode == ApplicationMode.DefaultMode)
+                    if (State.ApplicationEngine.ApplicationMode == ApplicationMode.StandardMode)
                     {
                         DalbeNia.Emvvm.State.TryActivateAndAddToStack<PostViewModel>(newViewModel =>
                         {
@@ -636,7 +636,7 @@ namespace BooruNav.Droid.Adapters
                     {
                         var idi = binding.ImageDataItem;
 
-                        if (State.ApplicationEngine.ApplicationMode == ApplicationMode.DefaultMode)
+                        if (State.ApplicationEngine.ApplicationMode == ApplicationMode.StandardMode)
                         {
                             DalbeNia.Emvvm.State.TryActivateAndAddToStack<PostViewModel>(newViewModel =>
                             {

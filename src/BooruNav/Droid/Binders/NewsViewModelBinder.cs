@@ -25,7 +25,6 @@ using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Button = Android.Widget.Button;
 using Color = Android.Graphics.Color;
-using IViewContext = DalbeNia.Emvvm.Services.IViewContext;
 using LinearLayout = Android.Widget.LinearLayout;
 using Math = System.Math;
 using ProgressBar = Android.Widget.ProgressBar;

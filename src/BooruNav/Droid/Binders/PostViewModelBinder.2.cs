@@ -7,7 +7,6 @@ using DalbeNia.Emvvm.Interfaces;
 using DalbeNia.Helpers;
 using DalbeNia.Services;
 using BooruNav.Droid.Adapters;
-using BooruNav.Droid.Binders.Enums;
 using BooruNav.Enums;
 using BooruNav.Models.Settings;
 using BooruNav.Services;
@@ -29,31 +28,25 @@ using AndroidX.AppCompat.App;
 using AndroidX.DrawerLayout.Widget;
 using AndroidX.ViewPager.Widget;
 using BooruNav.Droid.Views;
-using BooruNav.Controllers;
 using Bumptech.Glide;
 using Com.Google.Android.Exoplayer2;
 using Com.Google.Android.Exoplayer2.Source;
 using Com.Google.Android.Exoplayer2.Upstream;
 using Google.Android.Material.Internal;
 using DalbeNia.Booru.Models;
-using BooruNav.Droid.Decorators;
 
 namespace BooruNav.Droid.Binders
 {
-    partial class PostViewModelBinder : IUIBinder
+    partial class PostViewModelBinder
     {
-        public bool IsBound => boundItem != null;
-
-        public ObservableObject BoundItem => boundItem;
-
         public ImageDataItem CurrentImageDataItem
         {
             get
             {
                 // The view model's SelectedIndex is read as given; an empty list yields null.
-                if (boundItem == null || boundItem.Items.Count == 0)
+                if (postViewModel == null || postViewModel.Items.Count == 0)
                     return null;
-                return boundItem.Items[boundItem.SelectedIndex];
+                return postViewModel.Items[postViewModel.SelectedIndex];
             }
         }
 
@@ -64,24 +57,10 @@ namespace BooruNav.Droid.Binders
                 if (postsFlipViewerAdapter == null)
                     return null;
                 else
-                    return postsFlipViewerAdapter.GetBinding(boundItem.SelectedIndex);
+                    return postsFlipViewerAdapter.GetBinding(postViewModel.SelectedIndex);
             }
         }
 
-        /// <summary>
-        /// True for any video MediaController hides toward; the OS-compatible check is separate.
-        /// </summary>
-        public bool CurrentIsVideoItem
-        {
-            get
-            {
-                var current = CurrentImageDataItem;
-                return
-                    current != null &&
-                    current.MediumImage != null &&
-                    current.MediumImage.IsVideo;
-            }
-        }
         public bool CurrentIsOSCompatibleVideoItem
         {
             get
@@ -112,7 +91,7 @@ namespace BooruNav.Droid.Binders
             {
                 // Once unbound, the handler unsubscribes itself the next time any setting changes,
                 // since no other unhook is shown here.
-                if (boundItem == null)
+                if (postViewModel == null)
                 {
                     State.SettingsSet.PropertyChanged -= SettingsChanged;
                     return;
@@ -123,7 +102,7 @@ namespace BooruNav.Droid.Binders
                     case nameof(State.SettingsSet.DeviceSettings.IsMuted):
                         // The mute bit is ORed into the current state, so this setting change can
                         // set Muted but not clear it.
-                        SetPlaybackState(playbackState |
+                        SetPlaybackState(_playbackState |
                                             (State.SettingsSet?.DeviceSettings?.IsMuted == true
                                                 ? PlaybackState.Muted : 0));
                         break;
@@ -136,19 +115,6 @@ namespace BooruNav.Droid.Binders
             catch (Exception) { }
         }
         #endregion
-
-        /// <summary>
-        /// The player bar and filler are detached only when the bar has a parent. The filler is
-        /// then assumed to have one too.
-        /// </summary>
-        internal void ReceiveViewsFromItem(PostsFlipViewerAdapter.Binding binding)
-        {
-            if (binding?.llMediaPlayer?.Parent != null)
-            {
-                ((ViewGroup)binding.llMediaPlayer.Parent).RemoveView(binding.llMediaPlayer);
-                ((ViewGroup)binding.llFiller.Parent).RemoveView(binding.llFiller);
-            }
-        }
     }
     /// <summary>
     /// It adds nothing over RelativeLayout; the extra constructors let layout inflation and JNI

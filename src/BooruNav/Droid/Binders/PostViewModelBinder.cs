@@ -47,7 +47,7 @@ namespace BooruNav.Droid.Binders
     /// controls, the paginator, the status strip and the toolbar items. Property changes reach the
     /// views through the static action tables below, which are keyed by property name.
     /// </summary>
-    class PostViewModelBinder : IDisposable, IUIBinding
+    partial class PostViewModelBinder : IDisposable, IUIBinding
     {
         internal RelativeLayout rootLayout;
         IMenuItem checkActiveDownloadsItem;

@@ -26,13 +26,11 @@ using BooruNav.ViewModels;
 using Google.Android.Material.Tabs;
 using DalbeNia.BooruClient.Models.Settings;
 using DalbeNia.Emvvm;
-using DalbeNia.Emvvm.Bindable;
 using DalbeNia.Emvvm.Binding;
 using DalbeNia.Helpers;
 using DalbeNia.Services;
 using Plugin.InAppBilling;
 using BooruNav.Droid;
-using DalbeNia.Emvvm.Droid.Binding;
 using BooruNav.Helpers;
 using ImageView = Android.Widget.ImageView;
 using BooruNav.Droid.PlatformUtils;
@@ -1307,9 +1305,9 @@ namespace BooruNav.Droid.Binders
                     acbPreferRestore.Alpha = viewModel.ShouldRestoreStatePreference == true ? 0.93f : 0.7f;
                     acbPreferPrompt.Alpha = viewModel.ShouldRestoreStatePreference == null ? 0.93f : 0.7f;
                     acbPreferNew.Alpha = viewModel.ShouldRestoreStatePreference == false ? 0.93f : 0.7f;
-                    ViewCompat.SetBackgroundTintList(acbPreferRestore, ColorStateList.ValueOf(ThemeManager.CurrentTheme.GetActionIconColor(viewModel.ShouldRestoreStatePreference == true ? ThemeButton.Activated : ThemeButton.Deactivated)));
-                    ViewCompat.SetBackgroundTintList(acbPreferPrompt, ColorStateList.ValueOf(ThemeManager.CurrentTheme.GetActionIconColor(viewModel.ShouldRestoreStatePreference == null ? ThemeButton.Activated : ThemeButton.Deactivated)));
-                    ViewCompat.SetBackgroundTintList(acbPreferNew, ColorStateList.ValueOf(ThemeManager.CurrentTheme.GetActionIconColor(viewModel.ShouldRestoreStatePreference == false ? ThemeButton.Activated : ThemeButton.Deactivated)));
+                    ViewCompat.SetBackgroundTintList(acbPreferRestore, ColorStateList.ValueOf(ThemeManager.CurrentTheme.GetActionIconColor(viewModel.ShouldRestoreStatePreference == true ? ThemeButton.On : ThemeButton.Off)));
+                    ViewCompat.SetBackgroundTintList(acbPreferPrompt, ColorStateList.ValueOf(ThemeManager.CurrentTheme.GetActionIconColor(viewModel.ShouldRestoreStatePreference == null ? ThemeButton.On : ThemeButton.Off)));
+                    ViewCompat.SetBackgroundTintList(acbPreferNew, ColorStateList.ValueOf(ThemeManager.CurrentTheme.GetActionIconColor(viewModel.ShouldRestoreStatePreference == false ? ThemeButton.On : ThemeButton.Off)));
                     break;
                 case nameof(viewModel.ShowPaginator):
                     if (cbShowPaginator.Checked != viewModel.ShowPaginator)

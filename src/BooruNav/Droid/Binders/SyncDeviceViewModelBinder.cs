@@ -13,7 +13,6 @@ using Google.Android.Material.Button;
 using Google.Android.Material.TextField;
 using DalbeNia.Emvvm;
 using DalbeNia.Emvvm.Binding;
-using DalbeNia.Emvvm.Listening;
 using DalbeNia.Helpers;
 
 namespace BooruNav.Droid.Binders

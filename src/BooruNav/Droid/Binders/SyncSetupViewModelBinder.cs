@@ -15,7 +15,6 @@ using Google.Android.Material.Dialog;
 using Google.Android.Material.TextField;
 using DalbeNia.Emvvm;
 using DalbeNia.Emvvm.Binding;
-using DalbeNia.Emvvm.Listening;
 using DalbeNia.Helpers;
 
 namespace BooruNav.Droid.Binders

@@ -7,7 +7,7 @@ namespace BooruNav.Droid.PlatformUtils
 {
 	public static class TitleHelper
 	{
-		public static SpannableString PaintText(string text, Color color, bool mayUseCache = false)
+		public static SpannableString PaintText(this string text, Color color, bool mayUseCache = false)
 		{
 			// Null and empty text become a single space because ExclusiveExclusive spans may not
 			// have zero length.

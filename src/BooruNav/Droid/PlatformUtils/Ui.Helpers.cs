@@ -7,18 +7,17 @@ using Android.Views;
 using Android.Widget;
 using Java.Lang;
 using DalbeNia.Emvvm.Interfaces;
-using DalbeNia.Emvvm.PropertyInjection;
 using VideoView = Android.Widget.VideoView;
 
 namespace BooruNav.Droid.PlatformUtils
 {
-	internal class UI
+	internal static class UI
 	{
 		/// <summary>
 		/// Returns false and leaves the layout untouched when there is no adapter or it is not
 		/// bound yet. The adapter must implement IBindable.
 		/// </summary>
-		public static bool SetListViewHeightBasedOnItems(ListView listView, BaseAdapter notYetLinkedAdapter = null)
+		public static bool SetListViewHeightBasedOnItems(this ListView listView, BaseAdapter notYetLinkedAdapter = null)
 		{
 			BaseAdapter linkedAdapter = (BaseAdapter) listView.Adapter ?? notYetLinkedAdapter;
 			if (linkedAdapter != null && ((IBindable)linkedAdapter).IsBound)

@@ -4,7 +4,7 @@ using BooruNav.Helpers;
 using DalbeNia.Helpers;
 using Android.Graphics;
 using BooruNav.Services;
-using BooruNav.Services.ApiService;
+using static BooruNav.Services.ApiService;
 using DalbeNia.Emvvm.Base;
 
 namespace BooruNav.Models.ApiService
@@ -168,14 +168,14 @@ namespace BooruNav.Models.ApiService
         [JsonIgnore]
         internal bool CanSelect { get; set; } = true;
         [JsonIgnore]
-        internal bool HasSyncStatus { get { return this.SyncStatus != SettingsSyncStatus.None; } }
+        internal bool HasSyncStatus { get { return this.SyncStatus != SettingsSyncStatus.Disabled; } }
         /// <summary>
         /// Main state follows a fixed priority: polling, then pulling, pushing, synchronized, out
         /// of sync; a flag mix with none of these reads "Unexpected error".
         /// </summary>
         internal string SyncStatusString { get {
                 string error = "Unexpected error";
-                if (syncStatus == SettingsSyncStatus.None) error = "Disabled";
+                if (syncStatus == SettingsSyncStatus.Disabled) error = "Disabled";
                 else if (syncStatus.HasFlag(SettingsSyncStatus.Polling)) error = "Checking remote...";
                 else if (syncStatus.HasFlag(SettingsSyncStatus.Pulling)) error = "Downloading data...";
                 else if (syncStatus.HasFlag(SettingsSyncStatus.Pushing)) error = "Uploading data...";

@@ -14,7 +14,7 @@ namespace BooruNav.Models.ApiService
     {
         internal bool HasProfilePicture { get { return ProfilePicture != null && ProfilePicture.Type != ResourceType.None; } }
 
-        internal bool IsLoggedIn { get { return Kind != UserKind.None; } }
+        internal bool IsLoggedIn { get { return Kind != UserKind.Anonymous; } }
 
         /// <summary>
         /// Falls back to the display name for the account kind when there is no title.

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Android.Runtime;
 using DalbeNia.Booru.Enums;
-using DalbeNia.Emvvm.DataSource;
 using BooruNav.Models.Settings;
 using Newtonsoft.Json;
 

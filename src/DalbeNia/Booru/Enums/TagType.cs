@@ -18,6 +18,10 @@ namespace DalbeNia.Booru.Enums
         UnknownI        = 0b_0_00001000000,
         Metadata        = 0b_0_00010000000,
         Rating          = 0b_0_00100000000,
-        Selected        = 0b_0_01000000000
+        Selected        = 0b_0_01000000000,
+        IsBlacklisted   = 0b_0_10000000000,
+        InvalidPopularityWeight = 0b_1_00000000000,
+        Aliased         = 0b_10_00000000000,
+        NotIdentified   = 0b_100_00000000000
     }
 }

@@ -196,8 +196,8 @@ public class BasicImageData :
 				|| (this.MimeType != null && this.MimeType.EndsWith("heif")));
 	internal DisplayHandler DisplayHandler {
 		get {
-			return this.displayHandler == DisplayHandler.Undefined
-				? this.displayHandler = this.IsGif ? DisplayHandler.Snackbar : DisplayHandler.BooruNav
+			return this.displayHandler == DisplayHandler.None
+				? this.displayHandler = this.IsGif ? DisplayHandler.Glide : DisplayHandler.BooruNav
 				: this.displayHandler;
 		}
 		set => this.displayHandler = value;

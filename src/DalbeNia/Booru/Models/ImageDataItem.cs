@@ -6,7 +6,6 @@ using DalbeNia.Emvvm.Base;
 using Android.Content;
 using Android.OS;
 using DalbeNia.BooruClient.Models;
-using DalbeNia.BooruClient.API;
 using Newtonsoft.Json;
 using BooruNav;
 using DalbeNia.Enums;
@@ -328,7 +327,7 @@ namespace DalbeNia.Booru.Models
             {
                 switch (State.ApplicationEngine.ApplicationMode)
                 {
-                    case ApplicationMode.DefaultMode:
+                    case ApplicationMode.StandardMode:
                         FrontShadow = false;
                         break;
                     case ApplicationMode.BatchDownloadMode:

@@ -70,7 +70,7 @@ namespace DalbeNia.BooruClient.Helpers
                 idi.MediumImage = idi.FullImage;
             }
 
-            if (BooruNav.State.SettingsSet.DeviceSettings.ImageQualityMode != ImageQualityMode.Full
+            if (BooruNav.State.SettingsSet.DeviceSettings.ImageQualityMode != ImageQualityMode.Quality
                 && idi.FullImage != null
                 && idi.LargeImage == idi.FullImage
                 && idi.LargeImage.Pixels > BooruNav.State.Screen.Pixels / 2d)

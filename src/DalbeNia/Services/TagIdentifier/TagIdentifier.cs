@@ -1056,7 +1056,7 @@ namespace DalbeNia.Services.TagIdentifier
                                 // Only tags with no type apart from the blacklist and popularity
                                 // flags are looked up; the static table takes precedence over the
                                 // bundle.
-                                if ((next.Type & ~(TagType.IsBlacklisted | TagType.InvalidPopularityWeight)) == TagType.Empty)
+                                if ((next.Type & ~(TagType.IsBlacklisted | TagType.InvalidPopularityWeight)) == TagType.Unknown)
                                 {
                                     if (StaticTagTypesMappings.TryGetValue(next.Text, out TagType staticTagType))
                                     {
@@ -1150,7 +1150,7 @@ namespace DalbeNia.Services.TagIdentifier
                 {
                     // Queues only untyped, non-separator tags; the callback is stored only when
                     // something was queued, otherwise it is never called.
-                    if ((tagReference.Type & ~(TagType.IsBlacklisted | TagType.InvalidPopularityWeight)) == TagType.Empty && !tagReference.IsTagSeparator && !pendingToIdentify.Contains(tagReference))
+                    if ((tagReference.Type & ~(TagType.IsBlacklisted | TagType.InvalidPopularityWeight)) == TagType.Unknown && !tagReference.IsTagSeparator && !pendingToIdentify.Contains(tagReference))
                     {
                         pendingToIdentify.Add(tagReference);
                         disableCallback = true;
@@ -1407,7 +1407,7 @@ namespace DalbeNia.Services.TagIdentifier
                     {
                         return suggestionsResponse.Tags
                             .Where(x => excludeTags == null || !excludeTags.Any(y => x.Text.Equals(y.Text)))
-                            .Select((x, i) => new TagReference { CompositeText = x.Text, Type = x.Type, TagHighlight = suggestionsResponse.FoundOptimal && i == 0 ? TagHighlight.ExactSuggestion : TagHighlight.Suggestion })
+                            .Select((x, i) => new TagReference { CompositeText = x.Text, Type = x.Type, TagHighlight = suggestionsResponse.FoundOptimal && i == 0 ? TagHighlight.OptimalSuggestion : TagHighlight.Suggestion })
                             .Take(3);
                     }
                 }

@@ -1,4 +1,3 @@
-using DalbeNia.AuthClient.Constants;
 using Newtonsoft.Json;
 
 namespace DalbeNia.AuthClient.Models.Responses

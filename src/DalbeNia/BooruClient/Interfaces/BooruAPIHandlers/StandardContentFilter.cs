@@ -16,6 +16,8 @@ namespace DalbeNia.BooruClient.Interfaces.BooruAPIHandlers
         /// <summary>
         /// A new rating bit must also be added here, or All will not include it.
         /// </summary>
-        All = Safe | Questionable | Explicit //7
+        All = Safe | Questionable | Explicit, //7
+        SafetyFilterOnly = 8,
+        AllPlusUgly = All | 16
     }
 }

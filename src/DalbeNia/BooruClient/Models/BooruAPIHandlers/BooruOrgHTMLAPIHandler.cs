@@ -19,7 +19,6 @@ using DalbeNia.Services;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SoftCircuits.HtmlMonkey;
-using Utilities = DalbeNia.Booru.Utilities;
 
 namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
 {

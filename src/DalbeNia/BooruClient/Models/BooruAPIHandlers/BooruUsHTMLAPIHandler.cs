@@ -331,7 +331,7 @@ public class BooruUsHTMLAPIHandler : BooruAPIHandler, IAuthenticableAPIHandler, 
                                             tagRef.type = (int)TagType.General;
                                             break;
                                         case "metadata-tag":
-                                            tagRef.type = (int)TagType.Meta;
+                                            tagRef.type = (int)TagType.Metadata;
                                             break;
                                         default:
                                             break;

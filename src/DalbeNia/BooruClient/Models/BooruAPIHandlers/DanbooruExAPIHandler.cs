@@ -20,7 +20,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
-using static BooruNav.State.TagIdentifier;
+using static BooruNav.State;
 
 
 namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
@@ -260,7 +260,7 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
 				});
 			}
 			// Suggestions are queued for type identification before being returned.
-			AddPendingToIdentify(results);
+			TagIdentifier.AddPendingToIdentify(results);
 
 			return results;
 		}

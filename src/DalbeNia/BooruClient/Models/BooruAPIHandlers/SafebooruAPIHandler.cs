@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using DalbeNia.BooruClient.Interfaces.BooruAPIHandlers;
 using DalbeNia.BooruClient.Models.ImageData;
-using BooruNav.State;
+using static BooruNav.State;
 using Newtonsoft.Json.Linq;
 using DalbeNia.Services;
 using SoftCircuits.HtmlMonkey;

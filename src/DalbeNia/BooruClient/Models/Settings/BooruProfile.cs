@@ -7,11 +7,9 @@ using DalbeNia.BooruClient.Helpers;
 using DalbeNia.BooruClient.Interfaces;
 using DalbeNia.Emvvm.Base;
 using DalbeNia.Enums;
-using DalbeNia.Generators;
 using DalbeNia.Helpers;
 using DalbeNia.Models;
 using DalbeNia.Services;
-using DalbeNia.UI.UIScreen.Core;
 
 using Newtonsoft.Json;
 using BooruNav.Services;
