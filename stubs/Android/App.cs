@@ -112,7 +112,7 @@ namespace Android.App
         public string Title { get; set; }
         public Java.Lang.ICharSequence TitleFormatted { get; set; }
         public ActivityManager.TaskDescription TaskDescription { get; private set; }
-        internal View ContentRoot => content;
+        internal Android.Widget.FrameLayout ContentRoot => content;
         internal IMenu OptionsMenu => optionsMenu;
 
         protected virtual void OnCreate(Bundle savedInstanceState) => Application?.Dispatch(c => c.OnActivityCreated(this, savedInstanceState));

@@ -597,7 +597,8 @@ namespace AndroidStandIn
             {
                 sb.AppendLine("activity " + top.GetType().Name + (top is AppCompatActivity ca && ca.SupportToolbar?.Title is string t ? " \"" + t + "\"" : ""));
                 if (top.ContentRoot != null)
-                    Describe(top.ContentRoot, 0, sb);
+                    foreach (var v in top.ContentRoot.Children.ToArray())
+                        Describe(v, 0, sb);
                 if (top.OptionsMenu is Android.Views.Menu menu)
                     foreach (var item in menu.Items.Where(i => i.IsVisible))
                         sb.AppendLine("menu " + (ResourceMap.IdName(item.ItemId) ?? item.ItemId.ToString()) + (item.TitleFormatted != null ? " \"" + item.TitleFormatted + "\"" : "") + (item.IsEnabled ? "" : " (disabled)"));
@@ -605,7 +606,7 @@ namespace AndroidStandIn
             if (TopDialog is AlertDialog d)
             {
                 sb.AppendLine("dialog \"" + d.Title + "\"" + (d.Message != null ? " \"" + d.Message.Replace("\n", "\\n") + "\"" : ""));
-                foreach (var b in d.Buttons)
+                foreach (var b in d.Buttons.Reverse())
                     sb.AppendLine($"  dialog {-b.Key}: \"{b.Value.text}\"");
             }
             foreach (var n in TakeNotes())
