@@ -47,6 +47,8 @@ namespace AndroidX.AppCompat.App
         {
             SupportToolbar = toolbar;
             SupportActionBar = toolbar == null ? null : new ToolbarActionBar(toolbar);
+            if (toolbar != null && toolbar.Title == null)
+                toolbar.Title = Title;
         }
     }
 

@@ -65,8 +65,11 @@ namespace Android.Widget
                 text = now;
                 TextChanged?.Invoke(this, new TextChangedEventArgs(now, 0, old.Length, now.Length));
                 AfterTextChanged?.Invoke(this, new AfterTextChangedEventArgs(null));
+                OnTextChanged(now);
             }
         }
+
+        internal virtual void OnTextChanged(string now) { }
 
         public Java.Lang.ICharSequence TextFormatted
         {
@@ -158,10 +161,28 @@ namespace Android.Widget
         public void ShowDropDown() => IsPopupShowing = true;
         public void DismissDropDown() => IsPopupShowing = false;
 
-        /// <summary>Picks the suggestion at a position, as a tap in the drop-down does.</summary>
+        /// <summary>Typed text of at least Threshold characters is filtered through the adapter's filter; results open the drop-down.</summary>
+        internal override void OnTextChanged(string now)
+        {
+            if (completing)
+                return;
+            if (now.Length < Threshold || Adapter is not IFilterable filterable || filterable.Filter is not Filter filter)
+            {
+                IsPopupShowing = false;
+                return;
+            }
+            filter.InvokeFilter(now, count => IsPopupShowing = count > 0 && HasFocus);
+        }
+
+        bool completing;
+
+        /// <summary>Picks the suggestion at a position, as a tap in the drop-down does: its text replaces the typed text, then ItemClick.</summary>
         public void PerformCompletion(int position)
         {
             IsPopupShowing = false;
+            completing = true;
+            try { Text = Adapter?.GetItem(position)?.ToString(); }
+            finally { completing = false; }
             ItemClick?.Invoke(this, new AdapterView.ItemClickEventArgs(null, null, position, Adapter?.GetItemId(position) ?? position));
         }
     }
@@ -628,13 +649,20 @@ namespace Android.Widget
         protected abstract void PublishResults(Java.Lang.ICharSequence constraint, FilterResults results);
 
         /// <summary>Filters on a worker thread and publishes on the UI thread, as Android does.</summary>
-        public void InvokeFilter(string constraint)
+        public void InvokeFilter(string constraint) => InvokeFilter(constraint, null);
+
+        internal void InvokeFilter(string constraint, Action<int> published)
         {
             var cs = constraint == null ? null : new Java.Lang.String(constraint);
+            var device = Device.Require();
             System.Threading.Tasks.Task.Run(() =>
             {
                 var results = PerformFiltering(cs);
-                Device.Require().Post(() => PublishResults(cs, results));
+                device.Post(() =>
+                {
+                    PublishResults(cs, results);
+                    published?.Invoke(results?.Count ?? 0);
+                });
             });
         }
 

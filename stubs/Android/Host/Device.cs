@@ -307,6 +307,7 @@ namespace AndroidStandIn
             var activity = (Activity)Activator.CreateInstance(type, true);
             activity.Intent = intent;
             activity.Application = Application;
+            activity.Title = attribute?.Label;
             lock (stack) stack.Add(activity);
             activity.PerformCreate(null);
             if (!activity.IsFinishing)
@@ -595,13 +596,13 @@ namespace AndroidStandIn
             }
             else
             {
-                sb.AppendLine("activity " + top.GetType().Name + (top is AppCompatActivity ca && ca.SupportToolbar?.Title is string t ? " \"" + t + "\"" : ""));
+                var title = (top as AppCompatActivity)?.SupportToolbar?.Title ?? top.Title;
+                sb.AppendLine("activity " + top.GetType().Name + (title != null ? " \"" + title + "\"" : ""));
                 if (top.ContentRoot != null)
                     foreach (var v in top.ContentRoot.Children.ToArray())
                         Describe(v, 0, sb);
                 if (top.OptionsMenu is Android.Views.Menu menu)
-                    foreach (var item in menu.Items.Where(i => i.IsVisible))
-                        sb.AppendLine("menu " + (ResourceMap.IdName(item.ItemId) ?? item.ItemId.ToString()) + (item.TitleFormatted != null ? " \"" + item.TitleFormatted + "\"" : "") + (item.IsEnabled ? "" : " (disabled)"));
+                    DescribeMenu(menu, 0, sb);
             }
             if (TopDialog is AlertDialog d)
             {
@@ -630,6 +631,11 @@ namespace AndroidStandIn
                     sb.Append(" (disabled)");
                 sb.AppendLine();
             }
+            if (view is Google.Android.Material.Navigation.NavigationView nav)
+                DescribeMenu((Android.Views.Menu)nav.Menu, depth + 1, sb);
+            if (view is AutoCompleteTextView actv && actv.IsPopupShowing && actv.Adapter != null)
+                for (int i = 0; i < Math.Min(actv.Adapter.Count, MaxItems); i++)
+                    sb.Append(' ', depth * 2 + 2).AppendLine($"suggestion {i}: \"{actv.Adapter.GetItem(i)}\"");
             if (view is not ViewGroup g)
                 return;
             foreach (var c in g.Children.ToArray())
@@ -639,6 +645,19 @@ namespace AndroidStandIn
                 if (g is AndroidX.ViewPager.Widget.ViewPager vp && vp.IsOffscreen(c))
                     continue;
                 Describe(c, print ? depth + 1 : depth, sb);
+            }
+        }
+
+        static void DescribeMenu(Android.Views.Menu menu, int depth, StringBuilder sb)
+        {
+            foreach (var item in menu.Items.Where(i => i.IsVisible))
+            {
+                sb.Append(' ', depth * 2).Append("menu ").Append(ResourceMap.IdName(item.ItemId) ?? item.ItemId.ToString());
+                if (item.TitleFormatted != null)
+                    sb.Append(" \"").Append(item.TitleFormatted).Append('"');
+                sb.AppendLine(item.IsEnabled ? "" : " (disabled)");
+                if (item.ActionView != null)
+                    Describe(item.ActionView, depth + 1, sb);
             }
         }
 
