@@ -1239,7 +1239,7 @@ namespace BooruNav.Droid.Binders
                         {
                             // A missing image, or one of type None, clears the view so the
                             // previous user's image does not stay visible.
-                            if (BoundItem.ProfileHeader != null && BoundItem.ProfileHeader.Type != ImageType.None)
+                            if (BoundItem.ProfileHeader != null && BoundItem.ProfileHeader.Type != DalbeNia.Enums.ResourceLocationType.None)
                             {
                                 Glide.With(tsivProfileHeader)
                                     .Load(BoundItem.ProfileHeader.Url)
@@ -1256,7 +1256,7 @@ namespace BooruNav.Droid.Binders
                     case nameof(BoundItem.ProfilePicture):
                         if (tsivProfilePicture != null)
                         {
-                            if (BoundItem.ProfilePicture != null && BoundItem.ProfilePicture.Type != ImageType.None)
+                            if (BoundItem.ProfilePicture != null && BoundItem.ProfilePicture.Type != DalbeNia.Enums.ResourceLocationType.None)
                             {
                                 Glide.With(tsivProfilePicture)
                                     .Load(BoundItem.ProfilePicture.Url)

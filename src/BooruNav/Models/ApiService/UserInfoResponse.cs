@@ -12,7 +12,7 @@ namespace BooruNav.Models.ApiService
     [JsonObject(MemberSerialization.OptOut)]
     class UserInfoResponse : ObservableObject
     {
-        internal bool HasProfilePicture { get { return ProfilePicture != null && ProfilePicture.Type != ResourceType.None; } }
+        internal bool HasProfilePicture { get { return ProfilePicture != null && ProfilePicture.Type != DalbeNia.Enums.ResourceLocationType.None; } }
 
         internal bool IsLoggedIn { get { return Kind != UserKind.None; } }
 
