@@ -18,7 +18,7 @@ namespace DalbeNia.BooruClient
         /// Resolves a link against referenceURL. Any exception yields null, such as from a null
         /// argument, or from a reference without http(s):// because that leaves hostName null.
         /// </summary>
-        public static string GetCompleteURL(string incompleteURL, string referenceURL, string switchToProtocol = null)
+        public static string GetCompleteURL(this string incompleteURL, string referenceURL, string switchToProtocol = null)
         {
             try
             {
@@ -67,13 +67,13 @@ namespace DalbeNia.BooruClient
             return null;
         }
 
-        public static string ToBooruNavTagFormat(string tag)
+        public static string ToBooruNavTagFormat(this string tag)
         {
             // "Long_Hair" becomes "long hair".
             return tag.Replace("_", " ").ToLower();
         }
 
-        internal static TagType ToBooruNavType(DanbooruCategoryType type)
+        internal static TagType ToBooruNavType(this DanbooruCategoryType type)
         {
             switch (type)
             {

@@ -15,7 +15,7 @@ namespace DalbeNia.BooruClient.Helpers
             }
         }
 
-        internal static string SanitizeHtml(string html)
+        internal static string SanitizeHtml(this string html)
         {
             int appendableCount = 0;
             bool tagStarted = false;

@@ -1,5 +1,4 @@
 using BooruNav.Enums;
-using BooruNav.Static;
 using DalbeNia.Booru.Models;
 using System;
 

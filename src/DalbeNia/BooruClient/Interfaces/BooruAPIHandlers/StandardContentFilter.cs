@@ -16,6 +16,15 @@ namespace DalbeNia.BooruClient.Interfaces.BooruAPIHandlers
         /// <summary>
         /// A new rating bit must also be added here, or All will not include it.
         /// </summary>
-        All = Safe | Questionable | Explicit //7
+        All = Safe | Questionable | Explicit, //7
+        /// <summary>
+        /// Only what the safety filter lets through; a site that cannot ask for ratings shows
+        /// nothing with it.
+        /// </summary>
+        SafetyFilterOnly = 8,
+        /// <summary>
+        /// Every rating and the content above them, so it orders after All.
+        /// </summary>
+        AllPlusUgly = All | SafetyFilterOnly //15
     }
 }

@@ -19,7 +19,6 @@ using DalbeNia.Services;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SoftCircuits.HtmlMonkey;
-using Utilities = DalbeNia.Booru.Utilities;
 
 namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
 {
@@ -27,13 +26,15 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
     public class BooruOrgHTMLAPIHandler : BooruAPIHandler ,IAuthenticableAPIHandler, IPostsPerPageSelectableAPIHandler, IStandardContentFilterableAPIHandler, ITagAutocompletingAPIHandler
     {
 	    /// <summary>
-	    /// Rating tags and the selectors are never assigned in this file.
+	    /// Rating tags are never assigned in this file. The selectors follow the site's pages: each
+	    /// thumbnail is a link in a "thumb" span, and a post's page has its details in the tag
+	    /// list block and its picture in the image with id "image".
 	    /// </summary>
 	    private readonly List<string> ratingTags;
-	    private readonly SelectorCollection thumbLinkSelector;
-	    private readonly SelectorCollection thumbImageSelector;
-	    private readonly SelectorCollection postImageSelector;
-	    private readonly SelectorCollection tagListSelector;
+	    private readonly SelectorCollection thumbLinkSelector = Selector.ParseSelector("span.thumb > a");
+	    private readonly SelectorCollection thumbImageSelector = Selector.ParseSelector("img");
+	    private readonly SelectorCollection postImageSelector = Selector.ParseSelector("img#image");
+	    private readonly SelectorCollection tagListSelector = Selector.ParseSelector("div#tag_list");
 
 	    ///<inheritdoc/>
         internal override BooruAPIHandlerQualityLevel APIHandlerQualityLevel { get; } = BooruAPIHandlerQualityLevel.Bad;
@@ -41,7 +42,7 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
 	    /// <summary>
 	    /// No host names are listed as compatible with this handler.
 	    /// </summary>
-	    internal override (string scheme,string url)[] CompatibleFQDNs { get; } = new (string scheme, string url)[] { };
+	    internal override (string, string)[] CompatibleFQDNs { get; } = new (string, string)[] { };
 
 	    /// <inheritdoc />
         public override TagType SupportedTagTypes { get; } =
@@ -51,7 +52,7 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
 		public StandardContentFilter ContentFilter { get => Settings.ContentFilter; set => Settings.ContentFilter = value; }
 		///<inheritdoc/>
         [JsonProperty("ppp")]
-        public override int PostsPerPage { get; set; }
+        public override int PostsPerPage { get; set; } = 20;
 
 		///<inheritdoc/>
         [Obsolete]
@@ -90,8 +91,8 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
 	        if (ContentFilter == StandardContentFilter.None) return items.ToArray();
 
 	        // Spaces become underscores to match the site's tag form, and the tags are
-	        // URL-encoded. "all" is sent when no tags are set.
-	        var tags = Settings.Tags.Count > 0 ? string.Join("", TagsSearched.Select(t => WebUtility.UrlEncode(t.CompositeText.Replace(" ", "_")))) : "all";
+	        // URL-encoded and joined with '+'. "all" is sent when no tags are set.
+	        var tags = Settings.Tags.Count > 0 ? string.Join("+", TagsSearched.Select(t => WebUtility.UrlEncode(t.CompositeText.Replace(" ", "_")))) : "all";
 	        // pid is an item offset, not a page index; with page 2 and 20 items per page it
 	        // becomes pid=40.
 	        var url = $"{BooruProfile.URL}/index.php?page=post&s=list&tags={tags}&pid={page * itemsPerPage}";
@@ -286,8 +287,8 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
 						post.thumbnail = new Image()
 						{
 							url = post.thumbnail.url,
-							width = (int) thumbDimension.newWidth,
-							height = (int) thumbDimension.newHeight
+							width = (int) thumbDimension.width,
+							height = (int) thumbDimension.height
 						};
 
 						// Post is a struct, so post is a copy; writing it back is what keeps the

@@ -26,7 +26,7 @@ public class BooruUsHTMLAPIHandler : BooruAPIHandler, IAuthenticableAPIHandler, 
 {
     internal override BooruAPIHandlerQualityLevel APIHandlerQualityLevel => BooruAPIHandlerQualityLevel.Bad;
 
-    internal override (string oldFQDN, string newFQDN)[] CompatibleFQDNs => Array.Empty<(string oldFQDN, string newFQDN)>();
+    internal override (string, string)[] CompatibleFQDNs => Array.Empty<(string, string)>();
 
     public override TagType SupportedTagTypes => TagType.General | TagType.Artist | TagType.Copyright | TagType.Character;
 
@@ -128,10 +128,10 @@ public class BooruUsHTMLAPIHandler : BooruAPIHandler, IAuthenticableAPIHandler, 
         // A filter of None means nothing may be shown, so no request is made.
         if (ContentFilter == StandardContentFilter.None) return results.ToArray();
 
-        // Tags are concatenated with no separator, each already URL-encoded with spaces as
-        // underscores. With no tags the literal query "all" is sent. The count is taken from
-        // Settings.Tags but the values from TagsSearched.
-        string tags = Settings.Tags.Count > 0 ? string.Join("", TagsSearched.Select(t => WebUtility.UrlEncode(t.CompositeText.Replace(" ", "_")))) : "all";
+        // Tags are joined with '+', each already URL-encoded with spaces as underscores. With no
+        // tags the literal query "all" is sent. The count is taken from Settings.Tags but the
+        // values from TagsSearched.
+        string tags = Settings.Tags.Count > 0 ? string.Join("+", TagsSearched.Select(t => WebUtility.UrlEncode(t.CompositeText.Replace(" ", "_")))) : "all";
         int profilePage = page;
         string URL = BooruProfile.URL + $"/index.php?r=posts/index&q={tags}&page={profilePage}";
         Uri imageListPageUri = new Uri(URL);
@@ -331,7 +331,7 @@ public class BooruUsHTMLAPIHandler : BooruAPIHandler, IAuthenticableAPIHandler, 
                                             tagRef.type = (int)TagType.General;
                                             break;
                                         case "metadata-tag":
-                                            tagRef.type = (int)TagType.Meta;
+                                            tagRef.type = (int)TagType.Metadata;
                                             break;
                                         default:
                                             break;

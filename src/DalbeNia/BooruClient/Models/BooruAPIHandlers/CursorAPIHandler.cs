@@ -1,3 +1,4 @@
+using BooruNav;
 using DalbeNia.BooruClient.Enums;
 using DalbeNia.BooruClient.Interfaces.BooruAPIHandlers;
 using DalbeNia.BooruClient.Models.ImageData;
@@ -24,7 +25,7 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
         internal override bool CanFavorite { get => false; }
         internal override BooruAPIHandlerQualityLevel APIHandlerQualityLevel { get => BooruAPIHandlerQualityLevel.Acceptable; }
 
-        internal override (string FQDN, string APIPath)[] CompatibleFQDNs => new (string FQDN, string APIPath)[] {
+        internal override (string, string)[] CompatibleFQDNs => new (string, string)[] {
         };
 
         public StandardContentFilter ContentFilter { get => Settings.ContentFilter; set => Settings.ContentFilter = value; }
@@ -334,7 +335,7 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
             /// Every property of the tag object, keyed by tag name, lands in this map.
             /// </summary>
             [JsonExtensionData]
-            public Dictionary<string, TagInfo> tags { get; set; }
+            public Dictionary<string, JToken> tags { get; set; }
         }
 
         [JsonObject(MemberSerialization.OptOut)]

@@ -8,11 +8,9 @@ using DalbeNia.BooruClient.Enums;
 using DalbeNia.BooruClient.Helpers;
 using DalbeNia.BooruClient.Interfaces.BooruAPIHandlers;
 using DalbeNia.BooruClient.Models.ImageData;
-using DalbeNia.BooruClient.Models.ImageFilters;
 using DalbeNia.Booru.Enums;
 using DalbeNia.Booru.Helpers;
 using DalbeNia.Booru.Models;
-using DalbeNia.Booru.Structs;
 using DalbeNia.Enums;
 using DalbeNia.Helpers;
 using DalbeNia.Models;
@@ -35,8 +33,8 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
     {
         internal override BooruAPIHandlerQualityLevel APIHandlerQualityLevel => BooruAPIHandlerQualityLevel.Acceptable;
 
-        internal override (string preferredURL, string aliasURL)[] CompatibleFQDNs =>
-            new (string preferredURL, string aliasURL)[]
+        internal override (string, string)[] CompatibleFQDNs =>
+            new (string, string)[]
             {
             };
 

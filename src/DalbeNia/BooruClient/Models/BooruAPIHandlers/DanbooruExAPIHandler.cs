@@ -20,7 +20,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
-using static BooruNav.State.TagIdentifier;
 
 
 namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
@@ -45,7 +44,7 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
 
 		internal override BooruAPIHandlerQualityLevel APIHandlerQualityLevel => BooruAPIHandlerQualityLevel.Acceptable;
 
-		internal override (string typeName, string title)[] CompatibleFQDNs => Array.Empty<(string typeName, string title)>();
+		internal override (string, string)[] CompatibleFQDNs => Array.Empty<(string, string)>();
 
 		#region DATA
 
@@ -260,7 +259,7 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
 				});
 			}
 			// Suggestions are queued for type identification before being returned.
-			AddPendingToIdentify(results);
+			BooruNav.State.TagIdentifier.AddPendingToIdentify(results);
 
 			return results;
 		}

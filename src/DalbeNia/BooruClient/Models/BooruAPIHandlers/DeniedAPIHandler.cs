@@ -16,7 +16,7 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
         /// <summary>
         /// An empty list means no site is ever matched to this handler by domain.
         /// </summary>
-        internal override (string fqdn, string apiFqdn)[] CompatibleFQDNs => new (string, string)[0];
+        internal override (string, string)[] CompatibleFQDNs => new (string, string)[0];
         public override TagType SupportedTagTypes => TagType.Unknown;
 
         /// <summary>

@@ -30,7 +30,7 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
 			TagType.Artist |
 			TagType.Character;
 
-		internal override (string typeName, string title)[] CompatibleFQDNs => Array.Empty<(string typeName, string title)>();
+		internal override (string, string)[] CompatibleFQDNs => Array.Empty<(string, string)>();
 
 		#region DATA
 

@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using DalbeNia.BooruClient.Interfaces.BooruAPIHandlers;
 using DalbeNia.BooruClient.Models.ImageData;
-using BooruNav.State;
 using Newtonsoft.Json.Linq;
 using DalbeNia.Services;
 using SoftCircuits.HtmlMonkey;
@@ -427,7 +426,7 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
             }
 
             //Required to get type information.
-            TagIdentifier.AddPendingToIdentify(results);
+            BooruNav.State.TagIdentifier.AddPendingToIdentify(results);
             return results;
         }
     }

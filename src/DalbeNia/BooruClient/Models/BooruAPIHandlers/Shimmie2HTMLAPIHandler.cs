@@ -30,16 +30,21 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
         IPostsPerPageSelectableAPIHandler,
         ITagAutocompletingAPIHandler
     {
-        private string _baseUrl = null!;
+        /// <summary>
+        /// The list pages and the selectors follow the site's pages: each thumbnail is a
+        /// "shm-thumb" link, and a post's page has its details in the "image_info" table and its
+        /// picture in the image with id "main_image".
+        /// </summary>
+        private string _baseUrl = "/post/list";
         private readonly List<string> ratingTags = null!;
-        private readonly SelectorCollection thumbLinkSelector = null!;
-        private readonly SelectorCollection thumbImageSelector = null!;
-        private readonly SelectorCollection postImageSelector = null!;
-        private readonly SelectorCollection imageInfoSelector = null!;
+        private readonly SelectorCollection thumbLinkSelector = Selector.ParseSelector("a.shm-thumb");
+        private readonly SelectorCollection thumbImageSelector = Selector.ParseSelector("img");
+        private readonly SelectorCollection postImageSelector = Selector.ParseSelector("img#main_image");
+        private readonly SelectorCollection imageInfoSelector = Selector.ParseSelector("table.image_info");
 
         internal override BooruAPIHandlerQualityLevel APIHandlerQualityLevel => BooruAPIHandlerQualityLevel.Bad;
 
-        internal override (string fqdn, string url)[] CompatibleFQDNs => new (string fqdn, string url)[]
+        internal override (string, string)[] CompatibleFQDNs => new (string, string)[]
         {
         };
 
@@ -53,7 +58,7 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
         }
 
         [JsonProperty("ppp")]
-        public override int PostsPerPage { get; set; }
+        public override int PostsPerPage { get; set; } = 20;
 
         [Obsolete]
         [JsonProperty("PostsPerPage")]
@@ -88,9 +93,9 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
             if (ContentFilter == StandardContentFilter.SafetyFilterOnly)
                 return items.ToArray();
 
-            // Tags are joined with no separator between them and spaces become underscores before
-            // URL encoding.
-            var tagsStr = Settings.Tags.Count > 0 ? string.Join("", TagsSearched.Select(t => WebUtility.UrlEncode(t.CompositeText.Replace(" ", "_")))) : "";
+            // Tags are joined with an encoded space between them and spaces become underscores
+            // before URL encoding.
+            var tagsStr = Settings.Tags.Count > 0 ? string.Join("%20", TagsSearched.Select(t => WebUtility.UrlEncode(t.CompositeText.Replace(" ", "_")))) : "";
             // The site counts pages from 1 while page is zero-based, so page 0 requests ".../1".
             var url = BooruProfile.URL + string.Format("{0}/{1}{2}", _baseUrl, !string.IsNullOrWhiteSpace(tagsStr) ? tagsStr + "/" : "", page + 1);
             var navUri = new Uri(url);
