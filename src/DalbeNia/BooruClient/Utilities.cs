@@ -117,7 +117,7 @@ namespace DalbeNia.BooruClient
             }
         }
 
-        public static string ToValidFolderName(string originalName)
+        public static string ToValidFolderName(this string originalName)
         {
             // Each invalid character becomes "_": "a/b" gives "a_b".
             return String.Join("_", originalName.Split(Path.GetInvalidFileNameChars()));

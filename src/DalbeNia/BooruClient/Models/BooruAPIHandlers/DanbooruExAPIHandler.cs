@@ -20,6 +20,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
+using static BooruNav.State;
 
 
 namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
@@ -259,7 +260,7 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
 				});
 			}
 			// Suggestions are queued for type identification before being returned.
-			BooruNav.State.TagIdentifier.AddPendingToIdentify(results);
+			TagIdentifier.AddPendingToIdentify(results);
 
 			return results;
 		}

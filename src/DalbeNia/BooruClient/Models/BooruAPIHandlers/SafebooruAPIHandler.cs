@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using DalbeNia.BooruClient.Interfaces.BooruAPIHandlers;
 using DalbeNia.BooruClient.Models.ImageData;
+using static BooruNav.State;
 using Newtonsoft.Json.Linq;
 using DalbeNia.Services;
 using SoftCircuits.HtmlMonkey;
@@ -426,7 +427,7 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
             }
 
             //Required to get type information.
-            BooruNav.State.TagIdentifier.AddPendingToIdentify(results);
+            TagIdentifier.AddPendingToIdentify(results);
             return results;
         }
     }
