@@ -282,11 +282,11 @@ public class BooruUsHTMLAPIHandler : BooruAPIHandler, IAuthenticableAPIHandler, 
                     HtmlElementNode postDataContainer = postContainerSelector.Find(htmlDocumentB.RootNodes).First();
 
                     {
-                        IEnumerable<HtmlElementNode> tags = tagSelector.Find(new HtmlNode[] { postDataContainer });
+                        IEnumerable<HtmlElementNode> tagNodes = tagSelector.Find(new HtmlNode[] { postDataContainer });
 
                         bool AreCategoriesAvailable = true;
 
-                        foreach (var tag in tags)
+                        foreach (var tag in tagNodes)
                         {
                             tag.Attributes.TryGetValue("class", out var cls);
                             var type = cls.Value;
