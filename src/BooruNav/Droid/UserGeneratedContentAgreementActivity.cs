@@ -17,7 +17,6 @@ namespace BooruNav.Droid
     using PlatformUtils;
     using Services;
     using ViewModels;
-    using DalbeNia.Emvvm;
     using DalbeNia.Emvvm.Base;
     using DalbeNia.Helpers;
 

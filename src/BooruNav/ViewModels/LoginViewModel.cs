@@ -53,7 +53,7 @@ namespace BooruNav.ViewModels
         /// Credentials are cleared before the command is disposed because the Username and Password
         /// setters call into the command.
         /// </summary>
-        protected override void Dispose (bool disposing)
+        private protected override void Dispose (bool disposing)
         {
             if (disposed)
             {
@@ -274,7 +274,7 @@ namespace BooruNav.ViewModels
             #endregion
             #region duplex-layer
 
-            protected override void Dispose (bool disposing) => base.Dispose (disposing);
+            private protected override void Dispose (bool disposing) => base.Dispose (disposing);
 
             #endregion
             #region modal

@@ -183,7 +183,7 @@ namespace BooruNav.ViewModels
 
         #region duplex-layer
 
-        protected override void Dispose (bool disposing)
+        private protected override void Dispose (bool disposing)
         {
             if (disposed)
             {
@@ -220,7 +220,7 @@ namespace BooruNav.ViewModels
             #endregion
             #region duplex-layer
 
-            protected override void Dispose (bool disposing)
+            private protected override void Dispose (bool disposing)
             {
                 _afterDeviceRegistration = null;
                 _onCancellation = null;

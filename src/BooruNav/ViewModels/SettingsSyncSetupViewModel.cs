@@ -124,7 +124,7 @@ namespace BooruNav.ViewModels
 
         #region duplex-layer
 
-        protected override void Dispose (bool disposing)
+        private protected override void Dispose (bool disposing)
         {
             if (disposed)
             {
@@ -160,7 +160,7 @@ namespace BooruNav.ViewModels
             #endregion
             #region duplex-layer
 
-            protected override void Dispose (bool disposing)
+            private protected override void Dispose (bool disposing)
             {
                 _onDeviceRegistration = null;
                 _onDeviceSelection = null;

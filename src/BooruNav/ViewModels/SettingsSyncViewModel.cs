@@ -152,7 +152,7 @@ namespace BooruNav.ViewModels
 
         #region duplex-layer
 
-        protected override void Dispose (bool disposing)
+        private protected override void Dispose (bool disposing)
         {
             if (disposed)
             {
@@ -188,7 +188,7 @@ namespace BooruNav.ViewModels
             #endregion
             #region duplex-layer
 
-            protected override void Dispose (bool disposing)
+            private protected override void Dispose (bool disposing)
             {
                 _onCancellation = null;
 
@@ -225,7 +225,7 @@ namespace BooruNav.ViewModels
             #endregion
             #region duplex-layer
 
-            protected override void Dispose (bool disposing) => base.Dispose (disposing);
+            private protected override void Dispose (bool disposing) => base.Dispose (disposing);
 
             #endregion
             #region controller

@@ -532,7 +532,7 @@ namespace BooruNav.Droid.Adapters
                     Activity.StartActivity(i);
                     return true;
                 },
-                firstOptionFunc: (newViewModel, onSuccess, onFailure) =>
+                activate: (newViewModel, onSuccess, onFailure) =>
                     {
                         // The post view model is activated first with a copy of this screen's
                         // navigation context pointing at the tapped item; the PostActivity is

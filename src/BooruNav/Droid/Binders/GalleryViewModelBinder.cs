@@ -578,7 +578,7 @@ namespace BooruNav.Droid.Binders
                     activity.StartActivity(intent);
                     return true;
                 },
-                onSuccess: (newViewModel, onSuccess, onFailure) =>
+                activate: (newViewModel, onSuccess, onFailure) =>
                     newViewModel.Activate<SettingsSyncViewModel>(GoBack, onSuccess, onFailure)
             );
         }
@@ -593,7 +593,7 @@ namespace BooruNav.Droid.Binders
                     activity.StartActivity(intent);
                     return true;
                 },
-                onSuccess: (newViewModel, onSuccess, onFailure) =>
+                activate: (newViewModel, onSuccess, onFailure) =>
                     newViewModel.Activate<SettingsSyncDeviceViewModel>(deviceRegistrationRequest, options, GoBackTwiceAndGoToSyncSetings, GoBack, onSuccess, onFailure)
             );
         }
@@ -608,7 +608,7 @@ namespace BooruNav.Droid.Binders
                     activity.StartActivity(intent);
                     return true;
                 },
-                onSuccess: (newViewModel, onSuccess, onFailure) =>
+                activate: (newViewModel, onSuccess, onFailure) =>
                     newViewModel.Activate<SettingsSyncSetupViewModel>(GoToDeviceRegistration, GoBackOnceAndGoToSyncSetings, GoBack, onSuccess, onFailure)
             );
         }
@@ -660,7 +660,7 @@ namespace BooruNav.Droid.Binders
                     activity.StartActivity(intent);
                     return true;
                 },
-                onSuccess: (newViewModel, onSuccess, onFailure) =>
+                activate: (newViewModel, onSuccess, onFailure) =>
                     newViewModel.Activate<LoginViewModel>(false, showLoginRequiredMessage, onSuccess, onFailure)
             );
         }
