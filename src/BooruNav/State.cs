@@ -77,9 +77,13 @@ namespace BooruNav
         static internal SettingsViewModel SettingsViewModel { get; set; }
         static internal SplashViewModel SplashViewModel { get; set; }
 
-        // Screens in BooruNav.* reach the framework's navigation stack as State.X, which binds to
-        // this class; these forward to DalbeNia.Emvvm.State.
-        static internal bool TryActivateAndAddToStack<T>(Func<T, bool> onActivateNewViewModel, Action onRollback = null, Func<T, Func<T, bool>, Action, bool> activate = null) where T : DalbeNia.Emvvm.Base.ObservableViewModel, new() => DalbeNia.Emvvm.State.TryActivateAndAddToStack(onActivateNewViewModel, onRollback, activate);
+        private static Task miscTask = null;
+        private static Task downloadManagerTask = null;
+
+        // Screens in BooruNav.* reach the navigation stack of DalbeNia.Emvvm.State through these.
+        static internal bool TryActivateAndAddToStack<T>(Func<T, bool> onActivateNewViewModel, Action onRollback = null,
+            Func<T, Func<T, bool>, Action, bool> activate = null) where T : DalbeNia.Emvvm.Base.ObservableViewModel, new()
+            => DalbeNia.Emvvm.State.TryActivateAndAddToStack(onActivateNewViewModel, onRollback, activate);
         static internal int MakeExtra(DalbeNia.Emvvm.Base.ObservableViewModel viewModel) => DalbeNia.Emvvm.State.MakeExtra(viewModel);
         static internal T GetExtra<T>(int handle) where T : DalbeNia.Emvvm.Base.ObservableViewModel => DalbeNia.Emvvm.State.GetExtra<T>(handle);
         static internal bool HasExtra(int handle) => DalbeNia.Emvvm.State.HasExtra(handle);
@@ -89,10 +93,7 @@ namespace BooruNav
         static internal void NotifyNavigationCompleted() => DalbeNia.Emvvm.State.NotifyNavigationCompleted();
         static internal void NotifyRestartInProgress() => DalbeNia.Emvvm.State.NotifyRestartInProgress();
         static internal void NotifyRestorationStart() => DalbeNia.Emvvm.State.NotifyRestorationStart();
-        static internal void NotifyRestorationCompleted(bool successful, bool unused) => DalbeNia.Emvvm.State.NotifyRestorationCompleted(successful, unused);
-
-        private static Task miscTask = null;
-        private static Task downloadManagerTask = null;
+        static internal void NotifyRestorationCompleted(bool successful, bool second) => DalbeNia.Emvvm.State.NotifyRestorationCompleted(successful, second);
 
         /// <summary>
         /// Clears a pending framework restart, then re-announces completion if the splash already
