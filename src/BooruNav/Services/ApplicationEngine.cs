@@ -245,7 +245,7 @@ namespace BooruNav.Services
             if (State.ApiService.CanRunSync && (LastPullSyncTime.Add(IntervalBetweenPullSyncs) < DateTime.Now))
             {
                 LastPullSyncTime = DateTime.Now;
-                _ = await State.ApiService.PullSettingsAsync().ConfigureAwait(false);
+                await State.ApiService.PullSettingsAsync().ConfigureAwait(false);
                 // Stamping again after the await counts the interval from completion. After
                 // ConfigureAwait(false), the rest of the tick may run on a pool thread.
                 LastPullSyncTime = DateTime.Now;
@@ -254,14 +254,14 @@ namespace BooruNav.Services
             if (State.ApiService.CanRunSync && (LastPushSyncTime.Add(IntervalBetweenPushSyncs) < DateTime.Now))
             {
                 LastPushSyncTime = DateTime.Now;
-                _ = await State.ApiService.PushSettingsAsync().ConfigureAwait(false);
+                await State.ApiService.PushSettingsAsync().ConfigureAwait(false);
                 LastPushSyncTime = DateTime.Now;
             }
 
             if (State.ApiService.CanSyncFavorites && (LastPushFavoritesTime.Add(IntervalBetweenPushFavorites) < DateTime.Now))
             {
                 LastPushFavoritesTime = DateTime.Now;
-                _ = await State.ApiService.SubmitQueuedItemsAsync().ConfigureAwait(false);
+                await State.ApiService.SubmitQueuedItemsAsync().ConfigureAwait(false);
                 LastPushFavoritesTime = DateTime.Now;
             }
 

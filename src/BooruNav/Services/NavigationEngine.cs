@@ -370,11 +370,9 @@ namespace BooruNav.Services
                     apiResponseTask.IsFaulted ||
                     apiResponseTask.IsCanceled)
                 {
+                    // A task that ended without success leaves the page as it was, so the next
+                    // request asks for the same page again.
                     apiResponseTask = null;
-                    // A task that ended without success moves the page back by one. It was not
-                    // advanced when the request was made, so the next request can ask for a lower
-                    // page than the failed one.
-                    CurrentPage--;
                 }
             }
             else if (BooruProfile?.BooruAPIHandler != null)

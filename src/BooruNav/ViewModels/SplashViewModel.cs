@@ -134,7 +134,7 @@ namespace BooruNav.ViewModels {
 			ErrorDetails	= null;
 			ErrorMessage	= null;
 
-			LoadStarted?.Invoke();
+			Marshaller.MarshalTask(() => LoadStarted?.Invoke());
 		}
 
 		internal bool		IsError			=> errorMessage != null;
@@ -180,7 +180,7 @@ namespace BooruNav.ViewModels {
 		/// the task's outcome under the "init" key.
 		/// </summary>
 		internal void AddWatchedTask<T>(string name, string runningMessage, string errorMessage, T task,
-					IEnumerable<TaskCheckbox>? taskCheckboxes = null, IEnumerable<TaskAction>? taskActions = null) where T : Task {
+					IEnumerable<TaskCheckbox>? taskCheckboxes = null, params TaskAction[] taskActions) where T : Task {
 			TaskInfo info = new TaskInfo(name, runningMessage, errorMessage, TaskDelayer(task), taskCheckboxes, taskActions);
 			lock (RunningTasks) {
 				RunningTasks.Add(info);
@@ -225,7 +225,7 @@ namespace BooruNav.ViewModels {
 						ErrorDetails = executionException!.Message;
 					}
 
-					LoadFailed?.Invoke();
+					Marshaller.MarshalTask(() => LoadFailed?.Invoke());
 				} else {
 					MarkTaskAsCompleted(info);
 				}

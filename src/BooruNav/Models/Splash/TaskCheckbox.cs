@@ -10,7 +10,7 @@ namespace BooruNav.Models.Splash
         internal string Label { get; private set; } = string.Empty;
         internal bool Checked { get; private set; }
 
-        internal TaskCheckbox(string label, bool isChecked)
+        internal TaskCheckbox(string label, bool isChecked = false)
         {
             Label = label;
             Checked = isChecked;
