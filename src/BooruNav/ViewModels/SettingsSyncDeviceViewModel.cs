@@ -172,6 +172,8 @@ namespace BooruNav.ViewModels
 
         private DeviceRegistrationRequest deviceRegistrationRequest;
 
+        internal bool CanSave => DeviceRegistrationRequest?.CanSave == true;
+
         internal ObservableCollection<DeviceInformation> Items => items;
 
         bool isLoading = true;

@@ -81,7 +81,7 @@ namespace BooruNav.Droid.Adapters
             /// DoItem_PropertyChanged, so the views show the current item before any real change
             /// event arrives.
             /// </summary>
-            private static readonly PropertyChangedEventArgs[] listeningDownloadInfoProperties = new[] { nameof(DeviceInformation.Name), nameof(DeviceInformation.ManufacturerAndModel), nameof(DeviceInformation.OperatingSystemAndVersion), nameof(DeviceInformation.HasHint), nameof(DeviceInformation.HasPin), nameof(DeviceInformation.MatchKind), nameof(DeviceInformation.HintString), nameof(DeviceInformation.LastTimeSync), nameof(DeviceInformation.ImageDataItem) }.Select(x => new PropertyChangedEventArgs(x)).ToArray();
+            private static readonly PropertyChangedEventArgs[] listeningDownloadInfoProperties = new[] { nameof(DeviceInformation.Name), nameof(DeviceInformation.ManufacturerAndModel), nameof(DeviceInformation.OperatingSystemAndVersion), nameof(DeviceInformation.HasHint), nameof(DeviceInformation.HasPin), nameof(DeviceInformation.MatchKind), nameof(DeviceInformation.HintString), nameof(DeviceInformation.LastTimeSync) }.Select(x => new PropertyChangedEventArgs(x)).ToArray();
             private protected override void DoBind(bool wasAlreadyBound)
             {
                 // This replay runs on every bind, including rebinds of a recycled holder, because

@@ -60,12 +60,11 @@ namespace BooruNav.Droid.Binders
         {
             ThemeHelper.ApplyThemeTo(
                    activity: activity,
-                   disabledTintableIds: new int[] { Resource.Drawable.customborder_edittext, Resource.Drawable.customborder_webview_viewport, Resource.Drawable.relativelayout_viewport_border },
-                   tintedEditTexts: new EditText[]
+                   editTexts: new EditText[]
                    {
                         etPassword, etSiteName, etUsername, etUseURL
                    },
-                   tintedButtons: new Button[] { btnCompatibilityCheck }
+                   buttons: new Button[] { btnCompatibilityCheck }
                );
         }
 

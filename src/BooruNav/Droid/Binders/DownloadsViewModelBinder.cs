@@ -112,7 +112,7 @@ namespace BooruNav.Droid.Binders
         viewModelActivator: (newViewModel, onSuccess, onFailure) =>
         {
           return newViewModel.Activate<PostViewModel>(
-            this.viewModel.NavigationContext.Clone(postClass: null, item: idi, tag: null),
+            this.viewModel.NavigationContext.Clone(null, idi, null),
             onSuccess, onFailure);
         });
     }

@@ -263,18 +263,9 @@ namespace BooruNav.Droid.Binders
         {
             ThemeHelper.ApplyThemeTo(
                 activity: activity,
-                statusBar: null,
-                navigationBar: null,
-                appRoot: null,
-                header1: null,
-                actionButton: null,
-                drawerList: null,
-                powerBar: null,
-                progressBars: new View[] {
+                rectangles: new View[] {
                     vPaginatorProgress,
-                },
-                scrollBars: null,
-                useDeviceSettings: false);
+                });
         }
 
         private protected override void DoBind()
@@ -1029,12 +1020,7 @@ namespace BooruNav.Droid.Binders
                         null,
                         (newViewModel, onSuccess, onFailure) => newViewModel.Activate(new NavigationContext()
                         {
-                            Engine = new NavigationEngine(newViewModel,
-                                sortAndFilterEnabled: false,
-                                galleryAlterationsEnabled: false,
-                                stuffToolsAllowed: false,
-                                settingsAllowed: false,
-                                alwaysResetToBookmarkedContent: true),
+                            Engine = new NavigationEngine(newViewModel, false, false, false, false, true),
                             ContextItems = DownloadManager.DownloadsSummary.DownloadsItems
                         }, onSuccess, onFailure));
                     dlNavigation.CloseDrawer(nvNavigation);

@@ -25,14 +25,14 @@ namespace BooruNav.Droid.Binders
   class SyncDeviceViewModelBinder : SimpleViewModelBinder<SettingsSyncDeviceViewModel>
   {
     /// <summary>
-    /// The cases are named after SettingsSyncDeviceViewModel properties, but the values are read
-    /// from DeviceRegistrationRequest.
+    /// The cases are named after DeviceRegistrationRequest properties, where the values are read
+    /// from.
     /// </summary>
     static private readonly string[] listeningDeviceRegistrationRequestProperties = {
-      nameof(SettingsSyncDeviceViewModel.Name),
-      nameof(SettingsSyncDeviceViewModel.Key),
-      nameof(SettingsSyncDeviceViewModel.ManufacturerAndModel),
-      nameof(SettingsSyncDeviceViewModel.OperatingSystemAndVersion),
+      nameof(SettingsSyncDeviceViewModel.DeviceRegistrationRequest.Name),
+      nameof(SettingsSyncDeviceViewModel.DeviceRegistrationRequest.Key),
+      nameof(SettingsSyncDeviceViewModel.DeviceRegistrationRequest.ManufacturerAndModel),
+      nameof(SettingsSyncDeviceViewModel.DeviceRegistrationRequest.OperatingSystemAndVersion),
     };
 
     #region Views
@@ -74,7 +74,7 @@ namespace BooruNav.Droid.Binders
       ThemeHelper.ApplyThemeTo(
         activity,
         new int[] { Resource.Id.rlRegisterDeviceRequest_Status },
-        editTextNormalUnderline: new EditText[] { etName });
+        editTexts: new EditText[] { etName });
     }
 
     #endregion
@@ -157,10 +157,10 @@ namespace BooruNav.Droid.Binders
     {
       switch (e.PropertyName)
       {
-        case nameof(SettingsSyncDeviceViewModel.Name): etName.Text = viewModel.DeviceRegistrationRequest.Name; break;
-        case nameof(SettingsSyncDeviceViewModel.Key): tvKey.Text = viewModel.DeviceRegistrationRequest.Key; break;
-        case nameof(SettingsSyncDeviceViewModel.ManufacturerAndModel): tvManufacturerAndModel.Text = viewModel.DeviceRegistrationRequest.ManufacturerAndModel; break;
-        case nameof(SettingsSyncDeviceViewModel.OperatingSystemAndVersion):
+        case nameof(SettingsSyncDeviceViewModel.DeviceRegistrationRequest.Name): etName.Text = viewModel.DeviceRegistrationRequest.Name; break;
+        case nameof(SettingsSyncDeviceViewModel.DeviceRegistrationRequest.Key): tvKey.Text = viewModel.DeviceRegistrationRequest.Key; break;
+        case nameof(SettingsSyncDeviceViewModel.DeviceRegistrationRequest.ManufacturerAndModel): tvManufacturerAndModel.Text = viewModel.DeviceRegistrationRequest.ManufacturerAndModel; break;
+        case nameof(SettingsSyncDeviceViewModel.DeviceRegistrationRequest.OperatingSystemAndVersion):
           tvOperatingSystemAndVersion.SetTextColor(viewModel.DeviceRegistrationRequest.OperatingSystemKindColor);
           tvOperatingSystemAndVersion.Text = viewModel.DeviceRegistrationRequest.OperatingSystemAndVersion;
           break;

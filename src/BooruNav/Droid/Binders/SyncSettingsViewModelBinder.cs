@@ -34,16 +34,16 @@ namespace BooruNav.Droid.Binders
     /// any change event arrives.
     /// </summary>
     static private readonly string[] listeningDeviceRegistrationRequestProperties = {
-      nameof(SettingsSyncDeviceViewModel.Name),
-      nameof(SettingsSyncDeviceViewModel.Key),
-      nameof(SettingsSyncDeviceViewModel.ManufacturerAndModel),
-      nameof(SettingsSyncDeviceViewModel.OperatingSystemAndVersion),
-      nameof(SettingsSyncDeviceViewModel.LastTimeSync),
-      nameof(SettingsSyncDeviceViewModel.HasSyncStatus),
-      nameof(SettingsSyncDeviceViewModel.SyncStatus),
-      nameof(SettingsSyncDeviceViewModel.SyncDeviceSettings),
-      nameof(SettingsSyncDeviceViewModel.SyncAppSettings),
-      nameof(SettingsSyncDeviceViewModel.SyncFavoritePosts),
+      nameof(SettingsSyncViewModel.SelectedItem.Name),
+      nameof(SettingsSyncDeviceViewModel.DeviceRegistrationRequest.Key),
+      nameof(SettingsSyncViewModel.SelectedItem.ManufacturerAndModel),
+      nameof(SettingsSyncViewModel.SelectedItem.OperatingSystemAndVersion),
+      nameof(SettingsSyncViewModel.SelectedItem.LastTimeSync),
+      nameof(SettingsSyncViewModel.SelectedItem.HasSyncStatus),
+      nameof(SettingsSyncViewModel.SelectedItem.SyncStatus),
+      nameof(SettingsSyncViewModel.SyncSettings.SyncDeviceSettings),
+      nameof(SettingsSyncViewModel.SyncSettings.SyncAppSettings),
+      nameof(SettingsSyncViewModel.SyncSettings.SyncFavoritePosts),
     };
 
     #region Views
@@ -271,16 +271,16 @@ namespace BooruNav.Droid.Binders
 
         // Device fields come from SelectedItem, so it has to be set before these events are
         // raised.
-        case nameof(SettingsSyncDeviceViewModel.Name): tvName.Text = viewModel.SelectedItem.Name; break;
-        case nameof(SettingsSyncDeviceViewModel.ManufacturerAndModel): tvManufacturerAndModel.Text = viewModel.SelectedItem.ManufacturerAndModel; break;
-        case nameof(SettingsSyncDeviceViewModel.OperatingSystemAndVersion):
+        case nameof(SettingsSyncViewModel.SelectedItem.Name): tvName.Text = viewModel.SelectedItem.Name; break;
+        case nameof(SettingsSyncViewModel.SelectedItem.ManufacturerAndModel): tvManufacturerAndModel.Text = viewModel.SelectedItem.ManufacturerAndModel; break;
+        case nameof(SettingsSyncViewModel.SelectedItem.OperatingSystemAndVersion):
           tvOperatingSystemAndVersion.SetTextColor(viewModel.SelectedItem.OperatingSystemKindColor);
           tvOperatingSystemAndVersion.Text = viewModel.SelectedItem.OperatingSystemAndVersion;
           break;
-        case nameof(SettingsSyncDeviceViewModel.HasHint):
+        case nameof(SettingsSyncViewModel.SelectedItem.HasHint):
           llHint.Visibility = viewModel.SelectedItem.HasHint ? ViewStates.Visible : ViewStates.Gone;
           break;
-        case nameof(SettingsSyncDeviceViewModel.MatchKind):
+        case nameof(SettingsSyncViewModel.SelectedItem.MatchKind):
           // Mutate gives this view its own drawable state, so the tint does not spread to other
           // users of the same icon resource.
           var icon = ivHint.Drawable.Mutate();
@@ -291,13 +291,13 @@ namespace BooruNav.Droid.Binders
           tvHint.SetTextColor(viewModel.SelectedItem.HintColor);
           tvHint.Text = viewModel.SelectedItem.HintString;
           break;
-        case nameof(SettingsSyncDeviceViewModel.LastTimeSync): tvLastTimeSync.Text = viewModel.SelectedItem.LastTimeSyncString; break;
-        case nameof(SettingsSyncDeviceViewModel.HasSyncStatus):
+        case nameof(SettingsSyncViewModel.SelectedItem.LastTimeSync): tvLastTimeSync.Text = viewModel.SelectedItem.LastTimeSyncString; break;
+        case nameof(SettingsSyncViewModel.SelectedItem.HasSyncStatus):
           tvSyncStatus.Visibility = viewModel.SelectedItem.HasSyncStatus ? ViewStates.Visible : ViewStates.Gone;
           break;
-        case nameof(SettingsSyncDeviceViewModel.SyncStatus): tvSyncStatus.Text = viewModel.SelectedItem.SyncStatusString; break;
+        case nameof(SettingsSyncViewModel.SelectedItem.SyncStatus): tvSyncStatus.Text = viewModel.SelectedItem.SyncStatusString; break;
         // These cases are matched by the bare property name, so a property of the same name on
-        // SettingsSyncDeviceViewModel would update the switches too.
+        // DeviceInformation would update the switches too.
         case nameof(SettingsSyncViewModel.SyncSettings.SyncDeviceSettings): swSyncDeviceSettings.Checked = viewModel.SyncSettings.SyncDeviceSettings; break;
         case nameof(SettingsSyncViewModel.SyncSettings.SyncAppSettings): swSyncAppSettings.Checked = viewModel.SyncSettings.SyncAppSettings; break;
         case nameof(SettingsSyncViewModel.SyncSettings.SyncFavoritePosts): swSyncFavoritePosts.Checked = viewModel.SyncSettings.SyncFavoritePosts; break;

@@ -52,7 +52,15 @@ namespace BooruNav.Models.ApiService
         /// An anonymous device wants to get the latest settings from
         /// a payer.
         /// </summary>
-        Anonymous
+        Anonymous,
+        /// <summary>
+        /// Another device with the same operating system, but another brand or model.
+        /// </summary>
+        Other,
+        /// <summary>
+        /// Like Other, but found while setting up this device, where it counts as similar.
+        /// </summary>
+        SecondarySimilar
     }
 
     /// <summary>

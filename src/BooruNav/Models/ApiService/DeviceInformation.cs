@@ -71,6 +71,8 @@ namespace BooruNav.Models.ApiService
                     case DeviceMatchKind.NewSettings: return "New device";
                     case DeviceMatchKind.Match: return "Matching device";
                     case DeviceMatchKind.Similar: return "Similar device";
+                    case DeviceMatchKind.SecondarySimilar: return "Similar device";
+                    case DeviceMatchKind.Other: return "Same platform device";
                     case DeviceMatchKind.NotMatching: return "Not same platform device";
                     case DeviceMatchKind.Anonymous: return "Not for multiple devices";
                     default: return "";
@@ -87,6 +89,8 @@ namespace BooruNav.Models.ApiService
                     case DeviceMatchKind.NewSettings: return "Do not copy settings.";
                     case DeviceMatchKind.Match: return "Select if this is the same device.";
                     case DeviceMatchKind.Similar: return "Select if this is the same device.";
+                    case DeviceMatchKind.SecondarySimilar: return "Select if this is the same device.";
+                    case DeviceMatchKind.Other: return "Select if this is the same device.";
                     case DeviceMatchKind.NotMatching: return "Might cause device issues.";
                     case DeviceMatchKind.Anonymous: return "Might cause sync issues.";
                     default: return "";
@@ -107,6 +111,8 @@ namespace BooruNav.Models.ApiService
                     case DeviceMatchKind.NewSettings: return new Color((int)ThemeManager.CurrentTheme.InfoColor);
                     case DeviceMatchKind.Match: return new Color((int)ThemeManager.CurrentTheme.SuccessColor);
                     case DeviceMatchKind.Similar: return new Color((int)ThemeManager.CurrentTheme.WarningColor);
+                    case DeviceMatchKind.SecondarySimilar: return new Color((int)ThemeManager.CurrentTheme.WarningColor);
+                    case DeviceMatchKind.Other: return new Color((int)ThemeManager.CurrentTheme.WarningColor);
                     case DeviceMatchKind.NotMatching: return new Color((int)ThemeManager.CurrentTheme.DangerColor);
                     case DeviceMatchKind.Anonymous: return new Color((int)ThemeManager.CurrentTheme.DangerColor);
                     default: return new Color((int)ThemeManager.CurrentTheme.TransparentColor);

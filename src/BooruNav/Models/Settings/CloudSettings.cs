@@ -64,6 +64,7 @@ namespace BooruNav.Models.Settings
         /// </summary>
         [JsonProperty("FilterBlacklistsLocally")] public bool FilterBlacklistsLocallyEX { set { FilterBlacklistsLocally = value; } }
         [JsonProperty("iuk")] public bool IgnoreUnsupportedContent { get; set; } = true;
+        [JsonProperty("sib")] public bool ShareImagesOnBoorus { get; set; } = true;
 
         /// <summary>
         /// Backing fields start non-null so a file lacking both keys still gives usable

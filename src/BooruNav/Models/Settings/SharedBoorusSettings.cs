@@ -27,5 +27,20 @@ namespace BooruNav.Models.Settings
         [Obsolete]
         [JsonProperty("ContentFilter")]
         public StandardContentFilter ContentFilterEX { set { ContentFilter = value; } }
+
+        /// <summary>
+        /// The rating tag for the shared filter, in the same form as the e621 handler's; null when
+        /// all ratings or none are selected.
+        /// </summary>
+        public string GetRatingTag() => ContentFilter switch
+        {
+            StandardContentFilter.Safe => "rating:safe",
+            StandardContentFilter.Questionable => "rating:questionable",
+            StandardContentFilter.Explicit => "rating:explicit",
+            StandardContentFilter.Safe | StandardContentFilter.Questionable => "-rating:explicit",
+            StandardContentFilter.Safe | StandardContentFilter.Explicit => "-rating:questionable",
+            StandardContentFilter.Questionable | StandardContentFilter.Explicit => "-rating:safe",
+            _ => null
+        };
     }
 }
