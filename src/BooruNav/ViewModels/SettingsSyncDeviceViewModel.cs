@@ -185,7 +185,7 @@ namespace BooruNav.ViewModels
 
         #region duplex-layer
 
-        protected override void Dispose (bool disposing)
+        private protected override void Dispose (bool disposing)
         {
             if (disposed)
             {
@@ -222,7 +222,7 @@ namespace BooruNav.ViewModels
             #endregion
             #region duplex-layer
 
-            protected override void Dispose (bool disposing)
+            private protected override void Dispose (bool disposing)
             {
                 _afterDeviceRegistration = null;
                 _onCancellation = null;
