@@ -19,6 +19,10 @@ namespace BooruNav.Models.Settings
         /// it has a few pixels missing due to proportion not
         /// matching.
         /// </summary>
-        Fit
+        Fit,
+        /// <summary>
+        /// The thumbnail is not scaled.
+        /// </summary>
+        None
     }
 }
