@@ -80,6 +80,21 @@ namespace BooruNav
         private static Task miscTask = null;
         private static Task downloadManagerTask = null;
 
+        // Screens in BooruNav.* reach the navigation stack of DalbeNia.Emvvm.State through these.
+        static internal bool TryActivateAndAddToStack<T>(Func<T, bool> onActivateNewViewModel, Action onRollback = null,
+            Func<T, Func<T, bool>, Action, bool> activate = null) where T : DalbeNia.Emvvm.Base.ObservableViewModel, new()
+            => DalbeNia.Emvvm.State.TryActivateAndAddToStack(onActivateNewViewModel, onRollback, activate);
+        static internal int MakeExtra(DalbeNia.Emvvm.Base.ObservableViewModel viewModel) => DalbeNia.Emvvm.State.MakeExtra(viewModel);
+        static internal T GetExtra<T>(int handle) where T : DalbeNia.Emvvm.Base.ObservableViewModel => DalbeNia.Emvvm.State.GetExtra<T>(handle);
+        static internal bool HasExtra(int handle) => DalbeNia.Emvvm.State.HasExtra(handle);
+        static internal void RemoveFromStack(DalbeNia.Emvvm.Base.ObservableViewModel viewModel) => DalbeNia.Emvvm.State.RemoveFromStack(viewModel);
+        static internal System.Collections.Generic.IEnumerable<DalbeNia.Emvvm.Base.ObservableViewModel> NavigationStack => DalbeNia.Emvvm.State.NavigationStack;
+        static internal void ResetToRoot(int keep) => DalbeNia.Emvvm.State.ResetToRoot(keep);
+        static internal void NotifyNavigationCompleted() => DalbeNia.Emvvm.State.NotifyNavigationCompleted();
+        static internal void NotifyRestartInProgress() => DalbeNia.Emvvm.State.NotifyRestartInProgress();
+        static internal void NotifyRestorationStart() => DalbeNia.Emvvm.State.NotifyRestorationStart();
+        static internal void NotifyRestorationCompleted(bool successful, bool second) => DalbeNia.Emvvm.State.NotifyRestorationCompleted(successful, second);
+
         /// <summary>
         /// Clears a pending framework restart, then re-announces completion if the splash already
         /// finished loading. The return value tells the caller whether start-up is already done.
@@ -367,11 +382,11 @@ namespace BooruNav
                         new TaskAction("Restore", (taskCheckboxes) => {
                             // The checkbox is the only one in the array above, so index 0 is
                             // always it.
-                            if (taskCheckboxes.ElementAt(0).Checked) SettingsSet.DeviceSettings.ShouldRestoreStatePreference = true;
+                            if (taskCheckboxes.ElementAt(0).Checked) SaveRestoreStatePreference(true);
                             AsyncInitialize(currentStage + 1).ConfigureAwait(false);
                         }),
                         new TaskAction("New", (taskCheckboxes) => {
-                            if (taskCheckboxes.ElementAt(0).Checked) SettingsSet.DeviceSettings.ShouldRestoreStatePreference = false;
+                            if (taskCheckboxes.ElementAt(0).Checked) SaveRestoreStatePreference(false);
                             // Starting anew marks the saved state invalid, the same way a
                             // remembered "New" preference does above.
                             ApplicationEngine.NotifyInvalidState();
@@ -420,6 +435,15 @@ namespace BooruNav
                 }
             }
             catch (Exception) { }
+        }
+
+        /// <summary>
+        /// "Remember my choice": the preference is saved at once, so the next start honours it.
+        /// </summary>
+        static void SaveRestoreStatePreference(bool restore)
+        {
+            SettingsSet.DeviceSettings.ShouldRestoreStatePreference = restore;
+            OperationsManager.AddQueuedPendingOperation(null, null, async (sender, parameter) => await SettingsManager.SaveSettings(SettingsSet));
         }
 
         /// <summary>

@@ -775,19 +775,6 @@ namespace BooruNav.ViewModels
 			}
 		}
 
-		private ScreenOrientation lastKnownOrientation;
-		public ScreenOrientation LastKnownOrientation
-		{
-			get
-			{
-				return lastKnownOrientation;
-			}
-			set
-			{
-				SetProperty(ref lastKnownOrientation, value);
-			}
-		}
-
 		#endregion
 
 		public string DownloadsShortestSummaryText => DownloadManager.DownloadsSummary.ShortestSummaryText;
