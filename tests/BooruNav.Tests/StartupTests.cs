@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using BooruNav.Services;
+using Xunit;
+
+namespace BooruNav.Tests
+{
+    // The app's start-up state is process-wide, so these tests run alone.
+    [CollectionDefinition(nameof(StartupTests), DisableParallelization = true)]
+    public class StartupCollection { }
+
+    [Collection(nameof(StartupTests))]
+    public class StartupTests
+    {
+        // Pumps the scheduler the way the engine loop does until the condition holds.
+        static async Task PumpUntil(Func<bool> condition)
+        {
+            for (var deadline = DateTime.Now.AddSeconds(10); !condition(); await Task.Delay(10))
+            {
+                Assert.True(DateTime.Now < deadline, "timed out");
+                await OperationsManager.ExecuteIfPendingAndNotBusy();
+            }
+        }
+
+        // The start-up runs as one long queued operation while the splash watchers queue under
+        // another key: one key is served in order, one at a time, and never blocks another key.
+        [Fact]
+        public async Task QueuedOperations_RunInOrderPerKey_AndKeysDoNotBlockEachOther()
+        {
+            var log = new List<string>();
+            var release = new TaskCompletionSource();
+            OperationsManager.AddQueuedPendingOperation("a", null, null, async (s, p) => { lock (log) log.Add("a1"); await release.Task; });
+            OperationsManager.AddQueuedPendingOperation("a", null, null, (s, p) => { lock (log) log.Add("a2"); return Task.CompletedTask; });
+            OperationsManager.AddQueuedPendingOperation("b", null, null, (s, p) => { lock (log) log.Add("b1"); return Task.CompletedTask; });
+
+            await PumpUntil(() => { lock (log) return log.Contains("a1") && log.Contains("b1"); });
+            await Task.Delay(50);
+            await OperationsManager.ExecuteIfPendingAndNotBusy();
+            lock (log) Assert.DoesNotContain("a2", log);
+
+            release.SetResult();
+            await PumpUntil(() => { lock (log) return log.Contains("a2"); });
+        }
+
+        // A failing operation must not keep its queue blocked.
+        [Fact]
+        public async Task QueuedOperation_ThatThrows_FreesItsQueue()
+        {
+            var ran = false;
+            OperationsManager.AddQueuedPendingOperation("c", null, null, (s, p) => throw new InvalidOperationException());
+            OperationsManager.AddQueuedPendingOperation("c", null, null, (s, p) => { ran = true; return Task.CompletedTask; });
+            await PumpUntil(() => ran);
+        }
+
+        // A recycled view drops its image request; one already started can't be taken back.
+        [Fact]
+        public async Task PendingOperation_CanBeCancelledBySenderUntilItStarts()
+        {
+            var sender = new object();
+            var ran = false;
+            OperationsManager.AddPendingOperation(sender, null, (s, p) => { ran = true; return Task.CompletedTask; }, 60000);
+            Assert.True(OperationsManager.CancelIfHasPendingOperation(sender));
+            Assert.False(OperationsManager.CancelIfHasPendingOperation(sender));
+            await OperationsManager.ExecuteIfPendingAndNotBusy();
+            Assert.False(ran);
+        }
+    }
+}
