@@ -382,11 +382,11 @@ namespace BooruNav
                         new TaskAction("Restore", (taskCheckboxes) => {
                             // The checkbox is the only one in the array above, so index 0 is
                             // always it.
-                            if (taskCheckboxes.ElementAt(0).Checked) SettingsSet.DeviceSettings.ShouldRestoreStatePreference = true;
+                            if (taskCheckboxes.ElementAt(0).Checked) SaveRestoreStatePreference(true);
                             AsyncInitialize(currentStage + 1).ConfigureAwait(false);
                         }),
                         new TaskAction("New", (taskCheckboxes) => {
-                            if (taskCheckboxes.ElementAt(0).Checked) SettingsSet.DeviceSettings.ShouldRestoreStatePreference = false;
+                            if (taskCheckboxes.ElementAt(0).Checked) SaveRestoreStatePreference(false);
                             // Starting anew marks the saved state invalid, the same way a
                             // remembered "New" preference does above.
                             ApplicationEngine.NotifyInvalidState();
@@ -435,6 +435,15 @@ namespace BooruNav
                 }
             }
             catch (Exception) { }
+        }
+
+        /// <summary>
+        /// "Remember my choice": the preference is saved at once, so the next start honours it.
+        /// </summary>
+        static void SaveRestoreStatePreference(bool restore)
+        {
+            SettingsSet.DeviceSettings.ShouldRestoreStatePreference = restore;
+            OperationsManager.AddQueuedPendingOperation(null, null, async (sender, parameter) => await SettingsManager.SaveSettings(SettingsSet));
         }
 
         /// <summary>
