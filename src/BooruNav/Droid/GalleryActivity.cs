@@ -53,7 +53,7 @@ namespace BooruNav.Droid
 			FindViewById<View>(Resource.Id.RootView).SetBackgroundColor(ThemeManager.CurrentTheme.BackgroundColor);
             FindViewById<View>(Resource.Id.PageBar).SetBackgroundColor(ThemeManager.CurrentTheme.PaginatorBarColor);
 
-			var toolbar = FindViewById<AndroidX.AppCompat.Widget.Toolbar>(Resource.Id.galleryToolbar);
+			var toolbar = FindViewById<AndroidX.AppCompat.Widget.Toolbar>(Resource.Id.MainMenuToolbar);
             toolbar.Background = new Android.Graphics.Drawables.ColorDrawable(ThemeManager.CurrentTheme.MainMenuBarColor);
 			SetSupportActionBar(toolbar);
             SupportActionBar.SetDisplayHomeAsUpEnabled(true);

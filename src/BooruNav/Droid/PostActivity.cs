@@ -80,7 +80,7 @@ namespace BooruNav.Droid
             // content binds, so the first frame already uses themed colors.
             FindViewById<View>(Resource.Id.rootRelativeLayout).SetBackgroundColor(ThemeManager.CurrentTheme.BackgroundColor);
             FindViewById<View>(Resource.Id.screenScrollViewCorrector).SetBackgroundColor(ThemeManager.CurrentTheme.PaginatorBarColor);
-            var toolbar = FindViewById<AndroidX.AppCompat.Widget.Toolbar>(Resource.Id.tool_bar);
+            var toolbar = FindViewById<AndroidX.AppCompat.Widget.Toolbar>(Resource.Id.toolbar);
             // The toolbar is made transparent so the image shows through behind it. The menu icons
             // get their own tinted circular backgrounds in OnCreateOptionsMenu.
             toolbar.Background = new ColorDrawable(Color.Transparent);
@@ -405,7 +405,7 @@ namespace BooruNav.Droid
             this.InitializeViewIfRequired(true);
             if (IsBound)
             {
-                var container = FindViewById<ViewPager>(Resource.Id.container);
+                var container = FindViewById<ViewPager>(Resource.Id.viewPager);
                 var pagerAdapter = (PostsFlipViewerAdapter)container.Adapter;
                 // Pager pages are destroyed before the view model is released, so that no page is
                 // left holding onto it.
