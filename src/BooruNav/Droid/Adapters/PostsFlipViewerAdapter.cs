@@ -572,7 +572,7 @@ namespace BooruNav.Droid.Adapters
             }
         }
 
-        Binding binder;
+        PostViewModelBinder binder;
         GestureDetector gestureDetector;
         ObservableCollection<ImageDataItem> items;
         List<Binding> bindings = new List<Binding>();

@@ -31,7 +31,7 @@ namespace BooruNav.Droid.Adapters
     /// <summary>
     /// This is an adapter to turn <see cref="ImageDataItem"/>s into thumbnails for the MainActivity
     /// </summary>
-    class ThumbnailGridAdapter : RecyclerView.Adapter, IUIBinder<MainViewModel>
+    class ThumbnailGridAdapter<TViewModel> : RecyclerView.Adapter, IUIBinder<TViewModel> where TViewModel : GalleryViewModel
     {
         /// <summary>
         /// The mapping of bindings to their <see cref="ImageDataItem"/> properties <br/>
@@ -53,7 +53,7 @@ namespace BooruNav.Droid.Adapters
         Context context;
         Activity activity;
 
-        MainViewModel viewModel;
+        TViewModel viewModel;
 
         public bool IsBound
         {
@@ -74,7 +74,9 @@ namespace BooruNav.Droid.Adapters
             Unbind();
         }
 
-        public void BindTo(Activity activity, Context context, MainViewModel bindTo)
+        public void BindTo(Activity activity, Context context, TViewModel bindTo, GridLayoutManager gridLayoutManager) => BindTo(activity, context, bindTo);
+
+        public void BindTo(Activity activity, Context context, TViewModel bindTo)
         {
             if (IsBound && items != bindTo.Items)
             {
@@ -196,6 +198,14 @@ namespace BooruNav.Droid.Adapters
             return base.OnFailedToRecycleView(holder);
         }
 
+        bool newSizesRequested;
+
+        /// <summary>
+        /// The next <see cref="EnsureSizesAreUpdated"/> recomputes the sizes even if the shared height
+        /// still matches, as it must after the column count changes.
+        /// </summary>
+        public void RequestCalculatingNewSizes() => newSizesRequested = true;
+
         public void EnsureSizesAreUpdated()
         {
             if (items.Count > 0)
@@ -203,8 +213,9 @@ namespace BooruNav.Droid.Adapters
                 // A broadcast height of zero means no size has been computed yet. A first
                 // thumbnail whose own height differs from the broadcast height also triggers a
                 // recompute.
-                if (BasicImageData.StaticBroadcastDisplayHeight == 0 || BasicImageData.StaticBroadcastDisplayHeight != items[0]?.Thumbnail?.DisplayHeight)
+                if (newSizesRequested || BasicImageData.StaticBroadcastDisplayHeight == 0 || BasicImageData.StaticBroadcastDisplayHeight != items[0]?.Thumbnail?.DisplayHeight)
                 {
+                    newSizesRequested = false;
                     // Only the first item is passed true. The others are updated with false after
                     // it, so the first item's call comes before theirs.
                     items[0].UpdateSizesToOrientation(true);
@@ -562,7 +573,7 @@ namespace BooruNav.Droid.Adapters
             }
         }
 
-        public class ClickListener : JavaSimpleBinder<ThumbnailGridAdapter, ClickListener>, View.IOnClickListener
+        public class ClickListener : JavaSimpleBinder<ThumbnailGridAdapter<TViewModel>, ClickListener>, View.IOnClickListener
         {
             public ClickListener()
             {
@@ -609,7 +620,7 @@ namespace BooruNav.Droid.Adapters
             }
         }
 
-        public class LongClickListener : JavaSimpleBinder<ThumbnailGridAdapter, LongClickListener>, View.IOnLongClickListener
+        public class LongClickListener : JavaSimpleBinder<ThumbnailGridAdapter<TViewModel>, LongClickListener>, View.IOnLongClickListener
         {
             public LongClickListener()
             {
@@ -683,7 +694,7 @@ namespace BooruNav.Droid.Adapters
                 }
             }
 
-            public ThumbnailGridAdapter Adapter;
+            public ThumbnailGridAdapter<TViewModel> Adapter;
             public ImageDataItem ImageDataItem;
 
 
@@ -701,7 +712,7 @@ namespace BooruNav.Droid.Adapters
 
             private DateTime creationDate = DateTime.Now;
 
-            public Binding(ThumbnailGridAdapter adapter, ConstraintLayout layout, ThreadSafeImageView imageView, View overlay) : base(layout)
+            public Binding(ThumbnailGridAdapter<TViewModel> adapter, ConstraintLayout layout, ThreadSafeImageView imageView, View overlay) : base(layout)
             {
                 Adapter = adapter;
 

@@ -261,18 +261,10 @@ namespace BooruNav.Droid.Binders
         {
             ThemeHelper.ApplyThemeTo(
                 activity: activity,
-                statusBar: null,
-                navigationBar: null,
-                appRoot: null,
-                header1: null,
-                actionButton: null,
-                drawerList: null,
-                powerBar: null,
-                progressBars: new View[] {
+                rectangles: new View[] {
                     vPaginatorProgress,
                 },
-                scrollBars: null,
-                useDeviceSettings: false);
+                grayscale: false);
         }
 
         private protected override void DoBind()
