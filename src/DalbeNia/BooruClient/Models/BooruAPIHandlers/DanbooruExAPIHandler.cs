@@ -45,7 +45,7 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
 
 		internal override BooruAPIHandlerQualityLevel APIHandlerQualityLevel => BooruAPIHandlerQualityLevel.Acceptable;
 
-		internal override (string typeName, string title)[] CompatibleFQDNs => Array.Empty<(string typeName, string title)>();
+		internal override (string, string)[] CompatibleFQDNs => Array.Empty<(string, string)>();
 
 		#region DATA
 
