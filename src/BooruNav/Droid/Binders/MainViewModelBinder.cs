@@ -261,18 +261,9 @@ namespace BooruNav.Droid.Binders
         {
             ThemeHelper.ApplyThemeTo(
                 activity: activity,
-                statusBar: null,
-                navigationBar: null,
-                appRoot: null,
-                header1: null,
-                actionButton: null,
-                drawerList: null,
-                powerBar: null,
-                progressBars: new View[] {
+                rectangles: new View[] {
                     vPaginatorProgress,
-                },
-                scrollBars: null,
-                useDeviceSettings: false);
+                });
         }
 
         private protected override void DoBind()
@@ -1027,12 +1018,7 @@ namespace BooruNav.Droid.Binders
                         null,
                         (newViewModel, onSuccess, onFailure) => newViewModel.Activate(new NavigationContext()
                         {
-                            Engine = new NavigationEngine(newViewModel,
-                                sortAndFilterEnabled: false,
-                                galleryAlterationsEnabled: false,
-                                stuffToolsAllowed: false,
-                                settingsAllowed: false,
-                                alwaysResetToBookmarkedContent: true),
+                            Engine = new NavigationEngine(newViewModel, false, false, false, false, true),
                             ContextItems = DownloadManager.DownloadsSummary.DownloadsItems
                         }, onSuccess, onFailure));
                     dlNavigation.CloseDrawer(nvNavigation);
@@ -1237,7 +1223,7 @@ namespace BooruNav.Droid.Binders
                         {
                             // A missing image, or one of type None, clears the view so the
                             // previous user's image does not stay visible.
-                            if (BoundItem.ProfileHeader != null && BoundItem.ProfileHeader.Type != ImageType.None)
+                            if (BoundItem.ProfileHeader != null && BoundItem.ProfileHeader.Type != DalbeNia.Enums.ResourceLocationType.None)
                             {
                                 Glide.With(tsivProfileHeader)
                                     .Load(BoundItem.ProfileHeader.Url)
@@ -1254,7 +1240,7 @@ namespace BooruNav.Droid.Binders
                     case nameof(BoundItem.ProfilePicture):
                         if (tsivProfilePicture != null)
                         {
-                            if (BoundItem.ProfilePicture != null && BoundItem.ProfilePicture.Type != ImageType.None)
+                            if (BoundItem.ProfilePicture != null && BoundItem.ProfilePicture.Type != DalbeNia.Enums.ResourceLocationType.None)
                             {
                                 Glide.With(tsivProfilePicture)
                                     .Load(BoundItem.ProfilePicture.Url)

@@ -33,8 +33,8 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
     {
         internal override BooruAPIHandlerQualityLevel APIHandlerQualityLevel => BooruAPIHandlerQualityLevel.Acceptable;
 
-        internal override (string preferredURL, string aliasURL)[] CompatibleFQDNs =>
-            new (string preferredURL, string aliasURL)[]
+        internal override (string, string)[] CompatibleFQDNs =>
+            new (string, string)[]
             {
             };
 
