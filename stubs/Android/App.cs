@@ -184,7 +184,15 @@ namespace Android.App
 
         public void Finish() => Device.Require().Finish(this);
         public override void StartActivity(Intent intent) => Device.Require().StartActivity(intent, this);
-        public void RunOnUiThread(Action action) => Device.Require().Post(action);
+        /// <summary>Runs at once on the UI thread, else queues the action to it.</summary>
+        public void RunOnUiThread(Action action)
+        {
+            var device = Device.Require();
+            if (device.IsUiThread)
+                action();
+            else
+                device.Post(action);
+        }
         public void SetTaskDescription(ActivityManager.TaskDescription taskDescription) => TaskDescription = taskDescription;
     }
 

@@ -45,7 +45,7 @@ namespace Com.Google.Android.Exoplayer2
         {
             prepared = true;
             VideoFormat = new Format(640, 360);
-            Device.Current?.Post(() => RenderedFirstFrame?.Invoke(this, EventArgs.Empty));
+            Device.Require().Post(() => RenderedFirstFrame?.Invoke(this, EventArgs.Empty));
         }
 
         public void SeekTo(long positionMs) => position = Math.Max(0, positionMs);

@@ -48,17 +48,12 @@ namespace Bumptech.Glide
         public ITarget Into(ImageView view)
         {
             var target = new ViewTarget(view);
-            var device = Device.Current;
-            Action deliver = () =>
+            Device.Require().Post(() =>
             {
                 var resource = new BitmapDrawable(BitmapFactory.DecodeByteArray(new byte[] { 0 }, 0, 1));
                 if (listener == null || !listener.OnResourceReady(resource, model, target, DataSource.Remote, false))
                     view.SetImageDrawable(resource);
-            };
-            if (device != null)
-                device.Post(deliver);
-            else
-                deliver();
+            });
             return target;
         }
     }

@@ -39,8 +39,8 @@ namespace AndroidStandIn
         {
             AppAssembly = appAssembly;
             DataFolder = Path.GetFullPath(dataFolder);
-            ResourcesFolder = resourcesFolder ?? Path.Combine(Path.GetDirectoryName(appAssembly.Location), "Resources");
-            PackageName = appAssembly.GetName().Name.ToLowerInvariant();
+            ResourcesFolder = resourcesFolder ?? (appAssembly == null ? null : Path.Combine(Path.GetDirectoryName(appAssembly.Location), "Resources"));
+            PackageName = appAssembly?.GetName().Name.ToLowerInvariant() ?? "app";
             Directory.CreateDirectory(DataFolder);
             var ready = new ManualResetEventSlim();
             uiThread = new Thread(() =>
@@ -71,8 +71,19 @@ namespace AndroidStandIn
         public Activity TopActivity { get { lock (stack) return stack.LastOrDefault(); } }
         public AppCompatDialog TopDialog { get { lock (dialogs) return dialogs.LastOrDefault(); } }
 
-        internal static Device Require() => current ?? throw new InvalidOperationException("No Android stand-in device is running (AndroidStandIn.Device.Start).");
-        internal static string DataFolderOrTemp => current?.DataFolder ?? Path.Combine(Path.GetTempPath(), "android-standin");
+        static readonly object startGate = new object();
+
+        /// <summary>
+        /// The running device. Android always has a main looper, so code that posts to the UI thread before any
+        /// app was started (a test of a view model, say) gets a device without an app.
+        /// </summary>
+        internal static Device Require()
+        {
+            lock (startGate)
+                return current ??= new Device(null, Path.Combine(Path.GetTempPath(), "android-standin-" + Environment.ProcessId), null);
+        }
+
+        internal static string DataFolderOrTemp => Require().DataFolder;
 
         /// <summary>
         /// Starts the app the way Android does: creates the class marked [Application] (if any), runs its
@@ -80,9 +91,13 @@ namespace AndroidStandIn
         /// </summary>
         public static Device Start(Assembly appAssembly, string dataFolder, string resourcesFolder = null)
         {
-            current?.Dispose();
-            var device = new Device(appAssembly, dataFolder, resourcesFolder);
-            current = device;
+            Device device;
+            lock (startGate)
+            {
+                current?.Dispose();
+                device = new Device(appAssembly, dataFolder, resourcesFolder);
+                current = device;
+            }
             var launcher = FindLauncherActivity(appAssembly) ?? throw new InvalidOperationException("No activity has [Activity(MainLauncher = true)] in " + appAssembly.GetName().Name);
             device.Run(() =>
             {
