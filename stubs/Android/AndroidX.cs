@@ -575,11 +575,11 @@ namespace AndroidX.ViewPager.Widget
             if (adapter == null)
                 return;
             item = Math.Clamp(item, 0, Math.Max(0, adapter.Count - 1));
-            if (item == currentItem && pages.Count > 0)
-                return;
+            bool changed = item != currentItem;
             currentItem = item;
             Populate();
-            PageSelected?.Invoke(this, new PageSelectedEventArgs(item));
+            if (changed)
+                PageSelected?.Invoke(this, new PageSelectedEventArgs(item));
         }
 
         internal void MarkDirty()

@@ -232,7 +232,13 @@ namespace AndroidStandIn
 
         #region Layout
 
-        internal void RequestLayout() => layoutRequested = true;
+        /// <summary>A layout pass runs after the current UI work item (one is queued when asked from another thread).</summary>
+        internal void RequestLayout()
+        {
+            layoutRequested = true;
+            if (!IsUiThread)
+                Post(() => { });
+        }
 
         void RunLayoutIfRequested()
         {
