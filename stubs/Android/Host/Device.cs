@@ -152,14 +152,7 @@ namespace AndroidStandIn
         }
 
         public void PostDelayed(Action action, long delayMillis)
-        {
-            Interlocked.Increment(ref busy);
-            System.Threading.Tasks.Task.Delay(TimeSpan.FromMilliseconds(Math.Max(0, delayMillis))).ContinueWith(_ =>
-            {
-                Post(action);
-                Interlocked.Decrement(ref busy);
-            });
-        }
+            => System.Threading.Tasks.Task.Delay(TimeSpan.FromMilliseconds(Math.Max(0, delayMillis))).ContinueWith(_ => Post(action));
 
         void Execute(Action work)
         {
