@@ -7,7 +7,6 @@ using Android.Views;
 using AndroidX.AppCompat.App;
 using AndroidX.AppCompat.Widget;
 using BooruNav.Droid.Binders;
-using BooruNav.Droid.Extensions;
 using BooruNav.Droid.PlatformEvents;
 using BooruNav.Droid.PlatformUtils;
 using BooruNav.Models;

@@ -23,7 +23,6 @@ using static DalbeNia.Emvvm.State;
 using BooruNav.Droid.PlatformUtils;
 using BooruNav.Droid.PlatformEvents;
 using DalbeNia.Helpers;
-using BooruNav.Droid.Extensions;
 
 namespace BooruNav.Droid
 {

@@ -1,7 +1,6 @@
 using Android.Content;
 using Android.Graphics;
 using Android.Widget;
-using BooruNav.Droid.Activities;
 using BooruNav.Droid.Binders;
 using BooruNav.Droid.Filters;
 using BooruNav.ViewModels;

@@ -7,7 +7,6 @@ using Android.Widget;
 using BooruNav.Helpers;
 using BooruNav.ViewModels;
 using Bumptech.Glide;
-using HtmlMonkey;
 using DalbeNia.Emvvm.Binding;
 using DalbeNia.Helpers;
 using System.ComponentModel;

@@ -1,7 +1,6 @@
 using DalbeNia.Emvvm.Base;
 using Newtonsoft.Json;
 using System.Net.Http;
-using static DalbeNia.BooruClient.ApiServices.ApiService;
 
 namespace DalbeNia.Booru.Models.ApiServices
 {
