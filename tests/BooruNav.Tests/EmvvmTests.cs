@@ -2,9 +2,13 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Collections.Generic;
 using DalbeNia.Emvvm.Base;
 using DalbeNia.Emvvm.Enums;
+using DalbeNia.Emvvm.Interfaces;
+using DalbeNia.Emvvm.Models;
 using DalbeNia.Emvvm.Services;
+using Newtonsoft.Json;
 using Xunit;
 using EmvvmState = DalbeNia.Emvvm.State;
 
@@ -18,6 +22,14 @@ namespace BooruNav.Tests
         {
             internal int Deactivations;
             public override void Deactivate() { Deactivations++; base.Deactivate(); }
+        }
+
+        // A kind that is saved with the stack, like the app's "p" or "vt".
+        class SavedPageViewModel : ObservableViewModel
+        {
+            public SavedPageViewModel() { Kind = "emvvm-test"; }
+            [JsonProperty("si")] internal int SelectedIndex { get; set; }
+            internal int Unsaved { get; set; }
         }
 
         class TickingEngine : Engine
@@ -91,6 +103,35 @@ namespace BooruNav.Tests
             Assert.False(EmvvmState.HasExtra(-1));
             Assert.Null(EmvvmState.GetExtra<PageViewModel>(-1));
             EmvvmState.RemoveFromStack(viewModel);
+        }
+
+        [Fact]
+        public void Stack_SavedAsJson_IsReopenedThroughItsMapping()
+        {
+            ObservableViewModel reopened = null;
+            ViewModelManager.SetupMappings(new Dictionary<string, ViewModelMapping>
+            {
+                { "emvvm-test", new ViewModelMapping { ViewModelType = typeof(SavedPageViewModel), NavigateToView = (frame, viewModel, animate) => reopened = viewModel } }
+            });
+            var page = new SavedPageViewModel { SelectedIndex = 7, Unsaved = 3 };
+            Assert.True(EmvvmState.TryActivateAndAddToStack(page, vm => true, null, null));
+
+            var json = JsonConvert.SerializeObject(EmvvmState.NavigationStack.Where(x => x.Kind == "emvvm-test")
+                .Select(x => new ViewModelEntry { Kind = x.Kind, Value = x }).ToList());
+            EmvvmState.RemoveFromStack(page);
+            foreach (var entry in JsonConvert.DeserializeObject<List<ViewModelEntry>>(json))
+                ViewModelManager.GetMappingFor(entry.Kind).NavigateToView(null, entry.Value, false);
+
+            var restored = Assert.IsType<SavedPageViewModel>(reopened);
+            Assert.NotSame(page, restored);
+            Assert.Equal(7, restored.SelectedIndex);
+            Assert.Equal(0, restored.Unsaved);
+            // The state of one view model alone round-trips the same way.
+            var copy = new SavedPageViewModel();
+            ((IStatefulAsJson)copy).StateJson = ((IStatefulAsJson)page).StateJson;
+            Assert.Equal(7, copy.SelectedIndex);
+            // An entry of a kind without mapping reads as null, so a restore can tell it apart.
+            Assert.Null(JsonConvert.DeserializeObject<ViewModelEntry>("{\"k\":\"unmapped\",\"v\":{}}"));
         }
 
         [Fact]

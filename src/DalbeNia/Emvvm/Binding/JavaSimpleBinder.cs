@@ -10,6 +10,8 @@ namespace DalbeNia.Emvvm.Binding
 		/// <summary>The _boundElement_, saved before binding.</summary>
 		protected T boundItem;
 
+		protected T BoundItem => boundItem;
+
 		public JavaSimpleBinder()
 		{
 		}
