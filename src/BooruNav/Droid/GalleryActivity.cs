@@ -23,7 +23,6 @@ using static DalbeNia.Emvvm.State;
 using BooruNav.Droid.PlatformUtils;
 using BooruNav.Droid.PlatformEvents;
 using DalbeNia.Helpers;
-using BooruNav.Droid.Extensions;
 
 namespace BooruNav.Droid
 {
@@ -53,7 +52,7 @@ namespace BooruNav.Droid
 			FindViewById<View>(Resource.Id.RootView).SetBackgroundColor(ThemeManager.CurrentTheme.BackgroundColor);
             FindViewById<View>(Resource.Id.PageBar).SetBackgroundColor(ThemeManager.CurrentTheme.PaginatorBarColor);
 
-			var toolbar = FindViewById<AndroidX.AppCompat.Widget.Toolbar>(Resource.Id.galleryToolbar);
+			var toolbar = FindViewById<AndroidX.AppCompat.Widget.Toolbar>(Resource.Id.MainMenuToolbar);
             toolbar.Background = new Android.Graphics.Drawables.ColorDrawable(ThemeManager.CurrentTheme.MainMenuBarColor);
 			SetSupportActionBar(toolbar);
             SupportActionBar.SetDisplayHomeAsUpEnabled(true);
