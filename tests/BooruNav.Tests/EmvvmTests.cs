@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using DalbeNia.Emvvm.Base;
 using DalbeNia.Emvvm.Enums;
-using DalbeNia.Emvvm.Interfaces;
 using DalbeNia.Emvvm.Models;
 using DalbeNia.Emvvm.Services;
 using Newtonsoft.Json;
@@ -126,10 +125,6 @@ namespace BooruNav.Tests
             Assert.NotSame(page, restored);
             Assert.Equal(7, restored.SelectedIndex);
             Assert.Equal(0, restored.Unsaved);
-            // The state of one view model alone round-trips the same way.
-            var copy = new SavedPageViewModel();
-            ((IStatefulAsJson)copy).StateJson = ((IStatefulAsJson)page).StateJson;
-            Assert.Equal(7, copy.SelectedIndex);
             // An entry of a kind without mapping reads as null, so a restore can tell it apart.
             Assert.Null(JsonConvert.DeserializeObject<ViewModelEntry>("{\"k\":\"unmapped\",\"v\":{}}"));
         }

@@ -47,11 +47,11 @@ namespace DalbeNia.Emvvm.Base
             set => SetProperty(ref lastKnownOrientation, value);
         }
 
-        string IStatefulAsJson.StateJson
-        {
-            get => JsonConvert.SerializeObject(this);
-            set => JsonConvert.PopulateObject(value, this);
-        }
+        /// <summary>
+        /// The JSON last saved or loaded for this view model, kept by SettingsManager so an
+        /// unchanged state is not written again.
+        /// </summary>
+        string IStatefulAsJson.StateJson { get; set; }
 
         /// <summary>
         /// Marks the view model active and runs onSuccess, which usually starts the screen. A

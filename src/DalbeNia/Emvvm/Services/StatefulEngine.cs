@@ -1,6 +1,5 @@
 using System.Threading;
 using DalbeNia.Emvvm.Interfaces;
-using Newtonsoft.Json;
 
 namespace DalbeNia.Emvvm.Services
 {
@@ -31,11 +30,11 @@ namespace DalbeNia.Emvvm.Services
         /// </summary>
         internal bool ThreadConflict => ExecutionThread == Thread.CurrentThread;
 
-        string IStatefulAsJson.StateJson
-        {
-            get => JsonConvert.SerializeObject(this);
-            set => JsonConvert.PopulateObject(value, this);
-        }
+        /// <summary>
+        /// The JSON last saved or loaded for this engine, kept by SettingsManager so an unchanged
+        /// state is not written again.
+        /// </summary>
+        string IStatefulAsJson.StateJson { get; set; }
 
         protected StatefulEngine() : this(false)
         {
