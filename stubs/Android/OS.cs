@@ -109,6 +109,19 @@ namespace Android.OS
     public abstract class CountDownTimer : Java.Lang.Object
     {
     }
+
+    /// <summary>Shared external storage: a folder "external/storage" under the device's data folder.</summary>
+    public class Environment : Java.Lang.Object
+    {
+        public static string DirectoryPictures => "Pictures";
+
+        public static Java.IO.File GetExternalStoragePublicDirectory(string type)
+        {
+            var path = System.IO.Path.Combine(Device.DataFolderOrTemp, "external", "storage", type);
+            System.IO.Directory.CreateDirectory(path);
+            return new Java.IO.File(path);
+        }
+    }
 }
 
 namespace Android.Util

@@ -18,11 +18,13 @@ namespace BooruNav.Services
 
         internal override string ApiUrl => TryingWithFallback ? FallbackAPIRoute : CanonicalAPIRoute;
 
-        internal override string SiteUrl => "https://service.example/";
+        // The back-end's addresses are settings: environment variables that default to the
+        // service's own addresses, so runs and tests can point them at this machine.
+        internal override string SiteUrl => Environment.GetEnvironmentVariable("BOORUNAV_SITE_URL") ?? "https://service.example/";
 
-        private static string FallbackAPIRoute => "https://maintenance.service.example/api";
+        private static string FallbackAPIRoute => Environment.GetEnvironmentVariable("BOORUNAV_FALLBACK_API_URL") ?? "https://maintenance.service.example/api";
 
-        private static string CanonicalAPIRoute => "https://service.example/api";
+        private static string CanonicalAPIRoute => Environment.GetEnvironmentVariable("BOORUNAV_API_URL") ?? "https://service.example/api";
 
         internal async Task RevalidateEndpoints()
         {

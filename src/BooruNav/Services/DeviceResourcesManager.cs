@@ -325,7 +325,7 @@ namespace BooruNav.Services
         {
             get
             {
-                var value = processorCoresCount ??= Environment.ProcessorCount;
+                var value = processorCoresCount ??= System.Environment.ProcessorCount;
 
                 return (int)value;
             }

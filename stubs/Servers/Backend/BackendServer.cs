@@ -18,7 +18,7 @@
 //   GET  tags/tags/{md5(fqdn)}/0                           -> gzip bundle (application/octet-stream)
 //   GET  tags/tag-suggestions/{0 safe|1}/{md5(fqdn)}/{text} -> {"t":[{"x","y"}],"fo":bool} | 404
 //   GET  auth/captcha                                      -> {"Key","Data": base64 PNG} (bare)
-//   POST auth/login    {"username","password","captchaKey","captchaText"} -> tokens (Elevated, App, Session)
+//   POST auth/login    AuthenticateModel {"EmailAddress","Password","CaptchaKey","CaptchaText",...} -> tokens (Elevated, App, Session)
 //   POST auth/device   (Elevated) {"deviceId"}             -> tokens (App, Session) bound to that device
 //   POST auth/renew    (App)                               -> tokens (App, Session), same device, current user kind
 //   POST auth/logout   (any)                               -> revokes the token sent
@@ -405,7 +405,7 @@ namespace Servers.Backend
         private async Task<IResult> Login(HttpContext c)
         {
             var body = await Body(c).ConfigureAwait(false);
-            var captchaKey = Text(body, "captchaKey") ?? "";
+            var captchaKey = Text(body, "CaptchaKey") ?? "";
             string answer;
             lock (captchas)
             {
@@ -413,15 +413,15 @@ namespace Servers.Backend
                 captchas.Remove(captchaKey, out answer);
             }
 
-            if (answer == null || !string.Equals(answer, Text(body, "captchaText")?.Trim(), StringComparison.OrdinalIgnoreCase))
+            if (answer == null || !string.Equals(answer, Text(body, "CaptchaText")?.Trim(), StringComparison.OrdinalIgnoreCase))
             {
                 return Fail(400, "The captcha text does not match.");
             }
 
             lock (store.Gate)
             {
-                var account = store.FindAccount(Text(body, "username")?.Trim() ?? "");
-                if (account == null || account.Password != Text(body, "password"))
+                var account = store.FindAccount(Text(body, "EmailAddress")?.Trim() ?? "");
+                if (account == null || account.Password != Text(body, "Password"))
                 {
                     return Fail(401, "Wrong username or password.");
                 }
