@@ -42,8 +42,8 @@ namespace DalbeNia.Helpers
         /// <summary>
         /// The same color with alpha set to <paramref name="alpha"/> (0 to 1).
         /// </summary>
-        internal static Color SetAlpha(this Color color, float alpha)
-            => Color.Argb((int)Math.Round(Math.Clamp(alpha, 0f, 1f) * 255), color.R, color.G, color.B);
+        internal static Color SetAlpha(this Color color, double alpha)
+            => Color.Argb((int)Math.Round(Math.Clamp(alpha, 0, 1) * 255), color.R, color.G, color.B);
 
         /// <summary>
         /// The same color with its alpha multiplied by <paramref name="factor"/>.
