@@ -1,16 +1,12 @@
 // Stand-in for the booru sites, which can't be had here: one corpus of posts (corpus.json) served
 // in every dialect that an adapter in DalbeNia/BooruClient/Models/BooruAPIHandlers reads, one
 // loopback port per site. The sites whose adapters force https for post pages answer https, with
-// a certificate made at start-up; its PEM file is put in the folder named by SSL_CERT_DIR, if set,
-// so that clients started with that variable trust it.
+// the servers' loopback certificate.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
@@ -44,7 +40,6 @@ namespace Servers.Booru
         };
 
         private readonly WebApplication app;
-        private readonly string certificateFile;
 
         /// <summary>
         /// Site name to host and port, as a booru profile's FQDN takes it ("127.0.0.1:18101").
@@ -58,10 +53,9 @@ namespace Servers.Booru
 
         public Corpus Corpus { get; }
 
-        private BooruSites(WebApplication app, string certificateFile, Dictionary<int, string> sitesByPort, Corpus corpus)
+        private BooruSites(WebApplication app, Dictionary<int, string> sitesByPort, Corpus corpus)
         {
             this.app = app;
-            this.certificateFile = certificateFile;
             Corpus = corpus;
             Hosts = sitesByPort.ToDictionary(x => x.Value, x => $"127.0.0.1:{x.Key}");
             Urls = sitesByPort.ToDictionary(x => x.Value, x => $"{Sites.First(s => s.Name == x.Value).Scheme}://127.0.0.1:{x.Key}");
@@ -78,16 +72,7 @@ namespace Servers.Booru
             for (int i = 0; i < Sites.Length; i++)
                 sitesByPort.Add(firstPort == 0 ? FreePort() : firstPort + i, Sites[i].Name);
 
-            var certificate = MakeCertificate();
-            var certificateFolder = Environment.GetEnvironmentVariable("SSL_CERT_DIR");
-            string certificateFile = null;
-            if (!string.IsNullOrEmpty(certificateFolder))
-            {
-                Directory.CreateDirectory(certificateFolder);
-                certificateFile = Path.Combine(certificateFolder, $"booru-sites-{Environment.ProcessId}-{firstPort}.pem");
-                File.WriteAllText(certificateFile, certificate.ExportCertificatePem());
-            }
-
+            var certificate = LoopbackCertificate.Get();
             var builder = WebApplication.CreateSlimBuilder();
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             builder.WebHost.ConfigureKestrel(kestrel =>
@@ -102,7 +87,7 @@ namespace Servers.Booru
             var app = builder.Build();
             app.Run(context => Dialects.Serve(context, sitesByPort[context.Connection.LocalPort], corpus));
             await app.StartAsync();
-            return new BooruSites(app, certificateFile, sitesByPort, corpus);
+            return new BooruSites(app, sitesByPort, corpus);
         }
 
         /// <summary>
@@ -121,8 +106,6 @@ namespace Servers.Booru
         {
             await app.StopAsync();
             await app.DisposeAsync();
-            if (certificateFile != null)
-                File.Delete(certificateFile);
         }
 
         private static int FreePort()
@@ -132,19 +115,6 @@ namespace Servers.Booru
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
-        }
-
-        private static X509Certificate2 MakeCertificate()
-        {
-            using var key = RSA.Create(2048);
-            var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            var names = new SubjectAlternativeNameBuilder();
-            names.AddIpAddress(IPAddress.Loopback);
-            names.AddDnsName("localhost");
-            request.CertificateExtensions.Add(names.Build());
-            request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-            using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
-            return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
         }
     }
 }

@@ -66,7 +66,7 @@ namespace DalbeNia.BooruClient.Models.Settings
 			try
 			{
 				HttpClient h = await BooruAPIHandler.GetHttpClientAsync();
-				var favIconResponse = await Services.Web.GetRestResponseFromJson(h, BooruAPIHandler.GetImageRequestTo(new Uri(FavIcoSource)));
+				var favIconResponse = await S.Services.Web.GetRestResponseFromJson(h, BooruAPIHandler.GetImageRequestTo(new Uri(FavIcoSource)));
 				if (favIconResponse.Status == System.Net.HttpStatusCode.OK)
 				{
 					// Any older cached icon is removed and the flag cleared before the new file is
