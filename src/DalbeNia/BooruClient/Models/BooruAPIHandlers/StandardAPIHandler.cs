@@ -51,12 +51,11 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
             var tags = string.Join("+", TagsSearched.Select(t => WebUtility.UrlEncode(t.CompositeText.Replace(" ", "_"))));
             var gallery = IsGalleryMode ? $"&g={GalleryId}&o={OwnerId}" : string.Empty;
             var uri = new Uri($"{BooruProfile.URL}/posts.json?page={page + 1}&limit={itemsPerPage}&tags={tags}{gallery}");
+            // The answer is a bare JSON array of the gallery's posts.
             using var request = BooruNav.State.AppInfo.GetAuthenticatedHttpRequestTo(uri, JwtTokenKind.Session);
-            using var response = await Web.ResolveRequestAsRestResponse<GalleryPost[]>(BooruNav.State.AppInfo.HttpClient, request).ConfigureAwait(false);
-            if (!response.IsSuccessStatusCode)
-                throw new Exception(response.Message);
+            var posts = await Web.GetURLJsonAs<GalleryPost[]>(BooruNav.State.AppInfo.HttpClient, request).ConfigureAwait(false);
 
-            return (response.Result ?? Array.Empty<GalleryPost>()).Select(x =>
+            return (posts ?? Array.Empty<GalleryPost>()).Select(x =>
             {
                 // Images are fetched from the site of the post, through a profile for that site.
                 x.Post.BooruReference = x.Booru;
