@@ -18,7 +18,8 @@
 //   GET  tags/tags/{md5(fqdn)}/0                           -> gzip bundle (application/octet-stream)
 //   GET  tags/tag-suggestions/{0 safe|1}/{md5(fqdn)}/{text} -> {"t":[{"x","y"}],"fo":bool} | 404
 //   GET  auth/captcha                                      -> {"Key","Data": base64 PNG} (bare)
-//   POST auth/login    {"username","password","captchaKey","captchaText"} -> tokens (Elevated, App, Session)
+//   POST auth/login    AuthenticateModel {"EmailAddress" (or user name),"Password","CaptchaKey","CaptchaText","IsElevated",...}
+//                      -> tokens (App, Session; Elevated when IsElevated)
 //   POST auth/device   (Elevated) {"deviceId"}             -> tokens (App, Session) bound to that device
 //   POST auth/renew    (App)                               -> tokens (App, Session), same device, current user kind
 //   POST auth/logout   (any)                               -> revokes the token sent
@@ -52,6 +53,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using Servers.Booru;
 
 namespace Servers.Backend
 {
@@ -59,6 +61,8 @@ namespace Servers.Backend
     {
         private readonly WebApplication app;
         private readonly BackendStore store;
+        /// <summary>The booru sites' corpus: the tag services answer from its tags.</summary>
+        private readonly Corpus corpus = Corpus.Load();
         private readonly Dictionary<string, string> captchas = new();
         /// <summary>Standalone runs print each captcha answer, since its picture shows no text.</summary>
         private bool printCaptchas;
@@ -79,7 +83,8 @@ namespace Servers.Backend
         /// <summary>
         /// Standalone run (dotnet run --project stubs/Servers): port BOORUNAV_BACKEND_PORT (18443),
         /// data file BOORUNAV_BACKEND_DATA (default: the shipped one), state file
-        /// BOORUNAV_BACKEND_STATE (default: memory only). Runs until the process ends.
+        /// BOORUNAV_BACKEND_STATE (default: memory only); the booru sites run beside it from
+        /// "--booru-port N" (18101). Runs until the process ends.
         /// </summary>
         public static async Task RunAsync(string[] args)
         {
@@ -88,6 +93,8 @@ namespace Servers.Backend
                 Environment.GetEnvironmentVariable("BOORUNAV_BACKEND_DATA"),
                 Environment.GetEnvironmentVariable("BOORUNAV_BACKEND_STATE")).ConfigureAwait(false);
             server.printCaptchas = true;
+            var booruPort = Array.IndexOf(args, "--booru-port") is var at and >= 0 ? int.Parse(args[at + 1]) : 18101;
+            server.AddBoorus(BooruSites.Sites.Select((s, i) => ($"127.0.0.1:{booruPort + i}", s.Adapter)));
             Console.WriteLine($"Back-end: BOORUNAV_API_URL={server.ApiUrl} (certificate {LoopbackCertificate.FilePath})");
             await server.app.WaitForShutdownAsync().ConfigureAwait(false);
         }
@@ -128,12 +135,18 @@ namespace Servers.Backend
             }
         }
 
-        /// <summary>Adds a booru site so news master data hands out its tag servers and handler hint.</summary>
-        public void AddBooru(string fqdn, string handler)
+        /// <summary>
+        /// Adds the booru sites, so news master data hands out their tag servers and the hints
+        /// naming each one's adapter.
+        /// </summary>
+        public void AddBoorus(BooruSites sites) => AddBoorus(BooruSites.Sites.Select(s => (sites.Hosts[s.Name], s.Adapter)));
+
+        private void AddBoorus(IEnumerable<(string Fqdn, string Adapter)> sites)
         {
             lock (store.Gate)
             {
-                store.State.AddedBoorus.Add(new BooruSite { Fqdn = fqdn, Handler = handler });
+                store.State.Boorus.AddRange(sites.Where(s => !store.State.Boorus.Any(b => b.Fqdn == s.Fqdn))
+                    .Select(s => new BooruSite { Fqdn = s.Fqdn, Handler = s.Adapter }));
                 store.Save();
             }
         }
@@ -214,11 +227,11 @@ namespace Servers.Backend
 
         private static string Origin(HttpContext c) => "https://" + c.Request.Host.Value;
 
-        private static async Task<JsonNode> Body(HttpContext c)
+        private static async Task<JsonNode> Body(HttpContext c, bool ignoreCase = false)
         {
             try
             {
-                return await JsonNode.ParseAsync(c.Request.Body).ConfigureAwait(false) ?? new JsonObject();
+                return await JsonNode.ParseAsync(c.Request.Body, new JsonNodeOptions { PropertyNameCaseInsensitive = ignoreCase }).ConfigureAwait(false) ?? new JsonObject();
             }
             catch (JsonException)
             {
@@ -338,8 +351,7 @@ namespace Servers.Backend
         // Tag services
 
         private string BundleText()
-            => TagServices.BuildBundle(store.Data.Posts.SelectMany(p => p.Tags).Concat(store.Data.Tags.Keys)
-                .Select(t => (t, TagServices.TypeOf(store.Data, TagServices.Normalize(t)))));
+            => TagServices.BuildBundle(corpus.Posts.SelectMany(p => p.Tags).Select(t => (t.Name, TagServices.TypeValue(t.Type))));
 
         private IResult TagBundle(string md5, int timestampOnly)
         {
@@ -367,7 +379,7 @@ namespace Servers.Backend
                 }
             }
 
-            return Results.Json(TagServices.Suggest(store.Data, Uri.UnescapeDataString(text ?? ""), filter == 0), Plain);
+            return Results.Json(TagServices.Suggest(corpus, Uri.UnescapeDataString(text ?? ""), filter == 0), Plain);
         }
 
         // Sign-in
@@ -404,8 +416,9 @@ namespace Servers.Backend
 
         private async Task<IResult> Login(HttpContext c)
         {
-            var body = await Body(c).ConfigureAwait(false);
-            var captchaKey = Text(body, "captchaKey") ?? "";
+            // The app's AuthenticateModel, whose keys are its property names.
+            var body = await Body(c, ignoreCase: true).ConfigureAwait(false);
+            var captchaKey = Text(body, "CaptchaKey") ?? "";
             string answer;
             lock (captchas)
             {
@@ -413,19 +426,19 @@ namespace Servers.Backend
                 captchas.Remove(captchaKey, out answer);
             }
 
-            if (answer == null || !string.Equals(answer, Text(body, "captchaText")?.Trim(), StringComparison.OrdinalIgnoreCase))
+            if (answer == null || !string.Equals(answer, Text(body, "CaptchaText")?.Trim(), StringComparison.OrdinalIgnoreCase))
             {
                 return Fail(400, "The captcha text does not match.");
             }
 
             lock (store.Gate)
             {
-                var account = store.FindAccount(Text(body, "username")?.Trim() ?? "");
-                if (account == null || account.Password != Text(body, "password"))
+                var account = store.FindAccount(Text(body, "EmailAddress")?.Trim() ?? "");
+                if (account == null || account.Password != Text(body, "Password"))
                 {
                     return Fail(401, "Wrong username or password.");
                 }
-                return Envelope(Tokens(account.Id, null, true));
+                return Envelope(Tokens(account.Id, null, body["IsElevated"] is JsonValue e && e.TryGetValue(out bool elevated) && elevated));
             }
         }
 

@@ -1,5 +1,5 @@
 // Stand-in for the app's tag-bundle and tag-suggestion services, and for the back-end's static
-// pictures: all computed from the tag corpus in the data file.
+// pictures: computed from the booru sites' corpus (Booru/corpus.json).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -8,27 +8,25 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
+using Servers.Booru;
 
 namespace Servers.Backend
 {
     public static class TagServices
     {
-        /// <summary>Tag type values as the app's TagType enum has them.</summary>
-        private static readonly Dictionary<string, int> TypeValues = new()
+        /// <summary>A corpus tag type as the value of the app's TagType enum.</summary>
+        public static int TypeValue(string type) => type switch
         {
-            ["general"] = 1,
-            ["artist"] = 2,
-            ["copyright"] = 4,
-            ["character"] = 8,
-            ["species"] = 16,
-            ["metadata"] = 128
+            "artist" => 2,
+            "copyright" => 4,
+            "character" => 8,
+            "species" => 16,
+            "meta" => 128,
+            _ => 1
         };
 
         /// <summary>Lower case, spaces for underscores: the form the app keeps tags in.</summary>
         public static string Normalize(string tag) => tag.Trim().Replace('_', ' ').ToLowerInvariant();
-
-        public static int TypeOf(BackendData data, string tag)
-            => data.Tags.TryGetValue(tag, out var type) && TypeValues.TryGetValue(type, out var value) ? value : 1;
 
         public static string Md5(string text)
             => Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
@@ -105,12 +103,13 @@ namespace Servers.Backend
         /// safeOnly). When the text is a tag: that tag first ("fo" true), then the tags seen most
         /// often with it. Otherwise the tags that start with the text, most used first.
         /// </summary>
-        public static JsonObject Suggest(BackendData data, string text, bool safeOnly)
+        public static JsonObject Suggest(Corpus corpus, string text, bool safeOnly)
         {
             text = Normalize(text);
-            var posts = data.Posts
+            var types = corpus.Posts.SelectMany(p => p.Tags).GroupBy(t => Normalize(t.Name)).ToDictionary(g => g.Key, g => TypeValue(g.First().Type));
+            var posts = corpus.Posts
                 .Where(p => !safeOnly || p.Rating == "s")
-                .Select(p => p.Tags.Select(Normalize).ToList())
+                .Select(p => p.Tags.Select(t => Normalize(t.Name)).ToList())
                 .ToList();
             var counts = posts.SelectMany(t => t).GroupBy(t => t).ToDictionary(g => g.Key, g => g.Count());
 
@@ -132,7 +131,7 @@ namespace Servers.Backend
             var list = new JsonArray();
             foreach (var tag in found)
             {
-                list.Add(new JsonObject { ["x"] = tag, ["y"] = TypeOf(data, tag) });
+                list.Add(new JsonObject { ["x"] = tag, ["y"] = types[tag] });
             }
             return new JsonObject { ["t"] = list, ["fo"] = exact };
         }
