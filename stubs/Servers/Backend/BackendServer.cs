@@ -37,7 +37,7 @@
 //   POST booru-nav/{favorites|downloads}/delete-post (Session)     DeleteFavoriteRequest -> {"dc","g"}
 //   POST booru-nav/{favorites|downloads}/check-if-present (Session) CheckIfFavoriteRequest -> base64 bitmask
 //   GET  booru-nav/{favorites|downloads}/posts.json?g=&o=&page=&limit=&tags= (Session)
-//        -> bare [{"p": ImageDataItem as sent, "b": {"n","f"}, "a": added UTC ticks}], newest first, page from 1
+//        -> [{"p": ImageDataItem as sent, "b": {"n","f"}, "a": added UTC ticks}], newest first, page from 1
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -923,21 +923,21 @@ namespace Servers.Backend
             var caller = Caller(c, TokenKind.Session);
             if (caller == null)
             {
-                return Results.Json(new JsonArray(), Plain, statusCode: 401);
+                return Unauthorized();
             }
 
             var query = c.Request.Query;
             var page = Math.Max(1, int.TryParse(query["page"], out var p) ? p : 1);
             var limit = Math.Clamp(int.TryParse(query["limit"], out var l) ? l : 20, 1, 200);
             var terms = ((string)query["tags"] ?? "").Split(new[] { ' ', '+' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(t => TagServices.Normalize(Uri.UnescapeDataString(t))).ToList();
+                .Select(TagServices.Normalize).ToList();
 
             lock (store.Gate)
             {
                 var gallery = GalleryOf(caller, long.TryParse(query["g"], out var g) ? g : null, long.TryParse(query["o"], out var o) ? o : null);
                 if (gallery == null)
                 {
-                    return Results.Json(new JsonArray(), Plain, statusCode: 404);
+                    return Fail(404, "Unknown gallery.");
                 }
 
                 var items = store.State.GalleryPosts
@@ -950,7 +950,7 @@ namespace Servers.Backend
                         ["b"] = new JsonObject { ["n"] = x.BooruName, ["f"] = x.Fqdn },
                         ["a"] = x.AddedTicks
                     });
-                return Results.Json(new JsonArray(items.ToArray()), Plain);
+                return Envelope(new JsonArray(items.ToArray()));
             }
         }
 
