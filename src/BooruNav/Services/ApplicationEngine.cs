@@ -1,6 +1,5 @@
 using BooruNav.Interfaces;
 using BooruNav.Models.Settings;
-using BooruNav.Services.Actions;
 using DalbeNia.Emvvm;
 using DalbeNia.Emvvm.Enums;
 using DalbeNia.Emvvm.Services;
