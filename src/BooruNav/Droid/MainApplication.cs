@@ -9,7 +9,7 @@ using DalbeNia.Emvvm.Models;
 using DalbeNia.Emvvm.Services;
 using BooruNav.Models;
 using BooruNav.ViewModels;
-using static BooruNav.Services.DownloadManager;
+using BooruNav.Services;
 
 namespace BooruNav.Droid
 {
@@ -191,7 +191,7 @@ namespace BooruNav.Droid
                                     // Downloads runs on an engine overridden with the download
                                     // items, so its context lists downloads, not the browsed
                                     // posts.
-                                    return newViewModel.Activate(State.ApplicationEngine.RestoringNavigationContext = new NavigationContext() { Engine = State.ApplicationEngine.RestoringNavigationEngine.ItemsOverride(DownloadsSummary.DownloadsItems), ContextItems = DownloadsSummary.DownloadsItems }, onSuccess, onFail);
+                                    return newViewModel.Activate(State.ApplicationEngine.RestoringNavigationContext = new NavigationContext() { Engine = State.ApplicationEngine.RestoringNavigationEngine.ItemsOverride(DownloadManager.DownloadsSummary.DownloadsItems), ContextItems = DownloadManager.DownloadsSummary.DownloadsItems }, onSuccess, onFail);
                                 });
                             }
                         }

@@ -336,6 +336,8 @@ namespace BooruNav.Droid.Binders
         /// </summary>
         public bool IsBound => BoundItem != null;
 
+        public bool OwnsObject(object obj) => obj == postViewModel;
+
         /// <summary>
         /// These tables are static and shared by every binder. Each action gets the binder as a
         /// parameter, so the tables are filled once and never capture an instance. Adding a key a
