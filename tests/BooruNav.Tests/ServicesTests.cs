@@ -53,6 +53,17 @@ namespace BooruNav.Tests
             Assert.Equal(7, response.Result.SettingsId);
         }
 
+        [Fact]
+        public async Task BackendBareArray_IsTheResult()
+        {
+            Uri uri = ServeOnce(200, Encoding.UTF8.GetBytes("[{\"SettingsId\":3}]"));
+            using var client = new HttpClient();
+
+            using var response = await Web.ResolveRequestAsRestResponse<Stamp[]>(client, new HttpRequestMessage(HttpMethod.Get, uri));
+
+            Assert.Equal(3, response.Result.Single().SettingsId);
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]

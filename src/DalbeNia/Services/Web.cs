@@ -19,7 +19,8 @@ namespace DalbeNia.Services
     /// caller's interceptor accepts it. The app's back-end answers every request read by
     /// ResolveRequestAsRestResponse with a JSON envelope
     /// <c>{"result": ..., "message": "...", "error": "...", "actionRequiredCode": "..."}</c>
-    /// (every key optional, on any status); the HTTP status becomes Status.
+    /// (every key optional, on any status); the HTTP status becomes Status. A body that is not a
+    /// JSON object (e.g. a bare array) is the result itself.
     /// </summary>
     internal static partial class Web
     {
@@ -193,11 +194,14 @@ namespace DalbeNia.Services
                 return null;
             try
             {
-                Envelope envelope = JsonConvert.DeserializeObject<Envelope>(body);
-                restResponse.Message = envelope?.Message;
-                restResponse.Error = envelope?.Error;
-                restResponse.ActionRequiredCode = envelope?.ActionRequiredCode;
-                return envelope?.Result;
+                JToken token = JToken.Parse(body);
+                if (token is not JObject)
+                    return token;
+                Envelope envelope = token.ToObject<Envelope>();
+                restResponse.Message = envelope.Message;
+                restResponse.Error = envelope.Error;
+                restResponse.ActionRequiredCode = envelope.ActionRequiredCode;
+                return envelope.Result;
             }
             catch (JsonException)
             {
