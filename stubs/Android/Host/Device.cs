@@ -39,8 +39,8 @@ namespace AndroidStandIn
         {
             AppAssembly = appAssembly;
             DataFolder = Path.GetFullPath(dataFolder);
-            ResourcesFolder = resourcesFolder ?? Path.Combine(Path.GetDirectoryName(appAssembly.Location), "Resources");
-            PackageName = appAssembly.GetName().Name.ToLowerInvariant();
+            ResourcesFolder = resourcesFolder ?? (appAssembly == null ? null : Path.Combine(Path.GetDirectoryName(appAssembly.Location), "Resources"));
+            PackageName = appAssembly?.GetName().Name.ToLowerInvariant() ?? "app";
             Directory.CreateDirectory(DataFolder);
             var ready = new ManualResetEventSlim();
             uiThread = new Thread(() =>
@@ -71,8 +71,19 @@ namespace AndroidStandIn
         public Activity TopActivity { get { lock (stack) return stack.LastOrDefault(); } }
         public AppCompatDialog TopDialog { get { lock (dialogs) return dialogs.LastOrDefault(); } }
 
-        internal static Device Require() => current ?? throw new InvalidOperationException("No Android stand-in device is running (AndroidStandIn.Device.Start).");
-        internal static string DataFolderOrTemp => current?.DataFolder ?? Path.Combine(Path.GetTempPath(), "android-standin");
+        static readonly object startGate = new object();
+
+        /// <summary>
+        /// The running device. Android always has a main looper, so code that posts to the UI thread before any
+        /// app was started (a test of a view model, say) gets a device without an app.
+        /// </summary>
+        internal static Device Require()
+        {
+            lock (startGate)
+                return current ??= new Device(null, Path.Combine(Path.GetTempPath(), "android-standin-" + Environment.ProcessId), null);
+        }
+
+        internal static string DataFolderOrTemp => Require().DataFolder;
 
         /// <summary>
         /// Starts the app the way Android does: creates the class marked [Application] (if any), runs its
@@ -80,9 +91,13 @@ namespace AndroidStandIn
         /// </summary>
         public static Device Start(Assembly appAssembly, string dataFolder, string resourcesFolder = null)
         {
-            current?.Dispose();
-            var device = new Device(appAssembly, dataFolder, resourcesFolder);
-            current = device;
+            Device device;
+            lock (startGate)
+            {
+                current?.Dispose();
+                device = new Device(appAssembly, dataFolder, resourcesFolder);
+                current = device;
+            }
             var launcher = FindLauncherActivity(appAssembly) ?? throw new InvalidOperationException("No activity has [Activity(MainLauncher = true)] in " + appAssembly.GetName().Name);
             device.Run(() =>
             {
@@ -137,14 +152,7 @@ namespace AndroidStandIn
         }
 
         public void PostDelayed(Action action, long delayMillis)
-        {
-            Interlocked.Increment(ref busy);
-            System.Threading.Tasks.Task.Delay(TimeSpan.FromMilliseconds(Math.Max(0, delayMillis))).ContinueWith(_ =>
-            {
-                Post(action);
-                Interlocked.Decrement(ref busy);
-            });
-        }
+            => System.Threading.Tasks.Task.Delay(TimeSpan.FromMilliseconds(Math.Max(0, delayMillis))).ContinueWith(_ => Post(action));
 
         void Execute(Action work)
         {
@@ -217,7 +225,13 @@ namespace AndroidStandIn
 
         #region Layout
 
-        internal void RequestLayout() => layoutRequested = true;
+        /// <summary>A layout pass runs after the current UI work item (one is queued when asked from another thread).</summary>
+        internal void RequestLayout()
+        {
+            layoutRequested = true;
+            if (!IsUiThread)
+                Post(() => { });
+        }
 
         void RunLayoutIfRequested()
         {
@@ -307,6 +321,7 @@ namespace AndroidStandIn
             var activity = (Activity)Activator.CreateInstance(type, true);
             activity.Intent = intent;
             activity.Application = Application;
+            activity.Title = attribute?.Label;
             lock (stack) stack.Add(activity);
             activity.PerformCreate(null);
             if (!activity.IsFinishing)
@@ -595,17 +610,18 @@ namespace AndroidStandIn
             }
             else
             {
-                sb.AppendLine("activity " + top.GetType().Name + (top is AppCompatActivity ca && ca.SupportToolbar?.Title is string t ? " \"" + t + "\"" : ""));
+                var title = (top as AppCompatActivity)?.SupportToolbar?.Title ?? top.Title;
+                sb.AppendLine("activity " + top.GetType().Name + (title != null ? " \"" + title + "\"" : ""));
                 if (top.ContentRoot != null)
-                    Describe(top.ContentRoot, 0, sb);
+                    foreach (var v in top.ContentRoot.Children.ToArray())
+                        Describe(v, 0, sb);
                 if (top.OptionsMenu is Android.Views.Menu menu)
-                    foreach (var item in menu.Items.Where(i => i.IsVisible))
-                        sb.AppendLine("menu " + (ResourceMap.IdName(item.ItemId) ?? item.ItemId.ToString()) + (item.TitleFormatted != null ? " \"" + item.TitleFormatted + "\"" : "") + (item.IsEnabled ? "" : " (disabled)"));
+                    DescribeMenu(menu, 0, sb);
             }
             if (TopDialog is AlertDialog d)
             {
                 sb.AppendLine("dialog \"" + d.Title + "\"" + (d.Message != null ? " \"" + d.Message.Replace("\n", "\\n") + "\"" : ""));
-                foreach (var b in d.Buttons)
+                foreach (var b in d.Buttons.Reverse())
                     sb.AppendLine($"  dialog {-b.Key}: \"{b.Value.text}\"");
             }
             foreach (var n in TakeNotes())
@@ -629,6 +645,11 @@ namespace AndroidStandIn
                     sb.Append(" (disabled)");
                 sb.AppendLine();
             }
+            if (view is Google.Android.Material.Navigation.NavigationView nav)
+                DescribeMenu((Android.Views.Menu)nav.Menu, depth + 1, sb);
+            if (view is AutoCompleteTextView actv && actv.IsPopupShowing && actv.Adapter != null)
+                for (int i = 0; i < Math.Min(actv.Adapter.Count, MaxItems); i++)
+                    sb.Append(' ', depth * 2 + 2).AppendLine($"suggestion {i}: \"{actv.Adapter.GetItem(i)}\"");
             if (view is not ViewGroup g)
                 return;
             foreach (var c in g.Children.ToArray())
@@ -638,6 +659,19 @@ namespace AndroidStandIn
                 if (g is AndroidX.ViewPager.Widget.ViewPager vp && vp.IsOffscreen(c))
                     continue;
                 Describe(c, print ? depth + 1 : depth, sb);
+            }
+        }
+
+        static void DescribeMenu(Android.Views.Menu menu, int depth, StringBuilder sb)
+        {
+            foreach (var item in menu.Items.Where(i => i.IsVisible))
+            {
+                sb.Append(' ', depth * 2).Append("menu ").Append(ResourceMap.IdName(item.ItemId) ?? item.ItemId.ToString());
+                if (item.TitleFormatted != null)
+                    sb.Append(" \"").Append(item.TitleFormatted).Append('"');
+                sb.AppendLine(item.IsEnabled ? "" : " (disabled)");
+                if (item.ActionView != null)
+                    Describe(item.ActionView, depth + 1, sb);
             }
         }
 
