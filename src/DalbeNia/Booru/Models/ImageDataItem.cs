@@ -36,6 +36,11 @@ namespace DalbeNia.Booru.Models
             HadAlreadyBeenDownloadedOrQueued = true;
         }
 
+        /// <summary>
+        /// How many thumbnails one screen shows; fetching ahead is measured in screens of it.
+        /// </summary>
+        internal static int OnScreenAmount { get; set; } = 30;
+
         internal BooruReference BooruReference { get; set; }
 
         internal BooruProfile BooruProfile { get; set; }
