@@ -95,7 +95,7 @@ namespace Servers.Backend
             server.printCaptchas = true;
             var booruPort = Array.IndexOf(args, "--booru-port") is var at and >= 0 ? int.Parse(args[at + 1]) : 18101;
             server.AddBoorus(BooruSites.Sites.Select((s, i) => ($"127.0.0.1:{booruPort + i}", s.Adapter)));
-            Console.WriteLine($"Back-end: BOORUNAV_API_URL={server.ApiUrl} (certificate {LoopbackCertificate.FilePath})");
+            Console.WriteLine($"back-end: BOORUNAV_API_URL={server.ApiUrl} BOORUNAV_FALLBACK_API_URL={server.ApiUrl} BOORUNAV_SITE_URL={server.BaseUrl} (certificate {LoopbackCertificate.FilePath})");
             await server.app.WaitForShutdownAsync().ConfigureAwait(false);
         }
 
@@ -394,7 +394,7 @@ namespace Servers.Backend
             }
             if (printCaptchas)
             {
-                Console.WriteLine($"Back-end captcha {key}: {answer}");
+                Console.WriteLine($"back-end captcha {key}: {answer}");
             }
             return Results.Json(new JsonObject { ["Key"] = key, ["Data"] = Convert.ToBase64String(TagServices.Png("captcha" + answer, 120, 40)) }, Plain);
         }
