@@ -204,9 +204,9 @@ namespace BooruNav.Droid
                 {
                     // When the command cannot run, the save item is still consumed and the screen
                     // stays open, so the user can fix the input.
-                    if (ViewModel.SaveProfileCommand.CanExecute())
+                    if (ViewModel.SaveProfileCommand.CanExecute(null))
                     {
-                        ViewModel.SaveProfileCommand.Execute();
+                        ViewModel.SaveProfileCommand.Execute(null);
                         // Leaving through OnBackPressed makes OnDestroy pop this view model from
                         // the stack.
                         OnBackPressed();
@@ -392,9 +392,9 @@ namespace BooruNav.Droid
             {
                 if (item.ItemId == Resource.Id.action_set)
                 {
-                    if (ViewModel.SetTagsCommand.CanExecute())
+                    if (ViewModel.SetTagsCommand.CanExecute(null))
                     {
-                        ViewModel.SetTagsCommand.Execute();
+                        ViewModel.SetTagsCommand.Execute(null);
                         // ClearTop with SingleTop reuses the running MainActivity and finishes the
                         // activities above it, so the tags are applied as a new search rather than
                         // stacking another home screen.
@@ -585,9 +585,9 @@ namespace BooruNav.Droid
             {
                 if (item.ItemId == Resource.Id.action_set)
                 {
-                    if (ViewModel.SetTagsCommand.CanExecute())
+                    if (ViewModel.SetTagsCommand.CanExecute(null))
                     {
-                        ViewModel.SetTagsCommand.Execute();
+                        ViewModel.SetTagsCommand.Execute(null);
                         // Unlike the view-tags screen, applying here only returns to the previous
                         // screen and leaves the navigation stack as it is.
                         OnBackPressed();

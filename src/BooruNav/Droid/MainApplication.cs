@@ -191,7 +191,7 @@ namespace BooruNav.Droid
                                     // Downloads runs on an engine overridden with the download
                                     // items, so its context lists downloads, not the browsed
                                     // posts.
-                                    return newViewModel.Activate(State.ApplicationEngine.RestoringNavigationContext = new NavigationContext() { Engine = State.ApplicationEngine.RestoringNavigationEngine.ItemsOverride(DownloadsSummary.DownloadsItems), ContextItems = DownloadsSummary.DownloadsItems }, onSuccess, onFail);
+                                    return newViewModel.Activate(State.ApplicationEngine.RestoringNavigationContext = new NavigationContext() { Engine = State.ApplicationEngine.RestoringNavigationEngine.ItemsOverride(Services.DownloadManager.DownloadsSummary.DownloadsItems), ContextItems = Services.DownloadManager.DownloadsSummary.DownloadsItems }, onSuccess, onFail);
                                 });
                             }
                         }

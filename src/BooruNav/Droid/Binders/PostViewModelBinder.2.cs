@@ -75,6 +75,11 @@ namespace BooruNav.Droid.Binders
 
         #region Settings Changed
 
+        /// <summary>
+        /// No layout has this button, so it stays null; SettingsChanged, the only caller, is never subscribed.
+        /// </summary>
+        private View shareGroupButton;
+
         public void UpdateShareGroupButtonEnabled()
         {
             Marshaller.MarshalTask(() =>

@@ -745,7 +745,7 @@ namespace BooruNav.Droid.Binders
         /// </summary>
         private void InstantiateVideoView()
         {
-            if (videoView != null)
+            if (this.videoView != null)
             {
                 zoomThumbnailDataView.SetImageBitmap(null);
                 zoomMediumImageDataView.SetImageBitmap(null);
@@ -2172,5 +2172,6 @@ namespace BooruNav.Droid.Binders
         /// </summary>
         public bool CanBeUsed() => zoomFrameLayout != null && zoomThumbnailDataView != null && zoomMediumImageDataView != null && zoomZoomImageDataView != null;
         public bool NeedsView() => zoomFrameLayout == null || zoomThumbnailDataView == null || zoomMediumImageDataView == null || zoomZoomImageDataView == null;
+        public bool OwnsObject(object obj) => BoundItem == obj;
     }
 }
