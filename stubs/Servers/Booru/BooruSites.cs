@@ -1,15 +1,12 @@
 // Stand-in for the booru sites, which can't be had here: one corpus of posts (corpus.json) served
 // in every dialect that an adapter in DalbeNia/BooruClient/Models/BooruAPIHandlers reads, one
 // loopback port per site. The sites whose adapters force https for post pages answer https, with
-// the loopback certificate (LoopbackCertificate), which clients trust through SSL_CERT_DIR.
+// the servers' loopback certificate.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
@@ -76,7 +73,6 @@ namespace Servers.Booru
                 sitesByPort.Add(firstPort == 0 ? FreePort() : firstPort + i, Sites[i].Name);
 
             var certificate = LoopbackCertificate.Get();
-
             var builder = WebApplication.CreateSlimBuilder();
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             builder.WebHost.ConfigureKestrel(kestrel =>

@@ -336,6 +336,8 @@ namespace BooruNav.Droid.Binders
         /// </summary>
         public bool IsBound => BoundItem != null;
 
+        public bool OwnsObject(object obj) => obj == postViewModel;
+
         /// <summary>
         /// These tables are static and shared by every binder. Each action gets the binder as a
         /// parameter, so the tables are filled once and never capture an instance. Adding a key a
@@ -2172,6 +2174,5 @@ namespace BooruNav.Droid.Binders
         /// </summary>
         public bool CanBeUsed() => zoomFrameLayout != null && zoomThumbnailDataView != null && zoomMediumImageDataView != null && zoomZoomImageDataView != null;
         public bool NeedsView() => zoomFrameLayout == null || zoomThumbnailDataView == null || zoomMediumImageDataView == null || zoomZoomImageDataView == null;
-        public bool OwnsObject(object obj) => BoundItem == obj;
     }
 }
