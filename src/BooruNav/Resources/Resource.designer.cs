@@ -20,91 +20,82 @@ namespace BooruNav.Droid
 		{
 			
 			// aapt resource value: 0x7F070000
-			public const int customborder_edittext = 2131165184;
+			public const int download_solid = 2131165184;
 			
 			// aapt resource value: 0x7F070001
-			public const int customborder_webview_viewport = 2131165185;
+			public const int file_download_duotone = 2131165185;
 			
 			// aapt resource value: 0x7F070002
-			public const int download_solid = 2131165186;
+			public const int file_duotone = 2131165186;
 			
 			// aapt resource value: 0x7F070003
-			public const int file_download_duotone = 2131165187;
+			public const int file_image_duotone = 2131165187;
 			
 			// aapt resource value: 0x7F070004
-			public const int file_duotone = 2131165188;
+			public const int file_video_duotone = 2131165188;
 			
 			// aapt resource value: 0x7F070005
-			public const int file_image_duotone = 2131165189;
+			public const int gif_24px = 2131165189;
 			
 			// aapt resource value: 0x7F070006
-			public const int file_video_duotone = 2131165190;
+			public const int heart_icon = 2131165190;
 			
 			// aapt resource value: 0x7F070007
-			public const int gif_24px = 2131165191;
+			public const int heart_solid = 2131165191;
 			
 			// aapt resource value: 0x7F070008
-			public const int heart_icon = 2131165192;
+			public const int ic_arrow_back_white = 2131165192;
 			
 			// aapt resource value: 0x7F070009
-			public const int heart_solid = 2131165193;
+			public const int ic_launcher = 2131165193;
 			
 			// aapt resource value: 0x7F07000A
-			public const int ic_arrow_back_white = 2131165194;
+			public const int ic_menu_cancel = 2131165194;
 			
 			// aapt resource value: 0x7F07000B
-			public const int ic_launcher = 2131165195;
+			public const int ic_menu_save = 2131165195;
 			
 			// aapt resource value: 0x7F07000C
-			public const int ic_menu_cancel = 2131165196;
+			public const int ic_menu_settings = 2131165196;
 			
 			// aapt resource value: 0x7F07000D
-			public const int ic_menu_save = 2131165197;
+			public const int ic_menu_tags = 2131165197;
 			
 			// aapt resource value: 0x7F07000E
-			public const int ic_menu_settings = 2131165198;
+			public const int ic_more_vert_animated = 2131165198;
 			
 			// aapt resource value: 0x7F07000F
-			public const int ic_menu_tags = 2131165199;
+			public const int icon_arrow_down = 2131165199;
 			
 			// aapt resource value: 0x7F070010
-			public const int ic_more_vert_animated = 2131165200;
+			public const int icon_arrow_up = 2131165200;
 			
 			// aapt resource value: 0x7F070011
-			public const int icon_arrow_down = 2131165201;
+			public const int image_24px = 2131165201;
 			
 			// aapt resource value: 0x7F070012
-			public const int icon_arrow_up = 2131165202;
+			public const int info_icon = 2131165202;
 			
 			// aapt resource value: 0x7F070013
-			public const int image_24px = 2131165203;
+			public const int overflow_drawable = 2131165203;
 			
 			// aapt resource value: 0x7F070014
-			public const int info_icon = 2131165204;
+			public const int progress_bar_layered_material = 2131165204;
 			
 			// aapt resource value: 0x7F070015
-			public const int overflow_drawable = 2131165205;
+			public const int round_background = 2131165205;
 			
 			// aapt resource value: 0x7F070016
-			public const int progress_bar_layered_material = 2131165206;
+			public const int star_icon = 2131165206;
 			
 			// aapt resource value: 0x7F070017
-			public const int relativelayout_viewport_border = 2131165207;
+			public const int triangle_exclamation_duotone = 2131165207;
 			
 			// aapt resource value: 0x7F070018
-			public const int round_background = 2131165208;
+			public const int unknown_imagetype_24px = 2131165208;
 			
 			// aapt resource value: 0x7F070019
-			public const int star_icon = 2131165209;
-			
-			// aapt resource value: 0x7F07001A
-			public const int triangle_exclamation_duotone = 2131165210;
-			
-			// aapt resource value: 0x7F07001B
-			public const int unknown_imagetype_24px = 2131165211;
-			
-			// aapt resource value: 0x7F07001C
-			public const int video_24px = 2131165212;
+			public const int video_24px = 2131165209;
 			
 			private Drawable()
 			{
