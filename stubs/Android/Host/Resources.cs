@@ -255,6 +255,8 @@ namespace AndroidStandIn
                 view.Visibility = ParseVisibility(visibility);
             if (attrs["enabled"] is string enabled)
                 view.Enabled = enabled != "false";
+            if (attrs["tag"] is string tag)
+                view.Tag = tag;
             if (attrs["background"] is string background)
                 view.Background = ParseDrawable(context, background);
             if (attrs["padding"] is string padding)
