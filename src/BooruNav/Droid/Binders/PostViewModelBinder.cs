@@ -747,7 +747,7 @@ namespace BooruNav.Droid.Binders
         /// </summary>
         private void InstantiateVideoView()
         {
-            if (videoView != null)
+            if (this.videoView != null)
             {
                 zoomThumbnailDataView.SetImageBitmap(null);
                 zoomMediumImageDataView.SetImageBitmap(null);
