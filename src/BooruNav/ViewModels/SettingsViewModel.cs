@@ -108,11 +108,14 @@ namespace BooruNav.ViewModels
 
             this.navigationContext = navigationContext;
 
-            // A JSON round trip into a new set fills the groups it already links to itself. The
-            // session state (tags and page) stays shared with the live set.
+            // A JSON round trip into a new set fills the groups it already links to itself; its
+            // profiles' handlers get the copy, as loaded ones get the loaded set. The session state
+            // (tags and page) stays shared with the live set.
             var copy = new SettingsSet();
             JsonConvert.PopulateObject(JsonConvert.SerializeObject(State.SettingsSet), copy);
             copy.RuntimeSettings = State.SettingsSet.RuntimeSettings;
+            foreach (var profile in copy.CloudSettings.BooruProfiles.Where(p => p.BooruAPIHandler != null))
+                profile.BooruAPIHandler.Initialize(copy, profile);
             SettingsSet = copy;
             savedThemeKind = copy.DeviceSettings.SelectedThemeKind;
             LastKnownOrientation = State.Screen.Orientation;
