@@ -1,3 +1,4 @@
+using BooruNav.Models.Settings;
 using DalbeNia.Enums;
 using DalbeNia.Services;
 using System;
@@ -14,7 +15,7 @@ using Xunit;
 
 namespace BooruNav.Tests
 {
-    // Web, downloads and settings persistence against a listener on 127.0.0.1.
+    // Web and downloads against a listener on 127.0.0.1.
     public class ServicesTests
     {
         // Answers one bodiless request on 127.0.0.1 with the given status and body, then closes.
@@ -97,6 +98,50 @@ namespace BooruNav.Tests
             Assert.Equal(body, ((MemoryStream)result.Result).ToArray());
             Assert.Equal((body.Length, body.Length, 100d), reports.Last());
             Assert.True(reports.Count > 1);
+        }
+    }
+
+    // FileManager keeps its folders under the stand-in device's data folder; the device is
+    // process-wide, so this runs apart from other tests.
+    [CollectionDefinition(nameof(SettingsPersistenceTests), DisableParallelization = true)]
+    public class SettingsPersistenceCollection { }
+
+    [Android.App.Activity(MainLauncher = true)]
+    public class BlankLauncherActivity : Android.App.Activity { }
+
+    [Collection(nameof(SettingsPersistenceTests))]
+    public class SettingsPersistenceTests
+    {
+        [Fact]
+        public async Task Settings_SurviveSaveAndLoad()
+        {
+            string dataFolder = Path.Combine(Path.GetTempPath(), "settings-" + Guid.NewGuid());
+            try
+            {
+                using (AndroidStandIn.Device.Start(typeof(BlankLauncherActivity).Assembly, dataFolder))
+                {
+                    await FileManager.Preinitialize();
+
+                    SettingsSet first = await SettingsManager.LoadSettings();
+                    first.CloudSettings.LatestNewsRead = 7;
+                    first.DeviceSettings.UseTagsHistory = false;
+                    await SettingsManager.SaveSettings(first);
+                    SettingsSet loaded = await SettingsManager.LoadSettings();
+
+                    Assert.True(SettingsManager.IsDefaultSafebooru(loaded.LocalSettings.SelectedBooruProfileItem));
+                    Assert.Equal(7, loaded.CloudSettings.LatestNewsRead);
+                    Assert.False(loaded.DeviceSettings.UseTagsHistory);
+
+                    // A write cut short leaves only the backup of the last complete file.
+                    string file = FileManager.GetItemPath(AppFolder.Settings, "settings");
+                    File.Move(file, file + ".bak");
+                    Assert.Equal(7, (await SettingsManager.LoadSettings()).CloudSettings.LatestNewsRead);
+                }
+            }
+            finally
+            {
+                Directory.Delete(dataFolder, true);
+            }
         }
     }
 }
