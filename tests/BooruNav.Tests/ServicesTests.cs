@@ -19,7 +19,7 @@ namespace BooruNav.Tests
     public class ServicesTests
     {
         // Answers one bodiless request on 127.0.0.1 with the given status and body, then closes.
-        private static Uri ServeOnce(int status, byte[] body)
+        internal static Uri ServeOnce(int status, byte[] body)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -101,17 +101,34 @@ namespace BooruNav.Tests
         }
     }
 
-    // FileManager keeps its folders under the stand-in device's data folder; the device is
-    // process-wide, so this runs apart from other tests.
-    [CollectionDefinition(nameof(SettingsPersistenceTests), DisableParallelization = true)]
-    public class SettingsPersistenceCollection { }
+    // These change process-wide state (the stand-in device whose data folder FileManager uses,
+    // an environment setting), so they run apart from other tests.
+    [CollectionDefinition(nameof(ServicesAloneTests), DisableParallelization = true)]
+    public class ServicesAloneCollection { }
 
     [Android.App.Activity(MainLauncher = true)]
     public class BlankLauncherActivity : Android.App.Activity { }
 
-    [Collection(nameof(SettingsPersistenceTests))]
-    public class SettingsPersistenceTests
+    [Collection(nameof(ServicesAloneTests))]
+    public class ServicesAloneTests
     {
+        [Fact]
+        public async Task BooruClient_SendsMappedHostsToTheirSetting()
+        {
+            Uri uri = ServicesTests.ServeOnce(200, Encoding.UTF8.GetBytes("mapped"));
+            string previous = Environment.GetEnvironmentVariable("BOORUNAV_HOST_MAP");
+            Environment.SetEnvironmentVariable("BOORUNAV_HOST_MAP", $"site.invalid=http://127.0.0.1:{uri.Port}");
+            try
+            {
+                using HttpClient client = Web.GetNewHttpClient(null);
+                Assert.Equal("mapped", await Web.GetURLContentV2(client, new HttpRequestMessage(HttpMethod.Get, "https://site.invalid/index.php")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("BOORUNAV_HOST_MAP", previous);
+            }
+        }
+
         [Fact]
         public async Task Settings_SurviveSaveAndLoad()
         {
