@@ -7,11 +7,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace Servers.Booru
@@ -91,7 +91,7 @@ namespace Servers.Booru
         }
 
         /// <summary>
-        /// Runs the sites until the process ends; "--booru-port N" sets the first port (18101).
+        /// Runs the sites until the process is stopped; "--booru-port N" sets the first port (18101).
         /// </summary>
         public static async Task RunAsync(string[] args)
         {
@@ -99,7 +99,7 @@ namespace Servers.Booru
             var sites = await StartAsync(index >= 0 ? int.Parse(args[index + 1]) : 18101);
             foreach (var site in Sites)
                 Console.WriteLine($"booru site {site.Name} ({site.Adapter}): {sites.Urls[site.Name]}");
-            await Task.Delay(Timeout.Infinite);
+            await sites.app.WaitForShutdownAsync();
         }
 
         public async ValueTask DisposeAsync()
