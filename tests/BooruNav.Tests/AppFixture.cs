@@ -1,0 +1,81 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using AndroidStandIn;
+using BooruNav.Droid;
+using Servers;
+using Servers.Booru;
+using BackendServer = Servers.Backend.BackendServer;
+using Xunit;
+
+namespace BooruNav.Tests
+{
+    // The app's start-up state is process-wide, so the app starts once for the test process, on
+    // the stand-in device, against the local servers; every test that uses it runs in this
+    // collection, one at a time, and leaves the app on the main screen.
+    [CollectionDefinition(nameof(AppCollection), DisableParallelization = true)]
+    public class AppCollection : ICollectionFixture<AppFixture> { }
+
+    public sealed class AppFixture : IAsyncLifetime
+    {
+        public Device Device { get; private set; }
+        public Shell Shell { get; private set; }
+        public BooruSites Sites { get; private set; }
+        public BackendServer Backend { get; private set; }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public async Task InitializeAsync()
+        {
+            LoopbackCertificate.Get();
+            var port = FreePort();
+            Sites = await BooruSites.StartAsync();
+            Environment.SetEnvironmentVariable("BOORUNAV_API_URL", $"https://127.0.0.1:{port}/api");
+            Environment.SetEnvironmentVariable("BOORUNAV_FALLBACK_API_URL", $"https://127.0.0.1:{port}/api");
+            Environment.SetEnvironmentVariable("BOORUNAV_SITE_URL", $"https://127.0.0.1:{port}/");
+            // The profile made on first run names safebooru.org: the local Gelbooru-dialect site answers.
+            Environment.SetEnvironmentVariable("BOORUNAV_HOST_MAP", "safebooru.org=" + Sites.Urls["gelbooru"]);
+            Backend = await BackendServer.StartAsync(port);
+
+            Device = Device.Start(typeof(State).Assembly, Path.Combine(Path.GetTempPath(), "boorunav-app-" + Guid.NewGuid()));
+            Shell = new Shell(Device);
+            await WaitFor(() => Device.TopActivity is MainActivity, 90);
+        }
+
+        public async Task DisposeAsync()
+        {
+            Device?.Dispose();
+            if (Backend != null)
+                await Backend.DisposeAsync();
+            if (Sites != null)
+                await Sites.DisposeAsync();
+        }
+
+        // Runs launcher commands; each waits until the app is idle. Returns the last screen.
+        public string Run(params string[] commands)
+        {
+            string screen = null;
+            foreach (var command in commands)
+            {
+                screen = Shell.Execute(command);
+                Assert.DoesNotContain("error:", screen);
+            }
+            return screen;
+        }
+
+        public async Task WaitFor(Func<bool> condition, int seconds = 60)
+        {
+            for (var deadline = DateTime.Now.AddSeconds(seconds); !condition(); await Task.Delay(50))
+                Assert.True(DateTime.Now < deadline, "timed out: " + Device.Describe() + string.Join(" | ", Device.Errors));
+        }
+    }
+}
