@@ -10,6 +10,9 @@ using Servers.Booru;
 using BackendServer = Servers.Backend.BackendServer;
 using Xunit;
 
+// The app, its settings and the server addresses are process-wide: test classes run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace BooruNav.Tests
 {
     // The app's start-up state is process-wide, so the app starts once for the test process, on
