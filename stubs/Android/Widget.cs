@@ -153,13 +153,44 @@ namespace Android.Widget
         public AutoCompleteTextView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { }
         protected AutoCompleteTextView(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
-        public IListAdapter Adapter { get; set; }
+        IListAdapter adapter;
+        public IListAdapter Adapter
+        {
+            get => adapter;
+            set
+            {
+                if (adapter is BaseAdapter o)
+                    o.DataSetChanged -= AdapterDataSetChanged;
+                adapter = value;
+                if (adapter is BaseAdapter n)
+                    n.DataSetChanged += AdapterDataSetChanged;
+            }
+        }
         public int Threshold { get; set; } = 2;
         public bool IsPopupShowing { get; private set; }
         public event EventHandler<AdapterView.ItemClickEventArgs> ItemClick;
 
-        public void ShowDropDown() => IsPopupShowing = true;
+        /// <summary>The drop-down's rows: the adapter builds one view for each suggestion shown.</summary>
+        public void ShowDropDown()
+        {
+            IsPopupShowing = true;
+            for (int i = 0; adapter != null && i < Math.Min(adapter.Count, Device.MaxItems); i++)
+                adapter.GetView(i, null, dropDown ??= new ListView(Context));
+        }
         public void DismissDropDown() => IsPopupShowing = false;
+        ListView dropDown;
+
+        /// <summary>As Android's drop-down observer: a change of the suggestions (posted to the UI thread) opens or closes the drop-down.</summary>
+        void AdapterDataSetChanged() => Device.Require().Post(() =>
+        {
+            if (adapter != null && adapter.Count > 0 && (Text ?? "").Length >= Threshold)
+            {
+                if (HasFocus)
+                    ShowDropDown();
+            }
+            else if (IsPopupShowing)
+                DismissDropDown();
+        });
 
         /// <summary>Typed text of at least Threshold characters is filtered through the adapter's filter; results open the drop-down.</summary>
         internal override void OnTextChanged(string now)
@@ -171,7 +202,7 @@ namespace Android.Widget
                 IsPopupShowing = false;
                 return;
             }
-            filter.InvokeFilter(now, count => IsPopupShowing = count > 0 && HasFocus);
+            filter.InvokeFilter(now, count => { if (count > 0 && HasFocus) ShowDropDown(); else DismissDropDown(); });
         }
 
         bool completing;

@@ -1,0 +1,197 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Android.Views;
+using Android.Widget;
+using AndroidX.RecyclerView.Widget;
+using BooruNav.Droid;
+using BooruNav.Droid.Adapters;
+using BooruNav.ViewModels;
+using DalbeNia.Booru.Models;
+using Xunit;
+
+namespace BooruNav.Tests
+{
+    // Jobs 11, 12, 13 (Set Tags), 21 (View Tags) and the tag-suggestion rules, on the running app.
+    [Collection(nameof(AppCollection))]
+    public class TagsJobsTests
+    {
+        readonly AppFixture app;
+        public TagsJobsTests(AppFixture app) { this.app = app; }
+
+        ThumbnailGridAdapter<MainViewModel> Grid() =>
+            (ThumbnailGridAdapter<MainViewModel>)app.Device.Run(() => ((RecyclerView)app.Device.FindView("rvImageGrid")).GetAdapter());
+
+        T TopViewModel<T>() => (T)(object)State.NavigationStack.Last();
+
+        // The row of a tag in the Set Tags / View Tags list, found by the text its button shows.
+        LinearLayout Row(string list, string text) => app.Device.Run(() =>
+        {
+            var listView = (ViewGroup)app.Device.FindView(list);
+            return Enumerable.Range(0, listView.ChildCount).Select(i => listView.GetChildAt(i)).OfType<LinearLayout>()
+                .FirstOrDefault(row => Enumerable.Range(0, row.ChildCount).Select(i => row.GetChildAt(i))
+                    .OfType<Button>().Any(b => b.Text == text));
+        });
+
+        // Taps a tag's text, then (when given) one of the buttons that appear: 0 is blacklist, 2 delete.
+        void TapTag(string list, string text, int? button = null)
+        {
+            var row = Row(list, text) ?? throw new Exception(text + " not listed: " + app.Device.Describe());
+            app.Device.Run(() => Enumerable.Range(0, row.ChildCount).Select(i => row.GetChildAt(i)).OfType<Button>().First(b => b.Text == text).PerformClick());
+            app.Device.WaitIdle();
+            if (button is int index)
+            {
+                app.Device.Run(() => row.GetChildAt(index).PerformClick());
+                app.Device.WaitIdle();
+            }
+        }
+
+        List<string> Search() => State.SettingsSet.RuntimeSettings.Tags.Select(t => t.CompositeText).ToList();
+
+        void SetSearch(params string[] tags)
+        {
+            State.SettingsSet.RuntimeSettings.Tags = new System.Collections.ObjectModel.ObservableCollection<TagReference>(
+                tags.Select(t => new TagReference { CompositeText = t }));
+            State.SettingsSet.RuntimeSettings.StartFromPage = 0;
+        }
+
+
+        MainViewModel Main() => (MainViewModel)State.NavigationStack.First();
+
+        // Puts a search in force the way Set does, and waits for the grid to refill.
+        async Task ApplySearch(params string[] tags)
+        {
+            SetSearch(tags);
+            State.ApplicationEngine.ChainPerformFastBooruAPISwitching(Main().NavigationContext.Engine);
+            await app.WaitFor(() => app.Device.TopActivity is MainActivity && Grid()?.Items?.Count > 0
+                && app.Device.Run(() => Grid().Items.All(post => tags.All(tag => post.Tags.Any(t => t.Text == tag)))));
+        }
+
+        // Job 11: tags are selected, excluded with "-", removed one by one and all at once (an
+        // excluded tag stays); leaving with Back keeps the saved search as it was.
+        [Fact]
+        public async Task SetTags_EditList_SelectExcludeRemoveClear()
+        {
+            SetSearch("fox");
+            app.Run("menu action_set_tags", "type actv_enter_new_tag Long_Hair ", "tap btn_add_new_tag",
+                "type actv_enter_new_tag night", "tap btn_add_new_tag");
+            var vm = TopViewModel<SetTagsViewModel>();
+            Assert.Equal(new[] { "fox", "long hair", "night" }, vm.CurrentlyUsingTags.Select(t => t.CompositeText).OrderBy(t => t));
+
+            TapTag("lvCurrentlyUsingTags", "night", 0);
+            Assert.NotNull(Row("lvCurrentlyUsingTags", "-night"));
+            TapTag("lvCurrentlyUsingTags", "long hair", 2);
+            Assert.Null(Row("lvCurrentlyUsingTags", "long hair"));
+
+            app.Run("tap btn_remove_all_tags");
+            Assert.Equal(new[] { "-night" }, vm.CurrentlyUsingTags.Select(t => t.CompositeText));
+
+            app.Run("back");
+            await app.WaitFor(() => app.Device.TopActivity is MainActivity);
+            Assert.Equal(new[] { "fox" }, Search());
+        }
+
+        // Job 12: the page is typed (counted from 1) or dragged on the slider in 200-page
+        // windows, the input mode is remembered, Zero page resets it, and the search starts there.
+        [Fact]
+        public async Task SetTags_ChooseStartPage_TextSliderZero_SearchStartsThere()
+        {
+            var slider = State.SettingsSet.DeviceSettings.UsePagingSlider;
+            SetSearch();
+            app.Run("menu action_set_tags");
+            var vm = TopViewModel<SetTagsViewModel>();
+            if (slider)
+                app.Run("tap iv_change_to_textinput");
+            Assert.False(State.SettingsSet.DeviceSettings.UsePagingSlider);
+
+            app.Run("type et_start_from_page 451");
+            Assert.Equal((450, 400, 599), (vm.StartFromPage, vm.MinPage, vm.MaxPage));
+            var screen = app.Run("tap iv_change_to_seekbar");
+            Assert.True(State.SettingsSet.DeviceSettings.UsePagingSlider);
+            Assert.Contains("skb_start_from_page SeekBar \"50/199\"", screen);
+            app.Run("seek skb_start_from_page 10");
+            Assert.Equal(410, vm.StartFromPage);
+            app.Run("tap btn_zero_page");
+            Assert.Equal((0, 0, 399), (vm.StartFromPage, vm.MinPage, vm.MaxPage));
+
+            app.Run("seek skb_start_from_page 1", "menu action_set");
+            await app.WaitFor(() => app.Device.TopActivity is MainActivity && Grid()?.Items?.Count > 0);
+            Assert.Equal(1, State.SettingsSet.RuntimeSettings.StartFromPage);
+            Assert.Equal(1, app.Device.Run(() => Grid().Items.First().PageNumber));
+
+            State.SettingsSet.DeviceSettings.UsePagingSlider = slider;
+            await ApplySearch();
+        }
+
+        // Job 13: Set saves the edited list (an excluded tag included) and the page, counts the
+        // new tags in the history, and the grid reloads with the posts of the new search.
+        [Fact]
+        public async Task SetTags_Set_RunsTheSearch_AndCountsNewTagsInHistory()
+        {
+            await ApplySearch("fox");
+            app.Run("menu action_set_tags", "tap btn_remove_all_tags", "type actv_enter_new_tag long_hair", "tap btn_add_new_tag",
+                "type actv_enter_new_tag night", "tap btn_add_new_tag");
+            TapTag("lvCurrentlyUsingTags", "night", 0);
+            app.Run("menu action_set");
+
+            await app.WaitFor(() => app.Device.TopActivity is MainActivity && Grid()?.Items?.Count > 0
+                && app.Device.Run(() => Grid().Items.All(post => post.Tags.Any(t => t.Text == "long hair") && !post.Tags.Any(t => t.Text == "night"))));
+            Assert.Equal(new[] { "-night", "long hair" }, Search().OrderBy(t => t));
+            Assert.Equal(0, State.SettingsSet.RuntimeSettings.StartFromPage);
+            Assert.Contains(Services.TagsHistoryManager.GetTagRecordsForInput("long", 5), r => r.Text == "long hair");
+        }
+
+        // Job 21: from a post, View Tags lists its tags with the search's own preselected; a tag
+        // of the post is selected, the search tag deselected, and Set returns to the one main
+        // screen with a new search from page 0.
+        [Fact]
+        public async Task ViewTags_SearchByPostTags_ReturnsToMainWithNewSearch()
+        {
+            await ApplySearch("fox");
+            State.SettingsSet.RuntimeSettings.StartFromPage = 3;
+            var thumbnail = app.Device.Run(() => ((ViewGroup)((ViewGroup)app.Device.FindView("rvImageGrid")).GetChildAt(0)).GetChildAt(0));
+            app.Run("tap " + thumbnail.Id);
+            await app.WaitFor(() => app.Device.TopActivity is PostActivity);
+            var post = TopViewModel<PostViewModel>().SelectedItem;
+            var other = post.Tags.Select(t => t.Text).First(t => t != "fox");
+
+            app.Run("menu ViewTags");
+            await app.WaitFor(() => app.Device.TopActivity is ViewTagsActivity);
+            var vm = TopViewModel<ViewTagsViewModel>();
+            Assert.Equal(new[] { "fox" }, vm.CurrentlyUsingTags.Select(t => t.CompositeText));
+            Assert.Superset(post.Tags.Select(t => t.CompositeText).ToHashSet(), vm.ViewingTags.Where(t => !t.IsReadOnly && !t.IsTagSeparator).Select(t => t.CompositeText).ToHashSet());
+
+            TapTag("lvTags", other);
+            TapTag("lvTags", "fox", 2);
+            Assert.Equal(new[] { other }, vm.CurrentlyUsingTags.Select(t => t.CompositeText));
+            app.Run("menu action_set");
+
+            await app.WaitFor(() => app.Device.TopActivity is MainActivity && Grid()?.Items?.Count > 0
+                && app.Device.Run(() => Grid().Items.All(p => p.Tags.Any(t => t.Text == other))));
+            Assert.Single(app.Device.Activities);
+            Assert.Single(State.NavigationStack);
+            Assert.Equal(new[] { other }, Search());
+            Assert.Equal(0, State.SettingsSet.RuntimeSettings.StartFromPage);
+        }
+
+        // Job 10's suggestions: typing offers tags from the history and, without a suggestion
+        // server for the site, from the site's own autocomplete; picking one adds it.
+        [Fact]
+        public async Task SetTags_Suggestions_FromHistoryAndSite_PickAdds()
+        {
+            SetSearch();
+            Services.TagsHistoryManager.AddToUsageCountOf(new TagReference { CompositeText = "flower" });
+            app.Run("menu action_set_tags", "type actv_enter_new_tag f");
+            var vm = TopViewModel<SetTagsViewModel>();
+            await app.WaitFor(() => app.Device.Run(() => vm.TagSuggestions.Select(t => t.Text).ToList()) is var texts
+                && texts.FirstOrDefault() == "flower" && texts.Contains("fox"));
+
+            var position = app.Device.Run(() => vm.TagSuggestions.Select(t => t.Text).ToList().IndexOf("fox"));
+            app.Run("select actv_enter_new_tag " + position);
+            Assert.Equal(new[] { "fox" }, vm.CurrentlyUsingTags.Select(t => t.CompositeText));
+            app.Run("back");
+            await app.WaitFor(() => app.Device.TopActivity is MainActivity);
+        }
+    }
+}
