@@ -17,10 +17,14 @@ using Xunit;
 
 namespace BooruNav.Tests
 {
-    // The app's start-up state is process-wide, so this runs alone, with the start-up tests.
+    // The app's start-up state is process-wide, so this runs alone, with the start-up tests, on
+    // the app they launched.
     [Collection(nameof(StartupTests))]
     public class MainScreenTests
     {
+        readonly FirstLaunch firstLaunch;
+        public MainScreenTests(FirstLaunch firstLaunch) => this.firstLaunch = firstLaunch;
+
         static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -45,17 +49,9 @@ namespace BooruNav.Tests
         [Fact]
         public async Task MainGrid_ShowsLocalBooru_ThumbnailOpensPost_SetTagsSearchesByTag()
         {
-            LoopbackCertificate.Get();
-            var port = FreePort();
-            Environment.SetEnvironmentVariable("BOORUNAV_API_URL", $"https://127.0.0.1:{port}/api");
-            Environment.SetEnvironmentVariable("BOORUNAV_FALLBACK_API_URL", $"https://127.0.0.1:{port}/api");
-            Environment.SetEnvironmentVariable("BOORUNAV_SITE_URL", $"https://127.0.0.1:{port}/");
-            // The default profile names an outside host; its requests end at a dead local proxy.
-            System.Net.Http.HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:9", true);
-            await using var backend = await BackendServer.StartAsync(port);
             await using var sites = await BooruSites.StartAsync(FreePort());
 
-            using var device = Device.Start(typeof(State).Assembly, Path.Combine(Path.GetTempPath(), "boorunav-main-" + Guid.NewGuid()));
+            var device = firstLaunch.Device;
             await WaitFor(device, () => device.TopActivity is MainActivity);
 
             // A profile for the local Danbooru site, added and selected in Settings; each command

@@ -1,19 +1,98 @@
 using System;
 using System.Collections.Generic;
-using System.Threading;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
+using AndroidStandIn;
+using BooruNav.Droid;
 using BooruNav.Services;
+using BooruNav.ViewModels;
+using Servers;
+using BackendServer = Servers.Backend.BackendServer;
 using Xunit;
 
 namespace BooruNav.Tests
 {
-    // The app's start-up state is process-wide, so these tests run alone.
+    // The app's start-up state is process-wide, so these tests run alone, after the app's one
+    // first launch in this process (FirstLaunch), whichever test class runs first.
     [CollectionDefinition(nameof(StartupTests), DisableParallelization = true)]
-    public class StartupCollection { }
+    public class StartupCollection : ICollectionFixture<FirstLaunch> { }
+
+    // Job 1 on the device: the app is launched with the back-end down; what the splash shows is
+    // kept, then the back-end is started and Retry tapped, and the launch runs until the main
+    // screen is up. StartupTests checks what was seen; the other tests of the collection go on
+    // with this device, since the app starts only once per process.
+    public sealed class FirstLaunch : IAsyncLifetime
+    {
+        BackendServer backend;
+        internal Device Device { get; private set; }
+        internal string ErrorMessage, FirstAction;
+        internal bool CompletedWhileDown;
+
+        static async Task WaitFor(Func<bool> condition)
+        {
+            for (var deadline = DateTime.Now.AddSeconds(60); !condition(); await Task.Delay(50))
+                if (DateTime.Now > deadline)
+                    throw new TimeoutException(Device.Current?.Describe() + string.Join(" | ", Device.Current?.Errors ?? new()));
+        }
+
+        public async Task InitializeAsync()
+        {
+            LoopbackCertificate.Get();
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            Environment.SetEnvironmentVariable("BOORUNAV_API_URL", $"https://127.0.0.1:{port}/api");
+            Environment.SetEnvironmentVariable("BOORUNAV_FALLBACK_API_URL", $"https://127.0.0.1:{port}/api");
+            Environment.SetEnvironmentVariable("BOORUNAV_SITE_URL", $"https://127.0.0.1:{port}/");
+            // The default booru profile names an outside host; its requests end at a dead local
+            // proxy instead of leaving the machine.
+            System.Net.Http.HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:9", true);
+
+            var device = Device = Device.Start(typeof(State).Assembly, Path.Combine(Path.GetTempPath(), "boorunav-startup-" + Guid.NewGuid()));
+            await WaitFor(() => State.SplashViewModel?.IsError == true);
+            ErrorMessage = State.SplashViewModel.ErrorMessage;
+            FirstAction = State.SplashViewModel.TaskActions[0].Label;
+            CompletedWhileDown = SplashViewModel.IsLoadCompleted;
+
+            backend = await BackendServer.StartAsync(port);
+            device.Tap("btn_error_action_1");
+            await WaitFor(() => device.TopActivity is MainActivity);
+        }
+
+        public async Task DisposeAsync()
+        {
+            Device?.Dispose();
+            if (backend != null)
+                await backend.DisposeAsync();
+        }
+    }
 
     [Collection(nameof(StartupTests))]
     public class StartupTests
     {
+        readonly FirstLaunch firstLaunch;
+        public StartupTests(FirstLaunch firstLaunch) => this.firstLaunch = firstLaunch;
+
+        // With the back-end down the first stage fails with its message and offers Retry; once
+        // it is back, Retry resumes there, every stage passes, the load completes, and with
+        // nothing saved the restore-failure path opens the main screen.
+        [Fact]
+        public void FirstLaunch_BackEndDown_FirstStageFails_RetryResumesAndEveryStagePasses()
+        {
+            Assert.Equal("Failed to connect to the internet", firstLaunch.ErrorMessage);
+            Assert.Equal("Retry", firstLaunch.FirstAction);
+            Assert.False(firstLaunch.CompletedWhileDown);
+
+            Assert.True(SplashViewModel.IsLoadCompleted);
+            Assert.True(State.IsInitialized);
+            Assert.NotNull(State.SettingsSet);
+            Assert.True(State.NewsManager.NewsFetched);
+            Assert.True(State.ApplicationEngine.AttemptedRestore);
+        }
+
         // Pumps the scheduler the way the engine loop does until the condition holds.
         static async Task PumpUntil(Func<bool> condition)
         {
