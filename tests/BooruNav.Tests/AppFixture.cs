@@ -27,6 +27,8 @@ namespace BooruNav.Tests
         public Shell Shell { get; private set; }
         public BooruSites Sites { get; private set; }
         public BackendServer Backend { get; private set; }
+        internal string FirstStageError, FirstStageAction;
+        internal bool LoadCompletedWhileDown;
 
         public static int FreePort()
         {
@@ -47,10 +49,18 @@ namespace BooruNav.Tests
             Environment.SetEnvironmentVariable("BOORUNAV_SITE_URL", $"https://127.0.0.1:{port}/");
             // The profile made on first run names safebooru.org: the local Gelbooru-dialect site answers.
             Environment.SetEnvironmentVariable("BOORUNAV_HOST_MAP", "safebooru.org=" + Sites.Urls["gelbooru"]);
-            Backend = await BackendServer.StartAsync(port);
 
+            // The first launch finds the back-end down: stage 1 fails and the splash offers Retry
+            // (what it shows is kept for StartupTests). Then the back-end starts and Retry is tapped.
             Device = Device.Start(typeof(State).Assembly, Path.Combine(Path.GetTempPath(), "boorunav-app-" + Guid.NewGuid()));
             Shell = new Shell(Device);
+            await WaitFor(() => State.SplashViewModel?.IsError == true, 90);
+            FirstStageError = State.SplashViewModel.ErrorMessage;
+            FirstStageAction = State.SplashViewModel.TaskActions[0].Label;
+            LoadCompletedWhileDown = ViewModels.SplashViewModel.IsLoadCompleted;
+
+            Backend = await BackendServer.StartAsync(port);
+            Run("tap btn_error_action_1");
             await WaitFor(() => Device.TopActivity is MainActivity, 90);
         }
 
