@@ -8,7 +8,16 @@ using AndroidX.RecyclerView.Widget;
 using BooruNav.Droid;
 using BooruNav.Droid.Adapters;
 using BooruNav.ViewModels;
+using BooruNav.Models;
+using BooruNav.Models.Settings;
+using BooruNav.Services;
+using DalbeNia.Booru.Enums;
 using DalbeNia.Booru.Models;
+using DalbeNia.BooruClient.Interfaces.BooruAPIHandlers;
+using DalbeNia.BooruClient.Models.Settings;
+using DalbeNia.BooruClient.Services;
+using DalbeNia.Enums;
+using DalbeNia.Helpers;
 using Xunit;
 
 namespace BooruNav.Tests
@@ -139,7 +148,7 @@ namespace BooruNav.Tests
                 && app.Device.Run(() => Grid().Items.All(post => post.Tags.Any(t => t.Text == "long hair") && !post.Tags.Any(t => t.Text == "night"))));
             Assert.Equal(new[] { "-night", "long hair" }, Search().OrderBy(t => t));
             Assert.Equal(0, State.SettingsSet.RuntimeSettings.StartFromPage);
-            Assert.Contains(Services.TagsHistoryManager.GetTagRecordsForInput("long", 5), r => r.Text == "long hair");
+            Assert.Contains(TagsHistoryManager.GetTagRecordsForInput("long", 5), r => r.Text == "long hair");
         }
 
         // Job 21: from a post, View Tags lists its tags with the search's own preselected; a tag
@@ -181,7 +190,7 @@ namespace BooruNav.Tests
         public async Task SetTags_Suggestions_FromHistoryAndSite_PickAdds()
         {
             SetSearch();
-            Services.TagsHistoryManager.AddToUsageCountOf(new TagReference { CompositeText = "flower" });
+            TagsHistoryManager.AddToUsageCountOf(new TagReference { CompositeText = "flower" });
             app.Run("menu action_set_tags", "type actv_enter_new_tag f");
             var vm = TopViewModel<SetTagsViewModel>();
             await app.WaitFor(() => app.Device.Run(() => vm.TagSuggestions.Select(t => t.Text).ToList()) is var texts
@@ -190,6 +199,86 @@ namespace BooruNav.Tests
             var position = app.Device.Run(() => vm.TagSuggestions.Select(t => t.Text).ToList().IndexOf("fox"));
             app.Run("select actv_enter_new_tag " + position);
             Assert.Equal(new[] { "fox" }, vm.CurrentlyUsingTags.Select(t => t.CompositeText));
+            app.Run("back");
+            await app.WaitFor(() => app.Device.TopActivity is MainActivity);
+        }
+
+        // When the back-end has a suggestion server for the site, a user without a subscription
+        // gets its suggestions (tags seen with the typed one, not only those it starts with) in
+        // place of the site's, and tags already in the list are not offered.
+        [Fact]
+        public async Task SetTags_Suggestions_FromBackendServer_LeaveOutTagsInUse()
+        {
+            var fqdn = State.SettingsSet.LocalSettings.SelectedBooruProfileItem.FQDN;
+            var key = fqdn.GetChecksumFor(ChecksumAlgorithm.MD5);
+            app.Backend.AddBoorus(new[] { (fqdn, "Danbooru") });
+            State.NewsManager.AvailableTagsSuggestionsServers[key] = app.Backend.ApiUrl + "/tags";
+            try
+            {
+                SetSearch("highres");
+                app.Run("menu action_set_tags", "type actv_enter_new_tag fox");
+                var vm = TopViewModel<SetTagsViewModel>();
+                await app.WaitFor(() => app.Device.Run(() => vm.TagSuggestions.Any(t => !t.Text.StartsWith("fox"))));
+                Assert.DoesNotContain(app.Device.Run(() => vm.TagSuggestions.ToList()), t => t.Text == "highres");
+            }
+            finally
+            {
+                State.NewsManager.AvailableTagsSuggestionsServers.Remove(key);
+                app.Run("back");
+            }
+            await app.WaitFor(() => app.Device.TopActivity is MainActivity);
+        }
+
+        // The content filter's rating tag is listed read-only on both tag screens: it takes no
+        // selection, survives Remove all, and is never written into the search.
+        [Fact]
+        public void RatingTag_ReadOnly_NotSelectable_KeptByRemoveAll_NotSaved()
+        {
+            SetSearch("fox");
+            var settings = new SettingsSet();
+            settings.CloudSettings.SharedBoorusSettings.ContentFilter = StandardContentFilter.Safe;
+            var profile = new BooruProfile { Name = "d", FQDN = "127.0.0.1", BooruAPIHandler = BooruAPIHandlersManager.GetBooruAPIHandlerObjectFor("Danbooru") };
+            profile.BooruAPIHandler.Initialize(settings, profile);
+            NavigationContext Context() => new NavigationContext { Engine = new NavigationEngine(null, isBoundToSettings: false, canRun: false) { BooruProfile = profile } };
+
+            app.Device.Run(() =>
+            {
+                var setTags = new SetTagsViewModel();
+                Assert.True(setTags.Activate<SetTagsViewModel>(Context(), _ => true));
+                var rating = Assert.Single(setTags.ViewingTags, t => t.IsReadOnly);
+                Assert.Equal("rating:safe", rating.CompositeText);
+                Assert.False(setTags.SelectTagCommand.CanExecute(rating));
+                setTags.RemoveAllTagsCommand.Execute(null);
+                Assert.Equal(new[] { "rating:safe" }, setTags.ViewingTags.Where(t => !t.IsTagSeparator).Select(t => t.CompositeText));
+                Assert.Empty(setTags.CurrentlyUsingTags);
+
+                var post = new ImageDataItem { Tags = new List<TagReference> { new TagReference { CompositeText = "night" } } };
+                var viewTags = new ViewTagsViewModel();
+                var context = Context();
+                context.SelectedItem = post;
+                Assert.True(viewTags.Activate<ViewTagsViewModel>(context, _ => true));
+                rating = Assert.Single(viewTags.ViewingTags, t => t.IsReadOnly);
+                Assert.False(viewTags.SelectTagCommand.CanExecute(rating));
+                viewTags.RemoveAllTagsCommand.Execute(null);
+                Assert.True(rating.IsSelected);
+                Assert.Empty(viewTags.CurrentlyUsingTags);
+            });
+        }
+
+        // A suggestion whose row the drop-down never built (the field has no focus) can still be
+        // typed later by the tag identifier: its row is simply built with the type when shown.
+        [Fact]
+        public async Task Suggestion_TypedWhileItsRowIsNotBuilt_DoesNoHarm()
+        {
+            app.Run("menu action_set_tags");
+            var vm = TopViewModel<SetTagsViewModel>();
+            app.Device.Run(() =>
+            {
+                var tag = new TagReference { CompositeText = "zz" };
+                vm.TagSuggestions.SmartReplace(new[] { tag });
+                vm.TagSuggestions.NotifyUpdated();
+                tag.Type = TagType.Artist;
+            });
             app.Run("back");
             await app.WaitFor(() => app.Device.TopActivity is MainActivity);
         }

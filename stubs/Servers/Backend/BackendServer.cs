@@ -141,7 +141,7 @@ namespace Servers.Backend
         /// </summary>
         public void AddBoorus(BooruSites sites) => AddBoorus(BooruSites.Sites.Select(s => (sites.Hosts[s.Name], s.Adapter)));
 
-        private void AddBoorus(IEnumerable<(string Fqdn, string Adapter)> sites)
+        public void AddBoorus(IEnumerable<(string Fqdn, string Adapter)> sites)
         {
             lock (store.Gate)
             {

@@ -62,7 +62,8 @@ namespace DalbeNia.Emvvm.Binding
 
         /// <summary>
         /// For a change of the item sender, runs update with that item's binding on the UI
-        /// thread, unless the binder is unbound by then or the binding shows another item.
+        /// thread, unless the binder is unbound by then, the binding shows another item, or its
+        /// views are not built yet (GetView builds them from the item as it then is).
         /// </summary>
         protected void CheckIsBoundAndMarshallForItem(object sender, PropertyChangedEventArgs e, Action<TBinding, TItem, PropertyChangedEventArgs> update)
         {
@@ -75,7 +76,7 @@ namespace DalbeNia.Emvvm.Binding
                 return;
             MarshalHelper.RunOnUiThread(Activity, () =>
             {
-                if (IsBound && binding.BoundItem == item)
+                if (IsBound && binding.BoundItem == item && (binding is not IUIBinding ui || ui.CanBeUsed()))
                     update(binding, item, e);
             });
         }
