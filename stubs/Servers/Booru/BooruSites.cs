@@ -1,7 +1,8 @@
 // Stand-in for the booru sites, which can't be had here: one corpus of posts (corpus.json) served
 // in every dialect that an adapter in DalbeNia/BooruClient/Models/BooruAPIHandlers reads, one
 // loopback port per site. The sites whose adapters force https for post pages answer https, with
-// the servers' loopback certificate.
+// the servers' loopback certificate; so does the Gelbooru dialect, which stands in for the default
+// safebooru.org profile, whose https address makes the app upgrade the picture links to https.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,7 +31,7 @@ namespace Servers.Booru
             ("e621", "http", "E621"),
             ("e621v2", "http", "E621v2"),
             ("rails", "http", "Rails"),
-            ("gelbooru", "http", "GenericOne"),
+            ("gelbooru", "https", "GenericOne"),
             ("booru-org", "https", "BooruOrgHTML"),
             ("booru-us", "http", "BooruUsHTML"),
             ("cursor", "http", "Cursor"),
@@ -70,7 +71,12 @@ namespace Servers.Booru
             var corpus = Corpus.Load(corpusPath);
             var sitesByPort = new Dictionary<int, string>();
             for (int i = 0; i < Sites.Length; i++)
-                sitesByPort.Add(firstPort == 0 ? FreePort() : firstPort + i, Sites[i].Name);
+            {
+                // A free port is free until taken: two asks in a row can get the same one.
+                int port;
+                do port = firstPort == 0 ? FreePort() : firstPort + i; while (sitesByPort.ContainsKey(port));
+                sitesByPort.Add(port, Sites[i].Name);
+            }
 
             var certificate = LoopbackCertificate.Get();
             var builder = WebApplication.CreateSlimBuilder();
