@@ -108,16 +108,8 @@ namespace BooruNav.ViewModels
 
             this.navigationContext = navigationContext;
 
-            // A JSON round trip into a new set fills the groups it already links to itself; its
-            // profiles' handlers get the copy, as loaded ones get the loaded set. The session state
-            // (tags and page) stays shared with the live set.
-            var copy = new SettingsSet();
-            JsonConvert.PopulateObject(JsonConvert.SerializeObject(State.SettingsSet), copy);
-            copy.RuntimeSettings = State.SettingsSet.RuntimeSettings;
-            foreach (var profile in copy.CloudSettings.BooruProfiles.Where(p => p.BooruAPIHandler != null))
-                profile.BooruAPIHandler.Initialize(copy, profile);
-            SettingsSet = copy;
-            savedThemeKind = copy.DeviceSettings.SelectedThemeKind;
+            SettingsSet = CopyOfLiveSettings();
+            savedThemeKind = SettingsSet.DeviceSettings.SelectedThemeKind;
             LastKnownOrientation = State.Screen.Orientation;
             UpdateBooruProfiles();
 
@@ -129,12 +121,29 @@ namespace BooruNav.ViewModels
         }
 
         /// <summary>
-        /// The profile list is built again each time the screen shows, because the profile editor
-        /// adds to or replaces in SettingsSet's list.
+        /// A JSON round trip into a new set fills the groups it already links to itself; its
+        /// profiles' handlers get the copy, as loaded ones get the loaded set. The session state
+        /// (tags and page) stays shared with the live set.
+        /// </summary>
+        private static SettingsSet CopyOfLiveSettings()
+        {
+            var copy = new SettingsSet();
+            JsonConvert.PopulateObject(JsonConvert.SerializeObject(State.SettingsSet), copy);
+            copy.RuntimeSettings = State.SettingsSet.RuntimeSettings;
+            foreach (var profile in copy.CloudSettings.BooruProfiles.Where(p => p.BooruAPIHandler != null))
+                profile.BooruAPIHandler.Initialize(copy, profile);
+            return copy;
+        }
+
+        /// <summary>
+        /// The profile editor publishes and saves the set it was given, so back from it the screen
+        /// takes a new copy, and builds the profile list again.
         /// </summary>
         public override void OnNavigatedTo()
         {
             State.IAPManager.PropertyChanged += IAPManager_PropertyChanged;
+            if (ReferenceEquals(SettingsSet, State.SettingsSet))
+                SettingsSet = CopyOfLiveSettings();
             UpdateBooruProfiles();
             base.OnNavigatedTo();
         }
