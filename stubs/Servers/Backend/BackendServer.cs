@@ -5,9 +5,9 @@
 // (SetUserKind) says otherwise.
 //
 // Wire format (all under {base}/api):
-//   Read by ResolveRequestAsRestResponse (auth, user, settings, galleries): an envelope
+//   Read by ResolveRequestAsRestResponse (auth, user, settings, galleries but their posts): an envelope
 //   {"result": ..., "message": str|null, "actionRequiredCode": str|null} with the HTTP status.
-//   Read as plain JSON (status, news master data, tag services, reports): the bare body.
+//   Read as plain JSON (status, news master data, tag services, reports, gallery posts): the bare body.
 //   Tokens travel as "Authorization: Bearer {token}"; each call names the kind it needs.
 //
 //   GET  booru-nav/status                                  -> 200 {"status":"ok"}
@@ -950,7 +950,7 @@ namespace Servers.Backend
                         ["b"] = new JsonObject { ["n"] = x.BooruName, ["f"] = x.Fqdn },
                         ["a"] = x.AddedTicks
                     });
-                return Envelope(new JsonArray(items.ToArray()));
+                return Results.Json(new JsonArray(items.ToArray()), Plain);
             }
         }
 

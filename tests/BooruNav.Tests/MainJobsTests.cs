@@ -1,0 +1,156 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Android.Views;
+using Android.Widget;
+using AndroidX.RecyclerView.Widget;
+using BooruNav.Droid;
+using BooruNav.Droid.Adapters;
+using BooruNav.Services;
+using BooruNav.ViewModels;
+using DalbeNia.Booru.Models;
+using Xunit;
+
+namespace BooruNav.Tests
+{
+    [Collection(nameof(AppCollection))]
+    public class MainJobsTests
+    {
+        readonly AppFixture app;
+        public MainJobsTests(AppFixture app) { this.app = app; }
+
+        MainViewModel Main => (MainViewModel)State.NavigationStack.First();
+
+        // The main screen's grid is rvImageGrid, the gallery's recyclerView.
+        ThumbnailGridAdapter<T> Grid<T>() where T : GalleryViewModel => app.Device.Run(() =>
+            ((RecyclerView)app.Device.FindViews("rvImageGrid").Concat(app.Device.FindViews("recyclerView")).FirstOrDefault())?.GetAdapter()) as ThumbnailGridAdapter<T>;
+
+        // The text of a visible view, or null when none is shown.
+        string Text(string id) => app.Device.Run(() => (app.Device.FindViews(id).FirstOrDefault() as TextView)?.Text);
+
+        // The id of the image in the N-th thumbnail of the grid on screen (they have no resource id).
+        string Thumbnail(int n) => app.Device.Run(() =>
+            ((ViewGroup)((ViewGroup)app.Device.FindView("rvImageGrid")).GetChildAt(n)).GetChildAt(0).Id.ToString());
+
+        async Task SignInAsync()
+        {
+            await app.WaitFor(() => SplashViewModel.IsLoadCompleted && State.IsInitialized);
+            var captcha = await State.AuthManager.GetCaptcha();
+            var login = await State.AuthManager.TryLoggingInWithCredentials("tester", "tester-pass", false, captcha.Key, app.Backend.CaptchaAnswer(captcha.Key));
+            Assert.True(login.IsSuccessful, login.ErrorMessage);
+            await app.WaitFor(() => State.ApiService.UserInfo.IsLoggedIn);
+        }
+
+        // Job 5: the grid fetches the search page after page until the site has no more, and the
+        // paginator reads the page of the first post on screen out of the pages loaded: the
+        // first page at the top, the last one once scrolled to the end, where the status line
+        // says that no more results were found.
+        [Fact]
+        public async Task Grid_LoadsPagesUntilNoMore_AndThePaginatorFollowsTheScroll()
+        {
+            await app.WaitFor(() => app.Device.TopActivity is MainActivity && Grid<MainViewModel>()?.Items?.Count > 0);
+            var main = Main;
+            await app.WaitFor(() => Text("tvPaginatorStatus")?.EndsWith("+") == false);
+            Assert.Null(Text("tvStatusMessage"));
+            var pages = app.Device.Run(() => main.Items.Select(x => x.PageNumber).ToList());
+            // Pages come in order, each after the one before.
+            Assert.Equal(pages.OrderBy(x => x), pages);
+            Assert.Equal(Enumerable.Range(0, pages.Last() + 1), pages.Distinct());
+
+            // As the grid's scroll handler does.
+            void ScrollTo(double offset) => app.Device.Run(() =>
+            {
+                main.ImageGridVerticalOffset = offset;
+                if (main.UpdateScrollViewer.CanExecute(null))
+                    main.UpdateScrollViewer.Execute(null);
+            });
+            ScrollTo(1_000_000);
+            await app.WaitFor(() => Text("tvPaginatorStatus") == $"Page {pages.Last() + 1}/{pages.Last() + 1}");
+            await app.WaitFor(() => Text("tvStatusMessage") == "No more results found");
+            ScrollTo(0);
+            await app.WaitFor(() => Text("tvPaginatorStatus") == $"Page 1/{pages.Last() + 1}" && Text("tvStatusMessage") == null);
+        }
+
+        // Job 7: in batch mode taps select thumbnails, "Download all highlighted" queues exactly
+        // those posts, and Cancel goes back to the standard mode.
+        [Fact]
+        public async Task BatchMode_SelectedThumbnails_AreQueuedForDownload()
+        {
+            await app.WaitFor(() => app.Device.TopActivity is MainActivity && Grid<MainViewModel>()?.Items?.Count > 2);
+            var screen = app.Run("menu action_batch_download_mode");
+            Assert.Contains("menu action_download_all_highlighted", screen);
+            Assert.Equal(ApplicationMode.BatchDownloadMode, State.ApplicationEngine.ApplicationMode);
+
+            app.Run("tap " + Thumbnail(0), "tap " + Thumbnail(1), "tap " + Thumbnail(2), "tap " + Thumbnail(2));
+            var chosen = app.Device.Run(() => Grid<MainViewModel>().Items.Take(2).ToList());
+            Assert.All(chosen, x => Assert.False(x.FrontShadow));
+            Assert.True(app.Device.Run(() => Grid<MainViewModel>().Items[2].FrontShadow));
+
+            app.Run("menu action_download_all_highlighted");
+            lock (DownloadManager.DownloadsSummary.Downloads)
+                Assert.All(chosen, x => Assert.Contains(DownloadManager.DownloadsSummary.Downloads, d => d.Uri.Equals(x.FullImage.Uri)));
+            Assert.Empty(Main.SelectedItems);
+
+            screen = app.Run("menu action_cancel");
+            Assert.Equal(ApplicationMode.StandardMode, State.ApplicationEngine.ApplicationMode);
+            Assert.Contains("menu action_batch_download_mode", screen);
+            Assert.DoesNotContain("menu action_download_all_highlighted", screen);
+        }
+
+        // Jobs 9 and 8: a signed-in user opens Favorites from the drawer and sees the post they
+        // favourited; logging out takes two taps on Logout, after which the drawer offers the
+        // login again and hides Favorites.
+        [Fact]
+        public async Task SignedIn_FavoritesGalleryShowsFavouritedPost_LogoutNeedsADoubleTap()
+        {
+            await SignInAsync();
+            await app.WaitFor(() => app.Device.TopActivity is MainActivity && Grid<MainViewModel>()?.Items?.Count > 0);
+            var post = app.Device.Run(() => Grid<MainViewModel>().Items[0]);
+            var added = await State.ApiService.AddPostToFavoritesAsync(post);
+            Assert.True(added.IsSuccessStatusCode, added.Message);
+
+            app.Run("menu home");
+            Assert.Contains("menu action_favorites", app.Run("show"));
+            app.Run("menu action_favorites");
+            await app.WaitFor(() => app.Device.TopActivity is GalleryActivity && Grid<GalleryViewModel>()?.Items?.Count > 0);
+            Assert.Contains("MainMenuToolbar Toolbar \"Favorites\"", app.Run("show"));
+            Assert.Contains(app.Device.Run(() => Grid<GalleryViewModel>().Items.ToList()), x => x.PostId == post.PostId);
+            app.Run("back");
+            await app.WaitFor(() => app.Device.TopActivity is MainActivity);
+
+            var screen = app.Run("menu home", "menu action_logout");
+            Assert.Contains("toast: Double tap", screen);
+            Assert.True(State.ApiService.UserInfo.IsLoggedIn);
+            app.Run("menu home", "menu action_logout");
+            await app.WaitFor(() => !State.ApiService.UserInfo.IsLoggedIn);
+            screen = app.Run("menu home");
+            Assert.Contains("menu action_login", screen);
+            Assert.DoesNotContain("menu action_favorites", screen);
+            Assert.DoesNotContain("menu action_logout", screen);
+            app.Run("back");
+        }
+
+        // Job 44: the news screen lists the back-end's news and the supporters' progress, and
+        // leaving it marks them read, which clears the unread badge on the main screen.
+        [Fact]
+        public async Task News_ShowsItemsAndPatreonProgress_LeavingMarksThemRead()
+        {
+            await app.WaitFor(() => app.Device.TopActivity is MainActivity && State.NewsManager.NewsFetched);
+            var main = Main;
+            var screen = app.Run(main.ShowingNewsBadge ? "menu action_news" : "menu action_about");
+            await app.WaitFor(() => app.Device.TopActivity is NewsActivity);
+            screen = app.Run("show");
+            Assert.Contains("Welcome", screen);
+            Assert.Contains("Tag suggestions", screen);
+            Assert.Contains("Thank you for your support", screen);
+            Assert.Contains("75%", screen);
+            Assert.Contains(State.AppInfo.AppVersion, screen);
+
+            app.Run("back");
+            await app.WaitFor(() => app.Device.TopActivity is MainActivity);
+            Assert.Equal(0, State.NewsManager.UnreadNewsCount);
+            Assert.False(main.ShowingNewsBadge);
+            Assert.Contains("menu action_about", app.Run("show"));
+        }
+    }
+}
