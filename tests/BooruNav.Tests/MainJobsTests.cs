@@ -97,6 +97,25 @@ namespace BooruNav.Tests
             Assert.DoesNotContain("menu action_download_all_highlighted", screen);
         }
 
+        // Job 7 from a long press: it enters batch mode with the pressed post selected, and opens
+        // no post.
+        [Fact]
+        public async Task LongPressOnAThumbnail_EntersBatchModeWithThatPostSelected()
+        {
+            await app.WaitFor(() => app.Device.TopActivity is MainActivity && Grid<MainViewModel>()?.Items?.Count > 1);
+            var screen = app.Run("longtap " + Thumbnail(1));
+            Assert.IsType<MainActivity>(app.Device.TopActivity);
+            Assert.Equal(ApplicationMode.BatchDownloadMode, State.ApplicationEngine.ApplicationMode);
+            Assert.Contains("menu action_download_all_highlighted", screen);
+            var items = app.Device.Run(() => Grid<MainViewModel>().Items.ToList());
+            Assert.Equal(new[] { items[1] }, Main.SelectedItems);
+            Assert.False(items[1].FrontShadow);
+            Assert.True(items[0].FrontShadow);
+
+            app.Run("menu action_standard_mode");
+            Assert.Equal(ApplicationMode.StandardMode, State.ApplicationEngine.ApplicationMode);
+        }
+
         // Jobs 9 and 8: a signed-in user opens Favorites from the drawer and sees the post they
         // favourited; logging out takes two taps on Logout, after which the drawer offers the
         // login again and hides Favorites.
