@@ -91,6 +91,11 @@ namespace BooruNav.Tests
                 Assert.All(chosen, x => Assert.Contains(DownloadManager.DownloadsSummary.Downloads, d => d.Uri.Equals(x.FullImage.Uri)));
             Assert.Empty(Main.SelectedItems);
 
+            // The same posts chosen again are not queued a second time.
+            var queued = DownloadManager.DownloadsSummary.Downloads.Count;
+            app.Run("tap " + Thumbnail(0), "tap " + Thumbnail(1), "menu action_download_all_highlighted");
+            Assert.Equal(queued, DownloadManager.DownloadsSummary.Downloads.Count);
+
             screen = app.Run("menu action_cancel");
             Assert.Equal(ApplicationMode.StandardMode, State.ApplicationEngine.ApplicationMode);
             Assert.Contains("menu action_batch_download_mode", screen);
@@ -147,6 +152,29 @@ namespace BooruNav.Tests
             Assert.DoesNotContain("menu action_favorites", screen);
             Assert.DoesNotContain("menu action_logout", screen);
             app.Run("back");
+        }
+
+        // Job 9's gate: when the back-end says the favourites need a subscription, the drawer's
+        // Favorites only shows a toast with that status code and no gallery opens.
+        [Fact]
+        public async Task FavoritesNeedingASubscription_ShowTheStatusCode_AndOpenNoGallery()
+        {
+            app.Backend.SetServiceState("f", "subscription-required");
+            try
+            {
+                await SignInAsync();
+                await app.WaitFor(() => app.Device.TopActivity is MainActivity);
+                // Toasts are in the screens since the last one.
+                string toasts = app.Run("menu home", "menu action_favorites");
+                await app.WaitFor(() => (toasts += app.Run("show")).Contains("toast: Failed to access favorites! Status code: 2"));
+                Assert.IsType<MainActivity>(app.Device.TopActivity);
+            }
+            finally
+            {
+                app.Backend.SetServiceState("f", null);
+                await State.AuthManager.TryLoggingOut();
+                await app.WaitFor(() => !State.ApiService.UserInfo.IsLoggedIn);
+            }
         }
 
         // Job 44: the news screen lists the back-end's news and the supporters' progress, and

@@ -136,6 +136,24 @@ namespace Servers.Backend
         }
 
         /// <summary>
+        /// Sets the state the user info gives for a gallery service ("f" favourites, "d" downloads,
+        /// "g" galleries): "maintenance", "subscription-required", or null for its address again.
+        /// </summary>
+        public void SetServiceState(string service, string state)
+        {
+            lock (serviceStates)
+                serviceStates[service] = state;
+        }
+
+        private readonly Dictionary<string, string> serviceStates = new();
+
+        private string ServiceEntry(string service, string address)
+        {
+            lock (serviceStates)
+                return serviceStates.TryGetValue(service, out var state) && state != null ? state : address;
+        }
+
+        /// <summary>
         /// Adds the booru sites, so news master data hands out their tag servers and the hints
         /// naming each one's adapter.
         /// </summary>
@@ -517,9 +535,9 @@ namespace Servers.Backend
                     ["se"] = caller.DeviceId != null && store.State.Devices.Any(d => d.Id == caller.DeviceId),
                     ["su"] = new JsonObject
                     {
-                        ["g"] = services + "galleries",
-                        ["f"] = services + "favorites",
-                        ["d"] = services + "downloads"
+                        ["g"] = ServiceEntry("g", services + "galleries"),
+                        ["f"] = ServiceEntry("f", services + "favorites"),
+                        ["d"] = ServiceEntry("d", services + "downloads")
                     }
                 });
             }
