@@ -77,6 +77,16 @@ namespace BooruNav.Tests
                 && app.Device.Run(() => Grid().Items.All(post => tags.All(tag => post.Tags.Any(t => t.Text == tag)))));
         }
 
+        // The site autocomplete is asked only for sites without a content filter of their own:
+        // the first-run profile (safebooru.org, answered by the local Gelbooru-dialect site).
+        async Task UseFirstRunProfile()
+        {
+            if (State.SettingsSet.LocalSettings.SelectedBooruProfileItem.FQDN == "safebooru.org")
+                return;
+            app.Run("menu action_settings", "select spSelectedProfile 0", "menu action_save");
+            await app.WaitFor(() => app.Device.TopActivity is MainActivity && Grid()?.Items?.Count > 0);
+        }
+
         // Job 11: tags are selected, excluded with "-", removed one by one and all at once (an
         // excluded tag stays); leaving with Back keeps the saved search as it was.
         [Fact]
@@ -189,6 +199,7 @@ namespace BooruNav.Tests
         [Fact]
         public async Task SetTags_Suggestions_FromHistoryAndSite_PickAdds()
         {
+            await UseFirstRunProfile();
             SetSearch();
             TagsHistoryManager.AddToUsageCountOf(new TagReference { CompositeText = "flower" });
             app.Run("menu action_set_tags", "type actv_enter_new_tag f");
@@ -199,6 +210,9 @@ namespace BooruNav.Tests
             var position = app.Device.Run(() => vm.TagSuggestions.Select(t => t.Text).ToList().IndexOf("fox"));
             app.Run("select actv_enter_new_tag " + position);
             Assert.Equal(new[] { "fox" }, vm.CurrentlyUsingTags.Select(t => t.CompositeText));
+            // The site is asked for what the history does not hold.
+            app.Run("type actv_enter_new_tag bl");
+            await app.WaitFor(() => app.Device.Run(() => vm.TagSuggestions.Any(t => t.Text == "blue sky")));
             app.Run("back");
             await app.WaitFor(() => app.Device.TopActivity is MainActivity);
         }
