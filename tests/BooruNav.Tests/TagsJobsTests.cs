@@ -88,7 +88,8 @@ namespace BooruNav.Tests
         }
 
         // Job 11: tags are selected, excluded with "-", removed one by one and all at once (an
-        // excluded tag stays); leaving with Back keeps the saved search as it was.
+        // excluded tag stays, the page goes back to the first); leaving with Back keeps the saved
+        // search as it was.
         [Fact]
         public async Task SetTags_EditList_SelectExcludeRemoveClear()
         {
@@ -103,8 +104,10 @@ namespace BooruNav.Tests
             TapTag("lvCurrentlyUsingTags", "long hair", 2);
             Assert.Null(Row("lvCurrentlyUsingTags", "long hair"));
 
+            app.Device.Run(() => vm.StartFromPage = 7);
             app.Run("tap btn_remove_all_tags");
             Assert.Equal(new[] { "-night" }, vm.CurrentlyUsingTags.Select(t => t.CompositeText));
+            Assert.Equal(0, vm.StartFromPage);
 
             app.Run("back");
             await app.WaitFor(() => app.Device.TopActivity is MainActivity);
