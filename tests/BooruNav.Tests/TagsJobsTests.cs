@@ -94,8 +94,9 @@ namespace BooruNav.Tests
         public async Task SetTags_EditList_SelectExcludeRemoveClear()
         {
             SetSearch("fox");
+            // The keyboard's Next key adds as the Add button does.
             app.Run("menu action_set_tags", "type actv_enter_new_tag Long_Hair ", "tap btn_add_new_tag",
-                "type actv_enter_new_tag night", "tap btn_add_new_tag");
+                "type actv_enter_new_tag night", "enter actv_enter_new_tag");
             var vm = TopViewModel<SetTagsViewModel>();
             Assert.Equal(new[] { "fox", "long hair", "night" }, vm.CurrentlyUsingTags.Select(t => t.CompositeText).OrderBy(t => t));
 
