@@ -680,6 +680,7 @@ namespace BooruNav.Models
         internal void NotifyInvalid(string errorMessage)
         {
             Status = DownloadStatus.Invalid;
+            IsInvalid = true;
             StatusText = "---";
             ErrorMessage = errorMessage;
             DownloadProgress = 0;

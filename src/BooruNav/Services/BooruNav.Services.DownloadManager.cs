@@ -106,7 +106,7 @@ namespace BooruNav.Services
                     // Records with no ImageDataItem cannot be resumed, so their files are deleted.
                     foreach ((string name, DownloadInfo downloadInfo) resumableDownload in downloadsInfoFiles.Where(x =>
                         x.Item2.ImageDataItem == null))
-                        await DalbeNia.Services.FileManager.DeleteAsync(AppFolder.State, resumableDownload.name).ConfigureAwait(false);
+                        await DalbeNia.Services.FileManager.DeleteAsync(AppFolder.DownloadsInfo, resumableDownload.name).ConfigureAwait(false);
                     IEnumerable<DownloadInfo>? resumableDownloads = downloadsInfoFiles
                         .Select(x => x.Item2).Where(x => x.ImageDataItem != null);
                     if (resumableDownloads is not null && resumableDownloads.Any())

@@ -21,7 +21,7 @@ namespace Servers.Booru
         /// </summary>
         public const int FixedPageSize = 20;
 
-        private static readonly Regex ImagePath = new Regex(@"^/img/(\d+)/(full|sample|preview|w\d+)\.\w+$|^/assets/thumbnail_(\d+)\.\w+$|^/images/(\d+)\.\w+$|^/t\d+/(\d+)\.jpg$|^/api/data/(\d+)-(full|w\d+)$");
+        private static readonly Regex ImagePath = new Regex(@"^/img/(\d+)/(full|sample|preview|w\d+)(?:_\d+)?\.\w+$|^/assets/thumbnail_(\d+)\.\w+$|^/images/(\d+)\.\w+$|^/t\d+/(\d+)\.jpg$|^/api/data/(\d+)-(full|w\d+)$");
 
         public static Task Serve(HttpContext context, string site, Corpus corpus)
         {
@@ -288,7 +288,8 @@ namespace Servers.Booru
 
         private static string Origin(HttpContext context) => $"{context.Request.Scheme}://{context.Request.Host}";
 
-        private static string Url(HttpContext context, CorpusPost post, string variant) => $"{Origin(context)}/img/{post.Id}/{variant}.png";
+        // The file name carries the post id, as a site's own names differ from post to post.
+        private static string Url(HttpContext context, CorpusPost post, string variant) => $"{Origin(context)}/img/{post.Id}/{variant}_{post.Id}.png";
 
         private static IEnumerable<string> Terms(string tags) => (tags ?? string.Empty).Split(new[] { ' ', '+' }, StringSplitOptions.RemoveEmptyEntries);
 

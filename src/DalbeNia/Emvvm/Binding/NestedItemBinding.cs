@@ -49,10 +49,13 @@ namespace DalbeNia.Emvvm.Binding
 
         /// <summary>
         /// Passes each of the changes to DoItem_PropertyChanged, at once or, with marshal, on the
-        /// UI thread.
+        /// UI thread. Unbound, there is nothing to push (a row pushes its thumbnail's changes
+        /// before binding it).
         /// </summary>
         internal void ForcePropertyChanged(PropertyChangedEventArgs[] changes, bool marshal = false)
         {
+            if (!IsBound)
+                return;
             foreach (var change in changes)
             {
                 if (marshal)

@@ -1,0 +1,177 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using Android.Views;
+using Android.Widget;
+using AndroidX.RecyclerView.Widget;
+using BooruNav.Droid;
+using BooruNav.Droid.Adapters;
+using BooruNav.Models;
+using BooruNav.Services;
+using BooruNav.ViewModels;
+using DalbeNia.Booru.Models;
+using DalbeNia.Enums;
+using DalbeNia.Services;
+using Newtonsoft.Json;
+using Xunit;
+using EmvvmState = DalbeNia.Emvvm.State;
+
+namespace BooruNav.Tests
+{
+    [Collection(nameof(AppCollection))]
+    public class DownloadsJobsTests
+    {
+        readonly AppFixture app;
+        public DownloadsJobsTests(AppFixture app) { this.app = app; }
+
+        ThumbnailGridAdapter<MainViewModel> Grid() =>
+            (ThumbnailGridAdapter<MainViewModel>)app.Device.Run(() => ((RecyclerView)app.Device.FindView("rvImageGrid")).GetAdapter());
+
+        string Text(string id, int index) => app.Device.Run(() => ((TextView)app.Device.FindView(id, index)).Text);
+
+        // Opens from the main grid the first post that nothing has downloaded yet and returns its view model.
+        async Task<PostViewModel> OpenPostNotDownloaded()
+        {
+            var device = app.Device;
+            await app.WaitFor(() => device.TopActivity is MainActivity && Grid()?.Items?.Count > 0);
+            var position = device.Run(() => Grid().Items.ToList().FindIndex(post => !DownloadManager.HadAlreadyBeenQueuedOrDownloaded(post)));
+            var thumbnail = device.Run(() => ((ViewGroup)((ViewGroup)device.FindView("rvImageGrid")).GetChildAt(position)).GetChildAt(0));
+            app.Run($"tap {thumbnail.Id} {device.FindViews(thumbnail.Id.ToString()).IndexOf(thumbnail)}");
+            await app.WaitFor(() => device.TopActivity is PostActivity && EmvvmState.NavigationStack.Last() is PostViewModel post && post.SelectedItem != null);
+            return (PostViewModel)EmvvmState.NavigationStack.Last();
+        }
+
+        // Jobs 17, 23 and 25: Download on the post screen queues the post, which is saved under
+        // the profile's folder; the Downloads screen lists it as done, and a tap on its row opens
+        // the downloaded post in the viewer.
+        [Fact]
+        public async Task PostDownload_IsSavedAndListed_RowOpensThePost()
+        {
+            var device = app.Device;
+            var post = await OpenPostNotDownloaded();
+            var idi = post.SelectedItem;
+
+            // The message goes away when its animation ends, before the launcher's command returns.
+            device.Menu("Download");
+            Assert.StartsWith("Download queued", post.OperationMessage);
+            Assert.Contains("menu Download \"Download\" (disabled)", app.Run("show"));
+            var download = DownloadManager.DownloadsSummary.Downloads.Single(d => d.ImageDataItem == idi);
+            await app.WaitFor(() => download.IsFinished, 30);
+            var file = FileManager.GetItemPath(AppFolder.BooruNavPictures, download.DestinationPath);
+            Assert.True(new FileInfo(file).Length > 0);
+            Assert.Equal(download.TotalBytes, new FileInfo(file).Length);
+
+            app.Run("menu Downloads");
+            await app.WaitFor(() => device.TopActivity is DownloadsActivity);
+            var row = DownloadManager.DownloadsSummary.Downloads.IndexOf(download);
+            Assert.Equal("Done!", Text("tvDownloadProgress", row));
+
+            app.Run($"tap tvContentType {row}");
+            await app.WaitFor(() => device.TopActivity is PostActivity && EmvvmState.NavigationStack.Last() is PostViewModel);
+            Assert.Equal(idi.FullImage.Uri, ((PostViewModel)EmvvmState.NavigationStack.Last()).SelectedItem.FullImage.Uri);
+
+            app.Run("back", "back", "back");
+            await app.WaitFor(() => device.TopActivity is MainActivity);
+        }
+
+        // Job 2 as downloads see it: with no downloads folder opened (storage permission not
+        // granted), Download only warns and queues nothing.
+        [Fact]
+        public async Task PostDownload_WithoutStorage_WarnsAndQueuesNothing()
+        {
+            var post = await OpenPostNotDownloaded();
+            var canSave = typeof(FileManager).GetProperty(nameof(FileManager.CanSaveDownloads), BindingFlags.NonPublic | BindingFlags.Static);
+            canSave.SetValue(null, false);
+            try
+            {
+                app.Device.Menu("Download");
+                Assert.StartsWith("WARNING: No storage found", post.OperationMessage);
+            }
+            finally
+            {
+                canSave.SetValue(null, true);
+            }
+            Assert.False(DownloadManager.HadAlreadyBeenQueuedOrDownloaded(post.SelectedItem));
+
+            app.Run("back");
+            await app.WaitFor(() => app.Device.TopActivity is MainActivity);
+        }
+
+        // Job 24: a queued download is cancelled from its row and queued again with retry; the
+        // toolbar's "Cancel all with error" stops what is still to run and leaves finished ones.
+        [Fact]
+        public async Task Downloads_CancelRetryAndCancelAll()
+        {
+            var device = app.Device;
+            var post = await OpenPostNotDownloaded();
+            // The launcher's commands wait until the app is idle, that is until the download is
+            // done: these taps do not wait.
+            device.Menu("Download");
+            device.Menu("Downloads");
+            var download = DownloadManager.DownloadsSummary.Downloads.Single(d => d.ImageDataItem == post.SelectedItem);
+            Assert.Equal(0, DownloadManager.DownloadsSummary.Downloads.IndexOf(download));
+            await app.WaitFor(() => device.TopActivity is DownloadsActivity && device.FindViews("ivCancelDownload").Count > 0);
+            device.Tap("ivCancelDownload");
+            await app.WaitFor(() => download.IsCancelled, 15);
+            Assert.Equal("---", Text("tvDownloadProgress", 0));
+            Assert.True(download.CanRetry);
+
+            var finished = DownloadManager.DownloadsSummary.Downloads.Where(d => d.IsFinished).ToList();
+            device.Tap("ivRetryDownload");
+            Assert.False(download.IsCancelled);
+            device.Menu("action_cancel_all_with_error");
+            await app.WaitFor(() => download.IsCancelled, 15);
+            Assert.All(finished, d => Assert.True(d.IsFinished));
+
+            app.Run("tap ivRetryDownload");
+            await app.WaitFor(() => download.IsFinished, 30);
+            Assert.Equal("Done!", Text("tvDownloadProgress", 0));
+
+            app.Run("back", "back");
+            await app.WaitFor(() => device.TopActivity is MainActivity);
+        }
+
+        // A source that answers 4xx gives an invalid download with its error on the row, and it
+        // is not queued again.
+        [Fact]
+        public async Task Download_SourceNotFound_IsInvalidWithErrorShown()
+        {
+            var device = app.Device;
+            await app.WaitFor(() => device.TopActivity is MainActivity && Grid()?.Items?.Count > 0);
+            var idi = device.Run(() => JsonConvert.DeserializeObject<ImageDataItem>(JsonConvert.SerializeObject(Grid().Items[0])));
+            idi.FullImage.Uri = new Uri(idi.FullImage.Uri, "/img/999999/full_999999.png");
+            Assert.True(DownloadManager.AddNewDownload(State.SettingsSet.LocalSettings.SelectedBooruProfileItem, idi));
+            var download = DownloadManager.DownloadsSummary.Downloads.Single(d => d.ImageDataItem == idi);
+            await app.WaitFor(() => download.Status == DownloadStatus.Invalid, 30);
+            Assert.True(download.HasError);
+            Assert.False(download.CanRetry || download.CanCancel);
+
+            app.Run("menu action_downloads");
+            await app.WaitFor(() => device.TopActivity is DownloadsActivity);
+            var screen = app.Run("tap ivDownloadStatusError");
+            Assert.DoesNotContain("ivCancelDownload", screen);
+            Assert.Contains("toast: An error ocurred during download: The server answered 404", screen);
+            await Task.Delay(1000);
+            Assert.Equal(DownloadStatus.Invalid, download.Status);
+
+            app.Run("back");
+            await app.WaitFor(() => device.TopActivity is MainActivity);
+        }
+
+        // A saved record that has no post cannot be resumed: looking for pending downloads
+        // deletes it from the downloads' records.
+        [Fact]
+        public async Task FindPendingDownloads_DeletesRecordsThatCannotResume()
+        {
+            await app.WaitFor(() => DownloadManager.IsInitialized);
+            const string name = "Test,unresumable.png.json";
+            await SettingsManager.TrySavingJson(new DownloadInfo { DestinationFolder = "Test", DestinationFileName = "unresumable.png" }, AppFolder.DownloadsInfo, name, CompressionAlgorithm.GZipFast);
+            Assert.True(await FileManager.ExistsAsync(AppFolder.DownloadsInfo, name));
+
+            await DownloadManager.FindPendingDownloads(false);
+            Assert.False(await FileManager.ExistsAsync(AppFolder.DownloadsInfo, name));
+        }
+    }
+}
