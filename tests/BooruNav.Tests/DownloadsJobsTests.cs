@@ -160,6 +160,25 @@ namespace BooruNav.Tests
             await app.WaitFor(() => device.TopActivity is MainActivity);
         }
 
+        // A download saved before the app stopped is found again, queued, saved to its file, and
+        // its record is removed once it is done.
+        [Fact]
+        public async Task FindPendingDownloads_ResumesASavedDownload()
+        {
+            var device = app.Device;
+            await app.WaitFor(() => device.TopActivity is MainActivity && Grid()?.Items?.Count > 0 && DownloadManager.IsInitialized);
+            var idi = device.Run(() => Grid().Items.First(post => !DownloadManager.HadAlreadyBeenQueuedOrDownloaded(post)));
+            var profile = State.SettingsSet.LocalSettings.SelectedBooruProfileItem;
+            var saved = new DownloadInfo { ImageDataItem = idi, BooruProfileID = profile.ID, BooruProfileUUID = profile.UUID, DestinationFolder = "Resumed", DestinationFileName = "post.png" };
+            saved.LogToFile();
+            await app.WaitFor(() => File.Exists(FileManager.GetItemPath(AppFolder.DownloadsInfo, saved.DestinationResumableJSON)));
+
+            await DownloadManager.FindPendingDownloads(false);
+            await app.WaitFor(() => DownloadManager.DownloadsSummary.Downloads.Any(d => d.Uri == idi.FullImage.Uri && d.IsFinished), 30);
+            Assert.True(File.Exists(FileManager.GetItemPath(AppFolder.BooruNavPictures, saved.DestinationPath)));
+            await app.WaitFor(() => !File.Exists(FileManager.GetItemPath(AppFolder.DownloadsInfo, saved.DestinationResumableJSON)));
+        }
+
         // A saved record that has no post cannot be resumed: looking for pending downloads
         // deletes it from the downloads' records.
         [Fact]
