@@ -17,8 +17,7 @@ namespace DalbeNia.Services
         /// <para/>Requests to a host named in the setting BOORUNAV_HOST_MAP (an environment
         /// variable, e.g. "safebooru.org=http://127.0.0.1:18107", pairs separated by commas) go
         /// to the address given there instead, so runs and tests keep the sites the code names
-        /// (such as the default Safebooru profile) on this machine; requests to such an address
-        /// take the scheme given there. Unset, nothing is redirected.
+        /// (such as the default Safebooru profile) on this machine. Unset, nothing is redirected.
         /// </summary>
         internal static HttpClient GetNewHttpClient(BooruProfile profile, bool useCookies = true)
         {
@@ -50,10 +49,7 @@ namespace DalbeNia.Services
 
             protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
             {
-                // A link to the local address itself keeps the scheme given there, though the
-                // profile's https upgraded it.
-                if (hostMap.TryGetValue(request.RequestUri.Host, out Uri target)
-                    || (target = hostMap.Values.FirstOrDefault(t => t.Authority == request.RequestUri.Authority)) != null)
+                if (hostMap.TryGetValue(request.RequestUri.Host, out Uri target))
                     request.RequestUri = new UriBuilder(request.RequestUri) { Scheme = target.Scheme, Host = target.Host, Port = target.Port }.Uri;
                 return base.SendAsync(request, cancellationToken);
             }
