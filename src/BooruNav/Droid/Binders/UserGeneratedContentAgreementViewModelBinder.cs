@@ -64,7 +64,7 @@ namespace BooruNav.Droid.Binders
         private void BtnNoIRefuse_Click(object sender, EventArgs e)
         {
             //close popup
-            activity.OnBackPressed();
+            activity.Finish();
 
             //execute command
             if (viewModel.NoIRefuseCommand.CanExecute(null))
@@ -74,7 +74,7 @@ namespace BooruNav.Droid.Binders
         private void BtnYesIAgree_Click(object sender, EventArgs e)
         {
             //close popup
-            activity.OnBackPressed();
+            activity.Finish();
 
             //execute command
             if (viewModel.YesIAgreeCommand.CanExecute(null))
