@@ -50,12 +50,26 @@ namespace BooruNav.Tests
             await State.AuthManager.TryLoggingOut();
         }
 
+        async Task OpenSyncSetup()
+        {
+            app.Run("menu action_syncSettings");
+            await app.WaitFor(() => app.Device.TopActivity is SyncSetupActivity && app.Device.FindViews("tvName").Count >= 3);
+        }
+
+        async Task SignInWithCaptchaOnScreen()
+        {
+            await app.WaitFor(() => app.Device.TopActivity is LoginActivity);
+            var login = (LoginViewModel)State.NavigationStack.Last();
+            await app.WaitFor(() => !string.IsNullOrEmpty((string)CaptchaKey.GetValue(login)));
+            var key = (string)CaptchaKey.GetValue(login);
+            app.Run("type et_username tester", "type et_password tester-pass", "type et_captcha_text " + app.Backend.CaptchaAnswer(key), "tap btn_sign_in");
+        }
+
         // Jobs 40 and 41 as the user goes: Sync in the drawer, "new device", a name, register.
         async Task RegisterThroughScreens(string name)
         {
             await SignIn();
-            app.Run("menu action_syncSettings");
-            await app.WaitFor(() => app.Device.TopActivity is SyncSetupActivity && app.Device.FindViews("tvName").Count >= 3);
+            await OpenSyncSetup();
             app.Run("tap tvName 0");
             await app.WaitFor(() => app.Device.TopActivity is SyncDeviceActivity);
             app.Run("type etRegisterDeviceRequest_Name " + name, "menu mi_registerDevice");
@@ -159,13 +173,15 @@ namespace BooruNav.Tests
         }
 
         // Job 38: while the agreement is unsigned, picking another site asks for it. Refusing
-        // falls back to the default Safebooru; agreeing signs it and keeps the pick, without
+        // (or Back) falls back to the default Safebooru; agreeing signs it and keeps the pick, without
         // refusing on the way (which would switch the main grid's site).
         [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public async Task Agreement_RefusedFallsBackToSafebooru_AgreedKeepsThePick(bool agree)
+        [InlineData("tap btnYesIAgree")]
+        [InlineData("tap btnNoIRefuse")]
+        [InlineData("back")]
+        public async Task Agreement_RefusedFallsBackToSafebooru_AgreedKeepsThePick(string answer)
         {
+            var agree = answer == "tap btnYesIAgree";
             await Ready();
             var restore = AddLocalProfile("Mine");
             try
@@ -177,7 +193,7 @@ namespace BooruNav.Tests
                 app.Run("menu action_settings", $"select spSelectedProfile {Profiles.Count - 1}");
                 await app.WaitFor(() => app.Device.TopActivity is UserGeneratedContentAgreementActivity);
 
-                app.Run(agree ? "tap btnYesIAgree" : "tap btnNoIRefuse");
+                app.Run(answer);
                 await app.WaitFor(() => app.Device.TopActivity is SettingsActivity);
                 var settings = State.SettingsViewModel;
                 Assert.Equal(agree, settings.SettingsSet.CloudSettings.UCGAgreementHasBeenSigned);
@@ -212,7 +228,12 @@ namespace BooruNav.Tests
             await app.WaitFor(() => !string.IsNullOrEmpty((string)CaptchaKey.GetValue(login)));
             var firstKey = (string)CaptchaKey.GetValue(login);
 
-            app.Run("type et_username tester", "type et_password tester-pass", "type et_captcha_text wrong", "tap btn_sign_in");
+            // Without a captcha answer the button sends nothing, so the captcha stays.
+            app.Run("type et_username tester", "type et_password tester-pass", "tap btn_sign_in");
+            Assert.Equal(firstKey, (string)CaptchaKey.GetValue(login));
+            Assert.False(login.HasErrorMessage);
+
+            app.Run("type et_captcha_text wrong", "tap btn_sign_in");
             await app.WaitFor(() => login.HasErrorMessage && !string.IsNullOrEmpty((string)CaptchaKey.GetValue(login)) && (string)CaptchaKey.GetValue(login) != firstKey);
             Assert.Contains("tv_error_message TextView \"", app.Run("show"));
             Assert.False(State.ApiService.UserInfo.IsLoggedIn);
@@ -253,14 +274,41 @@ namespace BooruNav.Tests
             await SignOutToMain();
         }
 
-        // Job 41: the name typed is registered for this device, and Sync settings open over the
-        // main screen.
+        // Job 40 from a session without the elevated token (it lives in memory only, so a restart
+        // drops it): Sync asks for the login first, then goes on to the setup over the main screen.
         [Fact]
-        public async Task RegisterDevice_WithTheTypedName_TurnsSyncOnAndOpensSyncSettings()
+        public async Task SyncItem_WithoutElevatedToken_AsksForLoginThenOpensSetup()
         {
             await Ready();
+            await SignIn();
+            typeof(DalbeNia.AuthClient.Services.AuthManager).GetField("elevatedToken", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(State.AuthManager, null);
+            app.Run("menu action_syncSettings");
+            await SignInWithCaptchaOnScreen();
+            await app.WaitFor(() => app.Device.TopActivity is SyncSetupActivity && app.Device.FindViews("tvName").Count >= 3);
+            Assert.Equal(new[] { typeof(MainActivity), typeof(SyncSetupActivity) }, app.Device.Activities.Select(a => a.GetType()));
+            await SignOutToMain();
+        }
+
+        // Job 41: a blank name is refused by the back-end and the screen stays with Sync off;
+        // the name typed then is registered for this device, and Sync settings open over the
+        // main screen.
+        [Fact]
+        public async Task RegisterDevice_BlankNameStays_TypedNameTurnsSyncOnAndOpensSyncSettings()
+        {
+            await Ready();
+            await SignIn();
+            await OpenSyncSetup();
+            app.Run("tap tvName 0");
+            await app.WaitFor(() => app.Device.TopActivity is SyncDeviceActivity);
+            var registration = (SettingsSyncDeviceViewModel)State.NavigationStack.Last();
+            app.Run("type etRegisterDeviceRequest_Name", "menu mi_registerDevice");
+            await app.WaitFor(() => registration.ErrorMessage != "");
+            Assert.IsType<SyncDeviceActivity>(app.Device.TopActivity);
+            Assert.False(State.ApiService.IsSyncEnabled);
+
             var name = "Phone " + Guid.NewGuid().ToString("N").Substring(0, 6);
-            await RegisterThroughScreens(name);
+            app.Run("type etRegisterDeviceRequest_Name " + name, "menu mi_registerDevice");
+            await app.WaitFor(() => app.Device.TopActivity is SyncSettingsActivity && Text("tvSyncSettings_Name") == name);
             Assert.Equal(new[] { typeof(MainActivity), typeof(SyncSettingsActivity) }, app.Device.Activities.Select(a => a.GetType()));
             Assert.True(State.ApiService.IsSyncEnabled);
             Assert.Equal(name, (await State.ApiService.GetCurrentDeviceRegistrationAsync()).Result.Name);
