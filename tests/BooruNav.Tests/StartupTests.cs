@@ -1,19 +1,35 @@
 using System;
 using System.Collections.Generic;
-using System.Threading;
 using System.Threading.Tasks;
 using BooruNav.Services;
+using BooruNav.ViewModels;
 using Xunit;
 
 namespace BooruNav.Tests
 {
-    // The app's start-up state is process-wide, so these tests run alone.
-    [CollectionDefinition(nameof(StartupTests), DisableParallelization = true)]
-    public class StartupCollection { }
-
-    [Collection(nameof(StartupTests))]
+    [Collection(nameof(AppCollection))]
     public class StartupTests
     {
+        readonly AppFixture app;
+        public StartupTests(AppFixture app) => this.app = app;
+
+        // Job 1, first launch (AppFixture): with the back-end down the first stage fails with its
+        // message and offers Retry; once it is back, Retry resumes there, every stage passes, the
+        // load completes, and with nothing saved the restore-failure path opens the main screen.
+        [Fact]
+        public void FirstLaunch_BackEndDown_FirstStageFails_RetryResumesAndEveryStagePasses()
+        {
+            Assert.Equal("Failed to connect to the internet", app.FirstStageError);
+            Assert.Equal("Retry", app.FirstStageAction);
+            Assert.False(app.LoadCompletedWhileDown);
+
+            Assert.True(SplashViewModel.IsLoadCompleted);
+            Assert.True(State.IsInitialized);
+            Assert.NotNull(State.SettingsSet);
+            Assert.True(State.NewsManager.NewsFetched);
+            Assert.True(State.ApplicationEngine.AttemptedRestore);
+        }
+
         // Pumps the scheduler the way the engine loop does until the condition holds.
         static async Task PumpUntil(Func<bool> condition)
         {
