@@ -12,7 +12,6 @@ using BooruNav.Services;
 using DalbeNia.BooruClient.Interfaces.BooruAPIHandlers;
 using DalbeNia.BooruClient.Models.Settings;
 using DalbeNia.Emvvm.Base;
-using DalbeNia.Emvvm.Enums;
 using DalbeNia.Helpers;
 using DalbeNia.Models;
 using DalbeNia.Services;
