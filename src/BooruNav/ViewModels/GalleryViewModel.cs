@@ -683,11 +683,13 @@ namespace BooruNav.ViewModels
 		{
 			if (State.ApplicationEngine != null)
 			{
+				// Through the activity, so it runs at once on the UI thread: a long press reads the
+				// mode right after switching.
 				Services.Marshaller.MarshalTask(() =>
 				{
 					State.ApplicationEngine.ApplicationMode = applicationMode;
 					UpdateToCurrentMode();
-				});
+				}, Xamarin.Essentials.Platform.CurrentActivity);
 			}
 		}
 
