@@ -132,6 +132,7 @@ namespace BooruNav.Tests
             var post = app.Device.Run(() => Grid<MainViewModel>().Items[0]);
             var added = await State.ApiService.AddPostToFavoritesAsync(post);
             Assert.True(added.IsSuccessStatusCode, added.Message);
+            Assert.True(State.ApiService.HadAlreadyBeenFavorited(post));
 
             app.Run("menu home");
             Assert.Contains("menu action_favorites", app.Run("show"));
@@ -139,6 +140,8 @@ namespace BooruNav.Tests
             await app.WaitFor(() => app.Device.TopActivity is GalleryActivity && Grid<GalleryViewModel>()?.Items?.Count > 0);
             Assert.Contains("MainMenuToolbar Toolbar \"Favorites\"", app.Run("show"));
             Assert.Contains(app.Device.Run(() => Grid<GalleryViewModel>().Items.ToList()), x => x.PostId == post.PostId);
+            // Grouped by date: a group comes before the posts.
+            Assert.IsType<ImageDataItemGroup>(((GalleryViewModel)State.NavigationStack.Last()).UngroupedItems[0]);
             app.Run("back");
             await app.WaitFor(() => app.Device.TopActivity is MainActivity);
 
@@ -151,6 +154,8 @@ namespace BooruNav.Tests
             Assert.Contains("menu action_login", screen);
             Assert.DoesNotContain("menu action_favorites", screen);
             Assert.DoesNotContain("menu action_logout", screen);
+            // What was known of the account is gone.
+            Assert.False(State.ApiService.HadAlreadyBeenFavorited(post));
             app.Run("back");
         }
 
