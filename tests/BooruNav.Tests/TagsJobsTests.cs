@@ -284,7 +284,8 @@ namespace BooruNav.Tests
         }
 
         // A suggestion whose row the drop-down never built (the field has no focus) can still be
-        // typed later by the tag identifier: its row is simply built with the type when shown.
+        // typed later by the tag identifier: its row is built with the type when shown, and
+        // follows the type from then on.
         [Fact]
         public async Task Suggestion_TypedWhileItsRowIsNotBuilt_DoesNoHarm()
         {
@@ -296,6 +297,12 @@ namespace BooruNav.Tests
                 vm.TagSuggestions.SmartReplace(new[] { tag });
                 vm.TagSuggestions.NotifyUpdated();
                 tag.Type = TagType.Artist;
+
+                // Once shown, the row follows later changes of type.
+                var field = (AutoCompleteTextView)app.Device.FindView("actv_enter_new_tag");
+                var row = (ViewGroup)field.Adapter.GetView(0, null, new ListView(field.Context));
+                tag.Type = TagType.Character;
+                Assert.Equal(tag.BackgroundColor, ((TextView)row.GetChildAt(0)).CurrentTextColor);
             });
             app.Run("back");
             await app.WaitFor(() => app.Device.TopActivity is MainActivity);
