@@ -68,7 +68,12 @@ namespace Xamarin.Essentials
 
     public static class Share
     {
-        public static Task RequestAsync(ShareTextRequest request) { Device.Current?.Opened("share", request?.Uri ?? request?.Text); return Task.CompletedTask; }
+        /// <summary>The share sheet is recorded with the text and the link, on one line.</summary>
+        public static Task RequestAsync(ShareTextRequest request)
+        {
+            Device.Current?.Opened("share", ((request?.Text != null ? request.Text + " " : "") + request?.Uri).Replace("\r", "").Replace("\n", "\\n"));
+            return Task.CompletedTask;
+        }
         public static Task RequestAsync(string text) => RequestAsync(new ShareTextRequest { Text = text });
     }
 }

@@ -762,17 +762,45 @@ namespace Android.Views
         public event EventHandler<DoubleTapEventArgs> DoubleTap;
         public event EventHandler<SingleTapConfirmedEventArgs> SingleTapConfirmed;
 
-        /// <summary>A Down followed by Up is a single tap; two taps within the same batch are not told apart.</summary>
+        const int DoubleTapTimeout = 300;
+        int tapCount;
+        bool awaitingSecondTap, inSecondTap;
+
+        /// <summary>
+        /// As Android does: a Down that comes while a tap waits for its confirmation (300 ms) is a double tap,
+        /// raised at once; otherwise a Down followed by Up is a single tap, confirmed once the wait passes.
+        /// </summary>
         public bool OnTouchEvent(MotionEvent e)
         {
-            if (e.ActionMasked != MotionEventActions.Up)
-                return e.ActionMasked == MotionEventActions.Down;
-            var args = new SingleTapConfirmedEventArgs(true, e);
-            SingleTapConfirmed?.Invoke(this, args);
-            return true;
+            switch (e.ActionMasked)
+            {
+                case MotionEventActions.Down:
+                    if (awaitingSecondTap)
+                    {
+                        awaitingSecondTap = false;
+                        inSecondTap = true;
+                        DoubleTap?.Invoke(this, new DoubleTapEventArgs(true, e));
+                    }
+                    return true;
+                case MotionEventActions.Up:
+                    if (inSecondTap)
+                    {
+                        inSecondTap = false;
+                        return true;
+                    }
+                    awaitingSecondTap = true;
+                    int tap = ++tapCount;
+                    Device.Require().PostDelayed(() =>
+                    {
+                        if (tap != tapCount || !awaitingSecondTap)
+                            return;
+                        awaitingSecondTap = false;
+                        SingleTapConfirmed?.Invoke(this, new SingleTapConfirmedEventArgs(true, e));
+                    }, DoubleTapTimeout);
+                    return true;
+            }
+            return false;
         }
-
-        internal void RaiseDoubleTap(MotionEvent e) => DoubleTap?.Invoke(this, new DoubleTapEventArgs(true, e));
 
         public interface IOnGestureListener : IJavaObject
         {

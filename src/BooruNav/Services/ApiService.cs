@@ -1673,7 +1673,7 @@ namespace BooruNav.Services
                 {
                     if (response.IsSuccessStatusCode)
                     {
-                        // The result is kept for the service's lifetime and read by every favorite
+                        // The result is kept until the account changes and read by every favorite
                         // and download call; it is only fetched again while it is null.
                         favoritesInfo = response.Result;
 
@@ -1766,6 +1766,7 @@ namespace BooruNav.Services
         private async Task ClearUserInfo()
         {
             UserInfo = new UserInfoResponse();
+            favoritesInfo = null;
 
             await SettingsManager.ForceDeleteAsync("___ss").ConfigureAwait(false);
             await SettingsManager.ForceDeleteAsync("___cst").ConfigureAwait(false);
