@@ -11,6 +11,7 @@ using BooruNav.Droid.Adapters;
 using BooruNav.Models.ApiService;
 using BooruNav.Models.Settings;
 using BooruNav.ViewModels;
+using DalbeNia.Booru.Enums;
 using DalbeNia.Booru.Models;
 using DalbeNia.BooruClient.Helpers;
 using DalbeNia.BooruClient.Models.ImageData;
@@ -111,7 +112,7 @@ namespace BooruNav.Tests
         }
 
         // Job 15: a double tap on the post opens the zoom layer over it, which loads the zoom
-        // picture; a double tap on the zoom layer leaves it.
+        // picture; a pinch zooms within bounds; a double tap on the zoom layer leaves it.
         [Fact]
         public async Task DoubleTap_ZoomsIntoThePost_AndDoubleTapLeaves()
         {
@@ -125,6 +126,12 @@ namespace BooruNav.Tests
             Assert.InRange(post.ZoomFactor, post.MinimumZoomFactor, post.MaximumZoomFactor);
             Assert.Equal(post.SelectedItem.ZoomImage.Width * post.ZoomFactor, post.ZoomLayoutWidth, 3);
             await app.WaitFor(() => post.SelectedItem.ZoomImage.BitmapLoaded);
+            // A pinch sets the zoom within its bounds and sizes the layer to it.
+            Device.Run(() => post.UpdateZoomLayoutSizes(post.MaximumZoomFactor * 3));
+            Assert.Equal(post.MaximumZoomFactor, post.ZoomFactor);
+            Assert.Equal((int)(post.SelectedItem.ZoomImage.Width * post.MaximumZoomFactor), Device.Run(() => ((ViewGroup)Device.FindView("screenScrollViewLayout")).GetChildAt(0).LayoutParameters.Width));
+            Device.Run(() => post.UpdateZoomLayoutSizes(0));
+            Assert.Equal(post.MinimumZoomFactor, post.ZoomFactor);
 
             // The zoom layer drops a touch that lands over 120 px from its last one as a jump, so
             // its first Down is lost and a third tap makes the double tap.
@@ -186,8 +193,9 @@ namespace BooruNav.Tests
             await BackToMainAsync();
         }
 
-        // Job 18: favoriting needs sign-in and Sync; signed in with favourites synced, the heart
-        // saves the post on the back-end, and removing it takes a confirming second tap.
+        // Job 18: favoriting needs sign-in, Sync, and favourites among what Sync keeps; then the
+        // heart saves the post on the back-end, and removing it takes a second tap while the
+        // warning shows.
         [Fact]
         public async Task FavoriteButton_NeedsSignInAndSync_ThenSavesAndRemovesAfterConfirmation()
         {
@@ -203,10 +211,13 @@ namespace BooruNav.Tests
             Assert.Contains("toast: Please enable Sync to save Favorites!", app.Run("menu Favorite"));
             try
             {
-                // What the Sync set-up screen does once a device is chosen with favourites synced.
+                // What the Sync set-up screen does once a device is chosen: first without
+                // favourites among what it syncs, then with them.
                 State.ApiService.UserInfo.IsSyncEnabled = true;
-                await State.ApiService.SaveSyncSettings(new SyncSettings(SettingsTarget.Favorites));
+                await State.ApiService.SaveSyncSettings(new SyncSettings(SettingsTarget.Cloud));
                 await State.ApiService.InitializeSync();
+                Assert.Contains("toast: Please allow Sync to save Favorites!", app.Run("menu Favorite"));
+                await State.ApiService.SaveSyncSettings(new SyncSettings(SettingsTarget.Favorites));
 
                 var item = post.SelectedItem;
                 Assert.False(State.ApiService.HadAlreadyBeenFavorited(item));
@@ -216,6 +227,9 @@ namespace BooruNav.Tests
                 Assert.NotNull(await State.ApiService.CheckIfAreFavorites(new[] { item }));
                 Assert.True(State.ApiService.HadAlreadyBeenFavorited(item));
 
+                await ShowsMessageAfterAsync("Favorite", "Please confirm remove favorite");
+                // A second tap once the warning is gone asks again.
+                await app.WaitFor(() => !Shows("llMessages"));
                 await ShowsMessageAfterAsync("Favorite", "Please confirm remove favorite");
                 Assert.True(post.IsFavorited);
                 await ShowsMessageAfterAsync("Favorite", "Removing favorite");
@@ -281,6 +295,33 @@ namespace BooruNav.Tests
             await BackToMainAsync();
         }
 
+        // The shared text names up to two characters then "and more", the searched ones first,
+        // and the artist; without any it says so, and falls back to the source link.
+        [Fact]
+        public async Task ShareText_NamesCharactersSearchedFirst_AndArtists()
+        {
+            await app.WaitFor(() => State.TagIdentifier != null);
+            var settings = new SettingsSet();
+            settings.RuntimeSettings.Tags.Add(new TagReference { CompositeText = "vex" });
+            var site = settings.LocalSettings.SelectedBooruProfileItem?.Name ?? settings.LocalSettings.SelectedBooruProfileItem?.FQDN ?? "some site";
+            TagReference Tag(string text, TagType type) => new TagReference { CompositeText = text, Type = type };
+            var post = new ImageDataItem
+            {
+                PostLink = "https://site.test/post/1",
+                Tags = new System.Collections.Generic.List<TagReference>
+                {
+                    Tag("mira sol", TagType.Character), Tag("tomo aki", TagType.Character), Tag("ann", TagType.Character),
+                    Tag("vex", TagType.Character), Tag("bo kwan", TagType.Artist), Tag("smile", TagType.General),
+                },
+            };
+            Assert.Equal("**vex, mira sol and more** by **bo kwan** at " + site + Environment.NewLine + "Post URL: https://site.test/post/1",
+                await State.TagIdentifier.GetSmartShareLink(post, settings));
+
+            var bare = new ImageDataItem { SourceLink = "https://art.test/1", Tags = new System.Collections.Generic.List<TagReference> { Tag("smile", TagType.General) } };
+            Assert.Equal("Work by an unknown artist at " + site + Environment.NewLine + "Source URL: https://art.test/1",
+                await State.TagIdentifier.GetSmartShareLink(bare, settings));
+        }
+
         // Job 22: a report needs a reason; with one chosen it reaches the back-end with the post
         // and the device, and the screen closes back to the post.
         [Fact]
@@ -293,7 +334,10 @@ namespace BooruNav.Tests
             app.Run("menu ReportInappropriateContent");
             await app.WaitFor(() => Device.TopActivity is InappropriateContentReportActivity);
             Assert.Contains("toast: Please fill the reason for the report!", app.Run("tap btnSubmitReport"));
-            app.Run("tap rbOther", "type etOther too much blood");
+            // Going back from a listed reason to Other empties the reason.
+            app.Run("tap rbViolence", "tap rbOther");
+            Assert.Contains("toast: Please fill the reason for the report!", app.Run("tap btnSubmitReport"));
+            app.Run("type etOther too much blood");
             Assert.Contains("toast: Report has been successfully submitted!", app.Run("tap btnSubmitReport"));
             await app.WaitFor(() => Device.TopActivity is PostActivity && app.Backend.Reports.Count > before);
 
