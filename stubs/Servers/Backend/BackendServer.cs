@@ -5,9 +5,9 @@
 // (SetUserKind) says otherwise.
 //
 // Wire format (all under {base}/api):
-//   Read by ResolveRequestAsRestResponse (auth, user, settings, galleries): an envelope
+//   Read by ResolveRequestAsRestResponse (auth, user, settings, galleries but their posts): an envelope
 //   {"result": ..., "message": str|null, "actionRequiredCode": str|null} with the HTTP status.
-//   Read as plain JSON (status, news master data, tag services, reports): the bare body.
+//   Read as plain JSON (status, news master data, tag services, reports, gallery posts): the bare body.
 //   Tokens travel as "Authorization: Bearer {token}"; each call names the kind it needs.
 //
 //   GET  booru-nav/status                                  -> 200 {"status":"ok"}
@@ -136,12 +136,30 @@ namespace Servers.Backend
         }
 
         /// <summary>
+        /// Sets the state the user info gives for a gallery service ("f" favourites, "d" downloads,
+        /// "g" galleries): "maintenance", "subscription-required", or null for its address again.
+        /// </summary>
+        public void SetServiceState(string service, string state)
+        {
+            lock (serviceStates)
+                serviceStates[service] = state;
+        }
+
+        private readonly Dictionary<string, string> serviceStates = new();
+
+        private string ServiceEntry(string service, string address)
+        {
+            lock (serviceStates)
+                return serviceStates.TryGetValue(service, out var state) && state != null ? state : address;
+        }
+
+        /// <summary>
         /// Adds the booru sites, so news master data hands out their tag servers and the hints
         /// naming each one's adapter.
         /// </summary>
         public void AddBoorus(BooruSites sites) => AddBoorus(BooruSites.Sites.Select(s => (sites.Hosts[s.Name], s.Adapter)));
 
-        private void AddBoorus(IEnumerable<(string Fqdn, string Adapter)> sites)
+        public void AddBoorus(IEnumerable<(string Fqdn, string Adapter)> sites)
         {
             lock (store.Gate)
             {
@@ -517,9 +535,9 @@ namespace Servers.Backend
                     ["se"] = caller.DeviceId != null && store.State.Devices.Any(d => d.Id == caller.DeviceId),
                     ["su"] = new JsonObject
                     {
-                        ["g"] = services + "galleries",
-                        ["f"] = services + "favorites",
-                        ["d"] = services + "downloads"
+                        ["g"] = ServiceEntry("g", services + "galleries"),
+                        ["f"] = ServiceEntry("f", services + "favorites"),
+                        ["d"] = ServiceEntry("d", services + "downloads")
                     }
                 });
             }
@@ -950,7 +968,7 @@ namespace Servers.Backend
                         ["b"] = new JsonObject { ["n"] = x.BooruName, ["f"] = x.Fqdn },
                         ["a"] = x.AddedTicks
                     });
-                return Envelope(new JsonArray(items.ToArray()));
+                return Results.Json(new JsonArray(items.ToArray()), Plain);
             }
         }
 
