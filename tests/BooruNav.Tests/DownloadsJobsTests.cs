@@ -133,6 +133,33 @@ namespace BooruNav.Tests
             await app.WaitFor(() => device.TopActivity is MainActivity);
         }
 
+        // A download cancelled before it started stays cancelled when the queue reaches it.
+        [Fact]
+        public async Task Download_CancelledWhileQueued_StaysCancelled()
+        {
+            var device = app.Device;
+            await app.WaitFor(() => device.TopActivity is MainActivity && Grid()?.Items?.Count > 0);
+            var idi = device.Run(() => Grid().Items.First(post => !DownloadManager.HadAlreadyBeenQueuedOrDownloaded(post)));
+            // With no downloads folder, the queue starts nothing.
+            var canSave = typeof(FileManager).GetProperty(nameof(FileManager.CanSaveDownloads), BindingFlags.NonPublic | BindingFlags.Static);
+            canSave.SetValue(null, false);
+            DownloadInfo download;
+            try
+            {
+                Assert.True(DownloadManager.AddNewDownload(State.SettingsSet.LocalSettings.SelectedBooruProfileItem, idi));
+                download = DownloadManager.DownloadsSummary.Downloads.Single(d => d.ImageDataItem == idi);
+                download.CancelDownload();
+                Assert.True(download.IsCancelled);
+            }
+            finally
+            {
+                canSave.SetValue(null, true);
+            }
+            await Task.Delay(1000);
+            Assert.True(download.IsCancelled, download.Status.ToString());
+            Assert.True(download.CanRetry);
+        }
+
         // A source that answers 4xx gives an invalid download with its error on the row, and it
         // is not queued again.
         [Fact]

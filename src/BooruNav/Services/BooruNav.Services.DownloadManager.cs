@@ -643,6 +643,11 @@ namespace BooruNav.Services
             // Idempotent. The persisted record is removed so a cancelled item is not restored.
             if (downloadInfo.Status == DownloadStatus.Cancelled) return;
             downloadInfo.NotifyCancelled();
+            // A queued item leaves the queue, which would otherwise take it for finished.
+            lock (pendingDownloads)
+            {
+                pendingDownloads.Remove(downloadInfo);
+            }
             lock (cancelledDownloads)
             {
                 cancelledDownloads.Add(downloadInfo);
