@@ -160,8 +160,8 @@ namespace BooruNav.Tests
             Assert.True(download.CanRetry);
         }
 
-        // A source that answers 4xx gives an invalid download with its error on the row, and it
-        // is not queued again.
+        // A source that answers 4xx gives an invalid download with its error on the row; it is
+        // not queued again, and "Cancel all with error" drops it.
         [Fact]
         public async Task Download_SourceNotFound_IsInvalidWithErrorShown()
         {
@@ -182,6 +182,12 @@ namespace BooruNav.Tests
             Assert.Contains("toast: An error ocurred during download: The server answered 404", screen);
             await Task.Delay(1000);
             Assert.Equal(DownloadStatus.Invalid, download.Status);
+
+            // "Cancel all with error" clears it for good: no retry, and its record is removed.
+            app.Run("menu action_cancel_all_with_error");
+            Assert.True(download.IsCancelled);
+            Assert.False(download.CanRetry);
+            await app.WaitFor(() => !File.Exists(FileManager.GetItemPath(AppFolder.DownloadsInfo, download.DestinationResumableJSON)));
 
             app.Run("back");
             await app.WaitFor(() => device.TopActivity is MainActivity);
