@@ -133,8 +133,35 @@ namespace BooruNav.Tests
             await app.WaitFor(() => device.TopActivity is MainActivity);
         }
 
-        // A source that answers 4xx gives an invalid download with its error on the row, and it
-        // is not queued again.
+        // A download cancelled before it started stays cancelled when the queue reaches it.
+        [Fact]
+        public async Task Download_CancelledWhileQueued_StaysCancelled()
+        {
+            var device = app.Device;
+            await app.WaitFor(() => device.TopActivity is MainActivity && Grid()?.Items?.Count > 0);
+            var idi = device.Run(() => Grid().Items.First(post => !DownloadManager.HadAlreadyBeenQueuedOrDownloaded(post)));
+            // With no downloads folder, the queue starts nothing.
+            var canSave = typeof(FileManager).GetProperty(nameof(FileManager.CanSaveDownloads), BindingFlags.NonPublic | BindingFlags.Static);
+            canSave.SetValue(null, false);
+            DownloadInfo download;
+            try
+            {
+                Assert.True(DownloadManager.AddNewDownload(State.SettingsSet.LocalSettings.SelectedBooruProfileItem, idi));
+                download = DownloadManager.DownloadsSummary.Downloads.Single(d => d.ImageDataItem == idi);
+                download.CancelDownload();
+                Assert.True(download.IsCancelled);
+            }
+            finally
+            {
+                canSave.SetValue(null, true);
+            }
+            await Task.Delay(1000);
+            Assert.True(download.IsCancelled, download.Status.ToString());
+            Assert.True(download.CanRetry);
+        }
+
+        // A source that answers 4xx gives an invalid download with its error on the row; it is
+        // not queued again, and "Cancel all with error" drops it.
         [Fact]
         public async Task Download_SourceNotFound_IsInvalidWithErrorShown()
         {
@@ -155,6 +182,12 @@ namespace BooruNav.Tests
             Assert.Contains("toast: An error ocurred during download: The server answered 404", screen);
             await Task.Delay(1000);
             Assert.Equal(DownloadStatus.Invalid, download.Status);
+
+            // "Cancel all with error" clears it for good: no retry, and its record is removed.
+            app.Run("menu action_cancel_all_with_error");
+            Assert.True(download.IsCancelled);
+            Assert.False(download.CanRetry);
+            await app.WaitFor(() => !File.Exists(FileManager.GetItemPath(AppFolder.DownloadsInfo, download.DestinationResumableJSON)));
 
             app.Run("back");
             await app.WaitFor(() => device.TopActivity is MainActivity);
