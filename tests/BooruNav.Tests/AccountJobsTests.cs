@@ -106,8 +106,9 @@ namespace BooruNav.Tests
         }
 
         // Job 36, beside MainScreenTests' add: an address that is up but is no booru fails the
-        // check and cannot be saved; typing another address takes the check back to IDLE, and
-        // a booru there passes it. Leaving unsaved adds nothing.
+        // check and cannot be saved; typing another address takes the check back to IDLE, a
+        // booru there passes it, and changing the address again cancels the pass. Leaving
+        // unsaved adds nothing.
         [Fact]
         public async Task AddProfile_NoBooruAtTheAddress_FailsAndCannotBeSaved_AnotherAddressChecksAgain()
         {
@@ -127,6 +128,11 @@ namespace BooruNav.Tests
             app.Run("tap booruprofile_btn_compatibility_check");
             await app.WaitFor(() => Text("booruprofile_tvstatus") == "OK");
             Assert.DoesNotContain("(disabled)", app.Run("show").Split('\n').Single(l => l.Contains("menu action_save")));
+
+            // A passed check does not carry over to another address.
+            app.Run("type booruprofile_etURL " + new Uri(app.Backend.BaseUrl).Authority);
+            Assert.Equal("CANCELLED", Text("booruprofile_tvstatus"));
+            Assert.Contains("menu action_save \"Save\" (disabled)", app.Run("show"));
 
             app.Run("back", "back");
             await app.WaitFor(() => app.Device.TopActivity is MainActivity);
@@ -241,6 +247,7 @@ namespace BooruNav.Tests
             app.Run("type et_captcha_text " + app.Backend.CaptchaAnswer((string)CaptchaKey.GetValue(login)), "tap btn_sign_in");
             await app.WaitFor(() => app.Device.TopActivity is MainActivity && State.ApiService.UserInfo.Username == "tester");
             var drawer = app.Run("menu home");
+            Assert.Contains("tvUsername TextView \"tester\"", drawer);
             Assert.Contains("menu action_logout", drawer);
             Assert.Contains("menu action_syncSettings", drawer);
             Assert.DoesNotContain("menu action_login", drawer);
