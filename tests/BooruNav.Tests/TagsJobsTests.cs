@@ -88,8 +88,8 @@ namespace BooruNav.Tests
         }
 
         // Job 11: tags are selected, excluded with "-", removed one by one and all at once (an
-        // excluded tag stays, the page goes back to the first); leaving with Back keeps the saved
-        // search as it was.
+        // excluded tag stays, the page goes back to the first); "No tags" shows once the list is
+        // empty; leaving with Back keeps the saved search as it was.
         [Fact]
         public async Task SetTags_EditList_SelectExcludeRemoveClear()
         {
@@ -109,6 +109,9 @@ namespace BooruNav.Tests
             app.Run("tap btn_remove_all_tags");
             Assert.Equal(new[] { "-night" }, vm.CurrentlyUsingTags.Select(t => t.CompositeText));
             Assert.Equal(0, vm.StartFromPage);
+            TapTag("lvCurrentlyUsingTags", "-night", 2);
+            // Only the content filter's read-only rating tag, if the site has one, is left.
+            Assert.Equal(vm.ViewingTags.Count == 0, app.Run("show").Contains("tv_no_tags"));
 
             app.Run("back");
             await app.WaitFor(() => app.Device.TopActivity is MainActivity);
@@ -263,7 +266,7 @@ namespace BooruNav.Tests
             {
                 var setTags = new SetTagsViewModel();
                 Assert.True(setTags.Activate<SetTagsViewModel>(Context(), _ => true));
-                var rating = Assert.Single(setTags.ViewingTags, t => t.IsReadOnly);
+                var rating = Assert.Single(setTags.ViewingTags, t => t.IsReadOnly && !t.IsTagSeparator);
                 Assert.Equal("rating:safe", rating.CompositeText);
                 Assert.False(setTags.SelectTagCommand.CanExecute(rating));
                 setTags.RemoveAllTagsCommand.Execute(null);
@@ -275,7 +278,7 @@ namespace BooruNav.Tests
                 var context = Context();
                 context.SelectedItem = post;
                 Assert.True(viewTags.Activate<ViewTagsViewModel>(context, _ => true));
-                rating = Assert.Single(viewTags.ViewingTags, t => t.IsReadOnly);
+                rating = Assert.Single(viewTags.ViewingTags, t => t.IsReadOnly && !t.IsTagSeparator);
                 Assert.False(viewTags.SelectTagCommand.CanExecute(rating));
                 viewTags.RemoveAllTagsCommand.Execute(null);
                 Assert.True(rating.IsSelected);
