@@ -56,7 +56,8 @@ namespace BooruNav.Tests
             // The message goes away when its animation ends, before the launcher's command returns.
             device.Menu("Download");
             Assert.StartsWith("Download queued", post.OperationMessage);
-            Assert.Contains("menu Download \"Download\" (disabled)", app.Run("show"));
+            var screen = app.Run("show");
+            Assert.Contains("menu Download \"Download\" (disabled)", screen);
             var download = DownloadManager.DownloadsSummary.Downloads.Single(d => d.ImageDataItem == idi);
             await app.WaitFor(() => download.IsFinished, 30);
             var file = FileManager.GetItemPath(AppFolder.BooruNavPictures, download.DestinationPath);
@@ -68,9 +69,12 @@ namespace BooruNav.Tests
             var row = DownloadManager.DownloadsSummary.Downloads.IndexOf(download);
             Assert.Equal("Done!", Text("tvDownloadProgress", row));
 
-            app.Run($"tap tvContentType {row}");
+            screen = app.Run($"tap tvContentType {row}");
             await app.WaitFor(() => device.TopActivity is PostActivity && EmvvmState.NavigationStack.Last() is PostViewModel);
-            Assert.Equal(idi.FullImage.Uri, ((PostViewModel)EmvvmState.NavigationStack.Last()).SelectedItem.FullImage.Uri);
+            var opened = (PostViewModel)EmvvmState.NavigationStack.Last();
+            Assert.Equal(idi.FullImage.Uri, opened.SelectedItem.FullImage.Uri);
+            Assert.Equal(DownloadManager.DownloadsSummary.Downloads.Select(d => d.Uri), opened.Items.Select(item => item.FullImage.Uri));
+            Assert.Contains("menu Download \"Download\" (disabled)", screen);
 
             app.Run("back", "back", "back");
             await app.WaitFor(() => device.TopActivity is MainActivity);
