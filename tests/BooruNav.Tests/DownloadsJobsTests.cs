@@ -211,7 +211,7 @@ namespace BooruNav.Tests
             await app.WaitFor(() => File.Exists(FileManager.GetItemPath(AppFolder.DownloadsInfo, saved.DestinationResumableJSON)));
 
             await DownloadManager.FindPendingDownloads(false);
-            await app.WaitFor(() => DownloadManager.DownloadsSummary.Downloads.Any(d => d.Uri == idi.FullImage.Uri && d.IsFinished), 30);
+            await app.WaitFor(() => { lock (DownloadManager.DownloadsSummary.Downloads) return DownloadManager.DownloadsSummary.Downloads.Any(d => d.Uri == idi.FullImage.Uri && d.IsFinished); }, 30);
             Assert.True(File.Exists(FileManager.GetItemPath(AppFolder.BooruNavPictures, saved.DestinationPath)));
             await app.WaitFor(() => !File.Exists(FileManager.GetItemPath(AppFolder.DownloadsInfo, saved.DestinationResumableJSON)));
         }

@@ -5,9 +5,9 @@ using Android.OS;
 namespace BooruNav.Services
 {
     /// <summary>
-    /// Posts work to the UI thread, through the given activity or the main looper, and returns at
-    /// once. Without an activity the work is always queued, even when the caller is already on the
-    /// UI thread. Exceptions from the work are swallowed.
+    /// Runs work on the UI thread: at once when the caller is already on it (as
+    /// Activity.RunOnUiThread does), else posted through the given activity or the main looper,
+    /// returning at once. Exceptions from the work are swallowed.
     /// </summary>
     internal static class Marshaller
     {
@@ -25,6 +25,7 @@ namespace BooruNav.Services
             }
 
             if (activity != null) activity.RunOnUiThread(run);
+            else if (Looper.MyLooper() == Looper.MainLooper) run();
             else (handler ??= new Handler(Looper.MainLooper)).Post(run);
         }
     }
