@@ -633,7 +633,8 @@ namespace AndroidStandIn
         {
             if (view.Visibility != ViewStates.Visible)
                 return;
-            string name = view.Id == -1 ? null : ResourceMap.IdName(view.Id);
+            // A view whose id was made in code (View.GenerateViewId) shows that number, which tap takes.
+            string name = view.Id == -1 ? null : ResourceMap.IdName(view.Id) ?? view.Id.ToString();
             string text = TextOf(view);
             bool print = name != null || !string.IsNullOrEmpty(text);
             if (print)
