@@ -50,6 +50,12 @@ namespace AndroidX.AppCompat.App
             if (toolbar != null && toolbar.Title == null)
                 toolbar.Title = Title;
         }
+
+        private protected override void OnTitleChanged(string newTitle)
+        {
+            if (SupportActionBar != null)
+                SupportActionBar.Title = newTitle;
+        }
     }
 
     public class AppCompatDialog : Java.Lang.Object, IDialogInterface
@@ -177,11 +183,12 @@ namespace AndroidX.CoordinatorLayout.Widget
 
 namespace AndroidX.Core.App
 {
-    /// <summary>Every permission is granted on the stand-in device.</summary>
+    /// <summary>A fresh install has no runtime permission; a request is granted, as the user allowing it.</summary>
     public static class ActivityCompat
     {
         public static void RequestPermissions(Activity activity, string[] permissions, int requestCode)
         {
+            Device.Require().Grant(permissions);
             var results = Array.ConvertAll(permissions, _ => Permission.Granted);
             Device.Require().Post(() => activity.OnRequestPermissionsResult(requestCode, permissions, results));
         }
@@ -192,7 +199,11 @@ namespace AndroidX.Core.Content
 {
     public static class ContextCompat
     {
-        public static Permission CheckSelfPermission(Context context, string permission) => Permission.Granted;
+        public static Permission CheckSelfPermission(Context context, string permission)
+        {
+            lock (Device.Require().GrantedPermissions)
+                return Device.Require().GrantedPermissions.Contains(permission) ? Permission.Granted : Permission.Denied;
+        }
         public static Android.Graphics.Drawables.Drawable GetDrawable(Context context, int id) => DrawableLoader.Load(context, id);
         public static Color GetColor(Context context, int id) => Color.Black;
     }
@@ -328,7 +339,7 @@ namespace AndroidX.RecyclerView.Widget
         LayoutManager layoutManager;
         internal readonly List<ViewHolder> holders = new List<ViewHolder>();
         internal bool itemsDirty;
-        const int NominalRowHeight = 300;
+        internal const int NominalRowHeight = 300;
         public const int NoPosition = -1;
 
         public RecyclerView(Context context) : base(context) { }
@@ -372,8 +383,12 @@ namespace AndroidX.RecyclerView.Widget
         public int ComputeVerticalScrollRange() => Math.Max(Height, Rows * NominalRowHeight);
         public int ComputeVerticalScrollExtent() => Height;
         public int ComputeVerticalScrollOffset() => ScrollY;
-        public void ScrollToPosition(int position) { }
-        public void SmoothScrollToPosition(int position) { }
+        public void ScrollToPosition(int position) => ScrollVertically(position / Span * NominalRowHeight - ScrollY);
+        public void SmoothScrollToPosition(int position) => ScrollToPosition(position);
+        internal int Span => layoutManager is GridLayoutManager g ? g.SpanCount : 1;
+
+        /// <summary>Moves the content by <paramref name="dy"/> pixels within its range; the scroll listeners hear of it.</summary>
+        internal void ScrollVertically(int dy) => ScrollTo(0, Math.Clamp(ScrollY + dy, 0, ComputeVerticalScrollRange() - ComputeVerticalScrollExtent()));
 
         /// <summary>Binds one holder per item, reusing holders of the same view type, and recycles the rest.</summary>
         internal void Populate()
@@ -504,8 +519,10 @@ namespace AndroidX.RecyclerView.Widget
         public int Orientation { get; set; }
         public bool ReverseLayout { get; set; }
 
-        public int FindFirstVisibleItemPosition() => recyclerView == null || recyclerView.holders.Count == 0 ? RecyclerView.NoPosition : 0;
-        public int FindLastVisibleItemPosition() => recyclerView == null ? RecyclerView.NoPosition : recyclerView.holders.Count - 1;
+        // Rows of the nominal height, each holding the span count of items, from the scroll offset down.
+        public int FindFirstVisibleItemPosition() => recyclerView == null || recyclerView.holders.Count == 0 ? RecyclerView.NoPosition : recyclerView.ScrollY / RecyclerView.NominalRowHeight * recyclerView.Span;
+        public int FindLastVisibleItemPosition() => recyclerView == null ? RecyclerView.NoPosition
+            : Math.Min(recyclerView.holders.Count, (recyclerView.ScrollY + recyclerView.Height + RecyclerView.NominalRowHeight - 1) / RecyclerView.NominalRowHeight * recyclerView.Span) - 1;
         public void ScrollToPositionWithOffset(int position, int offset) { }
     }
 

@@ -109,7 +109,10 @@ namespace Android.App
         public bool IsFinishing { get; internal set; }
         public bool IsDestroyed { get; internal set; }
         public bool IsInMultiWindowMode => false;
-        public string Title { get; set; }
+        string title;
+        /// <summary>As Android does, a new title also goes to the activity's action bar.</summary>
+        public string Title { get => title; set { title = value; OnTitleChanged(value); } }
+        private protected virtual void OnTitleChanged(string newTitle) { }
         public Java.Lang.ICharSequence TitleFormatted { get; set; }
         public ActivityManager.TaskDescription TaskDescription { get; private set; }
         internal Android.Widget.FrameLayout ContentRoot => content;

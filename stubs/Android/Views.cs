@@ -110,8 +110,13 @@ namespace Android.Views
     public class MotionEvent : Java.Lang.Object
     {
         readonly float x, y;
-        public MotionEvent(MotionEventActions action, float x, float y, int pointerCount = 1) { Action = action; this.x = x; this.y = y; PointerCount = pointerCount; }
+        internal readonly float span;
+        /// <summary>A touch at (x, y); with two fingers, <paramref name="span"/> is the distance between them.</summary>
+        public MotionEvent(MotionEventActions action, float x, float y, int pointerCount = 1, float span = 0, long downTime = 0, long eventTime = 0)
+        { Action = action; this.x = x; this.y = y; PointerCount = pointerCount; this.span = span; DownTime = downTime; EventTime = eventTime == 0 ? downTime : eventTime; }
         public MotionEventActions Action { get; }
+        public long DownTime { get; }
+        public long EventTime { get; }
         public MotionEventActions ActionMasked => Action & MotionEventActions.Mask;
         public int PointerCount { get; }
         public float GetX() => x;
@@ -762,7 +767,7 @@ namespace Android.Views
         public event EventHandler<DoubleTapEventArgs> DoubleTap;
         public event EventHandler<SingleTapConfirmedEventArgs> SingleTapConfirmed;
 
-        const int DoubleTapTimeout = 300;
+        const int DoubleTapTimeout = 300, LongPressTimeout = 500;
         int tapCount;
         bool awaitingSecondTap, inSecondTap;
 
@@ -788,6 +793,9 @@ namespace Android.Views
                         inSecondTap = false;
                         return true;
                     }
+                    // A finger held past the long-press time makes no tap.
+                    if (e.EventTime - e.DownTime > LongPressTimeout)
+                        return true;
                     awaitingSecondTap = true;
                     int tap = ++tapCount;
                     Device.Require().PostDelayed(() =>
@@ -830,8 +838,34 @@ namespace Android.Views
         readonly IOnScaleGestureListener listener;
         public ScaleGestureDetector(Context context, IOnScaleGestureListener listener) { this.listener = listener; }
         public float ScaleFactor { get; private set; } = 1f;
-        public bool IsInProgress => false;
-        public bool OnTouchEvent(MotionEvent e) => true;
+        public bool IsInProgress => span > 0;
+        float span;
+
+        /// <summary>
+        /// As Android does: two fingers down begin a scale, each move scales by the ratio of their new
+        /// distance to the last one, and a finger up ends it.
+        /// </summary>
+        public bool OnTouchEvent(MotionEvent e)
+        {
+            if (e.PointerCount < 2 || e.ActionMasked == MotionEventActions.PointerUp)
+            {
+                if (IsInProgress)
+                    listener.OnScaleEnd(this);
+                span = 0;
+            }
+            else if (!IsInProgress)
+            {
+                if (listener.OnScaleBegin(this))
+                    span = e.span;
+            }
+            else if (e.span != span)
+            {
+                ScaleFactor = e.span / span;
+                if (listener.OnScale(this))
+                    span = e.span;
+            }
+            return true;
+        }
 
         public interface IOnScaleGestureListener : IJavaObject
         {

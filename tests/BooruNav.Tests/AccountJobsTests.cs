@@ -153,6 +153,7 @@ namespace BooruNav.Tests
                 PickInSettings(Profiles.Count + 1);
                 await app.WaitFor(() => app.Device.TopActivity is BooruProfileActivity);
                 var screen = app.Run("show");
+                Assert.StartsWith("activity BooruProfileActivity \"Edit profile\"", screen);
                 Assert.Contains("booruprofile_etsitename EditText \"Mine\"", screen);
                 Assert.Contains("booruprofile_etURL EditText \"" + new Uri(app.Sites.Urls["danbooru"]).Authority + "\" (disabled)", screen);
 

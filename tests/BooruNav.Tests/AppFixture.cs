@@ -59,8 +59,11 @@ namespace BooruNav.Tests
             FirstStageAction = State.SplashViewModel.TaskActions[0].Label;
             LoadCompletedWhileDown = ViewModels.SplashViewModel.IsLoadCompleted;
 
+            // Then, as on a fresh install, the storage permission step: Grant, as a user does.
             Backend = await BackendServer.StartAsync(port);
             Run("tap btn_error_action_1");
+            await WaitFor(() => Device.FindViews("btn_prompt_action_2").Count > 0, 90);
+            Run("tap btn_prompt_action_2");
             await WaitFor(() => Device.TopActivity is MainActivity, 90);
         }
 

@@ -57,17 +57,10 @@ namespace BooruNav.Tests
             Assert.Equal(pages.OrderBy(x => x), pages);
             Assert.Equal(Enumerable.Range(0, pages.Last() + 1), pages.Distinct());
 
-            // As the grid's scroll handler does.
-            void ScrollTo(double offset) => app.Device.Run(() =>
-            {
-                main.ImageGridVerticalOffset = offset;
-                if (main.UpdateScrollViewer.CanExecute(null))
-                    main.UpdateScrollViewer.Execute(null);
-            });
-            ScrollTo(1_000_000);
+            app.Run("scroll rvImageGrid 1000000");
             await app.WaitFor(() => Text("tvPaginatorStatus") == $"Page {pages.Last() + 1}/{pages.Last() + 1}");
             await app.WaitFor(() => Text("tvStatusMessage") == "No more results found");
-            ScrollTo(0);
+            app.Run("scroll rvImageGrid -1000000");
             await app.WaitFor(() => Text("tvPaginatorStatus") == $"Page 1/{pages.Last() + 1}" && Text("tvStatusMessage") == null);
         }
 

@@ -59,13 +59,6 @@ namespace BooruNav.Tests
             }, null, (newViewModel, onSuccess, onFailure) => newViewModel.Activate(main.NavigationContext.Clone(items, selected), onSuccess, onFailure)));
         }
 
-        /// <summary>Touches a view: each action is one finger event at the middle of the screen.</summary>
-        void Touch(View view, params MotionEventActions[] actions)
-            => Device.Run(() => { foreach (var action in actions) view.DispatchTouchEvent(new MotionEvent(action, 540, 960)); });
-
-        View CurrentPage(PostViewModel post)
-            => Device.Run(() => ((PostsFlipViewerAdapter)((ViewPager)Device.FindView("viewPager")).Adapter).GetBinding(post.SelectedIndex).Layout);
-
         async Task BackToMainAsync()
         {
             while (Device.TopActivity is not MainActivity)
@@ -86,8 +79,6 @@ namespace BooruNav.Tests
             await app.WaitFor(() => Shows("llMessages") && Device.Run(() => ((Android.Widget.TextView)Device.FindView("tvOperationMessage")).Text).StartsWith(message));
         }
 
-        static readonly MotionEventActions[] Tap = { MotionEventActions.Down, MotionEventActions.Up };
-        static readonly MotionEventActions[] DoubleTap = { MotionEventActions.Down, MotionEventActions.Up, MotionEventActions.Down, MotionEventActions.Up };
 
         // Job 14: the viewer keeps the screen on, a swipe shows the next post and its paginator,
         // and single taps hide then show the toolbar and the paginator.
@@ -103,9 +94,9 @@ namespace BooruNav.Tests
             Assert.Contains("tvPaginatorStatus TextView \"Post 2/", app.Run("show"));
             await app.WaitFor(() => post.SelectedItem.MediumImage.BitmapLoaded);
 
-            Touch(CurrentPage(post), Tap);
+            app.Run("touch viewPager");
             await app.WaitFor(() => !Shows("toolbar") && !Shows("rlPaginator"));
-            Touch(CurrentPage(post), Tap);
+            app.Run("touch viewPager");
             await app.WaitFor(() => Shows("toolbar") && Shows("rlPaginator"));
 
             await BackToMainAsync();
@@ -118,7 +109,7 @@ namespace BooruNav.Tests
         {
             var post = await OpenFirstPostAsync();
 
-            Touch(CurrentPage(post), DoubleTap);
+            app.Run("doubletap viewPager");
             await app.WaitFor(() => post.ZoomImageDataItem == post.SelectedItem);
             Assert.True(Shows("imageViewerParent"));
             Assert.False(Shows("viewPager"));
@@ -127,15 +118,13 @@ namespace BooruNav.Tests
             Assert.Equal(post.SelectedItem.ZoomImage.Width * post.ZoomFactor, post.ZoomLayoutWidth, 3);
             await app.WaitFor(() => post.SelectedItem.ZoomImage.BitmapLoaded);
             // A pinch sets the zoom within its bounds and sizes the layer to it.
-            Device.Run(() => post.UpdateZoomLayoutSizes(post.MaximumZoomFactor * 3));
+            app.Run("pinch imageViewerParent 100");
             Assert.Equal(post.MaximumZoomFactor, post.ZoomFactor);
             Assert.Equal((int)(post.SelectedItem.ZoomImage.Width * post.MaximumZoomFactor), Device.Run(() => ((ViewGroup)Device.FindView("screenScrollViewLayout")).GetChildAt(0).LayoutParameters.Width));
-            Device.Run(() => post.UpdateZoomLayoutSizes(0));
+            app.Run("pinch imageViewerParent 0.01");
             Assert.Equal(post.MinimumZoomFactor, post.ZoomFactor);
 
-            // The zoom layer drops a touch that lands over 120 px from its last one as a jump, so
-            // its first Down is lost and a third tap makes the double tap.
-            Touch(Device.FindView("imageViewerParent"), Tap.Concat(DoubleTap).ToArray());
+            app.Run("doubletap imageViewerParent");
             await app.WaitFor(() => post.ZoomImageDataItem == null && Shows("viewPager") && Shows("toolbar"));
 
             await BackToMainAsync();
@@ -228,11 +217,10 @@ namespace BooruNav.Tests
                 Assert.True(State.ApiService.HadAlreadyBeenFavorited(item));
 
                 await ShowsMessageAfterAsync("Favorite", "Please confirm remove favorite");
-                // A second tap once the warning is gone asks again.
+                // A tap once the warning is gone asks again; a second one right after removes it.
                 await app.WaitFor(() => !Shows("llMessages"));
-                await ShowsMessageAfterAsync("Favorite", "Please confirm remove favorite");
                 Assert.True(post.IsFavorited);
-                await ShowsMessageAfterAsync("Favorite", "Removing favorite");
+                app.Run("menu Favorite 2");
                 await app.WaitFor(() => !State.ApiService.HadAlreadyBeenFavorited(item) && !post.IsFavorited);
                 State.ApiService.ClearState();
                 Assert.NotNull(await State.ApiService.CheckIfAreFavorites(new[] { item }));

@@ -74,6 +74,14 @@ namespace BooruNav.Tests
                 }
             }
 
+            // A fresh install asks for the storage permission on its first start: Grant, as a user does.
+            public void GrantAndWaitForMain()
+            {
+                WaitFor("btn_prompt_action_2 Button \"Grant\"");
+                Run("tap btn_prompt_action_2");
+                WaitFor("activity MainActivity");
+            }
+
             public void Dispose()
             {
                 process.StandardInput.Close();
@@ -95,7 +103,7 @@ namespace BooruNav.Tests
 
             using (var app = new Launcher(dataFolder, port))
             {
-                app.WaitFor("activity MainActivity");
+                app.GrantAndWaitForMain();
                 Assert.StartsWith("activity SettingsActivity", app.Run("menu action_settings"));
                 app.Run("tap llBehavior");
                 Assert.Contains("cbShowPaginatorDate CheckBox \"[x]", app.Run("tap cbShowPaginatorDate"));
@@ -130,7 +138,7 @@ namespace BooruNav.Tests
             using (var app = new Launcher(dataFolder, port))
             {
                 // A second profile, for the local Danbooru site, added through the profile editor.
-                app.WaitFor("activity MainActivity");
+                app.GrantAndWaitForMain();
                 foreach (var command in new[] { "menu action_settings", "select spSelectedProfile 1", "tap btnYesIAgree",
                     "type booruprofile_etsitename Local", "type booruprofile_etURL " + new Uri(sites.Urls["danbooru"]).Authority,
                     "tap booruprofile_btn_compatibility_check" })
@@ -163,7 +171,7 @@ namespace BooruNav.Tests
             var port = FreePort();
             await using var backend = await BackendServer.StartAsync(port);
             using var app = new Launcher(Path.Combine(Path.GetTempPath(), "boorunav-settings-" + Guid.NewGuid()), port);
-            app.WaitFor("activity MainActivity");
+            app.GrantAndWaitForMain();
             app.Run("menu action_settings");
             app.Run("tap btnSubscription_Basic");
             app.Run("wait 2");

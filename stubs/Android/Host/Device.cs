@@ -42,6 +42,8 @@ namespace AndroidStandIn
             ResourcesFolder = resourcesFolder ?? (appAssembly == null ? null : Path.Combine(Path.GetDirectoryName(appAssembly.Location), "Resources"));
             PackageName = appAssembly?.GetName().Name.ToLowerInvariant() ?? "app";
             Directory.CreateDirectory(DataFolder);
+            if (File.Exists(PermissionsFile))
+                GrantedPermissions.UnionWith(File.ReadAllLines(PermissionsFile));
             var ready = new ManualResetEventSlim();
             uiThread = new Thread(() =>
             {
@@ -64,6 +66,18 @@ namespace AndroidStandIn
         public bool Exited { get; private set; }
         public List<Exception> Errors { get; } = new List<Exception>();
         public List<Intent> Broadcasts { get; } = new List<Intent>();
+        /// <summary>Runtime permissions the user granted; they stay with the data folder, as with an installed app.</summary>
+        public HashSet<string> GrantedPermissions { get; } = new HashSet<string>();
+        string PermissionsFile => Path.Combine(DataFolder, "granted-permissions");
+
+        internal void Grant(string[] permissions)
+        {
+            lock (GrantedPermissions)
+            {
+                GrantedPermissions.UnionWith(permissions);
+                File.WriteAllLines(PermissionsFile, GrantedPermissions);
+            }
+        }
         internal Java.Lang.Thread UiJavaThread { get; private set; }
         public bool IsUiThread => Thread.CurrentThread == uiThread;
 
@@ -406,17 +420,20 @@ namespace AndroidStandIn
 
         #region Input
 
-        /// <summary>Visible views of the front activity whose id has this name (or number), in tree order.</summary>
+        /// <summary>
+        /// Visible views of the front activity whose id has this name (or number), in tree order; "-" takes the
+        /// views that the screen shows without an id, those with a text.
+        /// </summary>
         public List<View> FindViews(string id) => Run(() =>
         {
             var top = TopActivity;
             var result = new List<View>();
             if (top?.ContentRoot == null)
                 return result;
-            int? wanted = int.TryParse(id, out var n) ? n : ResourceMap.IdValue(id);
+            int? wanted = id == "-" ? -1 : int.TryParse(id, out var n) ? n : ResourceMap.IdValue(id);
             if (wanted == null)
                 return result;
-            Walk(top.ContentRoot, v => { if (v.Id == wanted) result.Add(v); });
+            Walk(top.ContentRoot, v => { if (v.Id == wanted && (id != "-" || !string.IsNullOrEmpty(TextOf(v)))) result.Add(v); });
             return result;
         });
 
@@ -475,6 +492,8 @@ namespace AndroidStandIn
             var view = FindView(id, index) as TextView ?? throw new ArgumentException($"'{id}' is not a text field");
             Run(() =>
             {
+                if (!view.Enabled)
+                    return;
                 view.RequestFocus();
                 view.Text = text;
             });
@@ -497,6 +516,8 @@ namespace AndroidStandIn
             var view = FindView(id, index);
             Run(() =>
             {
+                if (!view.Enabled)
+                    return;
                 switch (view)
                 {
                     case AutoCompleteTextView a: a.PerformCompletion(position); break;
@@ -510,8 +531,49 @@ namespace AndroidStandIn
         public void Seek(string id, int value, int index = 0)
         {
             var view = FindView(id, index) as SeekBar ?? throw new ArgumentException($"'{id}' is not a seek bar");
-            Run(() => view.SeekByUser(value));
+            Run(() => { if (view.Enabled) view.SeekByUser(value); });
         }
+
+        /// <summary>A finger drag on a list: its content moves by <paramref name="dy"/> pixels.</summary>
+        public void Scroll(string id, int dy, int index = 0)
+        {
+            var view = FindView(id, index) as AndroidX.RecyclerView.Widget.RecyclerView ?? throw new ArgumentException($"'{id}' is not a list");
+            Run(() => view.ScrollVertically(dy));
+        }
+
+        /// <summary>
+        /// Finger events on a view at the middle of the screen, each delivered as Android does: to the visible
+        /// children first, the front one first, and to the view itself when none takes it.
+        /// </summary>
+        public void Touch(string id, int index, params MotionEvent[] events)
+        {
+            var view = FindView(id, index);
+            bool Deliver(View v, MotionEvent e)
+            {
+                if (v is ViewGroup g)
+                    foreach (var c in g.Children.ToArray().Reverse())
+                        if (c.Visibility == ViewStates.Visible && !(g is AndroidX.ViewPager.Widget.ViewPager vp && vp.IsOffscreen(c)) && Deliver(c, e))
+                            return true;
+                return v.DispatchTouchEvent(e);
+            }
+            Run(() => { foreach (var e in events) Deliver(view, e); });
+        }
+
+        public void Touch(string id, int index = 0) => Touch(id, index, Finger(MotionEventActions.Down), Finger(MotionEventActions.Up));
+
+        public void DoubleTap(string id, int index = 0)
+            => Touch(id, index, Finger(MotionEventActions.Down), Finger(MotionEventActions.Up), Finger(MotionEventActions.Down), Finger(MotionEventActions.Up));
+
+        /// <summary>Two fingers 200 px apart spread (or close) to <paramref name="factor"/> times that, held as long as a long press.</summary>
+        public void Pinch(string id, float factor, int index = 0)
+        {
+            var down = Environment.TickCount64;
+            Touch(id, index, Finger(MotionEventActions.Down, down), new MotionEvent(MotionEventActions.PointerDown, 540, 960, 2, 200, down),
+                new MotionEvent(MotionEventActions.Move, 540, 960, 2, 200 * factor, down), new MotionEvent(MotionEventActions.PointerUp, 540, 960, 2, 200 * factor, down),
+                Finger(MotionEventActions.Up, down, down + 600));
+        }
+
+        static MotionEvent Finger(MotionEventActions action, long downTime = 0, long eventTime = 0) => new MotionEvent(action, 540, 960, 1, 0, downTime, eventTime);
 
         /// <summary>
         /// Picks a menu item by id name: the options menu of the front activity ("home" is the up/drawer button),
@@ -528,9 +590,10 @@ namespace AndroidStandIn
                     return;
                 }
                 int value = int.TryParse(id, out var n) ? n : ResourceMap.IdValue(id) ?? throw new ArgumentException($"unknown id '{id}'");
-                if (top.OptionsMenu?.FindItem(value) is IMenuItem item)
+                // The toolbar's item when it is shown, else the drawer's; one hidden in both is not there to pick.
+                if (top.OptionsMenu?.FindItem(value) is IMenuItem item && item.IsVisible)
                 {
-                    if (!item.IsVisible || !item.IsEnabled)
+                    if (!item.IsEnabled)
                         throw new ArgumentException($"menu item '{id}' is not available");
                     if (item.ActionView != null && item.ActionView.HasClickHandler)
                         item.ActionView.PerformClick();
@@ -541,9 +604,9 @@ namespace AndroidStandIn
                 Google.Android.Material.Navigation.NavigationView nav = null;
                 IMenuItem navItem = null;
                 if (top.ContentRoot != null)
-                    Walk(top.ContentRoot, v => { if (navItem == null && v is Google.Android.Material.Navigation.NavigationView nv && nv.Menu.FindItem(value) is IMenuItem i) { nav = nv; navItem = i; } }, includeClosedDrawers: true);
-                if (navItem == null)
-                    throw new ArgumentException($"no menu item '{id}'");
+                    Walk(top.ContentRoot, v => { if (navItem == null && v is Google.Android.Material.Navigation.NavigationView nv && nv.Menu.FindItem(value) is IMenuItem i && i.IsVisible) { nav = nv; navItem = i; } }, includeClosedDrawers: true);
+                if (navItem == null || !navItem.IsEnabled)
+                    throw new ArgumentException($"no menu item '{id}' is available");
                 nav.SelectItem(navItem);
             });
         }
