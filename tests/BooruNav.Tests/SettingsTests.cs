@@ -25,13 +25,14 @@ namespace BooruNav.Tests
             return port;
         }
 
-        // The launcher (example/Launcher) on a data folder, driven line by line as its README says.
-        sealed class Launcher : IDisposable
+        // The launcher (example/Launcher) on a data folder, driven line by line as its README says;
+        // the pairs given after the port override its environment.
+        internal sealed class Launcher : IDisposable
         {
             const string LastHelpLine = "  dialog 1/2/3 presses the positive/negative/neutral button.";
             readonly Process process;
 
-            public Launcher(string dataFolder, int backendPort)
+            public Launcher(string dataFolder, int backendPort, params (string Name, string Value)[] environment)
             {
                 var start = new ProcessStartInfo("dotnet")
                 {
@@ -45,6 +46,8 @@ namespace BooruNav.Tests
                 // The first-run profile names an outside host; its requests end at a dead local proxy.
                 start.Environment["HTTP_PROXY"] = start.Environment["HTTPS_PROXY"] = "http://127.0.0.1:9";
                 start.Environment["NO_PROXY"] = "127.0.0.1";
+                foreach (var (name, value) in environment)
+                    start.Environment[name] = value;
                 process = Process.Start(start);
                 process.ErrorDataReceived += (sender, e) => { };
                 process.BeginErrorReadLine();

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading.Tasks;
 using BooruNav.Services;
 using BooruNav.ViewModels;
+using BackendServer = Servers.Backend.BackendServer;
 using Xunit;
 
 namespace BooruNav.Tests
@@ -28,6 +30,20 @@ namespace BooruNav.Tests
             Assert.NotNull(State.SettingsSet);
             Assert.True(State.NewsManager.NewsFetched);
             Assert.True(State.ApplicationEngine.AttemptedRestore);
+        }
+
+        // Job 1 with one back-end address refusing (nothing listens there) and the other up, either
+        // way round: start-up still reaches the main screen.
+        [Fact]
+        public async Task OneBackEndAddressRefusing_StartUpReachesTheMainScreen()
+        {
+            var port = AppFixture.FreePort();
+            await using var backend = await BackendServer.StartAsync(port);
+            var refusing = $"https://127.0.0.1:{AppFixture.FreePort()}/api";
+            using var canonicalRefusing = new SettingsTests.Launcher(Path.Combine(Path.GetTempPath(), "boorunav-startup-" + Guid.NewGuid()), port, ("BOORUNAV_API_URL", refusing));
+            using var fallbackRefusing = new SettingsTests.Launcher(Path.Combine(Path.GetTempPath(), "boorunav-startup-" + Guid.NewGuid()), port, ("BOORUNAV_FALLBACK_API_URL", refusing));
+            canonicalRefusing.WaitFor("activity MainActivity");
+            fallbackRefusing.WaitFor("activity MainActivity");
         }
 
         // Pumps the scheduler the way the engine loop does until the condition holds.

@@ -35,8 +35,9 @@ namespace BooruNav.Services
             var tlsPrewarmA = Web.SendTestRequestAndBench(HttpClient, requestA);
             var tlsPrewarmB = Web.SendTestRequestAndBench(HttpClient, requestB);
 
-            // Waits for the first probe to finish or for 7 seconds, whichever comes first.
-            await Task.WhenAny(tlsPrewarmA, tlsPrewarmB, Task.Delay(7000));
+            // Waits for the first probe to succeed, for both to end, or for 7 seconds, whichever comes first.
+            while (!tlsPrewarmA.IsCompletedSuccessfully && !tlsPrewarmB.IsCompletedSuccessfully && !(tlsPrewarmA.IsCompleted && tlsPrewarmB.IsCompleted) && DateTime.Now < startTime.AddSeconds(7))
+                await Task.Delay(5);
 
             // Neither probe succeeded in time, so there is no endpoint to choose.
             if (!tlsPrewarmA.IsCompletedSuccessfully && !tlsPrewarmB.IsCompletedSuccessfully)
