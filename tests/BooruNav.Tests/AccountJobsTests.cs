@@ -256,10 +256,10 @@ namespace BooruNav.Tests
         }
 
         // Job 40: the setup list offers this device as new, an anonymous device and "Do not
-        // sync"; "Do not sync" goes back with Sync off, the anonymous device links at once and
-        // opens Sync settings.
+        // sync"; "Do not sync" goes back with Sync off; back from "new device" the list still
+        // answers, and the anonymous device links at once and opens Sync settings.
         [Fact]
-        public async Task SyncSetup_DoNotSyncGoesBack_AnonymousDeviceLinksAndOpensSyncSettings()
+        public async Task SyncSetup_DoNotSyncGoesBack_AfterNewDeviceAndBack_AnonymousDeviceLinksAndOpensSyncSettings()
         {
             await Ready();
             await SignIn();
@@ -274,6 +274,9 @@ namespace BooruNav.Tests
             app.Run("menu action_syncSettings");
             await app.WaitFor(() => app.Device.TopActivity is SyncSetupActivity && app.Device.FindViews("tvName").Count >= 3);
             names = app.Device.FindViews("tvName").Select(v => ((TextView)v).Text).ToList();
+            app.Run("tap tvName 0");
+            await app.WaitFor(() => app.Device.TopActivity is SyncDeviceActivity);
+            app.Run("back");
             app.Run($"tap tvName {names.IndexOf("Anonymous device")}");
             await app.WaitFor(() => app.Device.TopActivity is SyncSettingsActivity && Text("tvSyncSettings_Name") == "Anonymous device");
             Assert.True(State.ApiService.IsSyncEnabled);

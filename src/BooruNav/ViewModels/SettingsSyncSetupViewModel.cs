@@ -176,7 +176,7 @@ namespace BooruNav.ViewModels
             {
                 NotifyAsyncExecutionStarted (false);
 
-                ExecuteAsync ().ConfigureAwait (false);
+                ExecuteAsync ().ContinueWith (task => NotifyAsyncExecutionCompleted (), TaskContinuationOptions.ExecuteSynchronously);
             }
 
             private async Task ExecuteAsync ()
@@ -259,9 +259,6 @@ namespace BooruNav.ViewModels
                         viewModel.ErrorMessage = $"Unexpected error ocurred while trying to use the selected device.";
                     });
                 }
-
-                // Reached on both login outcomes.
-                NotifyAsyncExecutionCompleted ();
             }
 
             #endregion
