@@ -120,7 +120,8 @@ namespace BooruNav.Tests
     
 
         // Job 26: another profile picked in Settings changes the site the main screen browses once
-        // saved; picked and left with Back, it is neither browsed nor kept after a restart.
+        // saved; picked and left with Back, it is neither browsed nor kept after a restart. The
+        // profile is for the Rails site, whose handler must read back from the settings (job 36).
         [Fact]
         public async Task SwitchingTheProfile_ChangesTheSiteBrowsed_OnlyWhenSaved()
         {
@@ -132,10 +133,10 @@ namespace BooruNav.Tests
 
             using (var app = new Launcher(dataFolder, port))
             {
-                // A second profile, for the local Danbooru site, added through the profile editor.
+                // A second profile, for the local Rails site, added through the profile editor.
                 app.WaitFor("activity MainActivity");
                 foreach (var command in new[] { "menu action_settings", "select spSelectedProfile 1", "tap btnYesIAgree",
-                    "type booruprofile_etsitename Local", "type booruprofile_etURL " + new Uri(sites.Urls["danbooru"]).Authority,
+                    "type booruprofile_etsitename Local", "type booruprofile_etURL " + new Uri(sites.Urls["rails"]).Authority,
                     "tap booruprofile_btn_compatibility_check" })
                     app.Run(command);
                 app.WaitFor("booruprofile_tvstatus TextView \"OK\"");
@@ -151,7 +152,8 @@ namespace BooruNav.Tests
                 app.Run("menu action_settings");
                 app.Run("select spSelectedProfile 1");
                 app.Run("menu action_save");
-                var screen = app.WaitFor("toolbar Toolbar \"Local\"");
+                var screen = app.WaitFor("ThreadSafeImageView");
+                Assert.Contains("toolbar Toolbar \"Local\"", screen);
                 Assert.DoesNotContain("Connection refused", screen);
             }
         }

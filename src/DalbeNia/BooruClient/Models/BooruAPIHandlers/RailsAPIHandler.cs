@@ -59,6 +59,7 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
 		/// Stored in Settings rather than on the handler, so it is not serialized with these
 		/// properties.
 		/// </summary>
+		[JsonIgnore]
 		public StandardContentFilter ContentFilter {
 			get => Settings.ContentFilter;
 			set => Settings.ContentFilter = value; 
