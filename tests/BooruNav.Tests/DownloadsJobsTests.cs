@@ -80,29 +80,6 @@ namespace BooruNav.Tests
             await app.WaitFor(() => device.TopActivity is MainActivity);
         }
 
-        // Job 2 as downloads see it: with no downloads folder opened (storage permission not
-        // granted), Download only warns and queues nothing.
-        [Fact]
-        public async Task PostDownload_WithoutStorage_WarnsAndQueuesNothing()
-        {
-            var post = await OpenPostNotDownloaded();
-            var canSave = typeof(FileManager).GetProperty(nameof(FileManager.CanSaveDownloads), BindingFlags.NonPublic | BindingFlags.Static);
-            canSave.SetValue(null, false);
-            try
-            {
-                app.Device.Menu("Download");
-                Assert.StartsWith("WARNING: No storage found", post.OperationMessage);
-            }
-            finally
-            {
-                canSave.SetValue(null, true);
-            }
-            Assert.False(DownloadManager.HadAlreadyBeenQueuedOrDownloaded(post.SelectedItem));
-
-            app.Run("back");
-            await app.WaitFor(() => app.Device.TopActivity is MainActivity);
-        }
-
         // Job 24: a queued download is cancelled from its row and queued again with retry; the
         // toolbar's "Cancel all with error" stops what is still to run and leaves finished ones.
         [Fact]

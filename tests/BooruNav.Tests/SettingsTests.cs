@@ -25,13 +25,14 @@ namespace BooruNav.Tests
             return port;
         }
 
-        // The launcher (example/Launcher) on a data folder, driven line by line as its README says.
-        sealed class Launcher : IDisposable
+        // The launcher (example/Launcher) on a data folder, driven line by line as its README says;
+        // the pairs given after the port override its environment.
+        internal sealed class Launcher : IDisposable
         {
             const string LastHelpLine = "  dialog 1/2/3 presses the positive/negative/neutral button.";
             readonly Process process;
 
-            public Launcher(string dataFolder, int backendPort)
+            public Launcher(string dataFolder, int backendPort, params (string Name, string Value)[] environment)
             {
                 var start = new ProcessStartInfo("dotnet")
                 {
@@ -45,6 +46,8 @@ namespace BooruNav.Tests
                 // The first-run profile names an outside host; its requests end at a dead local proxy.
                 start.Environment["HTTP_PROXY"] = start.Environment["HTTPS_PROXY"] = "http://127.0.0.1:9";
                 start.Environment["NO_PROXY"] = "127.0.0.1";
+                foreach (var (name, value) in environment)
+                    start.Environment[name] = value;
                 process = Process.Start(start);
                 process.ErrorDataReceived += (sender, e) => { };
                 process.BeginErrorReadLine();
@@ -125,7 +128,8 @@ namespace BooruNav.Tests
     
 
         // Job 26: another profile picked in Settings changes the site the main screen browses once
-        // saved; picked and left with Back, it is neither browsed nor kept after a restart.
+        // saved; picked and left with Back, it is neither browsed nor kept after a restart. The
+        // profile is for the Rails site, whose handler must read back from the settings (job 36).
         [Fact]
         public async Task SwitchingTheProfile_ChangesTheSiteBrowsed_OnlyWhenSaved()
         {
@@ -137,10 +141,10 @@ namespace BooruNav.Tests
 
             using (var app = new Launcher(dataFolder, port))
             {
-                // A second profile, for the local Danbooru site, added through the profile editor.
+                // A second profile, for the local Rails site, added through the profile editor.
                 app.GrantAndWaitForMain();
                 foreach (var command in new[] { "menu action_settings", "select spSelectedProfile 1", "tap btnYesIAgree",
-                    "type booruprofile_etsitename Local", "type booruprofile_etURL " + new Uri(sites.Urls["danbooru"]).Authority,
+                    "type booruprofile_etsitename Local", "type booruprofile_etURL " + new Uri(sites.Urls["rails"]).Authority,
                     "tap booruprofile_btn_compatibility_check" })
                     app.Run(command);
                 app.WaitFor("booruprofile_tvstatus TextView \"OK\"");
@@ -156,7 +160,8 @@ namespace BooruNav.Tests
                 app.Run("menu action_settings");
                 app.Run("select spSelectedProfile 1");
                 app.Run("menu action_save");
-                var screen = app.WaitFor("toolbar Toolbar \"Local\"");
+                var screen = app.WaitFor("ThreadSafeImageView");
+                Assert.Contains("toolbar Toolbar \"Local\"", screen);
                 Assert.DoesNotContain("Connection refused", screen);
             }
         }

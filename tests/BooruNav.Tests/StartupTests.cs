@@ -1,8 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using BooruNav.Services;
 using BooruNav.ViewModels;
+using Servers.Booru;
+using BackendServer = Servers.Backend.BackendServer;
 using Xunit;
 
 namespace BooruNav.Tests
@@ -28,6 +33,40 @@ namespace BooruNav.Tests
             Assert.NotNull(State.SettingsSet);
             Assert.True(State.NewsManager.NewsFetched);
             Assert.True(State.ApplicationEngine.AttemptedRestore);
+        }
+
+        // Job 1 with one back-end address refusing (nothing listens there) and the other up, either
+        // way round: start-up still reaches the main screen.
+        [Fact]
+        public async Task OneBackEndAddressRefusing_StartUpReachesTheMainScreen()
+        {
+            var port = AppFixture.FreePort();
+            await using var backend = await BackendServer.StartAsync(port);
+            var refusing = $"https://127.0.0.1:{AppFixture.FreePort()}/api";
+            using var canonicalRefusing = new SettingsTests.Launcher(Path.Combine(Path.GetTempPath(), "boorunav-startup-" + Guid.NewGuid()), port, ("BOORUNAV_API_URL", refusing));
+            using var fallbackRefusing = new SettingsTests.Launcher(Path.Combine(Path.GetTempPath(), "boorunav-startup-" + Guid.NewGuid()), port, ("BOORUNAV_FALLBACK_API_URL", refusing));
+            canonicalRefusing.GrantAndWaitForMain();
+            fallbackRefusing.GrantAndWaitForMain();
+        }
+
+        // Job 2: a fresh install's start asks for the storage permission; Ignore reaches the grid,
+        // and then a post's Download saves no file and stays on offer. (Grant is taken by every
+        // other start, AppFixture's included, where downloads land.)
+        [Fact]
+        public async Task StoragePermissionIgnored_GridOpens_ButDownloadSavesNoFile()
+        {
+            var port = AppFixture.FreePort();
+            await using var backend = await BackendServer.StartAsync(port);
+            await using var sites = await BooruSites.StartAsync();
+            var dataFolder = Path.Combine(Path.GetTempPath(), "boorunav-startup-" + Guid.NewGuid());
+            using var launcher = new SettingsTests.Launcher(dataFolder, port, ("BOORUNAV_HOST_MAP", "safebooru.org=" + sites.Urls["gelbooru"]));
+            Assert.Contains("tv_prompt_message TextView \"Booru Nav needs permissions to download pictures\"", launcher.WaitFor("btn_prompt_action_1 Button \"Ignore\""));
+            launcher.Run("tap btn_prompt_action_1");
+            var thumbnail = Regex.Match(launcher.WaitFor("ThreadSafeImageView"), @"(\d+) ThreadSafeImageView").Groups[1].Value;
+            Assert.StartsWith("activity PostActivity", launcher.Run("tap " + thumbnail));
+            launcher.Run("menu Download");
+            Assert.Contains("menu Download \"Download\"\n", launcher.Run("wait 1").Replace("\r", ""));
+            Assert.False(Directory.Exists(Path.Combine(dataFolder, "external")) && Directory.EnumerateFiles(Path.Combine(dataFolder, "external"), "*", SearchOption.AllDirectories).Any());
         }
 
         // Pumps the scheduler the way the engine loop does until the condition holds.
