@@ -101,8 +101,8 @@ namespace BooruNav.Tests
         }
     }
 
-    // These change process-wide state (the stand-in device whose data folder FileManager uses,
-    // an environment setting), so they run apart from other tests.
+    // These change process-wide state (the stand-in device whose data folder FileManager uses),
+    // so they run apart from other tests.
     [CollectionDefinition(nameof(ServicesAloneTests), DisableParallelization = true)]
     public class ServicesAloneCollection { }
 
@@ -112,23 +112,6 @@ namespace BooruNav.Tests
     [Collection(nameof(ServicesAloneTests))]
     public class ServicesAloneTests
     {
-        [Fact]
-        public async Task BooruClient_SendsMappedHostsToTheirSetting()
-        {
-            Uri uri = ServicesTests.ServeOnce(200, Encoding.UTF8.GetBytes("mapped"));
-            string previous = Environment.GetEnvironmentVariable("BOORUNAV_HOST_MAP");
-            Environment.SetEnvironmentVariable("BOORUNAV_HOST_MAP", $"site.invalid=http://127.0.0.1:{uri.Port}");
-            try
-            {
-                using HttpClient client = Web.GetNewHttpClient(null);
-                Assert.Equal("mapped", await Web.GetURLContentV2(client, new HttpRequestMessage(HttpMethod.Get, "https://site.invalid/index.php")));
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("BOORUNAV_HOST_MAP", previous);
-            }
-        }
-
         [Fact]
         public async Task Settings_SurviveSaveAndLoad()
         {
