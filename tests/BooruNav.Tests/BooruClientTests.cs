@@ -26,7 +26,7 @@ namespace BooruNav.Tests
             State.SettingsSet = new SettingsSet();
             State.Screen ??= new DalbeNia.Emvvm.Models.Screen { Width = 1080, Height = 1920, MaxWidth = 1080, MaxHeight = 1920, ScaleFactor = 2.5, RawDpiX = 400, RawDpiY = 400 };
             State.VisualAdjuster ??= new BooruNav.Helpers.PhoneVisualAdjuster();
-            State.IAPManager ??= new BooruNav.Services.IAPManager(null);
+            State.IAPManager ??= new BooruNav.Services.IAPManager(new BooruNav.Services.ApiService(State.AppInfo, State.AppInfo, new DalbeNia.AuthClient.Services.AuthManager(State.AppInfo, "booru-nav", false)));
         }
 
         public async Task DisposeAsync() => await Sites.DisposeAsync();
