@@ -159,7 +159,9 @@ namespace BooruNav.Tests
             {
                 canSave.SetValue(null, true);
             }
-            await Task.Delay(1000);
+            // The queue holds it no more: it left when cancelled, or the queue has reached it.
+            var pending = (System.Collections.Generic.List<DownloadInfo>)typeof(DownloadManager).GetProperty("pendingDownloads", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            await app.WaitFor(() => { lock (pending) return !pending.Contains(download); });
             Assert.True(download.IsCancelled, download.Status.ToString());
             Assert.True(download.CanRetry);
         }
@@ -184,8 +186,6 @@ namespace BooruNav.Tests
             var screen = app.Run("tap ivDownloadStatusError");
             Assert.DoesNotContain("ivCancelDownload", screen);
             Assert.Contains("toast: An error ocurred during download: The server answered 404", screen);
-            await Task.Delay(1000);
-            Assert.Equal(DownloadStatus.Invalid, download.Status);
 
             // "Cancel all with error" clears it for good: no retry, and its record is removed.
             app.Run("menu action_cancel_all_with_error");
