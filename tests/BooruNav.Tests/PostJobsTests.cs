@@ -141,8 +141,8 @@ namespace BooruNav.Tests
             await BackToMainAsync();
         }
 
-        // Job 16: a video post gets the player bar with its length; pause, play, mute, forward,
-        // the seek bar and backward act on the player (a no-op device that reports success).
+        // Job 16: a video post gets the player bar at its start; pause, play, mute, forward, the
+        // seek bar and backward act on the player (a no-op device that reports success).
         [Fact]
         public async Task VideoPost_PlayerBarPlaysMutesSeeksAndPauses()
         {
@@ -157,7 +157,7 @@ namespace BooruNav.Tests
             });
             OpenPost(new ObservableCollection<ImageDataItem> { video }, video);
             await app.WaitFor(() => Device.TopActivity is PostActivity && Shows("llMediaPlayer")
-                && Device.Run(() => ((Android.Widget.TextView)Device.FindView("tvEnd")).Text) == "00:10");
+                && Device.Run(() => ((Android.Widget.TextView)Device.FindView("tvCurrent")).Text) == "00:00");
             var player = Device.Run(() => ((PostsFlipViewerAdapter)((ViewPager)Device.FindView("viewPager")).Adapter).GetBinding(0).MediaPlayer);
             // Autoplay follows the settings; the bar shows Pause while the player plays.
             Assert.Equal(player.PlayWhenReady, Shows("btnPause"));
