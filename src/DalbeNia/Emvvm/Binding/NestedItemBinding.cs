@@ -2,7 +2,7 @@ using System.ComponentModel;
 using Android.App;
 using Android.Content;
 using DalbeNia.Emvvm.Base;
-using DalbeNia.Emvvm.Helpers;
+using BooruNav.Services;
 
 namespace DalbeNia.Emvvm.Binding
 {
@@ -67,11 +67,11 @@ namespace DalbeNia.Emvvm.Binding
 
         private void Item_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            MarshalHelper.RunOnUiThread(Activity, () =>
+            Marshaller.MarshalTask(() =>
             {
                 if (BoundItem == sender)
                     DoItem_PropertyChanged(sender, e);
-            });
+            }, Activity);
         }
 
         private protected abstract void DoBind();

@@ -7,7 +7,7 @@ using System.Linq;
 using Android.App;
 using Android.Content;
 using DalbeNia.Emvvm.Base;
-using DalbeNia.Emvvm.Helpers;
+using BooruNav.Services;
 using DalbeNia.Emvvm.Interfaces;
 
 namespace DalbeNia.Emvvm.Binding
@@ -74,11 +74,11 @@ namespace DalbeNia.Emvvm.Binding
                 binding = Bindings.FirstOrDefault(x => x.BoundItem == item);
             if (binding == null)
                 return;
-            MarshalHelper.RunOnUiThread(Activity, () =>
+            Marshaller.MarshalTask(() =>
             {
                 if (IsBound && binding.BoundItem == item && (binding is not IUIBinding ui || ui.CanBeUsed()))
                     update(binding, item, e);
-            });
+            }, Activity);
         }
     }
 }

@@ -4,7 +4,7 @@ using System.ComponentModel;
 using Android.App;
 using Android.Content;
 using DalbeNia.Emvvm.Base;
-using DalbeNia.Emvvm.Helpers;
+using BooruNav.Services;
 using DalbeNia.Emvvm.Interfaces;
 
 namespace DalbeNia.Emvvm.Binding
@@ -80,11 +80,11 @@ namespace DalbeNia.Emvvm.Binding
             var boundViewModel = viewModel;
             if (!IsBound)
                 return;
-            MarshalHelper.RunOnUiThread(activity, () =>
+            Marshaller.MarshalTask(() =>
             {
                 if (IsBound && viewModel == boundViewModel)
                     DoViewModel_PropertyChanged(sender, e);
-            });
+            }, activity);
         }
 
         /// <summary>
