@@ -1,5 +1,5 @@
 // Stands in for Plugin.InAppBilling (v4 API). The store answers "not paid": no purchases, no products, and a purchase
-// flow that the user cancels. Only a test's own call (CrossInAppBilling.SetPurchaseForTest) may add a purchase.
+// flow that the user cancels.
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -65,51 +65,22 @@ namespace Plugin.InAppBilling
         static readonly StoreStandIn store = new StoreStandIn();
         public static IInAppBilling Current => store;
 
-        /// <summary>Test hook: the store reports this purchase from now on. Nothing in the app or the host calls it.</summary>
-        public static void SetPurchaseForTest(ItemType itemType, InAppBillingPurchase purchase)
-        {
-            lock (store.purchases)
-                store.purchases.Add((itemType, purchase));
-        }
-
-        /// <summary>Test hook: forgets the purchases set by <see cref="SetPurchaseForTest"/>.</summary>
-        public static void ClearPurchasesForTest()
-        {
-            lock (store.purchases)
-                store.purchases.Clear();
-        }
-
         sealed class StoreStandIn : IInAppBilling
         {
-            internal readonly List<(ItemType type, InAppBillingPurchase purchase)> purchases = new List<(ItemType, InAppBillingPurchase)>();
-
             public Task<bool> ConnectAsync(bool enablePendingPurchases = true) => Task.FromResult(true);
             public Task DisconnectAsync() => Task.CompletedTask;
             public Task<IEnumerable<InAppBillingProduct>> GetProductInfoAsync(ItemType itemType, params string[] productIds)
                 => Task.FromResult(Enumerable.Empty<InAppBillingProduct>());
 
             public Task<IEnumerable<InAppBillingPurchase>> GetPurchasesAsync(ItemType itemType)
-            {
-                lock (purchases)
-                    return Task.FromResult<IEnumerable<InAppBillingPurchase>>(purchases.Where(p => p.type == itemType).Select(p => p.purchase).ToList());
-            }
+                => Task.FromResult(Enumerable.Empty<InAppBillingPurchase>());
 
             public Task<InAppBillingPurchase> PurchaseAsync(string productId, ItemType itemType, string obfuscatedAccountId = null, string obfuscatedProfileId = null)
                 => Task.FromResult<InAppBillingPurchase>(null);
 
             public Task<bool> ConsumePurchaseAsync(string productId, string transactionIdentifier) => Task.FromResult(false);
 
-            public Task<bool> AcknowledgePurchaseAsync(string purchaseToken)
-            {
-                lock (purchases)
-                {
-                    var p = purchases.FirstOrDefault(x => x.purchase.PurchaseToken == purchaseToken).purchase;
-                    if (p == null)
-                        return Task.FromResult(false);
-                    p.IsAcknowledged = true;
-                    return Task.FromResult(true);
-                }
-            }
+            public Task<bool> AcknowledgePurchaseAsync(string purchaseToken) => Task.FromResult(false);
         }
     }
 }

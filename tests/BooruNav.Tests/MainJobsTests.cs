@@ -204,5 +204,34 @@ namespace BooruNav.Tests
             Assert.False(main.ShowingNewsBadge);
             Assert.Contains("menu action_about", app.Run("show"));
         }
+
+        // Jobs 28 and 29 for a subscriber: the theme and grid options are enabled, and a theme and
+        // a column count chosen there and saved are in effect. The back-end's user info makes the
+        // user one: a store purchase, once IAPManager has seen it, stays for the app's run.
+        [Fact]
+        public async Task Subscriber_ChoosesThemeAndColumns_AndBothTakeEffect()
+        {
+            app.Backend.SetUserKind("tester", 2);
+            try
+            {
+                await SignInAsync();
+                await app.WaitFor(() => app.Device.TopActivity is MainActivity && State.IAPManager.IsAdFree);
+                var screen = app.Run("menu action_settings", "tap llDisplay");
+                Assert.Contains("spTheme Spinner", screen);
+                Assert.DoesNotMatch(@"(spTheme|sbTGSColumns) .*\(disabled\)", screen);
+                app.Run("select spTheme 1", "seek sbTGSColumns 3", "menu action_save");
+                Assert.Equal(ThemeKind.ScarletDark, ThemeManager.SelectedThemeKind);
+                await app.WaitFor(() => app.Device.TopActivity is MainActivity && app.Device.Run(() =>
+                    ((GridLayoutManager)((RecyclerView)app.Device.FindView("rvImageGrid")).GetLayoutManager()).SpanCount) == 3);
+            }
+            finally
+            {
+                app.Backend.SetUserKind("tester", 1);
+                await State.AuthManager.TryLoggingOut();
+                await app.WaitFor(() => !State.ApiService.UserInfo.IsLoggedIn);
+                // Back on the main screen, the grid takes the default columns again.
+                app.Run("menu action_settings", "back");
+            }
+        }
     }
 }

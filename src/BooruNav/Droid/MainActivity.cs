@@ -235,6 +235,14 @@ namespace BooruNav.Droid
 
             OnConfigurationChanged(null);
 
+            // A column count saved in Settings applies on return: the grid keeps its size, so
+            // its size handler does not run.
+            var columns = State.VisualAdjuster.GetAdjustedDisplayColumns((1, 1), Interfaces.VisualContentType.Thumbnail);
+            if (ViewModelBinder?.gridLayoutManager is { } grid && grid.SpanCount != columns)
+            {
+                ViewModelBinder.thumbnailGridAdapter?.RequestCalculatingNewSizes();
+                grid.SpanCount = columns;
+            }
             ViewModelBinder?.thumbnailGridAdapter?.EnsureSizesAreUpdated();
             // The user may have signed in or out on another screen.
             if (IsBound)
