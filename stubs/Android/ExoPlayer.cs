@@ -1,5 +1,6 @@
 // Stands in for ExoPlayer (Com.Google.Android.Exoplayer2) as its Xamarin binding exposes it. The player is a device
-// the stand-in does not have: preparing always succeeds and the first frame is reported at once; nothing plays.
+// the stand-in does not have: preparing always succeeds, the first frame is reported at once and every media item
+// reports a fixed length of 10 s; nothing plays.
 using System;
 using Android.Content;
 using Android.Views;

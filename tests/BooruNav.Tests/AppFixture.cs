@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using AndroidStandIn;
 using BooruNav.Droid;
+using BooruNav.Droid.Adapters;
 using Servers;
 using Servers.Booru;
 using BackendServer = Servers.Backend.BackendServer;
@@ -87,6 +88,10 @@ namespace BooruNav.Tests
             }
             return screen;
         }
+
+        // The main screen's thumbnail grid.
+        internal ThumbnailGridAdapter<ViewModels.MainViewModel> Grid() =>
+            (ThumbnailGridAdapter<ViewModels.MainViewModel>)Device.Run(() => ((AndroidX.RecyclerView.Widget.RecyclerView)Device.FindView("rvImageGrid")).GetAdapter());
 
         public async Task WaitFor(Func<bool> condition, int seconds = 60)
         {

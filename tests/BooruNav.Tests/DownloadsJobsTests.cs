@@ -5,9 +5,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Android.Views;
 using Android.Widget;
-using AndroidX.RecyclerView.Widget;
 using BooruNav.Droid;
-using BooruNav.Droid.Adapters;
 using BooruNav.Models;
 using BooruNav.Services;
 using BooruNav.ViewModels;
@@ -26,17 +24,14 @@ namespace BooruNav.Tests
         readonly AppFixture app;
         public DownloadsJobsTests(AppFixture app) { this.app = app; }
 
-        ThumbnailGridAdapter<MainViewModel> Grid() =>
-            (ThumbnailGridAdapter<MainViewModel>)app.Device.Run(() => ((RecyclerView)app.Device.FindView("rvImageGrid")).GetAdapter());
-
         string Text(string id, int index) => app.Device.Run(() => ((TextView)app.Device.FindView(id, index)).Text);
 
         // Opens from the main grid the first post that nothing has downloaded yet and returns its view model.
         async Task<PostViewModel> OpenPostNotDownloaded()
         {
             var device = app.Device;
-            await app.WaitFor(() => device.TopActivity is MainActivity && Grid()?.Items?.Count > 0);
-            var position = device.Run(() => Grid().Items.ToList().FindIndex(post => !DownloadManager.HadAlreadyBeenQueuedOrDownloaded(post)));
+            await app.WaitFor(() => device.TopActivity is MainActivity && app.Grid()?.Items?.Count > 0);
+            var position = device.Run(() => app.Grid().Items.ToList().FindIndex(post => !DownloadManager.HadAlreadyBeenQueuedOrDownloaded(post)));
             var thumbnail = device.Run(() => ((ViewGroup)((ViewGroup)device.FindView("rvImageGrid")).GetChildAt(position)).GetChildAt(0));
             app.Run($"tap {thumbnail.Id} {device.FindViews(thumbnail.Id.ToString()).IndexOf(thumbnail)}");
             await app.WaitFor(() => device.TopActivity is PostActivity && EmvvmState.NavigationStack.Last() is PostViewModel post && post.SelectedItem != null);
@@ -119,8 +114,8 @@ namespace BooruNav.Tests
         public async Task Download_CancelledWhileQueued_StaysCancelled()
         {
             var device = app.Device;
-            await app.WaitFor(() => device.TopActivity is MainActivity && Grid()?.Items?.Count > 0);
-            var idi = device.Run(() => Grid().Items.First(post => !DownloadManager.HadAlreadyBeenQueuedOrDownloaded(post)));
+            await app.WaitFor(() => device.TopActivity is MainActivity && app.Grid()?.Items?.Count > 0);
+            var idi = device.Run(() => app.Grid().Items.First(post => !DownloadManager.HadAlreadyBeenQueuedOrDownloaded(post)));
             // With no downloads folder, the queue starts nothing.
             var canSave = typeof(FileManager).GetProperty(nameof(FileManager.CanSaveDownloads), BindingFlags.NonPublic | BindingFlags.Static);
             canSave.SetValue(null, false);
@@ -149,8 +144,8 @@ namespace BooruNav.Tests
         public async Task Download_SourceNotFound_IsInvalidWithErrorShown()
         {
             var device = app.Device;
-            await app.WaitFor(() => device.TopActivity is MainActivity && Grid()?.Items?.Count > 0);
-            var idi = device.Run(() => JsonConvert.DeserializeObject<ImageDataItem>(JsonConvert.SerializeObject(Grid().Items[0])));
+            await app.WaitFor(() => device.TopActivity is MainActivity && app.Grid()?.Items?.Count > 0);
+            var idi = device.Run(() => JsonConvert.DeserializeObject<ImageDataItem>(JsonConvert.SerializeObject(app.Grid().Items[0])));
             idi.FullImage.Uri = new Uri(idi.FullImage.Uri, "/img/999999/full_999999.png");
             Assert.True(DownloadManager.AddNewDownload(State.SettingsSet.LocalSettings.SelectedBooruProfileItem, idi));
             var download = DownloadManager.DownloadsSummary.Downloads.Single(d => d.ImageDataItem == idi);
@@ -180,8 +175,8 @@ namespace BooruNav.Tests
         public async Task FindPendingDownloads_ResumesASavedDownload()
         {
             var device = app.Device;
-            await app.WaitFor(() => device.TopActivity is MainActivity && Grid()?.Items?.Count > 0 && DownloadManager.IsInitialized);
-            var idi = device.Run(() => Grid().Items.First(post => !DownloadManager.HadAlreadyBeenQueuedOrDownloaded(post)));
+            await app.WaitFor(() => device.TopActivity is MainActivity && app.Grid()?.Items?.Count > 0 && DownloadManager.IsInitialized);
+            var idi = device.Run(() => app.Grid().Items.First(post => !DownloadManager.HadAlreadyBeenQueuedOrDownloaded(post)));
             var profile = State.SettingsSet.LocalSettings.SelectedBooruProfileItem;
             var saved = new DownloadInfo { ImageDataItem = idi, BooruProfileID = profile.ID, BooruProfileUUID = profile.UUID, DestinationFolder = "Resumed", DestinationFileName = "post.png" };
             saved.LogToFile();

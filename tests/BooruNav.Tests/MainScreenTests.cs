@@ -2,10 +2,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Android.Views;
-using AndroidX.RecyclerView.Widget;
 using BooruNav.Droid;
-using BooruNav.Droid.Adapters;
-using BooruNav.ViewModels;
 using Xunit;
 
 namespace BooruNav.Tests
@@ -16,9 +13,6 @@ namespace BooruNav.Tests
         readonly AppFixture app;
         public MainScreenTests(AppFixture app) { this.app = app; }
 
-        ThumbnailGridAdapter<MainViewModel> Grid() =>
-            (ThumbnailGridAdapter<MainViewModel>)app.Device.Run(() => ((RecyclerView)app.Device.FindView("rvImageGrid")).GetAdapter());
-
         // Jobs 4, 6 and 10 on the device, as the launcher drives it: after start-up the main grid
         // shows the posts of the selected profile, a local booru profile added through Settings
         // takes its place, a tap on a thumbnail opens the post screen, and Set Tags searches by
@@ -27,7 +21,7 @@ namespace BooruNav.Tests
         public async Task MainGrid_ShowsLocalBooru_ThumbnailOpensPost_SetTagsSearchesByTag()
         {
             var device = app.Device;
-            await app.WaitFor(() => Grid()?.Items?.Count > 0);
+            await app.WaitFor(() => app.Grid()?.Items?.Count > 0);
 
             // A profile for the local Danbooru site, added and selected in Settings.
             app.Run("menu action_settings", "select spSelectedProfile 1", "tap btnYesIAgree",
@@ -35,7 +29,7 @@ namespace BooruNav.Tests
                 "tap booruprofile_btn_compatibility_check");
             await app.WaitFor(() => device.Run(() => ((Android.Widget.TextView)device.FindView("booruprofile_tvstatus")).Text) == "OK");
             app.Run("menu action_save", "select spSelectedProfile 1", "menu action_save");
-            await app.WaitFor(() => device.TopActivity is MainActivity && Grid()?.Items?.Count > 0);
+            await app.WaitFor(() => device.TopActivity is MainActivity && app.Grid()?.Items?.Count > 0);
             Assert.Contains("toolbar Toolbar \"Local\"", device.Describe());
 
             var thumbnail = device.Run(() => ((ViewGroup)((ViewGroup)device.FindView("rvImageGrid")).GetChildAt(0)).GetChildAt(0));
@@ -46,8 +40,8 @@ namespace BooruNav.Tests
 
             app.Run("menu action_set_tags", "type actv_enter_new_tag fox", "tap btn_add_new_tag", "menu action_set");
             // The grid is emptied and refilled with the posts tagged fox only.
-            await app.WaitFor(() => device.TopActivity is MainActivity && Grid()?.Items?.Count > 0
-                && device.Run(() => Grid().Items.All(post => post.Tags.Any(tag => tag.Text == "fox"))));
+            await app.WaitFor(() => device.TopActivity is MainActivity && app.Grid()?.Items?.Count > 0
+                && device.Run(() => app.Grid().Items.All(post => post.Tags.Any(tag => tag.Text == "fox"))));
         }
     }
 }

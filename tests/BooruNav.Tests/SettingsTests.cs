@@ -1,11 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
-using Servers;
 using Servers.Booru;
 using BackendServer = Servers.Backend.BackendServer;
 using Xunit;
@@ -16,15 +13,6 @@ namespace BooruNav.Tests
     // app's state is static, so only a new process on the same data folder restarts it.
     public class SettingsTests
     {
-        static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         // The launcher (example/Launcher) on a data folder, driven line by line as its README says;
         // the pairs given after the port override its environment.
         internal sealed class Launcher : IDisposable
@@ -99,8 +87,7 @@ namespace BooruNav.Tests
         [Fact]
         public async Task SavedChangeIsReadBackAfterRestart_DiscardedOneIsNot()
         {
-            LoopbackCertificate.Get();
-            var port = FreePort();
+            var port = AppFixture.FreePort();
             await using var backend = await BackendServer.StartAsync(port);
             var dataFolder = Path.Combine(Path.GetTempPath(), "boorunav-settings-" + Guid.NewGuid());
 
@@ -125,7 +112,6 @@ namespace BooruNav.Tests
                 Assert.Contains("cbShowPaginatorResolution CheckBox \"[ ]", screen);
             }
         }
-    
 
         // Job 26: another profile picked in Settings changes the site the main screen browses once
         // saved; picked and left with Back, it is neither browsed nor kept after a restart. The
@@ -133,8 +119,7 @@ namespace BooruNav.Tests
         [Fact]
         public async Task SwitchingTheProfile_ChangesTheSiteBrowsed_OnlyWhenSaved()
         {
-            LoopbackCertificate.Get();
-            var port = FreePort();
+            var port = AppFixture.FreePort();
             await using var backend = await BackendServer.StartAsync(port);
             await using var sites = await BooruSites.StartAsync();
             var dataFolder = Path.Combine(Path.GetTempPath(), "boorunav-settings-" + Guid.NewGuid());
@@ -172,8 +157,7 @@ namespace BooruNav.Tests
         [Fact]
         public async Task SubscriberOnlyOptions_StayLockedWhileBillingAnswersUnpaid()
         {
-            LoopbackCertificate.Get();
-            var port = FreePort();
+            var port = AppFixture.FreePort();
             await using var backend = await BackendServer.StartAsync(port);
             using var app = new Launcher(Path.Combine(Path.GetTempPath(), "boorunav-settings-" + Guid.NewGuid()), port);
             app.GrantAndWaitForMain();

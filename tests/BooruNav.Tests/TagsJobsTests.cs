@@ -4,9 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Android.Views;
 using Android.Widget;
-using AndroidX.RecyclerView.Widget;
 using BooruNav.Droid;
-using BooruNav.Droid.Adapters;
 using BooruNav.ViewModels;
 using BooruNav.Models;
 using BooruNav.Models.Settings;
@@ -28,9 +26,6 @@ namespace BooruNav.Tests
     {
         readonly AppFixture app;
         public TagsJobsTests(AppFixture app) { this.app = app; }
-
-        ThumbnailGridAdapter<MainViewModel> Grid() =>
-            (ThumbnailGridAdapter<MainViewModel>)app.Device.Run(() => ((RecyclerView)app.Device.FindView("rvImageGrid")).GetAdapter());
 
         T TopViewModel<T>() => (T)(object)State.NavigationStack.Last();
 
@@ -73,8 +68,8 @@ namespace BooruNav.Tests
         {
             SetSearch(tags);
             State.ApplicationEngine.ChainPerformFastBooruAPISwitching(Main().NavigationContext.Engine);
-            await app.WaitFor(() => app.Device.TopActivity is MainActivity && Grid()?.Items?.Count > 0
-                && app.Device.Run(() => Grid().Items.All(post => tags.All(tag => post.Tags.Any(t => t.Text == tag)))));
+            await app.WaitFor(() => app.Device.TopActivity is MainActivity && app.Grid()?.Items?.Count > 0
+                && app.Device.Run(() => app.Grid().Items.All(post => tags.All(tag => post.Tags.Any(t => t.Text == tag)))));
         }
 
         // The site autocomplete is asked only for sites without a content filter of their own:
@@ -84,7 +79,7 @@ namespace BooruNav.Tests
             if (State.SettingsSet.LocalSettings.SelectedBooruProfileItem.FQDN == "safebooru.org")
                 return;
             app.Run("menu action_settings", "select spSelectedProfile 0", "menu action_save");
-            await app.WaitFor(() => app.Device.TopActivity is MainActivity && Grid()?.Items?.Count > 0);
+            await app.WaitFor(() => app.Device.TopActivity is MainActivity && app.Grid()?.Items?.Count > 0);
         }
 
         // Job 11: tags are selected, excluded with "-", removed one by one and all at once (an
@@ -142,9 +137,9 @@ namespace BooruNav.Tests
             Assert.Equal((0, 0, 399), (vm.StartFromPage, vm.MinPage, vm.MaxPage));
 
             app.Run("seek skb_start_from_page 1", "menu action_set");
-            await app.WaitFor(() => app.Device.TopActivity is MainActivity && Grid()?.Items?.Count > 0);
+            await app.WaitFor(() => app.Device.TopActivity is MainActivity && app.Grid()?.Items?.Count > 0);
             Assert.Equal(1, State.SettingsSet.RuntimeSettings.StartFromPage);
-            Assert.Equal(1, app.Device.Run(() => Grid().Items.First().PageNumber));
+            Assert.Equal(1, app.Device.Run(() => app.Grid().Items.First().PageNumber));
 
             State.SettingsSet.DeviceSettings.UsePagingSlider = slider;
             await ApplySearch();
@@ -161,8 +156,8 @@ namespace BooruNav.Tests
             TapTag("lvCurrentlyUsingTags", "night", 0);
             app.Run("menu action_set");
 
-            await app.WaitFor(() => app.Device.TopActivity is MainActivity && Grid()?.Items?.Count > 0
-                && app.Device.Run(() => Grid().Items.All(post => post.Tags.Any(t => t.Text == "long hair") && !post.Tags.Any(t => t.Text == "night"))));
+            await app.WaitFor(() => app.Device.TopActivity is MainActivity && app.Grid()?.Items?.Count > 0
+                && app.Device.Run(() => app.Grid().Items.All(post => post.Tags.Any(t => t.Text == "long hair") && !post.Tags.Any(t => t.Text == "night"))));
             Assert.Equal(new[] { "-night", "long hair" }, Search().OrderBy(t => t));
             Assert.Equal(0, State.SettingsSet.RuntimeSettings.StartFromPage);
             Assert.Contains(TagsHistoryManager.GetTagRecordsForInput("long", 5), r => r.Text == "long hair");
@@ -193,8 +188,8 @@ namespace BooruNav.Tests
             Assert.Equal(new[] { other }, vm.CurrentlyUsingTags.Select(t => t.CompositeText));
             app.Run("menu action_set");
 
-            await app.WaitFor(() => app.Device.TopActivity is MainActivity && Grid()?.Items?.Count > 0
-                && app.Device.Run(() => Grid().Items.All(p => p.Tags.Any(t => t.Text == other))));
+            await app.WaitFor(() => app.Device.TopActivity is MainActivity && app.Grid()?.Items?.Count > 0
+                && app.Device.Run(() => app.Grid().Items.All(p => p.Tags.Any(t => t.Text == other))));
             Assert.Single(app.Device.Activities);
             Assert.Single(State.NavigationStack);
             Assert.Equal(new[] { other }, Search());
