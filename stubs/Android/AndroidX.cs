@@ -200,10 +200,7 @@ namespace AndroidX.Core.Content
     public static class ContextCompat
     {
         public static Permission CheckSelfPermission(Context context, string permission)
-        {
-            lock (Device.Require().GrantedPermissions)
-                return Device.Require().GrantedPermissions.Contains(permission) ? Permission.Granted : Permission.Denied;
-        }
+            => Device.Require().IsGranted(permission) ? Permission.Granted : Permission.Denied;
         public static Android.Graphics.Drawables.Drawable GetDrawable(Context context, int id) => DrawableLoader.Load(context, id);
         public static Color GetColor(Context context, int id) => Color.Black;
     }

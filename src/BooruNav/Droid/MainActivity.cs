@@ -237,12 +237,8 @@ namespace BooruNav.Droid
 
             // A column count saved in Settings applies on return: the grid keeps its size, so
             // its size handler does not run.
-            var columns = State.VisualAdjuster.GetAdjustedDisplayColumns((1, 1), Interfaces.VisualContentType.Thumbnail);
-            if (ViewModelBinder?.gridLayoutManager is { } grid && grid.SpanCount != columns)
-            {
-                ViewModelBinder.thumbnailGridAdapter?.RequestCalculatingNewSizes();
-                grid.SpanCount = columns;
-            }
+            if (ViewModelBinder?.gridLayoutManager != null)
+                ViewModelBinder.UpdateColumns();
             ViewModelBinder?.thumbnailGridAdapter?.EnsureSizesAreUpdated();
             // The user may have signed in or out on another screen.
             if (IsBound)

@@ -67,8 +67,14 @@ namespace AndroidStandIn
         public List<Exception> Errors { get; } = new List<Exception>();
         public List<Intent> Broadcasts { get; } = new List<Intent>();
         /// <summary>Runtime permissions the user granted; they stay with the data folder, as with an installed app.</summary>
-        public HashSet<string> GrantedPermissions { get; } = new HashSet<string>();
+        readonly HashSet<string> GrantedPermissions = new HashSet<string>();
         string PermissionsFile => Path.Combine(DataFolder, "granted-permissions");
+
+        internal bool IsGranted(string permission)
+        {
+            lock (GrantedPermissions)
+                return GrantedPermissions.Contains(permission);
+        }
 
         internal void Grant(string[] permissions)
         {
@@ -552,7 +558,7 @@ namespace AndroidStandIn
             {
                 if (v is ViewGroup g)
                     foreach (var c in g.Children.ToArray().Reverse())
-                        if (c.Visibility == ViewStates.Visible && !(g is AndroidX.ViewPager.Widget.ViewPager vp && vp.IsOffscreen(c)) && Deliver(c, e))
+                        if (c.Visibility == ViewStates.Visible && OnScreen(g, c) && Deliver(c, e))
                             return true;
                 return v.DispatchTouchEvent(e);
             }
@@ -650,14 +656,14 @@ namespace AndroidStandIn
             if (view is not ViewGroup g)
                 return;
             foreach (var c in g.Children.ToArray())
-            {
-                if (!includeClosedDrawers && g is AndroidX.DrawerLayout.Widget.DrawerLayout dl && dl.IsDrawerView(c) && !dl.IsDrawerOpen(c))
-                    continue;
-                if (g is AndroidX.ViewPager.Widget.ViewPager vp && vp.IsOffscreen(c))
-                    continue;
-                Walk(c, visit, includeClosedDrawers);
-            }
+                if (OnScreen(g, c, includeClosedDrawers))
+                    Walk(c, visit, includeClosedDrawers);
         }
+
+        /// <summary>A child is off the screen in a closed drawer or on an off-screen pager page.</summary>
+        static bool OnScreen(ViewGroup g, View c, bool includeClosedDrawers = false)
+            => !(!includeClosedDrawers && g is AndroidX.DrawerLayout.Widget.DrawerLayout dl && dl.IsDrawerView(c) && !dl.IsDrawerOpen(c))
+                && !(g is AndroidX.ViewPager.Widget.ViewPager vp && vp.IsOffscreen(c));
 
         /// <summary>
         /// The screen as text: the front activity, then one line per visible view that has an id or a text
@@ -717,13 +723,8 @@ namespace AndroidStandIn
             if (view is not ViewGroup g)
                 return;
             foreach (var c in g.Children.ToArray())
-            {
-                if (g is AndroidX.DrawerLayout.Widget.DrawerLayout dl && dl.IsDrawerView(c) && !dl.IsDrawerOpen(c))
-                    continue;
-                if (g is AndroidX.ViewPager.Widget.ViewPager vp && vp.IsOffscreen(c))
-                    continue;
-                Describe(c, print ? depth + 1 : depth, sb);
-            }
+                if (OnScreen(g, c))
+                    Describe(c, print ? depth + 1 : depth, sb);
         }
 
         static void DescribeMenu(Android.Views.Menu menu, int depth, StringBuilder sb)

@@ -838,17 +838,23 @@ namespace BooruNav.Droid.Binders
                 viewModel.ImageGridWidth = width;
                 viewModel.ImageGridHeight = height;
 
-                int adjustedColumns = State.VisualAdjuster.GetAdjustedDisplayColumns((1, 1), VisualContentType.Thumbnail);
-                // The adapter is asked to recalculate sizes before the span count changes. It only
-                // does this when the column count is different.
-                if (gridLayoutManager.SpanCount != adjustedColumns)
-                {
-                    thumbnailGridAdapter.RequestCalculatingNewSizes();
-                    gridLayoutManager.SpanCount = adjustedColumns;
-                }
-                else { /* Do nothing */ }
+                UpdateColumns();
 
                 thumbnailGridAdapter?.EnsureSizesAreUpdated();
+            }
+            else { /* Do nothing */ }
+        }
+
+        /// <summary>Sets the grid to the column count of the settings (MainActivity also calls it on return).</summary>
+        internal void UpdateColumns()
+        {
+            int adjustedColumns = State.VisualAdjuster.GetAdjustedDisplayColumns((1, 1), VisualContentType.Thumbnail);
+            // The adapter is asked to recalculate sizes before the span count changes. It only
+            // does this when the column count is different.
+            if (gridLayoutManager.SpanCount != adjustedColumns)
+            {
+                thumbnailGridAdapter.RequestCalculatingNewSizes();
+                gridLayoutManager.SpanCount = adjustedColumns;
             }
             else { /* Do nothing */ }
         }
