@@ -109,7 +109,9 @@ namespace BooruNav.Droid.Adapters
         public void EnforceUpdate()
         {
             Items_CollectionChanged(null, new(NotifyCollectionChangedAction.Remove, items));
+            items.CollectionChanged -= Items_CollectionChanged;
             items = viewModel.BooruProfiles;
+            items.CollectionChanged += Items_CollectionChanged;
             Items_CollectionChanged(null, new(NotifyCollectionChangedAction.Add, items));
         }
 
