@@ -54,7 +54,7 @@ namespace BooruNav.Droid.Adapters
                             // it.
                             if (Bindings.Count == Items.Count)
                             {
-                                SynchronizedItemsCount = Bindings.Count;
+                                adapter.SynchronizedItemsCount = Bindings.Count;
                                 adapter.NotifyDataSetChanged();
                             }
                         }
@@ -153,9 +153,9 @@ namespace BooruNav.Droid.Adapters
             nameof(TagReference.BorderBrush)
         };
         /// <summary>
-        /// Static, so every instance of this adapter shares the last synchronized count.
+        /// Per instance, so each adapter keeps its own last synchronized count.
         /// </summary>
-        private static int SynchronizedItemsCount = 0;
+        private int SynchronizedItemsCount = 0;
         public void BindTo(Activity activity, Context context, SetTagsViewModel viewModel, SetTagsViewModelBinder viewModelBinder,
             ObservableCollection<TagReference> items)
         {
@@ -187,7 +187,7 @@ namespace BooruNav.Droid.Adapters
         private static void TagReference_UpdateUI(Binding binding, TagReference item, PropertyChangedEventArgs e)
         {
             // Updates are dropped for a binding that has since been pointed at a different item.
-            if (!binding.IsBound || binding.BoundItem != item)
+            if (!binding.IsBound || binding.BoundItem != item || !binding.CanBeUsed())
                 return;
 
             switch (e.PropertyName)
@@ -265,6 +265,18 @@ namespace BooruNav.Droid.Adapters
                     convView = (LinearLayout)convertView;
                     colorPlaceholderView = (TextView)convView.GetChildAt(0);
                     textView = (TextView)convView.GetChildAt(1);
+                    lock (bindings)
+                    {
+                        foreach (var other in bindings)
+                        {
+                            if (other != binding && other.Layout == convView)
+                            {
+                                other.Layout = null;
+                                other.ColorPlaceholderView = null;
+                                other.TextView = null;
+                            }
+                        }
+                    }
                 }
                 else
                 {
