@@ -95,7 +95,7 @@ namespace BooruNav.Droid.Adapters
                 items.CollectionChanged += Items_CollectionChanged;
                 // Replays the whole current list as one Add, so every item gets its property
                 // handlers attached and the grid is told about every row.
-                Items_CollectionChanged(null, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, items));
+                Items_CollectionChanged(null, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, items, 0));
             }
         }
 
@@ -440,6 +440,7 @@ namespace BooruNav.Droid.Adapters
                     Marshaller.MarshalTask(
                     () =>
                     {
+                        if (!binding.IsBound) return;
                         updateAction(binding);
                     }, activity);
                 }
