@@ -38,11 +38,10 @@ namespace BooruNav.Droid.Adapters
     {
         /// <summary>
         /// These property names are replayed for every row in OnBindViewHolder, so a recycled
-        /// holder picks up the new tag's full state. FontWeight is not in this list, so it changes
-        /// only when a FontWeight PropertyChanged event arrives.
+        /// holder picks up the new tag's full state, including FontWeight.
         /// </summary>
         private static readonly string[] listeningTagReferenceProperties =
-            new string[] { "CompositeText", "ButtonsAreVisible", "BlacklistBrush", "TextBrush", "DeleteBrush", "BorderBrush", "BorderThickness" };
+            new string[] { "CompositeText", "FontWeight", "ButtonsAreVisible", "BlacklistBrush", "TextBrush", "DeleteBrush", "BorderBrush", "BorderThickness" };
 
         private Button
             blacklistView,
@@ -244,6 +243,11 @@ namespace BooruNav.Droid.Adapters
 
             // Attempt to bind
             Binding binding = (Binding)holder;
+            // Any other holder still referencing this tag is detached, so property events reach
+            // only the row that now shows it.
+            foreach (Binding other in bindings)
+                if (other != binding && other.TagReference == items[position])
+                    other.TagReference = default;
             // The tag is assigned before the replay below, because every update reads
             // binding.TagReference.
             binding.BoundItem = items[position];
