@@ -140,6 +140,8 @@ namespace BooruNav.Droid.Binders
             State.SplashViewModel.LoadCompleted -= SplashViewModel_LoadCompleted;
             State.SplashViewModel.LoadFailed -= SplashViewModel_LoadFailed;
 
+            State.SplashViewModel.PermissionsRequested -= SplashViewModel_PermissionsRequested;
+
             // Null checks let unbind run even when DoBind did not finish finding every view.
             if (cbPromptOption1 != null)
             {
