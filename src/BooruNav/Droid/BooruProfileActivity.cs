@@ -99,9 +99,12 @@ namespace BooruNav.Droid
             // The binder must be created after the view model is set, because BindTo takes the
             // view model and IsBound needs both to be non-null.
             ViewModelBinder = new BooruProfileViewModelBinder();
-            ViewModelBinder.BindTo(this, ApplicationContext, ViewModel);
+            if (ViewModel != null)
+            {
+                ViewModelBinder.BindTo(this, ApplicationContext, ViewModel);
 
-            Title = ViewModel.Title;
+                Title = ViewModel.Title;
+            }
         }
 
         public override bool OnCreateOptionsMenu(IMenu menu)
