@@ -187,9 +187,9 @@ namespace BooruNav.Droid
 
         private void OnNavigatedFrom(NavigationEventArgs e)
         {
-            if (!IsBound) return;
+            if (ViewModel is null) return;
 
-            ViewModel.OnNavigatedFrom();
+            if (IsBound) ViewModel.OnNavigatedFrom();
 
             // A Back navigation ends this screen, so the view model leaves the shared stack and is
             // dropped. A Forward navigation, as from OnPause, keeps it for OnResume.
