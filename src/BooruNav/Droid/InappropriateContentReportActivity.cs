@@ -133,9 +133,9 @@ namespace BooruNav.Droid
             if (!IsBound)
                 return;
             ViewModel.OnNavigatedFrom();
-            // A Forward departure, sent from OnPause, takes the view model off the stack and
-            // clears it, so from then on IsBound stays false and a later resume does not rebind.
-            if (e.NavigationMode == NavigationMode.Forward)
+            // A Forward departure, sent from OnPause while finishing, takes the view model off the
+            // stack and clears it; a plain pause keeps it so a later resume navigates to it again.
+            if (e.NavigationMode == NavigationMode.Forward && IsFinishing)
             {
                 DalbeNia.Emvvm.State.RemoveFromStack(ViewModel);
                 ViewModel = null;
