@@ -43,6 +43,8 @@ namespace BooruNav.Droid.LayoutManagers
 
         private int columnWidth;
         private bool columnWidthChanged = true;
+        private int lastWidth;
+        private int lastHeight;
 
         public int ColumnWidth
         {
@@ -67,9 +69,9 @@ namespace BooruNav.Droid.LayoutManagers
             int width = Width;
             int height = Height;
 
-            // Spans are recomputed only after a column width change, not when the view is resized.
+            // Spans are recomputed after a column width change or when the view is resized.
             // A zero width or height waits for a later layout.
-            if (this.columnWidthChanged && this.columnWidth > 0 && width > 0 && height > 0)
+            if ((this.columnWidthChanged || width != this.lastWidth || height != this.lastHeight) && this.columnWidth > 0 && width > 0 && height > 0)
             {
                 int totalSpace;
                 if (Orientation == Vertical)
@@ -86,6 +88,8 @@ namespace BooruNav.Droid.LayoutManagers
 
                 this.SpanCount = spanCount;
                 this.columnWidthChanged = false;
+                this.lastWidth = width;
+                this.lastHeight = height;
             }
 
             base.OnLayoutChildren(recycler, state);
