@@ -155,13 +155,13 @@ namespace BooruNav.Droid
         }
 
         /// <summary>
-        /// Pausing counts as forward navigation, so the view model is notified, removed from the
-        /// stack and cleared; OnResume then finds IsBound false and does not renavigate.
+        /// Pausing while finishing counts as forward navigation, so the view model is notified,
+        /// removed from the stack and cleared; otherwise it is only notified, so OnResume can renavigate.
         /// </summary>
         protected override void OnPause()
         {
             base.OnPause();
-            OnNavigatedFrom(new NavigationEventArgs(NavigationMode.Forward));
+            OnNavigatedFrom(new NavigationEventArgs(IsFinishing ? NavigationMode.Forward : NavigationMode.Back));
         }
 
         protected override void OnResume()
@@ -177,7 +177,7 @@ namespace BooruNav.Droid
 
         protected override void OnDestroy()
         {
-            // By the time this runs after a pause, ViewModel is already null, so this call returns
+            // By the time this runs after a finishing pause, ViewModel is already null, so this call returns
             // without acting; it only acts if the activity is destroyed while still bound.
             OnNavigatedFrom(new NavigationEventArgs(NavigationMode.Back));
             GCHelper.DisposeAndSetNull(ref ViewModelBinder);
