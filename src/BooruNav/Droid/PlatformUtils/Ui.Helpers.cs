@@ -43,7 +43,7 @@ namespace BooruNav.Droid.PlatformUtils
 				}
 
 				// Dividers lie only between rows, so 5 rows with 2px dividers add 8px.
-				int totalDividerHeight = listView.DividerHeight * (cachedCount - 1);
+				int totalDividerHeight = cachedCount > 0 ? listView.DividerHeight * (cachedCount - 1) : 0;
 
 				ViewGroup.LayoutParams par = listView.LayoutParameters;
 				par.Height = totalHeight + totalDividerHeight;
