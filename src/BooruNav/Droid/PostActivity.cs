@@ -449,7 +449,11 @@ namespace BooruNav.Droid
                             Toast.MakeText(ApplicationContext, "Please allow Sync to save Favorites!", ToastLength.Long).Show();
                             return true;
                         }
-                        // This reads SelectedItem without a null check.
+                        // With no selected post, the action is consumed and nothing happens.
+                        if (ViewModel.SelectedItem == null)
+                        {
+                            return true;
+                        }
                         if (!ViewModel.SelectedItem.BooruProfile.BooruAPIHandler.CanFavorite)
                         {
                             Toast.MakeText(ApplicationContext, "Favoriting is not supported for this site!", ToastLength.Long).Show();
