@@ -595,11 +595,11 @@ namespace BooruNav.Models
             }
             private set
             {
-                // Setting the flag either way changes the status to MissingFile, so clearing it
-                // must be followed by another status, as NotifyQueued does.
+                // Setting the flag changes the status to MissingFile; clearing it leaves the
+                // status as it is.
                 if(this.SetProperty(ref isDeleted, value))
                 {
-                    Status = DownloadStatus.MissingFile;
+                    if (value) Status = DownloadStatus.MissingFile;
                     StatusText = "...";
                     OnPropertyChanged(nameof(CanRetry));
                     OnPropertyChanged(nameof(DownloadSizeProgressText));
@@ -623,8 +623,7 @@ namespace BooruNav.Models
             {
                 StatusText = "...";
             }
-            // Runs after the status is set, so on a restored missing file it sets MissingFile
-            // again; call order matters here.
+            // Clearing the flag leaves the status as Queued.
             IsDeleted = false;
             OnPropertyChanged(nameof(CanCancel));
         }
