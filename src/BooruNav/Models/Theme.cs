@@ -111,9 +111,9 @@ namespace BooruNav.Models
         [JsonProperty("pw")] internal string SPleaseWaitColor { set => PleaseWaitColor = ColorHelper.PlatformColorFromHexString(value); }
         [JsonProperty("d")] internal string SDangerColor { set => DangerColor = ColorHelper.PlatformColorFromHexString(value); }
         /// <summary>
-        /// Key "b" is also used by SBackgroundColor above.
+        /// Uses its own key, distinct from "b" used by SBackgroundColor above.
         /// </summary>
-        [JsonProperty("b")] internal string SButtonColor { set => ButtonColor = ColorHelper.PlatformColorFromHexString(value); }
+        [JsonProperty("bt")] internal string SButtonColor { set => ButtonColor = ColorHelper.PlatformColorFromHexString(value); }
 
         /// <summary>
         /// Defaults in effect until a theme JSON overrides them.
