@@ -294,7 +294,7 @@ namespace BooruNav.Services
             }
             // Looks for '?' only after the last dot, so a query string is removed from the
             // extension. Example: "a.jpg?x=1" becomes "a.jpg".
-            var paramsPos = filename.LastIndexOf('?', filename.Length - 1, filename.Length - dotPos);
+            var paramsPos = dotPos == -1 ? -1 : filename.LastIndexOf('?', filename.Length - 1, filename.Length - dotPos);
             if (paramsPos != -1) filename = filename.Substring(0, paramsPos);
 
             // The profile ID and UUID come from the selected profile, not from the booruProfile
@@ -396,11 +396,27 @@ namespace BooruNav.Services
         {
             // A locked or cancelling item is already being handled elsewhere. Returning here keeps
             // one item from running twice.
-            if (downloadInfo.IsLocked || downloadInfo.IsCancelling) return;
+            if (downloadInfo.IsLocked || downloadInfo.IsCancelling)
+            {
+                lock (activeDownloads)
+                {
+                    activeDownloads.Remove(downloadInfo);
+                }
+                if (!downloadInfo.IsCancelling && downloadInfo.IsPending)
+                    lock (pendingDownloads)
+                    {
+                        pendingDownloads.Add(downloadInfo);
+                    }
+                return;
+            }
             downloadInfo.LockAndNotifyDownloadStarting();
             if (!downloadInfo.TryGetCancellationToken(out var ct))
             {
                 downloadInfo.Unlock();
+                lock (activeDownloads)
+                {
+                    activeDownloads.Remove(downloadInfo);
+                }
                 return;
             }
             bool cancelled = false, success = false;
