@@ -30,7 +30,7 @@ namespace BooruNav.Services
             {
                 foreach (var interestTest in interests)
                 {
-                    if (interestTest().Contains(basicImageData))
+                    if ((interestTest() ?? Enumerable.Empty<BasicImageData>()).Contains(basicImageData))
                         return true;
                 }
                 return false;
