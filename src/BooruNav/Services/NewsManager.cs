@@ -373,8 +373,8 @@ namespace BooruNav.Services
                     NewsFetched = true;
 
                     // The progress banner is only offered when nothing is unread and the master
-                    // data allows it. The backing field is set directly, so no notification is
-                    // raised here.
+                    // data allows it. The backing field is set directly; the notification is
+                    // raised below, when the banner starts.
                     if (!UnreadNewsAvailable && CanShowPatreonProgressTemporally)
                     {
                         showingPatreonProgressTemporally = true;
@@ -389,6 +389,7 @@ namespace BooruNav.Services
 
                     if (showingPatreonProgressTemporally)
                     {
+                        OnPropertyChanged(nameof(ShowingPatreonProgressTemporally));
                         // Not awaited. The ten-second show/hide runs on its own while FetchNews
                         // returns.
                         ShowPatreonProgressTemporally().ConfigureAwait(false);
