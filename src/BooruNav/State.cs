@@ -236,7 +236,7 @@ namespace BooruNav
 
                 // A user known to be logged out skips the sync stage. When UserInfo is null the
                 // comparison is not false, so the sync stage still runs.
-                if (ApiService.UserInfo?.IsLoggedIn == false) startStage++;
+                if (startStage == 6 && ApiService.UserInfo?.IsLoggedIn == false) startStage++;
                 if (startStage == 6)
                 {
                     int currentStage = startStage;
