@@ -636,7 +636,7 @@ namespace BooruNav.ViewModels
                     {
                         this.viewModel.Status = CompatibilityTestStatus.OK;
                     }
-                });
+                }).Unwrap();
             }
         }
 
