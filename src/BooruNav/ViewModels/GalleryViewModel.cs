@@ -202,9 +202,14 @@ namespace BooruNav.ViewModels
 				{
 					return (11, "Last week");
 				}
-				else //this month
+				else if (itemDate.Month == DateTime.Now.Month) //this month
 				{
 					return (12, "This month");
+				}
+				else //lastmonth
+				{
+					return (13, itemDate.ToString("MMMM yyyy",
+						System.Globalization.CultureInfo.InvariantCulture));
 				}
 			}
 			else if (diff < TimeSpan.FromDays(31)) //this month
@@ -390,9 +395,14 @@ namespace BooruNav.ViewModels
 
 			Items.CollectionChanged += Items_CollectionChanged;
 			// Replays a Reset for items that are already loaded. When grouping, this clears both
-			// group lists, then refreshes the visible range and the paginator.
+			// group lists, then refreshes the visible range and the paginator. The groups are then
+			// rebuilt from the loaded items.
 			if(Items.Count > 0 && !IsLazyInitialization)
+			{
 				Items_CollectionChanged(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+				if (_isGrouping)
+					Items_CollectionChanged(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, Items.ToList()));
+			}
 
 			return base.Activate(onSuccess, onFailure);
 		}
@@ -617,9 +627,9 @@ namespace BooruNav.ViewModels
 		public void ToggleSelection()
 		{
 			selectionCache = null;
-			lock (selectedItems)
+			lock (currentSelectionOperations!)
 			{
-				lock (currentSelectionOperations!)
+				lock (selectedItems)
 				{
 					foreach (var item in currentSelectionOperations)
 					{
