@@ -144,7 +144,7 @@ namespace BooruNav.ViewModels
             {
                 if (SetProperty (ref username, value))
                 {
-                    signInCommand.RaiseCanExecuteChanged ();
+                    signInCommand?.RaiseCanExecuteChanged ();
                 }
             }
         }
@@ -156,7 +156,7 @@ namespace BooruNav.ViewModels
             {
                 if (SetProperty (ref password, value))
                 {
-                    signInCommand.RaiseCanExecuteChanged ();
+                    signInCommand?.RaiseCanExecuteChanged ();
                 }
             }
         }
@@ -223,14 +223,14 @@ namespace BooruNav.ViewModels
             captchaKey = string.Empty;
             if (CaptchaBitmap != null)
             {
-                // The old bitmap is recycled on the UI thread. The field is cleared directly, so
-                // no change notification is raised for this step. The new bitmap is published
+                // The old bitmap is recycled on the UI thread. The property is cleared first, so
+                // the view lets go of the old bitmap before it is recycled. The new bitmap is published
                 // later through the property.
                 Marshaller.MarshalTask
                 (() =>
                 {
                     Bitmap bitmap = CaptchaBitmap;
-                    captchaBitmap = null;
+                    CaptchaBitmap = null;
 
                     bitmap.Recycle ();
                 });
