@@ -1329,6 +1329,7 @@ namespace BooruNav.ViewModels
 					viewModel.MinimumZoomFactor = minZoomFactorBound;
 					viewModel.MaximumZoomFactor = maxZoomFactorBound;
 					viewModel.ZoomView = (zoomViewHorizontalOffset, zoomViewVerticalOffset, normalzoomFactor);
+					zoomImageIndex = parameter.SelectedIndex;
 					viewModel.ActionBarIsVisible = parameter.SelectedIndex == -1;
 					// The previous zoom bitmap is released only when no interest test still wants
 					// it. This must happen before ZoomImageDataItem is replaced.
@@ -1497,6 +1498,20 @@ namespace BooruNav.ViewModels
 				}
 				catch (Exception)
 				{
+					Marshaller.MarshalTask(
+						delegate
+						{
+							viewModel.IsFavorited = State.ApiService.HadAlreadyBeenFavorited(viewModel.SelectedItem);
+							if (viewModel.IsFavorited)
+							{
+								viewModel.SetOperationMessage("Failed to unfavorite!", PostViewModel.OperationMessageIconOption.Download, PostViewModel.OperationMessageColorOption.Error, false);
+							}
+							else
+							{
+								viewModel.SetOperationMessage("Failed to favorite!", PostViewModel.OperationMessageIconOption.Download, PostViewModel.OperationMessageColorOption.Error, false);
+							}
+						}
+					);
 				}
 
 				NotifyAsyncExecutionCompleted();
