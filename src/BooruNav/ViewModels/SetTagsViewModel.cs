@@ -549,12 +549,26 @@ namespace BooruNav.ViewModels
 
                     if (getFromSiteTask != null)
                     {
-                        await getFromSiteTask;
+                        try
+                        {
+                            await getFromSiteTask;
+                        }
+                        catch (Exception)
+                        {
+                            getFromSiteTask = null;
+                        }
                     }
 
                     if (generateLocallyTask != null)
                     {
-                        await generateLocallyTask;
+                        try
+                        {
+                            await generateLocallyTask;
+                        }
+                        catch (Exception)
+                        {
+                            generateLocallyTask = null;
+                        }
                     }
 
                     // Local results that duplicate history entries are dropped, ignoring case.
@@ -590,6 +604,10 @@ namespace BooruNav.ViewModels
                     // The input is read again under the suggestions lock, because the awaits above
                     // may finish after the user has typed further; initialText is the text this
                     // pass was started with.
+                    if (viewModel?.TagSuggestions == null || queuedSearches == null)
+                    {
+                        return;
+                    }
                     lock (viewModel.TagSuggestions)
                     {
                         text = viewModel.EnterNewTag.ToLower();
