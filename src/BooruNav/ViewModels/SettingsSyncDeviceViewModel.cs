@@ -237,7 +237,16 @@ namespace BooruNav.ViewModels
             {
                 NotifyAsyncExecutionStarted (false);
 
-                ExecuteAsync ().ConfigureAwait (false);
+                ExecuteAsync ().ContinueWith (t =>
+                {
+                    Marshaller.MarshalTask
+                    (() =>
+                    {
+                        viewModel.ErrorMessage = $"Unexpected error ocurred while trying to use the selected device.";
+                    });
+
+                    NotifyAsyncExecutionCompleted ();
+                }, TaskContinuationOptions.OnlyOnFaulted);
             }
 
             private async Task ExecuteAsync ()
