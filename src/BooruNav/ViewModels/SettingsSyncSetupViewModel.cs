@@ -92,7 +92,7 @@ namespace BooruNav.ViewModels
             {
                 IsLoading = false;
 
-                foreach (DeviceInformation device in devicesResponse.Result)
+                foreach (DeviceInformation device in devicesResponse.IsSuccessStatusCode ? devicesResponse.Result : new DeviceInformation[0])
                 {
                     Items.Add (device);
                 }
@@ -217,8 +217,12 @@ namespace BooruNav.ViewModels
                             }
                             else
                             {
-                                viewModel.ErrorMessage =
-                                    $"Unexpected error ocurred while trying to use as anonymous device.";
+                                Marshaller.MarshalTask
+                                (() =>
+                                {
+                                    viewModel.ErrorMessage =
+                                        $"Unexpected error ocurred while trying to use as anonymous device.";
+                                });
                                 return;
                             }
                             break;
