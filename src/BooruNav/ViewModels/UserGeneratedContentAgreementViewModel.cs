@@ -37,9 +37,11 @@ namespace BooruNav.ViewModels {
 				return;
 			}
 
-			GCHelper.DisposeAndSetNull(ref noIRefuseCommand);
-			GCHelper.DisposeAndSetNull(ref yesIAgreeCommand);
-			GCHelper.DisposeAndSetNull(ref _navigationContext);
+			if (disposing) {
+				GCHelper.DisposeAndSetNull(ref noIRefuseCommand);
+				GCHelper.DisposeAndSetNull(ref yesIAgreeCommand);
+				GCHelper.DisposeAndSetNull(ref _navigationContext);
+			}
 
 			base.Dispose(disposing);
 		}
