@@ -49,15 +49,18 @@ namespace BooruNav.ViewModels
             if (disposed)
                 return;
 
-            GCHelper.ClearAndSetNull(ref viewingTags);
-            GCHelper.DisposeAndSetNull(ref removeAllTags);
-            GCHelper.DisposeAndSetNull(ref setTags);
-            GCHelper.DisposeAndSetNull(ref blacklistTag);
-            GCHelper.DisposeAndSetNull(ref selectTag);
-            GCHelper.DisposeAndSetNull(ref removeTag);
-            // The navigation context handed to Activate is disposed together with this view model,
-            // so callers must not keep using it afterwards.
-            GCHelper.DisposeAndSetNull(ref _navigationContext);
+            if (disposing)
+            {
+                GCHelper.ClearAndSetNull(ref viewingTags);
+                GCHelper.DisposeAndSetNull(ref removeAllTags);
+                GCHelper.DisposeAndSetNull(ref setTags);
+                GCHelper.DisposeAndSetNull(ref blacklistTag);
+                GCHelper.DisposeAndSetNull(ref selectTag);
+                GCHelper.DisposeAndSetNull(ref removeTag);
+                // The navigation context handed to Activate is disposed together with this view model,
+                // so callers must not keep using it afterwards.
+                GCHelper.DisposeAndSetNull(ref _navigationContext);
+            }
             base.Dispose(disposing);
         }
 
@@ -109,7 +112,6 @@ namespace BooruNav.ViewModels
                         IsSelected = State.SettingsSet.RuntimeSettings.Tags.Where(tag => tag.CompositeText.Equals(tagReference.CompositeText)).Count() > 0
                     });
                 }
-            }
 
             // Add any other tags that are not being used currently 
             foreach (var tag in State.SettingsSet.RuntimeSettings.Tags.Where(tag => !tag.IsReadOnly && !ViewingTags.Any(x => x.CompositeText == tag.CompositeText)).OrderBy(tag => tag.Text))
@@ -122,6 +124,7 @@ namespace BooruNav.ViewModels
                     CompositeText = tag.CompositeText,
                     IsSelected = true,
                 });
+            }
             }
 
             // Check if the current api is a IStandardContentFilterableAPIHandler
