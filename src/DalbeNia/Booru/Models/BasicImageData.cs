@@ -241,7 +241,7 @@ public class BasicImageData :
 	private static async Task GetNetworkBitmapStream(object sender, object parameter) {
 		BitmapRequestInfo bri = (BitmapRequestInfo)parameter;
 		BasicImageData bid = bri.BasicImageData;
-		DownloadResultStatus drs = DownloadResultStatus.Error;
+		DownloadResultStatus drs = bid.BitmapLoaded ? DownloadResultStatus.Success : DownloadResultStatus.Error;
 		try {
 			if (!bid.BitmapLoaded) {
 				// A live token source means a download for this item is already running, so a
