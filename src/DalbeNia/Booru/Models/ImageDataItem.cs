@@ -213,7 +213,7 @@ namespace DalbeNia.Booru.Models
         private void UpdateLoadingTextVisibility()
         {
             LoadingTextIsVisible = !MediumImage.BitmapLoaded;
-            LoadingTextIsVisibleOnZoom = MediumImage.BitmapLoaded || LargeImage.BitmapLoaded || ZoomImage.BitmapLoaded;
+            LoadingTextIsVisibleOnZoom = !(MediumImage.BitmapLoaded || LargeImage.BitmapLoaded || ZoomImage.BitmapLoaded);
         }
 
         private BasicImageData mediumImage;
