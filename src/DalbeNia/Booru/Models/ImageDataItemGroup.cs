@@ -64,16 +64,16 @@ namespace DalbeNia.Booru.Models
                 case NotifyCollectionChangedAction.Remove:
                     lock (_groupedItemsSource)
                     {
-                        foreach (var group in _groupedItemsSource)
+                        foreach (var group in new[] { this })
                         {
-                            // A removal before the window start moves the start back. A removal at
-                            // or before the end moves the end back. Each shift equals the number
+                            // A removal before the window start moves the start back. A removal
+                            // before the end moves the end back. Each shift equals the number
                             // of items removed.
                             if (e.OldStartingIndex < group.FromPosition)
                             {
                                 group.FromPosition -= e.OldItems.Count;
                             }
-                            if (e.OldStartingIndex <= group.ToPosition)
+                            if (e.OldStartingIndex < group.ToPosition)
                             {
                                 group.ToPosition -= e.OldItems.Count;
                             }
@@ -89,7 +89,7 @@ namespace DalbeNia.Booru.Models
             {
                 foreach (var group in _groupedItemsSource)
                 {
-                    if (position < group.FromPosition)
+                    if (position < group.FromPosition || (position == group.FromPosition && group != this))
                     {
                         group.FromPosition += count;
                     }
@@ -141,7 +141,7 @@ namespace DalbeNia.Booru.Models
                 }
             }
 
-            UpdatePositionsForInsert(ToPosition, 1);
+            UpdatePositionsForInsert(FromPosition + insertAt, 1);
         }
 
         /// <summary>
