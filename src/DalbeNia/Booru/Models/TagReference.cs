@@ -113,7 +113,7 @@ namespace DalbeNia.Booru.Models
 
         public override string ToString() => CompositeText;
 
-        public override int GetHashCode() => uid;
+        public override int GetHashCode() => CompositeText?.GetHashCode() ?? 0;
 
         public bool Equals(TagReference other) => String.Equals(this.CompositeText, other.CompositeText, StringComparison.Ordinal);
 
