@@ -26,7 +26,7 @@ namespace DalbeNia.BooruClient.Helpers
             for (int i = 0; i < html.Length; i++)
             {
 
-                if (html[i] == '"')
+                if (html[i] == '"' && tagStarted)
                 {
                     AppendBuffer(sanitizedHtml, html, i, ref appendableCount);
                     quoteStarted = !quoteStarted;
