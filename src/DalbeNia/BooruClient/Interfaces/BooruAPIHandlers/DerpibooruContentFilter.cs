@@ -15,10 +15,10 @@ namespace DalbeNia.BooruClient.Interfaces.BooruAPIHandlers
         None = 0,
         Safe = 1,
         Questionable = 2,
-        Suggestive = 3,
-        Explicit = 4,
-        Semi_grimdark = 5,
-        Grimdark = 6,
-        Grotesque = 7
+        Suggestive = 4,
+        Explicit = 8,
+        Semi_grimdark = 16,
+        Grimdark = 32,
+        Grotesque = 64
     }
 }
