@@ -226,7 +226,7 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
                             {
                                 if (transforms[k].width / (float)displayW >= 2 || transforms[k].height / (float)displayH >= 2)
                                 {
-                                    dataItem.ZoomImage = new ZoomImageData
+                                    dataItem.LargeImage = new LargeImageData
                                     {
                                         Uri = new Uri(Utilities.GetCompleteURL($"/api/data/{transforms[k].key}", BooruProfile.URL)),
                                         Width = transforms[k].width,
