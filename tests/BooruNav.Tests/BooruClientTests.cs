@@ -87,15 +87,17 @@ namespace BooruNav.Tests
         [InlineData("konachan", "Konachan")]
         [InlineData("ibsearch", "IBSearch")]
         [InlineData("cure", "Cure")]
-        public async Task EachKindOfSiteGivesThePostsOfTheSearchedTagPageByPage(string site, string adapter)
+        [InlineData("rails", "Rails", "sword")]
+        public async Task EachKindOfSiteGivesThePostsOfTheSearchedTagPageByPage(string site, string adapter, string secondTag = null)
         {
-            var profile = ProfileFor(site, adapter, "long hair");
+            var tags = secondTag == null ? new[] { "long hair" } : new[] { "long hair", secondTag };
+            var profile = ProfileFor(site, adapter, tags);
 
             var items = await AllPages(profile.BooruAPIHandler);
 
-            var expected = sites.Corpus.Search(new[] { "long_hair" });
+            var expected = sites.Corpus.Search(tags.Select(tag => tag.Replace(' ', '_')));
             Assert.Equal(expected.Count, items.Count);
-            Assert.All(items, item => Assert.Contains(item.Tags, t => t.Text == "long hair"));
+            Assert.All(items, item => Assert.All(tags, tag => Assert.Contains(item.Tags, t => t.Text == tag)));
             Assert.All(items, item => Assert.NotNull(item.FullImage?.Uri));
             if (adapter != "Cursor") // Cursor numbers its posts itself
                 Assert.Equal(expected.Select(p => p.Id), items.Select(i => i.PostId));

@@ -116,10 +116,8 @@ namespace Servers.Booru
                 case ("rails", "/posts.json"):
                 case ("rails", "/search.json"):
                 {
-                    // Tags come as q=a&&b&page=..: the terms are read back from the raw query.
-                    var raw = request.QueryString.Value ?? string.Empty;
-                    var q = Regex.Match(raw, @"[?&]q=(.*?)&page=");
-                    var found = corpus.Search(q.Success ? q.Groups[1].Value.Split("&&").Select(WebUtility.UrlDecode) : Array.Empty<string>(), true)
+                    // Tags come as one query, q=a&&b.
+                    var found = corpus.Search(((string)query["q"] ?? string.Empty).Split("&&", StringSplitOptions.RemoveEmptyEntries), true)
                         .Where(p => (string)query["filter_id"] != "1" || p.Rating != "e").ToList();
                     var images = Page(found, Int(query["page"], 1) - 1, FixedPageSize).Select(p => Philomena(context, p, true));
                     json = path == "/posts.json" ? new { total = found.Count, images } : new { total = found.Count, search = images };

@@ -122,7 +122,7 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
 		{
 			List<ImageDataItem> items = new List<ImageDataItem>();
 			// Multiple tags are joined with "&&" as one search query.
-			string searchTags = String.Join("&&", TagsSearched.Select(t => WebUtility.UrlEncode(t.CompositeText)));
+			string searchTags = String.Join(WebUtility.UrlEncode("&&"), TagsSearched.Select(t => WebUtility.UrlEncode(t.CompositeText)));
 			// Without tags the plain posts listing is used; with tags the search endpoint.
 			// filter_id is 2 when the Explicit flag is set, otherwise 1.
 			string url =
