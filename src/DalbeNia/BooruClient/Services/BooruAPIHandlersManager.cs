@@ -173,7 +173,7 @@ namespace DalbeNia.BooruClient.Services
                 IsTestProfile = true,
                 FQDN = originalBooruProfile.FQDN,
                 Name = originalBooruProfile.Name,
-                Protocols = originalBooruProfile.Protocols,
+                Protocols = originalBooruProfile.Protocols?.ToList(),
                 BooruAPIHandler = originalBooruProfile.BooruAPIHandler
             };
 
@@ -262,14 +262,18 @@ namespace DalbeNia.BooruClient.Services
             result = new BooruProfile()
             {
                 Name = reference.Name,
-                Fqdn = reference.Fqdn,
+                FQDN = reference.Fqdn,
             };
             result.BooruAPIHandler = new GenericOneAPIHandler();
             // The profile is initialised with no settings set.
             result.BooruAPIHandler.Initialize(null, result);
 
             lock (_temporaryProfiles)
+            {
+                if (_temporaryProfiles.TryGetValue(reference.Fqdn, out var existing))
+                    return existing;
                 _temporaryProfiles.Add(reference.Fqdn, result);
+            }
             return result;
         }
 
