@@ -54,7 +54,7 @@ namespace DalbeNia.BooruClient
                 {
                     workingCopyURL = workingCopyURL.Substring(workingCopyURL.IndexOf("//") + "//".Length);
                 }
-                if (workingCopyURL.IndexOf("/") != -1)
+                if (workingCopyURL.StartsWith("/") || workingCopyURL.StartsWith(hostName + "/"))
                 {
                     workingCopyURL = workingCopyURL.Substring(workingCopyURL.IndexOf("/") + "/".Length);
                 }
@@ -108,6 +108,8 @@ namespace DalbeNia.BooruClient
                     return TagType.Artist;
                 case "copyright":
                     return TagType.Copyright;
+                case "character":
+                    return TagType.Character;
                 case "metadata":
                     return TagType.Metadata;
                 case "species":
