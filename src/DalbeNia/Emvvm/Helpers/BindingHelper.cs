@@ -110,6 +110,7 @@ namespace DalbeNia.Emvvm.Helpers
                         }
                     }
                     break;
+                case NotifyCollectionChangedAction.Replace:
                 case NotifyCollectionChangedAction.Move:
 
                     // Move takes out the item's binding and appends a newly built one instead of
@@ -162,7 +163,7 @@ namespace DalbeNia.Emvvm.Helpers
             }
             // Disposal happens only after the bindings have left the list, so no disposed binding
             // is reachable through it.
-            if (e.Action is NotifyCollectionChangedAction.Remove or NotifyCollectionChangedAction.Reset)
+            if (e.Action is NotifyCollectionChangedAction.Remove or NotifyCollectionChangedAction.Reset or NotifyCollectionChangedAction.Replace)
             {
                 foreach (var item in result)
                 {
