@@ -761,10 +761,9 @@ namespace DalbeNia.Services.TagIdentifier
                                 // If buffered read is great/lower inside we already know it will not go into a tag name match and move onto the next hint
                                 StringBuilder typeParser;
                                 char typeChar;
-                                // An exact search accepts only a name of the same length; the
-                                // buffer length check combined with the " (" test allows only the
-                                // qualified form.
-                                if (!notAboveSearchText && (!exactMatch || currentBufferPos != text.Length + 2 || (tagHintSearchBuffer[text.Length] == ' ' && tagHintSearchBuffer[text.Length + 1] == '(')))
+                                // An exact search accepts only a name of the same length or the
+                                // qualified form continuing with " ("; other names are passed over.
+                                if (!notAboveSearchText)
                                 {
                                     typeParser = new StringBuilder();
                                     if (tagHintSearchBuffer[currentBufferPos - 1] != 'T')
@@ -774,6 +773,11 @@ namespace DalbeNia.Services.TagIdentifier
                                         {
                                             currentBufferPos++;
                                         }
+                                    }
+
+                                    if (exactMatch && currentBufferPos != text.Length && !(tagHintSearchBuffer[text.Length] == ' ' && tagHintSearchBuffer[text.Length + 1] == '('))
+                                    {
+                                        continue;
                                     }
 
                                     //Type reading
@@ -1081,12 +1085,16 @@ namespace DalbeNia.Services.TagIdentifier
                                 // Skip repeated
                                 int skipCount = 1;
                                 // Entries with the same text are dropped after this one; they
-                                // receive next.Type, which is still unset until the results are
-                                // applied below.
+                                // receive the type found for it when the results are applied below.
+                                bool nextMapped = pendingMap.Count > 0 && ReferenceEquals(pendingMap[pendingMap.Count - 1].Item1, next);
                                 for (; skipCount < pendingToIdentify.Count && next.Text.Equals(pendingToIdentify[skipCount].Text, StringComparison.Ordinal); skipCount++)
                                 {
                                     var repeating = pendingToIdentify.ElementAt(skipCount);
                                     repeating.Type = next.Type; // Annotating repeats.
+                                    if (nextMapped)
+                                    {
+                                        pendingMap.Add((repeating, pendingMap[pendingMap.Count - 1].Item2));
+                                    }
                                 }
                                 pendingToIdentify.RemoveRange(0, skipCount);
 
@@ -1202,9 +1210,8 @@ namespace DalbeNia.Services.TagIdentifier
                         yield break;
                     }
 
-                    // excludeTags is used without a null check here, unlike the other suggestion
-                    // method.
-                    if (excludeTags.Any(x => x.CompositeText.Equals(tag.Text, StringComparison.Ordinal)))
+                    // Tags in excludeTags, when given, are counted as filtered.
+                    if (excludeTags != null && excludeTags.Any(x => x.CompositeText.Equals(tag.Text, StringComparison.Ordinal)))
                     {
                         tagsFiltered++;
                     }
