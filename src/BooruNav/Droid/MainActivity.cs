@@ -204,10 +204,9 @@ namespace BooruNav.Droid
 
         private void OnNavigatedFrom(NavigationEventArgs e)
         {
-            if (!IsBound)
-                return;
+            if (ViewModel is null) return;
 
-            ViewModel.OnNavigatedFrom();
+            if (IsBound) ViewModel.OnNavigatedFrom();
 
             if (e.NavigationMode == NavigationMode.Back)
             {

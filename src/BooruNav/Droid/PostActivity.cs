@@ -358,11 +358,9 @@ namespace BooruNav.Droid
 
         void OnNavigatedFrom(NavigationEventArgs e)
         {
-            if (!IsBound)
-            {
-                return;
-            }
-            ViewModel.OnNavigatedFrom();
+            if (ViewModel is null) return;
+
+            if (IsBound) ViewModel.OnNavigatedFrom();
             // Only a Back navigation releases the view model. OnPause passes Forward, so the view
             // model stays on the stack while the activity is merely hidden.
             if (e.NavigationMode == NavigationMode.Back)

@@ -188,11 +188,9 @@ namespace BooruNav.Droid
         //This is called when this activity goes in background or when forwarding to another activity
         private void OnNavigatedFrom(NavigationEventArgs e)
         {
-            if (!IsBound)
-            {
-                return;
-            }
-            ViewModel.OnNavigatedFrom();
+            if (ViewModel is null) return;
+
+            if (IsBound) ViewModel.OnNavigatedFrom();
             // Only Back removes the view model from the stack; Forward keeps it for the next
             // resume.
             if (e.NavigationMode == NavigationMode.Back)
@@ -224,8 +222,7 @@ namespace BooruNav.Droid
         protected override void OnDestroy()
         {
             // Makes sure a never-initialized screen still fetches its view model, so the Back step
-            // below can clean it up. That cleanup needs IsBound, though, which requires the
-            // binder.
+            // below can clean it up.
             InitializeViewIfRequired(true);            
             OnNavigatedFrom(new NavigationEventArgs(NavigationMode.Back));
             GCHelper.DisposeAndSetNull(ref ViewModelBinder);

@@ -185,11 +185,9 @@ namespace BooruNav.Droid
         //This is called when this activity goes in background or when forwarding to another activity
         private void OnNavigatedFrom(NavigationEventArgs e)
         {
-            if (!IsBound)
-            {
-                return;
-            }
-            ViewModel.OnNavigatedFrom();
+            if (ViewModel is null) return;
+
+            if (IsBound) ViewModel.OnNavigatedFrom();
             // Back removes the view model from the stack; Forward leaves it for the next resume.
             if (e.NavigationMode == NavigationMode.Back)
             {

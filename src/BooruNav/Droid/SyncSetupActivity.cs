@@ -184,10 +184,9 @@ namespace BooruNav.Droid
 
         private void OnNavigatedFrom(NavigationEventArgs e)
         {
-            if (!IsBound)
-                return;
+            if (ViewModel is null) return;
 
-            ViewModel.OnNavigatedFrom();
+            if (IsBound) ViewModel.OnNavigatedFrom();
 
             // Back means the screen is leaving for good, so its view model is taken off the stack.
             // Forward, which OnPause uses, keeps it for the next resume.
