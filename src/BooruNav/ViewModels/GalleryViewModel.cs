@@ -309,7 +309,7 @@ namespace BooruNav.ViewModels
 
 			GCHelper.DisposeAndSetNull(ref updateScrollViewer);
 
-			GCHelper.DisposeAndSetNull(ref _navigationContext);
+			if (disposing) GCHelper.DisposeAndSetNull(ref _navigationContext);
 
 			base.Dispose(disposing);
 		}

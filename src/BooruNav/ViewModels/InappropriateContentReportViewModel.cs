@@ -50,7 +50,7 @@ namespace BooruNav.ViewModels {
 			imageDataItem = null;
 
 			GCHelper.DisposeAndSetNull(ref submitReportCommand);
-			GCHelper.DisposeAndSetNull(ref _navigationContext);
+			if (disposing) GCHelper.DisposeAndSetNull(ref _navigationContext);
 			base.Dispose(disposing);
 		}
 

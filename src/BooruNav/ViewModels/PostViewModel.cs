@@ -190,7 +190,7 @@ namespace BooruNav.ViewModels
 			GCHelper.DisposeAndSetNull(ref favorite);
 			GCHelper.DisposeAndSetNull(ref shareLink);
 			GCHelper.DisposeAndSetNull(ref copyLinkToClipboard);
-			GCHelper.DisposeAndSetNull(ref _navigationContext);
+			if (disposing) GCHelper.DisposeAndSetNull(ref _navigationContext);
 
             base.Dispose(disposing);
 		}

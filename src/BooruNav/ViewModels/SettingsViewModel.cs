@@ -87,7 +87,7 @@ namespace BooruNav.ViewModels
             GCHelper.DisposeAndSetNull(ref saveCommand);
             GCHelper.DisposeAndSetNull(ref clearTagsHistoryCommand);
             GCHelper.DisposeAndSetNull(ref setDefaultStoragePathCommand);
-            GCHelper.DisposeAndSetNull(ref navigationContext);
+            if (disposing) GCHelper.DisposeAndSetNull(ref navigationContext);
 
             base.Dispose(disposing);
         }
