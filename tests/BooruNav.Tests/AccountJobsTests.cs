@@ -13,7 +13,7 @@ using Xunit;
 
 namespace BooruNav.Tests
 {
-    // Jobs 36-43: booru profiles, the content agreement, the app account and Sync, driven on the
+    // Booru profiles, the content agreement, the app account and Sync, driven on the
     // started app. Each test signs out again and ends on the main screen.
     [Collection(nameof(AppCollection))]
     public class AccountJobsTests
@@ -65,7 +65,7 @@ namespace BooruNav.Tests
             app.Run("type et_username tester", "type et_password tester-pass", "type et_captcha_text " + app.Backend.CaptchaAnswer(key), "tap btn_sign_in");
         }
 
-        // Jobs 40 and 41 as the user goes: Sync in the drawer, "new device", a name, register.
+        // Sync set up as the user goes: Sync in the drawer, "new device", a name, register.
         async Task RegisterThroughScreens(string name)
         {
             await SignIn();
@@ -105,7 +105,7 @@ namespace BooruNav.Tests
                 app.Run("tap btnYesIAgree");
         }
 
-        // Job 36, beside MainScreenTests' add: an address that is up but is no booru fails the
+        // Beside MainScreenTests' add: an address that is up but is no booru fails the
         // check and cannot be saved; typing another address takes the check back to IDLE, a
         // booru there passes it, and changing the address again cancels the pass. Leaving
         // unsaved adds nothing.
@@ -139,7 +139,7 @@ namespace BooruNav.Tests
             Assert.Equal(count, Profiles.Count);
         }
 
-        // Job 37: "Edit profile" edits the selected profile in place (the address locked); the
+        // "Edit profile" edits the selected profile in place (the address locked); the
         // site login is kept only when both user name and password are given.
         [Fact]
         public async Task EditProfile_RenamesInPlace_AndKeepsTheSiteLoginOnlyAsAPair()
@@ -179,7 +179,7 @@ namespace BooruNav.Tests
             }
         }
 
-        // Job 38: while the agreement is unsigned, picking another site asks for it. Refusing
+        // While the agreement is unsigned, picking another site asks for it. Refusing
         // (or Back) falls back to the default Safebooru; agreeing signs it and keeps the pick, without
         // refusing on the way (which would switch the main grid's site).
         [Theory]
@@ -223,7 +223,7 @@ namespace BooruNav.Tests
             }
         }
 
-        // Job 39: a wrong captcha answer shows the error and brings a new captcha; the right one
+        // A wrong captcha answer shows the error and brings a new captcha; the right one
         // signs in, and the drawer swaps Log in for the account's items.
         [Fact]
         public async Task Login_WrongCaptchaShowsErrorAndANewCaptcha_RightAnswerSignsIn()
@@ -256,7 +256,7 @@ namespace BooruNav.Tests
             await SignOutToMain();
         }
 
-        // Job 40: the setup list offers this device as new, an anonymous device and "Do not
+        // The setup list offers this device as new, an anonymous device and "Do not
         // sync"; "Do not sync" goes back with Sync off; back from "new device" the list still
         // answers, and the anonymous device links at once and opens Sync settings.
         [Fact]
@@ -285,7 +285,7 @@ namespace BooruNav.Tests
             await SignOutToMain();
         }
 
-        // Job 40 from a session without the elevated token (it lives in memory only, so a restart
+        // The setup list from a session without the elevated token (it lives in memory only, so a restart
         // drops it): Sync asks for the login first, then goes on to the setup over the main screen.
         [Fact]
         public async Task SyncItem_WithoutElevatedToken_AsksForLoginThenOpensSetup()
@@ -300,7 +300,7 @@ namespace BooruNav.Tests
             await SignOutToMain();
         }
 
-        // Job 41: a blank name is refused by the back-end and the screen stays with Sync off;
+        // A blank name is refused by the back-end and the screen stays with Sync off;
         // the name typed then is registered for this device, and Sync settings open over the
         // main screen.
         [Fact]
@@ -326,7 +326,7 @@ namespace BooruNav.Tests
             await SignOutToMain();
         }
 
-        // Job 42: "Done" keeps the switches here and on the back-end; "Skip" drops the changes.
+        // "Done" keeps the switches here and on the back-end; "Skip" drops the changes.
         [Fact]
         public async Task SyncSettings_DoneSavesAndPushesTheSwitches_SkipDropsChanges()
         {
@@ -348,7 +348,7 @@ namespace BooruNav.Tests
             await SignOutToMain();
         }
 
-        // Job 43: Unlink asks first; Cancel keeps the device linked, OK signs it out of the
+        // Unlink asks first; Cancel keeps the device linked, OK signs it out of the
         // account and closes the screen.
         [Fact]
         public async Task UnlinkDevice_CancelKeepsIt_OkSignsTheDeviceOut()

@@ -38,7 +38,7 @@ namespace BooruNav.Tests
             return (PostViewModel)EmvvmState.NavigationStack.Last();
         }
 
-        // Jobs 17, 23 and 25: Download on the post screen queues the post, which is saved under
+        // Download on the post screen queues the post, which is saved under
         // the profile's folder; the Downloads screen lists it as done, and a tap on its row opens
         // the downloaded post in the viewer.
         [Fact]
@@ -75,7 +75,7 @@ namespace BooruNav.Tests
             await app.WaitFor(() => device.TopActivity is MainActivity);
         }
 
-        // Job 24: a queued download is cancelled from its row and queued again with retry; the
+        // A queued download is cancelled from its row and queued again with retry; the
         // toolbar's "Cancel all with error" stops what is still to run and leaves finished ones.
         [Fact]
         public async Task Downloads_CancelRetryAndCancelAll()

@@ -40,7 +40,7 @@ namespace BooruNav.Tests
             await app.WaitFor(() => State.ApiService.UserInfo.IsLoggedIn);
         }
 
-        // Job 5: the grid fetches the search page after page until the site has no more, and the
+        // The grid fetches the search page after page until the site has no more, and the
         // paginator reads the page of the first post on screen out of the pages loaded: the
         // first page at the top, the last one once scrolled to the end, where the status line
         // says that no more results were found.
@@ -63,7 +63,7 @@ namespace BooruNav.Tests
             await app.WaitFor(() => Text("tvPaginatorStatus") == $"Page 1/{pages.Last() + 1}" && Text("tvStatusMessage") == null);
         }
 
-        // Job 7: in batch mode taps select thumbnails, "Download all highlighted" queues exactly
+        // In batch mode taps select thumbnails, "Download all highlighted" queues exactly
         // those posts, and Cancel goes back to the standard mode.
         [Fact]
         public async Task BatchMode_SelectedThumbnails_AreQueuedForDownload()
@@ -94,7 +94,7 @@ namespace BooruNav.Tests
             Assert.DoesNotContain("menu action_download_all_highlighted", screen);
         }
 
-        // Job 7 from a long press: it enters batch mode with the pressed post selected, and opens
+        // Batch mode from a long press: it enters batch mode with the pressed post selected, and opens
         // no post.
         [Fact]
         public async Task LongPressOnAThumbnail_EntersBatchModeWithThatPostSelected()
@@ -113,7 +113,7 @@ namespace BooruNav.Tests
             Assert.Equal(ApplicationMode.StandardMode, State.ApplicationEngine.ApplicationMode);
         }
 
-        // Jobs 9 and 8: a signed-in user opens Favorites from the drawer and sees the post they
+        // A signed-in user opens Favorites from the drawer and sees the post they
         // favourited; logging out takes two taps on Logout, after which the drawer offers the
         // login again and hides Favorites.
         [Fact]
@@ -151,7 +151,7 @@ namespace BooruNav.Tests
             app.Run("back");
         }
 
-        // Job 9's gate: when the back-end says the favourites need a subscription, the drawer's
+        // Favorites' gate: when the back-end says the favourites need a subscription, the drawer's
         // Favorites only shows a toast with that status code and no gallery opens.
         [Fact]
         public async Task FavoritesNeedingASubscription_ShowTheStatusCode_AndOpenNoGallery()
@@ -174,7 +174,7 @@ namespace BooruNav.Tests
             }
         }
 
-        // Job 44: the news screen lists the back-end's news and the supporters' progress, and
+        // The news screen lists the back-end's news and the supporters' progress, and
         // leaving it marks them read, which clears the unread badge on the main screen.
         [Fact]
         public async Task News_ShowsItemsAndPatreonProgress_LeavingMarksThemRead()
@@ -197,7 +197,7 @@ namespace BooruNav.Tests
             Assert.Contains("menu action_about", app.Run("show"));
         }
 
-        // Jobs 28 and 29 for a subscriber: the theme and grid options are enabled, and a theme and
+        // For a subscriber the theme and grid options are enabled, and a theme and
         // a column count chosen there and saved are in effect. The back-end's user info makes the
         // user one: a store purchase, once IAPManager has seen it, stays for the app's run.
         [Fact]

@@ -13,7 +13,7 @@ namespace BooruNav.Tests
         readonly AppFixture app;
         public MainScreenTests(AppFixture app) { this.app = app; }
 
-        // Jobs 4, 6 and 10 on the device, as the launcher drives it: after start-up the main grid
+        // On the device, as the launcher drives it: after start-up the main grid
         // shows the posts of the selected profile, a local booru profile added through Settings
         // takes its place, a tap on a thumbnail opens the post screen, and Set Tags searches by
         // the tag typed.

@@ -19,7 +19,7 @@ using Xunit;
 
 namespace BooruNav.Tests
 {
-    // The post viewer (jobs 14, 15, 16, 18, 19, 20 and 22), opened from the main grid as a tap
+    // The post viewer, opened from the main grid as a tap
     // opens it, and driven through its menu, buttons and touches.
     [Collection(nameof(AppCollection))]
     public class PostJobsTests
@@ -80,7 +80,7 @@ namespace BooruNav.Tests
         }
 
 
-        // Job 14: the viewer keeps the screen on, a swipe shows the next post and its paginator,
+        // The viewer keeps the screen on, a swipe shows the next post and its paginator,
         // and single taps hide then show the toolbar and the paginator.
         [Fact]
         public async Task Swipe_ShowsNextPost_AndTapsToggleTheOverlays()
@@ -102,7 +102,7 @@ namespace BooruNav.Tests
             await BackToMainAsync();
         }
 
-        // Job 15: a double tap on the post opens the zoom layer over it, which loads the zoom
+        // A double tap on the post opens the zoom layer over it, which loads the zoom
         // picture; a pinch zooms within bounds; a double tap on the zoom layer leaves it.
         [Fact]
         public async Task DoubleTap_ZoomsIntoThePost_AndDoubleTapLeaves()
@@ -130,7 +130,7 @@ namespace BooruNav.Tests
             await BackToMainAsync();
         }
 
-        // Job 16: a video post gets the player bar at its start; pause, play, mute, forward, the
+        // A video post gets the player bar at its start; pause, play, mute, forward, the
         // seek bar and backward act on the player (a no-op device that reports success).
         [Fact]
         public async Task VideoPost_PlayerBarPlaysMutesSeeksAndPauses()
@@ -182,7 +182,7 @@ namespace BooruNav.Tests
             await BackToMainAsync();
         }
 
-        // Job 18: favoriting needs sign-in, Sync, and favourites among what Sync keeps; then the
+        // Favoriting needs sign-in, Sync, and favourites among what Sync keeps; then the
         // heart saves the post on the back-end, and removing it takes a second tap while the
         // warning shows.
         [Fact]
@@ -258,7 +258,7 @@ namespace BooruNav.Tests
             }
         }
 
-        // Jobs 19 and 20: the menu shares the post as text naming it with the picture link,
+        // The menu shares the post as text naming it with the picture link,
         // copies the link, and sets the loaded picture as wallpaper and as lock screen.
         [Fact]
         public async Task Menu_SharesAndCopiesTheLink_AndSetsWallpaperAndLockScreen()
@@ -310,7 +310,7 @@ namespace BooruNav.Tests
                 await State.TagIdentifier.GetSmartShareLink(bare, settings));
         }
 
-        // Job 22: a report needs a reason; with one chosen it reaches the back-end with the post
+        // A report needs a reason; with one chosen it reaches the back-end with the post
         // and the device, and the screen closes back to the post.
         [Fact]
         public async Task Report_NeedsAReason_ThenReachesTheBackEnd()

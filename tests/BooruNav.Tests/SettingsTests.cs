@@ -82,7 +82,7 @@ namespace BooruNav.Tests
             }
         }
 
-        // Jobs 33 and 35: the settings screen opens from the main screen's menu; a change saved
+        // The settings screen opens from the main screen's menu; a change saved
         // there is read back after the app restarts, while one left with Back is not.
         [Fact]
         public async Task SavedChangeIsReadBackAfterRestart_DiscardedOneIsNot()
@@ -113,9 +113,9 @@ namespace BooruNav.Tests
             }
         }
 
-        // Job 26: another profile picked in Settings changes the site the main screen browses once
+        // Another profile picked in Settings changes the site the main screen browses once
         // saved; picked and left with Back, it is neither browsed nor kept after a restart. The
-        // profile is for the Rails site, whose handler must read back from the settings (job 36).
+        // profile is for the Rails site, whose handler must read back from the settings.
         [Fact]
         public async Task SwitchingTheProfile_ChangesTheSiteBrowsed_OnlyWhenSaved()
         {
@@ -151,7 +151,7 @@ namespace BooruNav.Tests
             }
         }
 
-        // Jobs 28, 29, 31 and 34 while billing answers unpaid: after a subscription button's
+        // Subscriber-only options while billing answers unpaid: after a subscription button's
         // purchase flow the theme and grid controls and the subscriber-only check boxes are still
         // disabled or hidden, and the subscription offers still shown.
         [Fact]

@@ -18,7 +18,7 @@ namespace BooruNav.Tests
         readonly AppFixture app;
         public StartupTests(AppFixture app) => this.app = app;
 
-        // Job 1, first launch (AppFixture): with the back-end down the first stage fails with its
+        // First launch (AppFixture): with the back-end down the first stage fails with its
         // message and offers Retry; once it is back, Retry resumes there, every stage passes, the
         // load completes, and with nothing saved the restore-failure path opens the main screen.
         [Fact]
@@ -35,7 +35,7 @@ namespace BooruNav.Tests
             Assert.True(State.ApplicationEngine.AttemptedRestore);
         }
 
-        // Job 1 with one back-end address refusing (nothing listens there) and the other up, either
+        // Start-up with one back-end address refusing (nothing listens there) and the other up, either
         // way round: start-up still reaches the main screen.
         [Fact]
         public async Task OneBackEndAddressRefusing_StartUpReachesTheMainScreen()
@@ -49,7 +49,7 @@ namespace BooruNav.Tests
             fallbackRefusing.GrantAndWaitForMain();
         }
 
-        // Job 2: a fresh install's start asks for the storage permission; Ignore reaches the grid,
+        // A fresh install's start asks for the storage permission; Ignore reaches the grid,
         // and then a post's Download saves no file and stays on offer. (Grant is taken by every
         // other start, AppFixture's included, where downloads land.)
         [Fact]

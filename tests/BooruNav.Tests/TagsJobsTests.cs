@@ -20,7 +20,7 @@ using Xunit;
 
 namespace BooruNav.Tests
 {
-    // Jobs 11, 12, 13 (Set Tags), 21 (View Tags) and the tag-suggestion rules, on the running app.
+    // Set Tags, View Tags and the tag-suggestion rules, on the running app.
     [Collection(nameof(AppCollection))]
     public class TagsJobsTests
     {
@@ -82,7 +82,7 @@ namespace BooruNav.Tests
             await app.WaitFor(() => app.Device.TopActivity is MainActivity && app.Grid()?.Items?.Count > 0);
         }
 
-        // Job 11: tags are selected, excluded with "-", removed one by one and all at once (an
+        // Tags are selected, excluded with "-", removed one by one and all at once (an
         // excluded tag stays, the page goes back to the first); "No tags" shows once the list is
         // empty; leaving with Back keeps the saved search as it was.
         [Fact]
@@ -113,7 +113,7 @@ namespace BooruNav.Tests
             Assert.Equal(new[] { "fox" }, Search());
         }
 
-        // Job 12: the page is typed (counted from 1) or dragged on the slider in 200-page
+        // The page is typed (counted from 1) or dragged on the slider in 200-page
         // windows, the input mode is remembered, Zero page resets it, and the search starts there.
         [Fact]
         public async Task SetTags_ChooseStartPage_TextSliderZero_SearchStartsThere()
@@ -145,7 +145,7 @@ namespace BooruNav.Tests
             await ApplySearch();
         }
 
-        // Job 13: Set saves the edited list (an excluded tag included) and the page, counts the
+        // Set saves the edited list (an excluded tag included) and the page, counts the
         // new tags in the history, and the grid reloads with the posts of the new search.
         [Fact]
         public async Task SetTags_Set_RunsTheSearch_AndCountsNewTagsInHistory()
@@ -163,7 +163,7 @@ namespace BooruNav.Tests
             Assert.Contains(TagsHistoryManager.GetTagRecordsForInput("long", 5), r => r.Text == "long hair");
         }
 
-        // Job 21: from a post, View Tags lists its tags with the search's own preselected; a tag
+        // From a post, View Tags lists its tags with the search's own preselected; a tag
         // of the post is selected, the search tag deselected, and Set returns to the one main
         // screen with a new search from page 0.
         [Fact]
@@ -196,7 +196,7 @@ namespace BooruNav.Tests
             Assert.Equal(0, State.SettingsSet.RuntimeSettings.StartFromPage);
         }
 
-        // Job 10's suggestions: typing offers tags from the history and, without a suggestion
+        // Search suggestions: typing offers tags from the history and, without a suggestion
         // server for the site, from the site's own autocomplete; picking one adds it.
         [Fact]
         public async Task SetTags_Suggestions_FromHistoryAndSite_PickAdds()
