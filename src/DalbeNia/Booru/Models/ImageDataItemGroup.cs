@@ -64,19 +64,16 @@ namespace DalbeNia.Booru.Models
                 case NotifyCollectionChangedAction.Remove:
                     lock (_groupedItemsSource)
                     {
-                        foreach (var group in new[] { this })
+                        // A removal before the window start moves the start back. A removal
+                        // before the end moves the end back. Each shift equals the number
+                        // of items removed.
+                        if (e.OldStartingIndex < FromPosition)
                         {
-                            // A removal before the window start moves the start back. A removal
-                            // before the end moves the end back. Each shift equals the number
-                            // of items removed.
-                            if (e.OldStartingIndex < group.FromPosition)
-                            {
-                                group.FromPosition -= e.OldItems.Count;
-                            }
-                            if (e.OldStartingIndex < group.ToPosition)
-                            {
-                                group.ToPosition -= e.OldItems.Count;
-                            }
+                            FromPosition -= e.OldItems.Count;
+                        }
+                        if (e.OldStartingIndex < ToPosition)
+                        {
+                            ToPosition -= e.OldItems.Count;
                         }
                     }
                     break;
