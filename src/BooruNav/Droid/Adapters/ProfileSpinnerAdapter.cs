@@ -263,10 +263,9 @@ namespace BooruNav.Droid.Adapters
 
             if (displayBinding is not null && displayBinding.NeedsView())
             {
-                // -1 and -2 are MATCH_PARENT and WRAP_CONTENT.
                 var rlL = new RelativeLayout(context)
                 {
-                    LayoutParameters = new AbsListView.LayoutParams(-1, -2)
+                    LayoutParameters = new AbsListView.LayoutParams(AbsListView.LayoutParams.MatchParent, AbsListView.LayoutParams.WrapContent)
                 };
                 rlL.SetPadding(0, Droid.PlatformUtils.ComplexUnitTypeHelper.SpToPx(activity, 4), 0, Droid.PlatformUtils.ComplexUnitTypeHelper.SpToPx(activity, 4));
 
@@ -282,7 +281,7 @@ namespace BooruNav.Droid.Adapters
                 rlL.AddView(logo);
 
                 var text = new TextView(context);
-                var textParams = new RelativeLayout.LayoutParams(-1, -2);
+                var textParams = new RelativeLayout.LayoutParams(RelativeLayout.LayoutParams.MatchParent, RelativeLayout.LayoutParams.WrapContent);
                 // RightOf needs the icon to have an Id, which is why favIcon is set on the
                 // ImageView above.
                 textParams.AddRule(LayoutRules.RightOf, logo.Id);
@@ -329,7 +328,7 @@ namespace BooruNav.Droid.Adapters
             {
                 var rlL = new RelativeLayout(context)
                 {
-                    LayoutParameters = new AbsListView.LayoutParams(-1, -2)
+                    LayoutParameters = new AbsListView.LayoutParams(AbsListView.LayoutParams.MatchParent, AbsListView.LayoutParams.WrapContent)
                 };
                 rlL.SetPadding(0, Droid.PlatformUtils.ComplexUnitTypeHelper.SpToPx(activity, 4), 0, Droid.PlatformUtils.ComplexUnitTypeHelper.SpToPx(activity, 4));
 
@@ -345,7 +344,7 @@ namespace BooruNav.Droid.Adapters
                 rlL.AddView(logo);
 
                 var text = new TextView(context);
-                var textParams = new RelativeLayout.LayoutParams(-1, -2);
+                var textParams = new RelativeLayout.LayoutParams(RelativeLayout.LayoutParams.MatchParent, RelativeLayout.LayoutParams.WrapContent);
                 textParams.AddRule(LayoutRules.RightOf, logo.Id);
                 textParams.AddRule(LayoutRules.CenterVertical);
                 text.LayoutParameters = textParams;

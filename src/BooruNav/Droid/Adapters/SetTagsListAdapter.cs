@@ -687,7 +687,7 @@ namespace BooruNav.Droid.Adapters
                 layout.LayoutParameters = ElementCache<AbsListView.LayoutParams>.GetSharedElement("tagLayout.LayoutParameters") ??
                     ElementCache<AbsListView.LayoutParams>.StoreSharedElement(
                         "tagLayout.LayoutParameters",
-                        new AbsListView.LayoutParams(-2, -2));
+                        new AbsListView.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent));
                 layout.SetPadding(0, 10, 0, 10);
                 layout.Orientation = Orientation.Horizontal;
 
@@ -700,7 +700,7 @@ namespace BooruNav.Droid.Adapters
 
                     if (textLayoutParams == null)
                     {
-                        textLayoutParams = new LinearLayout.LayoutParams(-2, -2);
+                        textLayoutParams = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent);
                         textLayoutParams.Gravity = GravityFlags.NoGravity;
                         textLayoutParams.SetMargins(-1, 0, -1, 0);
                         // Weight 1000 against the buttons' weight of 1 gives nearly all spare row
@@ -741,7 +741,7 @@ namespace BooruNav.Droid.Adapters
 
                     if (textLayoutParams == null)
                     {
-                        textLayoutParams = new LinearLayout.LayoutParams(-2, -2);
+                        textLayoutParams = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent);
                         textLayoutParams.Gravity = GravityFlags.NoGravity;
                         textLayoutParams.SetMargins(-1, 0, -1, 0);
                         textLayoutParams.Weight = 1000f;

@@ -282,13 +282,12 @@ namespace BooruNav.Droid.Adapters
                 {
 
                     convView = new LinearLayout(context);
-                    // -1 is MATCH_PARENT and -2 below is WRAP_CONTENT.
-                    convView.LayoutParameters = new AbsListView.LayoutParams(-1, -1);
+                    convView.LayoutParameters = new AbsListView.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent);
                     convView.SetPadding(0, 10, 0, 10);
                     convView.Orientation = Android.Widget.Orientation.Horizontal;
 
                     colorPlaceholderView = new TextView(context);
-                    var colorPlaceholderViewParams = new LinearLayout.LayoutParams(-2, -2);
+                    var colorPlaceholderViewParams = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent);
                     colorPlaceholderViewParams.SetMargins(8, 0, 8, 0);
                     colorPlaceholderView.LayoutParameters = colorPlaceholderViewParams;
                     colorPlaceholderView.SetPadding(0, 0, 0, 0);

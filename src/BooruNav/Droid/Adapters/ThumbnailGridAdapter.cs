@@ -522,7 +522,7 @@ namespace BooruNav.Droid.Adapters
 
             var layout = new ConstraintLayout(context)
             {
-                LayoutParameters = new AbsListView.LayoutParams(-1, (int)BasicImageData.StaticBroadcastDisplayHeight)
+                LayoutParameters = new AbsListView.LayoutParams(ViewGroup.LayoutParams.MatchParent, (int)BasicImageData.StaticBroadcastDisplayHeight)
             };
             layout.SetPadding(0, 0, 0, 0);
 
@@ -530,14 +530,14 @@ namespace BooruNav.Droid.Adapters
             // Generated ids are used where the API supports them. The ConstraintSet below needs
             // each child to have a distinct id.
             image.Id = Build.VERSION.SdkInt >= BuildVersionCodes.JellyBeanMr1 ? View.GenerateViewId() : 1138;
-            image.LayoutParameters = new ConstraintLayout.LayoutParams(-1, -1);
+            image.LayoutParameters = new ConstraintLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent);
             image.SetScaleType(ImageView.ScaleType.CenterCrop);
             image.SetPadding(0, 0, 0, 0);
             layout.AddView(image);
 
             var transparentforeground = new View(context);
             transparentforeground.Id = Build.VERSION.SdkInt >= BuildVersionCodes.JellyBeanMr1 ? View.GenerateViewId() : 1139;
-            transparentforeground.LayoutParameters = new ConstraintLayout.LayoutParams(-1, -1);
+            transparentforeground.LayoutParameters = new ConstraintLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent);
             transparentforeground.SetPadding(0, 0, 0, 0);
             layout.AddView(transparentforeground);
 
