@@ -72,7 +72,7 @@ namespace BooruNav.Droid
 
             if (State.SettingsSet is not null)
             {
-                if (((int)Android.OS.Build.VERSION.SdkInt >= 24) || State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow)
+                if ((Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.N) || State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow)
                 {
                     this.SupportActionBar?.SetDisplayHomeAsUpEnabled(State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || this.IsInMultiWindowMode);
                 }
@@ -160,7 +160,7 @@ namespace BooruNav.Droid
             {
                 // Below API 24 there is no multi-window mode, so the arrow is changed only when
                 // the setting forces it.
-                if (((int)Android.OS.Build.VERSION.SdkInt >= 24) || State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow)
+                if ((Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.N) || State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow)
                 {
                     this.SupportActionBar?.SetDisplayHomeAsUpEnabled(State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || this.IsInMultiWindowMode);
                 }

@@ -85,7 +85,7 @@ namespace BooruNav.Droid
             
             // The resource-id constructor of TaskDescription exists from API 28. Older versions
             // need a decoded Bitmap and use the obsolete overload.
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 28)
+            if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.P)
             {
                 SetTaskDescription(new ActivityManager.TaskDescription(null, Resource.Drawable.ic_launcher, Color.Argb(255, 111, 114, 115)));
             }

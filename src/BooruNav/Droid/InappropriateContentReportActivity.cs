@@ -64,7 +64,7 @@ namespace BooruNav.Droid
             {
                 // The back arrow is shown when the setting forces it, or on Android N and later
                 // while in multi-window mode, where IsInMultiWindowMode exists.
-                if (State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || (int)Android.OS.Build.VERSION.SdkInt >= (int)BuildVersionCodes.N)
+                if (State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.N)
                     SupportActionBar?.SetDisplayHomeAsUpEnabled(State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || IsInMultiWindowMode);
             }
 
@@ -109,7 +109,7 @@ namespace BooruNav.Droid
                 return;
             if (State.SettingsSet != null)
             {
-                if (State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || (int)Android.OS.Build.VERSION.SdkInt >= (int)BuildVersionCodes.N)
+                if (State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.N)
                     SupportActionBar?.SetDisplayHomeAsUpEnabled(State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || IsInMultiWindowMode);
             }
         }

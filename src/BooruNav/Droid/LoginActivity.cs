@@ -80,7 +80,7 @@ namespace BooruNav.Droid
             {
                 // Below API 24 IsInMultiWindowMode does not exist, so the arrow is only set there
                 // when the setting forces it.
-                if (State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || (int)Build.VERSION.SdkInt >= 24)
+                if (State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || Build.VERSION.SdkInt >= BuildVersionCodes.N)
                 {
                     SupportActionBar?.SetDisplayHomeAsUpEnabled(
                         State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || IsInMultiWindowMode);
@@ -123,7 +123,7 @@ namespace BooruNav.Droid
 
             if (State.SettingsSet != null)
             {
-                if (State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || (int)Build.VERSION.SdkInt >= 24)
+                if (State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || Build.VERSION.SdkInt >= BuildVersionCodes.N)
                 {
                     SupportActionBar?.SetDisplayHomeAsUpEnabled(
                         State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || IsInMultiWindowMode);

@@ -85,7 +85,7 @@ namespace BooruNav.Droid
                 return;
             }
 
-            if ((int)Build.VERSION.SdkInt >= 28)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.P)
             {
                 SetTaskDescription(new ActivityManager.TaskDescription(null, Resource.Drawable.ic_launcher, Color.Argb(255, 111, 114, 115)));
             }

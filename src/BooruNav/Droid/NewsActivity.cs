@@ -74,7 +74,7 @@ namespace BooruNav.Droid
             // on every configuration change; below that it is shown only when the setting forces
             // it.
             if (State.SettingsSet?.DeviceSettings?.AlwaysDisplayTopBarBackArrow == true
-                || (int)Android.OS.Build.VERSION.SdkInt >= 24)
+                || Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.N)
             {
                 SupportActionBar?.SetDisplayHomeAsUpEnabled(State.SettingsSet?.DeviceSettings?.AlwaysDisplayTopBarBackArrow == true || IsInMultiWindowMode);
             }
@@ -121,7 +121,7 @@ namespace BooruNav.Droid
                 return;
 
             if (State.SettingsSet?.DeviceSettings?.AlwaysDisplayTopBarBackArrow == true
-                || (int)Android.OS.Build.VERSION.SdkInt >= 24)
+                || Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.N)
             {
                 SupportActionBar?.SetDisplayHomeAsUpEnabled(State.SettingsSet?.DeviceSettings?.AlwaysDisplayTopBarBackArrow == true || IsInMultiWindowMode);
             }

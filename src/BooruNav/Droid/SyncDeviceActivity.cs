@@ -79,7 +79,7 @@ namespace BooruNav.Droid
             {
                 // Below API 24 IsInMultiWindowMode does not exist, so the arrow depends only on
                 // the setting there.
-                if (State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || (int)Build.VERSION.SdkInt >= 24)
+                if (State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || Build.VERSION.SdkInt >= BuildVersionCodes.N)
                 {
                     SupportActionBar?.SetDisplayHomeAsUpEnabled(
                         State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || IsInMultiWindowMode);
@@ -158,7 +158,7 @@ namespace BooruNav.Droid
 
             if (State.SettingsSet != null)
             {
-                if (State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || (int)Build.VERSION.SdkInt >= 24)
+                if (State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || Build.VERSION.SdkInt >= BuildVersionCodes.N)
                 {
                     SupportActionBar?.SetDisplayHomeAsUpEnabled(
                         State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || IsInMultiWindowMode);

@@ -79,7 +79,7 @@ namespace BooruNav.Droid
             {
                 // Below API 24 there is no multi-window state, so only the setting controls the
                 // arrow.
-                if (State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || (int)Build.VERSION.SdkInt >= 24)
+                if (State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || Build.VERSION.SdkInt >= BuildVersionCodes.N)
                 {
                     SupportActionBar?.SetDisplayHomeAsUpEnabled(
                         State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || IsInMultiWindowMode);
@@ -157,7 +157,7 @@ namespace BooruNav.Droid
 
             if (State.SettingsSet != null)
             {
-                if (State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || (int)Build.VERSION.SdkInt >= 24)
+                if (State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || Build.VERSION.SdkInt >= BuildVersionCodes.N)
                 {
                     SupportActionBar?.SetDisplayHomeAsUpEnabled(
                         State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || IsInMultiWindowMode);

@@ -94,7 +94,7 @@ namespace BooruNav.Droid
             // Before API 24 there is no multi-window mode, so the up arrow is only changed there
             // when the setting forces it.
             if (State.SettingsSet != null)
-                if (State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || (int) Build.VERSION.SdkInt >= 24)
+                if (State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || Build.VERSION.SdkInt >= BuildVersionCodes.N)
                     SupportActionBar?.SetDisplayHomeAsUpEnabled(State.SettingsSet.DeviceSettings
                         .AlwaysDisplayTopBarBackArrow || IsInMultiWindowMode);
 
@@ -162,7 +162,7 @@ namespace BooruNav.Droid
                 return;
 
             if (State.SettingsSet != null)
-                if (State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || (int) Build.VERSION.SdkInt >= 24)
+                if (State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || Build.VERSION.SdkInt >= BuildVersionCodes.N)
                     SupportActionBar?.SetDisplayHomeAsUpEnabled(State.SettingsSet.DeviceSettings
                         .AlwaysDisplayTopBarBackArrow || IsInMultiWindowMode);
         }

@@ -76,7 +76,7 @@ namespace BooruNav.Droid
 
 
             if (State.SettingsSet != null)
-                if (State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || (int) Build.VERSION.SdkInt >= 24)
+                if (State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || Build.VERSION.SdkInt >= BuildVersionCodes.N)
                     SupportActionBar?.SetDisplayHomeAsUpEnabled(State.SettingsSet.DeviceSettings
                         .AlwaysDisplayTopBarBackArrow || IsInMultiWindowMode);
 
@@ -119,7 +119,7 @@ namespace BooruNav.Droid
                 return;
 
             if (State.SettingsSet != null)
-                if (State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || (int) Build.VERSION.SdkInt >= 24)
+                if (State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || Build.VERSION.SdkInt >= BuildVersionCodes.N)
                     SupportActionBar?.SetDisplayHomeAsUpEnabled(State.SettingsSet.DeviceSettings
                         .AlwaysDisplayTopBarBackArrow || IsInMultiWindowMode);
         }

@@ -136,7 +136,7 @@ namespace BooruNav.Helpers
                         int inset = ComplexUnitTypeHelper.SpToPx(activity, 24);
                         // From API 29 the handle and cursor drawables can be set directly. Older
                         // versions need reflection on the private Editor fields.
-                        if ((int)Build.VERSION.SdkInt >= 29)
+                        if (Build.VERSION.SdkInt >= BuildVersionCodes.Q)
                         {
                             var drw = new GradientDrawable(GradientDrawable.Orientation.BottomTop, new int[] { (int)color, (int)color });
                             drw.SetSize(sizeSp, sizeSp);
@@ -210,7 +210,7 @@ namespace BooruNav.Helpers
 
                     foreach (var edit in editTexts)
                     {
-                        if ((int)Build.VERSION.SdkInt >= 29)
+                        if (Build.VERSION.SdkInt >= BuildVersionCodes.Q)
                         {
                             var drw4 = new GradientDrawable(GradientDrawable.Orientation.BottomTop, new int[] { (int)color, (int)color });
                             // The cursor is 2 sp wide and as tall as the text size in pixels.
@@ -231,7 +231,7 @@ namespace BooruNav.Helpers
                             // API 28 keeps one cursor drawable in mDrawableForCursor. Earlier
                             // versions keep an array of two in mCursorDrawable, and both entries
                             // are tinted.
-                            if ((int)Build.VERSION.SdkInt >= 28)
+                            if (Build.VERSION.SdkInt >= BuildVersionCodes.P)
                             {
                                 var drawable = ContextCompat.GetDrawable(edit.Context, cursor);
                                 drawable.SetColorFilter(color, PorterDuff.Mode.SrcIn);

@@ -621,7 +621,7 @@ namespace BooruNav.Services
                     }
                 }
                 // Below API 29 the media scanner is told about the new file through a broadcast.
-                if ((int)Build.VERSION.SdkInt < 29)
+                if (Build.VERSION.SdkInt < BuildVersionCodes.Q)
                 {
                     Intent media_scan_intent = new Intent(Intent.ActionMediaScannerScanFile);
                     media_scan_intent.SetData(FileManager.GetItemAUri(AppFolder.BooruNavPictures, downloadInfo.DestinationPath!));

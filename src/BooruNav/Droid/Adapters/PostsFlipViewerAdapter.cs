@@ -105,13 +105,13 @@ namespace BooruNav.Droid.Adapters
             {
                 boundItem = bindTo;
                 // UnhandledKeyEvent exists only from API 28, so it is hooked there alone.
-                if ((int)Android.OS.Build.VERSION.SdkInt >= 28)
+                if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.P)
                     UnhandledKeyEvent += UnhandledKeyEventHandler;
                 return this;
             }
             public void Unbind()
             {
-                if ((int)Android.OS.Build.VERSION.SdkInt >= 28)
+                if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.P)
                     UnhandledKeyEvent -= UnhandledKeyEventHandler;
                 boundItem = null;
             }
@@ -840,7 +840,7 @@ namespace BooruNav.Droid.Adapters
                 overlay.LayoutParameters = new FrameLayout.LayoutParams((int)Math.Max(State.Screen.Width, State.Screen.Height) / 5, (int)Math.Min(State.Screen.Width, State.Screen.Height) / 5, GravityFlags.Center);
                 overlay.TextAlignment = TextAlignment.Gravity;
                 overlay.Gravity = GravityFlags.Center;
-                if ((int)Android.OS.Build.VERSION.SdkInt >= 23)
+                if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.M)
                     overlay.SetForegroundGravity(GravityFlags.Center);
                 overlay.SetPadding(0, 0, 0, 0);
                 overlay.SetBackgroundColor(ThemeManager.CurrentTheme.LoadingBackgroundColor);

@@ -300,7 +300,7 @@ namespace BooruNav.Droid.Binders
 
             // View.ScrollChange exists only from API 23. Older devices use the ViewTreeObserver
             // event instead. DoUnbind must detach from the same source.
-            if ((int)Build.VERSION.SdkInt >= 23)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
             {
                 recyclerView.ScrollChange += RecyclerView_ScrollChange;
             }
@@ -361,7 +361,7 @@ namespace BooruNav.Droid.Binders
 
             GCHelper.DisposeAndSetNull(ref UserInfoBinding);
 
-            if ((int)Build.VERSION.SdkInt >= 23)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
             {
                 recyclerView.ScrollChange -= RecyclerView_ScrollChange;
             }

@@ -210,7 +210,7 @@ namespace BooruNav.Droid.Binders
                             pbPatreonProgressBar.Max = 100;
                             // API 24 added the animated overload. The bar animates only below
                             // 100%.
-                            if ((int)Android.OS.Build.VERSION.SdkInt >= 24)
+                            if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.N)
                                 pbPatreonProgressBar.SetProgress(viewModel.PatreonProgressPercentage, viewModel.PatreonProgressPercentage < 100);
                             else
                                 pbPatreonProgressBar.Progress = viewModel.PatreonProgressPercentage;

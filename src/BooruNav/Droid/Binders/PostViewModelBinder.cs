@@ -713,7 +713,7 @@ namespace BooruNav.Droid.Binders
                         overlayText.Gravity = GravityFlags.Center;
                         // SetForegroundGravity exists only from API 23, so older devices rely on
                         // Gravity alone.
-                        if ((int)Build.VERSION.SdkInt >= 23)
+                        if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
                         {
                             overlayText.SetForegroundGravity(GravityFlags.Center);
                         }
