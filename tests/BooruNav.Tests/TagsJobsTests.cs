@@ -113,6 +113,22 @@ namespace BooruNav.Tests
             Assert.Equal(new[] { "fox" }, Search());
         }
 
+        // A typed tag takes its type from the site's tag bundle by its whole name: "star" only
+        // begins "star harbor", a copyright, and is left unidentified.
+        [Fact]
+        public async Task SetTags_TypedTag_TakesTheTypeOfTheSameNameOnly()
+        {
+            SetSearch();
+            app.Run("menu action_set_tags", "type actv_enter_new_tag night", "enter actv_enter_new_tag",
+                "type actv_enter_new_tag star", "enter actv_enter_new_tag");
+            var vm = TopViewModel<SetTagsViewModel>();
+            TagType Type(string text) => app.Device.Run(() => vm.CurrentlyUsingTags.Single(t => t.CompositeText == text).Type);
+            await app.WaitFor(() => Type("night") == TagType.General && Type("star") != TagType.Unknown);
+            Assert.Equal(TagType.UnknownI, Type("star"));
+            app.Run("back");
+            await app.WaitFor(() => app.Device.TopActivity is MainActivity);
+        }
+
         // The page is typed (counted from 1) or dragged on the slider in 200-page
         // windows, the input mode is remembered, Zero page resets it, and the search starts there.
         [Fact]
