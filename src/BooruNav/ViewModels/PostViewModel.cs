@@ -1483,38 +1483,33 @@ namespace BooruNav.ViewModels
 							}
 							else
 							{
-								viewModel.IsFavorited = alreadyFavorited;
-								if (viewModel.IsFavorited)
-								{
-									viewModel.SetOperationMessage("Failed to unfavorite!", PostViewModel.OperationMessageIconOption.Download, PostViewModel.OperationMessageColorOption.Error, false);
-								}
-								else
-								{
-									viewModel.SetOperationMessage("Failed to favorite!", PostViewModel.OperationMessageIconOption.Download, PostViewModel.OperationMessageColorOption.Error, false);
-								}
+								NotifyFailed(alreadyFavorited);
 							}
 						}
 					);
 				}
 				catch (Exception)
 				{
-					Marshaller.MarshalTask(
-						delegate
-						{
-							viewModel.IsFavorited = State.ApiService.HadAlreadyBeenFavorited(viewModel.SelectedItem);
-							if (viewModel.IsFavorited)
-							{
-								viewModel.SetOperationMessage("Failed to unfavorite!", PostViewModel.OperationMessageIconOption.Download, PostViewModel.OperationMessageColorOption.Error, false);
-							}
-							else
-							{
-								viewModel.SetOperationMessage("Failed to favorite!", PostViewModel.OperationMessageIconOption.Download, PostViewModel.OperationMessageColorOption.Error, false);
-							}
-						}
-					);
+					Marshaller.MarshalTask(() => NotifyFailed(State.ApiService.HadAlreadyBeenFavorited(viewModel.SelectedItem)));
 				}
 
 				NotifyAsyncExecutionCompleted();
+			}
+
+			/// <summary>
+			/// After a failed request, sets the post's favorite state back and says which request failed.
+			/// </summary>
+			private void NotifyFailed(bool favorited)
+			{
+				viewModel.IsFavorited = favorited;
+				if (viewModel.IsFavorited)
+				{
+					viewModel.SetOperationMessage("Failed to unfavorite!", PostViewModel.OperationMessageIconOption.Download, PostViewModel.OperationMessageColorOption.Error, false);
+				}
+				else
+				{
+					viewModel.SetOperationMessage("Failed to favorite!", PostViewModel.OperationMessageIconOption.Download, PostViewModel.OperationMessageColorOption.Error, false);
+				}
 			}
 		}
 		private class ShareLinkCommand : Command<PostViewModel>
