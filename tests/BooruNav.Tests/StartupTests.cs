@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using BooruNav.Services;
@@ -47,6 +48,46 @@ namespace BooruNav.Tests
             using var fallbackRefusing = new SettingsTests.Launcher(Path.Combine(Path.GetTempPath(), "boorunav-startup-" + Guid.NewGuid()), port, ("BOORUNAV_FALLBACK_API_URL", refusing));
             canonicalRefusing.GrantAndWaitForMain();
             fallbackRefusing.GrantAndWaitForMain();
+        }
+
+        // The canonical address answering an error at once while the fallback is still on its way:
+        // the check waits for the fallback and takes it.
+        [Fact]
+        public async Task CanonicalAnsweringAnError_TheFallbackStillAnsweringIsTaken()
+        {
+            var port = AppFixture.FreePort();
+            using var listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            _ = Task.Run(async () =>
+            {
+                while (listener.IsListening)
+                {
+                    var context = await listener.GetContextAsync();
+                    var down = context.Request.Url.AbsolutePath.StartsWith("/down/");
+                    _ = Task.Run(async () =>
+                    {
+                        if (!down)
+                            await Task.Delay(500);
+                        context.Response.StatusCode = down ? 503 : 200;
+                        context.Response.Close();
+                    });
+                }
+            });
+            var saved = (Environment.GetEnvironmentVariable("BOORUNAV_API_URL"), Environment.GetEnvironmentVariable("BOORUNAV_FALLBACK_API_URL"));
+            try
+            {
+                Environment.SetEnvironmentVariable("BOORUNAV_API_URL", $"http://127.0.0.1:{port}/down/api");
+                Environment.SetEnvironmentVariable("BOORUNAV_FALLBACK_API_URL", $"http://127.0.0.1:{port}/up/api");
+                await State.AppInfo.RevalidateEndpoints();
+                Assert.Equal($"http://127.0.0.1:{port}/up/api", State.AppInfo.ApiUrl);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("BOORUNAV_API_URL", saved.Item1);
+                Environment.SetEnvironmentVariable("BOORUNAV_FALLBACK_API_URL", saved.Item2);
+                await State.AppInfo.RevalidateEndpoints();
+            }
         }
 
         // A fresh install's start asks for the storage permission; Ignore reaches the grid,
