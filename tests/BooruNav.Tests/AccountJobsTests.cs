@@ -256,6 +256,26 @@ namespace BooruNav.Tests
             await SignOutToMain();
         }
 
+        // Restoring the session with a cached user info that cannot be read skips it and
+        // still takes the account's info from the back-end, which is cached again.
+        [Fact]
+        public async Task RestoredSession_UnreadableCachedUserInfo_StillFetchesTheBackEndsInfo()
+        {
+            await Ready();
+            await SignIn();
+            try
+            {
+                await SettingsManager.TrySavingJson("not user info", "___usi", CompressionAlgorithm.GZip);
+                await State.AuthManager.LoadCredentials();
+                var cached = await SettingsManager.TryLoadingJson<Models.ApiService.UserInfoResponse>("___usi", await SettingsManager.ExistsAsync("___usi"), CompressionAlgorithm.GZip);
+                Assert.Equal("tester", cached?.Username);
+            }
+            finally
+            {
+                await SignOutToMain();
+            }
+        }
+
         // The setup list offers this device as new, an anonymous device and "Do not
         // sync"; "Do not sync" goes back with Sync off; back from "new device" the list still
         // answers, and the anonymous device links at once and opens Sync settings.

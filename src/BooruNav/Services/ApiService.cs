@@ -564,9 +564,8 @@ namespace BooruNav.Services
                         ChecksumAlgorithm.MD5
                     );
 
-                    // Only a checksum change triggers a push. The new checksum is stored even when
-                    // this push is skipped or then fails, so a failed push is not retried until
-                    // the settings change again.
+                    // Only a checksum change triggers a push. The new checksum is stored when this
+                    // push is skipped; a push that fails clears it, so the next push retries.
                     if (string.CompareOrdinal(newSettingsMD5, tracker.LatestJsonMD5) != 0)
                     {
                         tracker.LatestJsonMD5 = newSettingsMD5;
@@ -640,6 +639,7 @@ namespace BooruNav.Services
                                                     else
                                                     {
                                                         tracker.Status = SettingsSyncStatus.Diverged | SettingsSyncStatus.ErrorDuringSync;
+                                                        tracker.LatestJsonMD5 = string.Empty;
                                                     }
                                                 }
                                             }
@@ -674,6 +674,8 @@ namespace BooruNav.Services
                                     }
                                     else
                                     {
+                                        tracker.LatestJsonMD5 = string.Empty;
+
                                         if (settingsRequest.SettingsId != null)
                                         {
                                             tracker.Status = SettingsSyncStatus.OutOfSync | SettingsSyncStatus.ErrorDuringSync;
@@ -1199,18 +1201,19 @@ namespace BooruNav.Services
                 : new[] { new[] { FavoritedPosts }, new Dictionary<string, List<long>>[0] }
                 : new[] { new[] { DownloadedPosts }, new Dictionary<string, List<long>>[0] };
 
-            // The removal dictionaries are changed here without taking their lock, unlike every
-            // other dictionary update in these two methods.
             foreach (var existingPostsDictionary in postDictionaryGroup[0])
             {
-                foreach (var idi in idis)
+                lock (existingPostsDictionary)
                 {
-                    if (!existingPostsDictionary.TryGetValue(idi.BooruProfile.Fqdn, out var existingPosts))
+                    foreach (var idi in idis)
                     {
-                        existingPostsDictionary.Add(idi.BooruProfile.Fqdn, existingPosts = new List<long>());
-                    }
+                        if (!existingPostsDictionary.TryGetValue(idi.BooruProfile.Fqdn, out var existingPosts))
+                        {
+                            existingPostsDictionary.Add(idi.BooruProfile.Fqdn, existingPosts = new List<long>());
+                        }
 
-                    ListHelper.RemoveBValue(existingPosts, idi.PostId);
+                        ListHelper.RemoveBValue(existingPosts, idi.PostId);
+                    }
                 }
             }
 
@@ -1285,11 +1288,15 @@ namespace BooruNav.Services
 
             var currentServicesUrls = (historyKind == HistoryKind.Favorite ? userInfo.ServicesUrls.Favorites : userInfo.ServicesUrls.Downloads);
 
-            // Only the service status is checked here; a missing "Default" gallery still makes the
-            // handler setup below throw.
             if (currentServicesUrls.ServiceStatusCode != ServiceStatusCode.Ok)
             {
                 return new FavoritesAccessResponse() { ServiceStatusCode = currentServicesUrls.ServiceStatusCode };
+            }
+
+            // An account without its "Default" system gallery has nothing to open.
+            if (targetGallery == null)
+            {
+                return new FavoritesAccessResponse() { ServiceStatusCode = ServiceStatusCode.Unavailable };
             }
 
             var favoritesBooru = new DalbeNia.BooruClient.Models.Settings.BooruProfile()
@@ -1473,7 +1480,7 @@ namespace BooruNav.Services
 
             var currentServicesUrls = (historyKind == HistoryKind.Favorite ? userInfo.ServicesUrls.Favorites : userInfo.ServicesUrls.Downloads);
 
-            if (currentServicesUrls.ServiceStatusCode != ServiceStatusCode.Ok)
+            if (currentServicesUrls.ServiceStatusCode != ServiceStatusCode.Ok || targetGallery == null)
             {
                 return null;
             }
@@ -1735,10 +1742,13 @@ namespace BooruNav.Services
                 var cachedUserInfo = await SettingsManager.TryLoadingJson<UserInfoResponse>("___usi", cachedUserInfoPresence, CompressionAlgorithm.GZip).ConfigureAwait(false);
 
                 // The cached copy is always treated as a standard user; the server call afterwards
-                // replaces it when it succeeds.
-                cachedUserInfo.Kind = UserKind.Standard;
+                // replaces it when it succeeds. A copy that fails to load is skipped.
+                if (cachedUserInfo != null)
+                {
+                    cachedUserInfo.Kind = UserKind.Standard;
 
-                await ApplyUserInfo(cachedUserInfo).ConfigureAwait(false);
+                    await ApplyUserInfo(cachedUserInfo).ConfigureAwait(false);
+                }
             }
 
             var apiUserInfo = await GetUserShortInfo().ConfigureAwait(false);
