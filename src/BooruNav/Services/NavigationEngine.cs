@@ -543,13 +543,20 @@ namespace BooruNav.Services
         {
             if (ResetRequested || IsResetting || cancellationToken.IsCancellationRequested)
                 return;
+            // Each entry pairs a chunk's length with its flag string, in the order the checks are
+            // sent: the entry is kept before the check runs and filled when it finishes.
+            int slot;
+            lock (FavoriteFlags)
+            {
+                slot = FavoriteFlags.Count;
+                FavoriteFlags.Add((idis.Length, null));
+            }
             var fals = await State.ApiService.CheckIfAreFavorites(idis).ConfigureAwait(false);
             if (ResetRequested || IsResetting || cancellationToken.IsCancellationRequested)
                 return;
-            // Each entry pairs a chunk's length with its flag string, in the order the checks
-            // finish.
             lock (FavoriteFlags)
-                FavoriteFlags.Add((idis.Length, fals));
+                if (slot < FavoriteFlags.Count)
+                    FavoriteFlags[slot] = (idis.Length, fals);
             InvalidateMaterialized();
         }
 
