@@ -103,6 +103,20 @@ namespace BooruNav.Droid.Adapters
         }
 
         /// <summary>
+        /// The view model's collection and profiles outlive the adapter, and their subscriptions
+        /// keep it from being finalized, so disposing detaches them as the finalizer does.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                Items_CollectionChanged(null, new(NotifyCollectionChangedAction.Remove, items));
+                items.CollectionChanged -= Items_CollectionChanged;
+            }
+            base.Dispose(disposing);
+        }
+
+        /// <summary>
         /// Rebinds when the view model replaces its BooruProfiles collection: bindings are torn
         /// down against the old instance before items is repointed, then rebuilt for the new one.
         /// </summary>
