@@ -105,9 +105,8 @@ namespace BooruNav.Droid.Binders
                 switch (e.PropertyName)
                 {
                     case nameof(State.SettingsSet.DeviceSettings.IsMuted):
-                        // The mute bit is ORed into the current state, so this setting change can
-                        // set Muted but not clear it.
-                        SetPlaybackState(_playbackState |
+                        // The mute bit of the current state is replaced by the setting's value.
+                        SetPlaybackState((_playbackState & ~PlaybackState.Muted) |
                                             (State.SettingsSet?.DeviceSettings?.IsMuted == true
                                                 ? PlaybackState.Muted : 0));
                         break;
