@@ -37,7 +37,7 @@ namespace BooruNav.Services
 
             // Waits for the first probe to succeed, for both to end, or for 7 seconds, whichever
             // comes first; a probe answering with a failure status has not succeeded.
-            while (!(tlsPrewarmA.IsCompletedSuccessfully && tlsPrewarmA.Result.IsSuccess) && !(tlsPrewarmB.IsCompletedSuccessfully && tlsPrewarmB.Result.IsSuccess) && !(tlsPrewarmA.IsCompleted && tlsPrewarmB.IsCompleted) && DateTime.Now < startTime.AddSeconds(7))
+            while (!(tlsPrewarmA.IsCompletedSuccessfully && tlsPrewarmA.Result.Item1) && !(tlsPrewarmB.IsCompletedSuccessfully && tlsPrewarmB.Result.Item1) && !(tlsPrewarmA.IsCompleted && tlsPrewarmB.IsCompleted) && DateTime.Now < startTime.AddSeconds(7))
                 await Task.Delay(5);
 
             // Neither probe succeeded in time, so there is no endpoint to choose.
